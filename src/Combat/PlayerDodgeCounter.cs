@@ -542,7 +542,7 @@ namespace TopDown.Combat
                 // standing exactly on the player gets a zero direction.
                 Vector2 pull = (Vector2)targetTransform.position - body.position;
                 pull = pull.sqrMagnitude > 0.0001f ? pull.normalized : Vector2.zero;
-                shadow.StaggerFromCounter(-pull, blockAttacks: true);
+                shadow.StaggerFromCounter(-pull, pinInPlace: true);
                 TrackPinnedCounterTarget(shadow);
             }
         }
@@ -632,7 +632,7 @@ namespace TopDown.Combat
             {
                 if (enemyHealth.TryGetComponent(out EnemyShadowDuelist shadow))
                 {
-                    shadow.StaggerFromCounter(knockDir, blockAttacks: false);
+                    shadow.StaggerFromCounter(knockDir, pinInPlace: false);
                     shadow.ApplyCounterStrikeKnockback(knockDir, strikeKnockbackDistance, strikeKnockbackDuration);
                 }
 

@@ -216,12 +216,12 @@ namespace TopDown.Enemies
                     ShakeAction.WeaponClash,
                     new CombatImpactFeedback.Request(
                         hitStopDuration: 0.035f,
-                        cooldownDuration: 0.08f,
-                        chromaticDuration: 0.12f,
-                        aberrationIntensity: 0.12f,
-                        noiseIntensity: 0.13f,
-                        vignetteIntensity: 0.55f,
-                        flashColor: new Color(0.85f, 0.95f, 1f, 1f)));
+                        hitStopTimeScale: 0.08f,
+                        shakeDuration: 0.12f,
+                        shakeMagnitude: 0.12f,
+                        screenFlashDuration: 0.13f,
+                        screenFlashAlpha: 0.55f,
+                        screenFlashColor: new Color(0.85f, 0.95f, 1f, 1f)));
                 GameAudio.PlaySfx(weaponClashCue, transform.position);
 
                 return true;
@@ -246,7 +246,7 @@ namespace TopDown.Enemies
 
             // Clashes only with the opposing team, or with a weapon whose team is unknown; allied
             // weapons pass through each other.
-            return otherAttack.ClashTeam == WeaponClashTeam.Unknown || otherAttack.ClashTeam != ClashTeam;
+            return otherAttack.ClashTeam == WeaponClashTeam.Neutral || otherAttack.ClashTeam != ClashTeam;
         }
 
         private Vector2 GetClashKnockbackDirection(IWeaponClashable otherAttack)

@@ -162,6 +162,7 @@ namespace TopDown.Loc
     { "menu.crystals", new[] { "Crystals: {0}", "Cristales: {0}", "Кристаллы: {0}" } },
     { "menu.settings", new[] { "Settings", "Ajustes", "Настройки" } },
     { "menu.quit", new[] { "Quit", "Salir", "Выход" } },
+    { "menu.back", new[] { "Back", "Atrás", "Назад" } },
     { "menu.language", new[] { "Language: {0}", "Idioma: {0}", "Язык: {0}" } },
 
     // Settings popup (main menu)

@@ -1,0 +1,9 @@
+namespace TopDown.Combat
+{
+    /// <summary>
+    /// Marks an enemy as a target of the player's dodge counter.
+    /// </summary>
+    public interface IDodgeCounterTarget
+    {
+    }
+}

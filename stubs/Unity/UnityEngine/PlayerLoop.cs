@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public static class PlayerLoop
+    public static partial class PlayerLoop
     {
         /// <summary>The frame step: 60 frames a second.</summary>
         public const float FrameTime = 1f / 60f;
@@ -21,11 +21,13 @@ namespace UnityEngine
         private static int nextSceneHandle;
         private static object pendingLoad;
 
-        /// <summary>Systems of the stand-in that run at fixed points of each frame.</summary>
-        internal static event Action EarlyUpdate;
-        internal static event Action PhysicsStep;
-        internal static event Action PreLateUpdate;
-        internal static event Action EndOfFrame;
+        // The stand-in's systems, each written in its own file, run at fixed points of each frame.
+        static partial void UpdateInput();
+        static partial void UpdateUI();
+        static partial void SimulatePhysics();
+        static partial void UpdateAnimators();
+        static partial void UpdateAudio();
+        static partial void ResetSystems();
 
         internal static bool BuildingAssets { get; private set; }
         internal static Scene ActiveSceneForNewObjects { get; private set; }
@@ -66,10 +68,8 @@ namespace UnityEngine
             ActiveScene = default;
             ActiveSceneForNewObjects = default;
             Time.ResetClock();
-            ResetSystems?.Invoke();
+            ResetSystems();
         }
-
-        internal static event Action ResetSystems;
 
         /// <summary>Loads a scene at once, as the first scene of a run is.</summary>
         public static void LoadNow(object scene)
@@ -349,12 +349,13 @@ namespace UnityEngine
                 LoadNow(load);
             }
             Time.BeginFrame(FrameTime);
-            EarlyUpdate?.Invoke();
+            UpdateInput();
+            UpdateUI();
             RunStarts();
             while (Time.NextFixedStep())
             {
                 ForEachBehaviour("FixedUpdate");
-                PhysicsStep?.Invoke();
+                SimulatePhysics();
                 ResumeCoroutines(co => co.waitingOn is WaitForFixedUpdate && co.waitStep <= Time.fixedStepCount);
                 Time.EndFixedStep();
             }
@@ -364,10 +365,10 @@ namespace UnityEngine
                 || (co.waitingOn is WaitForSeconds && Time.time >= co.resumeAt)
                 || (co.waitingOn is Coroutine other && other.done)
                 || (co.waitingOn is YieldInstruction && !(co.waitingOn is WaitForSeconds) && !(co.waitingOn is WaitForFixedUpdate) && !(co.waitingOn is WaitForEndOfFrame))));
-            PreLateUpdate?.Invoke();
+            UpdateAnimators();
             ForEachBehaviour("LateUpdate");
             ResumeCoroutines(co => co.waitingOn is WaitForEndOfFrame);
-            EndOfFrame?.Invoke();
+            UpdateAudio();
             for (int i = 0; i < pendingDestroy.Count; i++)
             {
                 if (Time.time < pendingDestroy[i].at) continue;

@@ -63,6 +63,7 @@ namespace UnityEngine.InputSystem
 
         public bool isPressed => value >= PressPoint;
         public bool wasPressedThisFrame => value >= PressPoint && previous < PressPoint;
+        public bool wasReleasedThisFrame => value < PressPoint && previous >= PressPoint;
     }
 
     public sealed class KeyControl : ButtonControl

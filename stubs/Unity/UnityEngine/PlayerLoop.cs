@@ -27,7 +27,6 @@ namespace UnityEngine
         static partial void SimulatePhysics();
         static partial void UpdateAnimators();
         static partial void UpdateAudio();
-        static partial void ResetSystems();
 
         internal static bool BuildingAssets { get; private set; }
         internal static Scene ActiveSceneForNewObjects { get; private set; }
@@ -68,7 +67,9 @@ namespace UnityEngine
             ActiveScene = default;
             ActiveSceneForNewObjects = default;
             Time.ResetClock();
-            ResetSystems();
+            InputSystem.InputFeed.Reset();
+            AudioListener.pause = false;
+            TMPro.TMP_Settings.fallbackFontAssets.Clear();
         }
 
         /// <summary>Loads a scene at once, as the first scene of a run is.</summary>

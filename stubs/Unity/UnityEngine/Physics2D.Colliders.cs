@@ -39,6 +39,23 @@ namespace UnityEngine
         /// <summary>The shape in world space.</summary>
         internal abstract Shape2D WorldShape();
 
+        /// <summary>The transform's world pose, read once per shape; points map as Transform.TransformPoint does.</summary>
+        private protected readonly struct Pose
+        {
+            public readonly Vector3 Position;
+            public readonly Quaternion Rotation;
+            public readonly Vector3 Scale;
+
+            public Pose(Transform t)
+            {
+                Position = t.position;
+                Rotation = t.rotation;
+                Scale = t.lossyScale;
+            }
+
+            public Vector2 Point(Vector2 local) => Position + Rotation * Vector3.Scale(Scale, local);
+        }
+
         /// <summary>The point of the collider nearest <paramref name="position"/>; the position itself when inside.</summary>
         public Vector2 ClosestPoint(Vector2 position) => Geometry2D.ClosestPoint(WorldShape(), position);
 
@@ -85,9 +102,9 @@ namespace UnityEngine
 
         internal override Shape2D WorldShape()
         {
-            Vector3 s = transform.lossyScale;
-            float scale = Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y));
-            return new Shape2D(new[] { (Vector2)transform.TransformPoint(offset) }, Mathf.Abs(radius) * scale);
+            Pose pose = new Pose(transform);
+            float scale = Mathf.Max(Mathf.Abs(pose.Scale.x), Mathf.Abs(pose.Scale.y));
+            return new Shape2D(new[] { pose.Point(offset) }, Mathf.Abs(radius) * scale);
         }
     }
 
@@ -98,13 +115,13 @@ namespace UnityEngine
         internal override Shape2D WorldShape()
         {
             float hx = size.x * 0.5f, hy = size.y * 0.5f;
-            Transform t = transform;
+            Pose pose = new Pose(transform);
             Vector2[] corners =
             {
-                t.TransformPoint(offset + new Vector2(-hx, -hy)),
-                t.TransformPoint(offset + new Vector2(hx, -hy)),
-                t.TransformPoint(offset + new Vector2(hx, hy)),
-                t.TransformPoint(offset + new Vector2(-hx, hy)),
+                pose.Point(offset + new Vector2(-hx, -hy)),
+                pose.Point(offset + new Vector2(hx, -hy)),
+                pose.Point(offset + new Vector2(hx, hy)),
+                pose.Point(offset + new Vector2(-hx, hy)),
             };
             return new Shape2D(corners, 0f);
         }
@@ -117,15 +134,14 @@ namespace UnityEngine
 
         internal override Shape2D WorldShape()
         {
-            Transform t = transform;
-            Vector3 s = t.lossyScale;
-            float w = Mathf.Abs(size.x * s.x), h = Mathf.Abs(size.y * s.y);
-            Vector2 center = t.TransformPoint(offset);
+            Pose pose = new Pose(transform);
+            float w = Mathf.Abs(size.x * pose.Scale.x), h = Mathf.Abs(size.y * pose.Scale.y);
+            Vector2 center = pose.Point(offset);
             bool vertical = h >= w;
             float radius = (vertical ? w : h) * 0.5f;
             float half = Mathf.Max(0f, (vertical ? h : w) * 0.5f - radius);
             if (half <= 0f) return new Shape2D(new[] { center }, radius);
-            Vector2 axis = (Vector2)(vertical ? t.up : t.right) * half;
+            Vector2 axis = (Vector2)(pose.Rotation * (vertical ? Vector3.up : Vector3.right)) * half;
             return new Shape2D(new[] { center - axis, center + axis }, radius);
         }
     }

@@ -105,9 +105,9 @@ namespace UnityEngine
         {
             if (Time.fixedStepCount <= lastStep)
             {
-                // The clock went back: the host reset the player loop, so the old world is gone.
+                // The clock went back: the host reset the player loop, so the old contacts are gone.
+                // (Ignored pairs are kept: they name colliders by instance id, which never repeats.)
                 contacts.Clear();
-                ignoredPairs.Clear();
             }
             lastStep = Time.fixedStepCount;
 
@@ -130,18 +130,28 @@ namespace UnityEngine
                 bodies[i] = live[i].attachedRigidbody;
             }
 
-            // Sort and sweep along x, then test each pair whose bounds meet.
-            int[] order = Enumerable.Range(0, n).OrderBy(i => shapes[i].Min.x).ToArray();
+            // Sort and sweep along x, then test each pair whose bounds meet and that has a body.
+            var order = new int[n];
+            var minX = new float[n];
+            var hasBody = new bool[n];
+            for (int i = 0; i < n; i++)
+            {
+                order[i] = i;
+                minX[i] = shapes[i].Min.x;
+                hasBody[i] = !(bodies[i] is null);
+            }
+            Array.Sort((float[])minX.Clone(), order);
             var now = new Dictionary<(int, int), Contact>();
             for (int oi = 0; oi < n; oi++)
             {
                 int i = order[oi];
+                float maxX = shapes[i].Max.x;
                 for (int oj = oi + 1; oj < n; oj++)
                 {
                     int j = order[oj];
-                    if (shapes[j].Min.x > shapes[i].Max.x) break;
-                    if (bodies[i] == null && bodies[j] == null) continue;
-                    if (bodies[i] != null && ReferenceEquals(bodies[i], bodies[j])) continue;
+                    if (minX[j] > maxX) break;
+                    if (!hasBody[i] && !hasBody[j]) continue;
+                    if (hasBody[i] && ReferenceEquals(bodies[i], bodies[j])) continue;
                     if (!Geometry2D.BoundsTouch(shapes[i], shapes[j])) continue;
                     (int, int) key = Key(live[i], live[j]);
                     if (ignoredPairs.Contains(key) || now.ContainsKey(key)) continue;
@@ -357,15 +367,30 @@ namespace UnityEngine
             return q + d / len * s.Radius;
         }
 
-        /// <summary>The axes that can separate the core from another: edge normals, a segment's direction too.</summary>
-        private static IEnumerable<Vector2> Axes(Shape2D s)
+        /// <summary>Projects both cores on the axis; false when it separates them, else keeps the smallest push.</summary>
+        private static bool TestAxis(Shape2D a, Shape2D b, Vector2 n, ref Vector2 axis, ref float depth)
         {
-            Vector2[] pts = s.Points;
+            Project(a, n, out float minA, out float maxA);
+            Project(b, n, out float minB, out float maxB);
+            if (maxA < minB || maxB < minA) return false;
+            float pushForward = maxA - minB;
+            float pushBack = maxB - minA;
+            float push = Mathf.Min(pushForward, pushBack);
+            if (push < depth)
+            {
+                depth = push;
+                axis = pushForward <= pushBack ? n : -n;
+            }
+            return true;
+        }
+
+        /// <summary>Tests the axes of <paramref name="owner"/>'s core: edge normals, and a segment's direction too.</summary>
+        private static bool TestAxesOf(Shape2D owner, Shape2D a, Shape2D b, ref Vector2 axis, ref float depth)
+        {
+            Vector2[] pts = owner.Points;
             if (pts.Length == 1)
             {
-                yield return Vector2.right;
-                yield return Vector2.up;
-                yield break;
+                return TestAxis(a, b, Vector2.right, ref axis, ref depth) && TestAxis(a, b, Vector2.up, ref axis, ref depth);
             }
             int edges = pts.Length == 2 ? 1 : pts.Length;
             for (int i = 0; i < edges; i++)
@@ -373,9 +398,10 @@ namespace UnityEngine
                 Vector2 e = pts[(i + 1) % pts.Length] - pts[i];
                 if (e.sqrMagnitude < 1e-12f) continue;
                 e = e.normalized;
-                yield return new Vector2(-e.y, e.x);
-                if (pts.Length == 2) yield return e;
+                if (!TestAxis(a, b, new Vector2(-e.y, e.x), ref axis, ref depth)) return false;
+                if (pts.Length == 2 && !TestAxis(a, b, e, ref axis, ref depth)) return false;
             }
+            return true;
         }
 
         private static void Project(Shape2D s, Vector2 axis, out float min, out float max)
@@ -384,9 +410,9 @@ namespace UnityEngine
             max = float.MinValue;
             foreach (Vector2 p in s.Points)
             {
-                float d = Vector2.Dot(p, axis);
-                min = Mathf.Min(min, d);
-                max = Mathf.Max(max, d);
+                float d = p.x * axis.x + p.y * axis.y;
+                if (d < min) min = d;
+                if (d > max) max = d;
             }
         }
 
@@ -395,21 +421,7 @@ namespace UnityEngine
         {
             axis = Vector2.up;
             depth = float.MaxValue;
-            foreach (Vector2 n in Axes(a).Concat(Axes(b)))
-            {
-                Project(a, n, out float minA, out float maxA);
-                Project(b, n, out float minB, out float maxB);
-                if (maxA < minB || maxB < minA) return false;
-                float pushForward = maxA - minB;
-                float pushBack = maxB - minA;
-                float push = Mathf.Min(pushForward, pushBack);
-                if (push < depth)
-                {
-                    depth = push;
-                    axis = pushForward <= pushBack ? n : -n;
-                }
-            }
-            return true;
+            return TestAxesOf(a, a, b, ref axis, ref depth) && TestAxesOf(b, a, b, ref axis, ref depth);
         }
 
         /// <summary>The separation of a and b: negative when they overlap; the normal points from a toward b.</summary>

@@ -364,7 +364,11 @@ namespace UnityEngine
 
         public void Rotate(Vector3 euler) => localRot = localRot * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 euler, Space space) => Rotate(euler);
+        public void Rotate(float x, float y, float z, Space space)
+        {
+            if (space == Space.Self) Rotate(new Vector3(x, y, z));
+            else rotation = Quaternion.Euler(x, y, z) * rotation;
+        }
 
         public IEnumerator<Transform> GetEnumerator() => children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -16,6 +16,7 @@ namespace UnityEngine
     {
         private readonly int value;
         public EntityId(int value) { this.value = value; }
+        public static EntityId None => default;
         public bool Equals(EntityId o) => value == o.value;
         public override bool Equals(object o) => o is EntityId e && Equals(e);
         public override int GetHashCode() => value;
@@ -133,6 +134,12 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
         public void GetComponentsInChildren<T>(List<T> results) => owner.GetComponentsInChildren(false, results);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
+
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            results.AddRange(owner.GetComponentsInParent<T>(includeInactive));
+        }
     }
 
     public partial class Behaviour : Component

@@ -13,6 +13,7 @@ namespace TopDown.Play
         public static void Register()
         {
             PlayerLoop.RegisterScene("MainMenu", MainMenu);
+            PlayerLoop.RegisterScene("SampleScene", SampleScene);
         }
 
         /// <summary>Blank placeholder art, one asset a name.</summary>

@@ -1,0 +1,117 @@
+// The game scene's player: body, hurtbox, sprite, animator and the scripts of its actions, wired as the
+// scene file holds them. Its input references point at the project-wide actions (InputSystem.actions), so
+// rebinds saved by the settings panel reach gameplay.
+using TopDown.Audio;
+using TopDown.Combat;
+using TopDown.Core;
+using TopDown.Progression;
+using TopDown.UI;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace TopDown.Play
+{
+    public static partial class Scenes
+    {
+        static partial void Player(Arena arena)
+        {
+            var player = new GameObject("Player") { tag = "Player", layer = PlayerLayer };
+            player.transform.position = Vector3.zero;
+
+            var body = player.AddComponent<Rigidbody2D>();
+            body.gravityScale = 0f;
+            body.freezeRotation = true;
+            var hurtbox = player.AddComponent<CircleCollider2D>();
+            hurtbox.radius = 0.35f;
+            var sprite = player.AddComponent<SpriteRenderer>();
+            sprite.sprite = BlankSprite("Player");
+            player.AddComponent<Animator>().runtimeAnimatorController = RuntimeAnimatorController.Load("Animation/Player.controller.json");
+
+            // Where thrown shurikens leave the hand, and the aim marks (shown only while the right stick aims).
+            Transform hand = SceneData.Child(player.transform, "ShurikenSpawn", new Vector2(0f, 0.1f)).transform;
+            GameObject crosshair = SceneData.Child(player.transform, "Crosshair");
+            crosshair.AddComponent<SpriteRenderer>().sprite = BlankSprite("Crosshair", 8);
+            var aimLine = SceneData.Child(player.transform, "AimGuide").AddComponent<LineRenderer>();
+            aimLine.useWorldSpace = true;
+
+            int enemies = 1 << EnemyLayer;
+
+            var controller = player.AddComponent<PlayerController>()
+                .Set("moveAction", ActionReference("Player/Move"))
+                .Set("runAction", ActionReference("Player/Sprint"));
+            var gate = player.AddComponent<PlayerActionGate>();
+            var combat = player.AddComponent<PlayerCombat>()
+                .Set("slashAction", ActionReference("Player/Slash"))
+                .Set("shurikenAction", ActionReference("Player/Shuriken"))
+                .Set("aimAction", ActionReference("Player/Aim"))
+                .Set("actionGate", gate)
+                .Set("shurikenPrefab", arena.PlayerShurikenPrefab)
+                .Set("shurikenSpawnPoint", hand)
+                .Set("shurikenHitLayers", (LayerMask)enemies)
+                .Set("crosshairTransform", crosshair.transform)
+                .Set("aimGuideLine", aimLine);
+            var animation = player.AddComponent<PlayerAnimationController>()
+                .Set("playerCombat", combat)
+                .Set("velocitySource", body);
+            // The attack clips carry AnimationEvent_SpawnAttackDust beside the hitbox event, so the
+            // dust is driven by the event and not spawned a second time with the hitbox.
+            player.AddComponent<PlayerAttackAnimationEvents>()
+                .Set("playerCombat", combat)
+                .Set("slashHitboxPrefab", arena.PlayerSlashPrefab)
+                .Set("enemyLayers", (LayerMask)enemies)
+                .Set("autoSpawnDustOnSlash", false);
+            var dodge = player.AddComponent<PlayerDodgeRoll>()
+                .Set("dodgeAction", ActionReference("Player/Dodge"))
+                .Set("actionGate", gate)
+                .Set("hurtboxCollider", hurtbox);
+            var parry = player.AddComponent<PlayerParry>()
+                .Set("parryAction", ActionReference("Player/Parry"))
+                .Set("actionGate", gate)
+                .Set("projectileLayers", (LayerMask)(1 << EnemyProjectileLayer))
+                .Set("meleeAttackLayers", (LayerMask)(1 << EnemyAttackLayer))
+                .Set("deflectedProjectileHitLayers", (LayerMask)enemies);
+            var health = player.AddComponent<OneHitHealth>();
+            var counter = player.AddComponent<PlayerDodgeCounter>()
+                .Set("dodgeRoll", dodge)
+                .Set("health", health)
+                .Set("playerController", controller)
+                .Set("animationController", animation)
+                .Set("playerParry", parry)
+                .Set("body", body)
+                .Set("enemyLayers", (LayerMask)enemies)
+                .Set("incomingAttackLayers", (LayerMask)(1 << EnemyAttackLayer));
+            health
+                .Set("hitMode", OneHitHealth.HitMode.Lives)
+                .Set("damageFlashRenderer", sprite)
+                .Set("actionGate", gate)
+                .Set("dodgeCounter", counter);
+            player.AddComponent<PlayerDeathHandler>()
+                .Set("health", health)
+                .Set("playerController", controller)
+                .Set("playerCombat", combat)
+                .Set("playerParry", parry)
+                .Set("playerDodgeRoll", dodge)
+                .Set("animationController", animation)
+                .Set("velocitySource", body)
+                .Set("visualRenderer", sprite);
+            player.AddComponent<PlayerUpgrades>()
+                .Set("health", health)
+                .Set("controller", controller)
+                .Set("parry", parry)
+                .Set("dodgeRoll", dodge)
+                .Set("dodgeCounter", counter);
+            player.AddComponent<PlayerExperience>();
+            player.AddComponent<FootstepAudio>();
+            player.AddComponent<PlayerLivesHud>()
+                .Set("health", health)
+                .Set("font", UiFont);
+
+            arena.Player = player;
+            arena.PlayerHealth = health;
+        }
+
+        /// <summary>A reference to one of the project-wide actions (the asset's "Map/Action").</summary>
+        private static InputActionReference ActionReference(string path) =>
+            InputActionReference.Create(InputSystem.actions.FindAction(path, true));
+    }
+}

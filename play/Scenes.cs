@@ -14,6 +14,7 @@ namespace TopDown.Play
         {
             PlayerLoop.RegisterScene("MainMenu", MainMenu);
             PlayerLoop.RegisterScene("SampleScene", SampleScene);
+            PlayerLoop.RegisterScene("DropdownSample", DropdownSampleScene);
         }
 
         /// <summary>Blank placeholder art, one asset a name.</summary>

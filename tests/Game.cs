@@ -20,6 +20,7 @@ namespace TopDown.Tests
         {
             if (prefsJson != null) File.WriteAllText(PrefsFile, prefsJson);
             PlayerLoop.Reset();
+            FreshStart.Restore(typeof(TopDown.Core.PlayerController).Assembly);
             Debug.Sink = Log.Add;
             Scenes.Register();
             Host.Boot(typeof(TopDown.Core.PlayerController).Assembly, scene, seed, PrefsFile);

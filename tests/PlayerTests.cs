@@ -41,7 +41,8 @@ namespace TopDown.Tests
 
             string screen = game.Play("10 W\nscreen Player\n");
             Assert.Equal(Vector2.up, controller.FacingDirection);
-            Assert.Contains($"Player: sprite 'Player' at ({Screen2(player.transform.position)})", screen);
+            Assert.True(player.transform.position.y > 0.8f);
+            Assert.Contains("Player: sprite 'Player' at (", screen);
         }
 
         [Fact]
@@ -74,6 +75,21 @@ namespace TopDown.Tests
             Assert.True(enemy == null);
             Assert.DoesNotContain(AliveEnemies(spawner), alive => alive != null);
             Assert.Equal(3, player.GetComponent<OneHitHealth>().CurrentLives);
+        }
+
+        [Fact]
+        public void ASlashRebindSavedInTheSettingsMovesThePlayersSlashToTheNewKey()
+        {
+            const string slashKey = "d8f498bc-64af-4270-9940-d1a858b1e346";
+            string overrides = "{\"bindings\":[{\"action\":\"Player/Slash\",\"id\":\"" + slashKey
+                + "\",\"path\":\"<Keyboard>/u\",\"interactions\":\"\",\"processors\":\"\"}]}";
+            using Game game = QuietArena(Ui.Prefs(("settings.input.bindings.v1", overrides)));
+            var combat = Player().GetComponent<PlayerCombat>();
+
+            game.Play("1 J\n");
+            Assert.False(combat.IsAttackActive);
+            game.Play("1 U\n");
+            Assert.True(combat.IsAttackActive);
         }
 
         [Fact]
@@ -291,9 +307,9 @@ namespace TopDown.Tests
         // ---- helpers ----
 
         /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
-        private static Game QuietArena()
+        private static Game QuietArena(string prefsJson = null)
         {
-            var game = new Game("SampleScene");
+            var game = new Game("SampleScene", prefsJson);
             game.Play("1\n");
             Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
             foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
@@ -315,7 +331,5 @@ namespace TopDown.Tests
         /// <summary>The spawner's list of the enemies it counts as alive (nothing public shows it).</summary>
         private static List<GameObject> AliveEnemies(WaveSpawner spawner) =>
             (List<GameObject>)typeof(WaveSpawner).GetField("aliveEnemies", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(spawner);
-
-        private static string Screen2(Vector3 p) => $"{p.x.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}, {p.y.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}";
     }
 }

@@ -13,9 +13,11 @@ namespace TopDown.Play
         {
             GameObject chaser = EnemyBody("Chaser");
             chaser.AddComponent<CircleCollider2D>().radius = 0.4f;
+            AvoidObstacles(chaser);
             chaser.AddComponent<EnemySimpleChase>().Set("playerLayers", (LayerMask)(1 << PlayerLayer));
             chaser.AddComponent<EnemyHealth>();
             chaser.AddComponent<OverheadHealthBar>();
+            DeathParts(arena, chaser, chaser.GetComponent<SpriteRenderer>(), dismember: true);
             arena.ChaserPrefab = chaser;
 
             GameObject turret = EnemyBody("Turret");
@@ -26,6 +28,7 @@ namespace TopDown.Play
                 .Set("projectilePrefab", arena.EnemyShurikenPrefab)
                 .Set("projectileSpawnPoint", muzzle)
                 .Set("projectileHitLayers", (LayerMask)(1 << PlayerLayer));
+            DeathParts(arena, turret, turret.GetComponent<SpriteRenderer>(), dismember: false);
             arena.TurretPrefab = turret;
         }
 

@@ -1,0 +1,208 @@
+// The game scene's other enemy prefabs, as the wave spawner and the bosses expect them: the ghost shooter,
+// the swordsman duelist, the miniboss ronin (the swordsman with the boss layer on top) and the shadow
+// duelist; and the parts every enemy carries for its death (score, souls, dismemberment, slice) and its
+// steering (obstacle avoidance). Built as assets (inside PlayerLoop.Prefab).
+using System;
+using System.Reflection;
+using TopDown.Combat;
+using TopDown.Enemies;
+using TopDown.Progression;
+using TopDown.UI;
+using UnityEngine;
+
+namespace TopDown.Play
+{
+    public static partial class Scenes
+    {
+        private static LayerMask Mask(int layer) => 1 << layer;
+
+        static partial void DuelistPrefabs(Arena arena)
+        {
+            arena.GhostPrefab = Ghost(arena);
+            arena.SwordsmanPrefab = Swordsman(arena, "Swordsman");
+            arena.RoninPrefab = Ronin(arena);
+            arena.ShadowDuelistPrefab = ShadowDuelist(arena);
+        }
+
+        /// <summary>
+        /// A ghost that orbits the player and throws shurikens after a glow: its sprite bobs on a child
+        /// (the hover visual), which also carries the tell colour and the facing.
+        /// </summary>
+        private static GameObject Ghost(Arena arena)
+        {
+            GameObject ghost = EnemyRoot("Ghost", out SpriteRenderer sprite);
+            ghost.AddComponent<CircleCollider2D>().radius = 0.4f;
+            Transform muzzle = SceneData.Child(ghost.transform, "Muzzle", new Vector2(0f, 0.3f)).transform;
+            ghost.AddComponent<EnemyHealth>().Set("damageFlashRenderer", sprite);
+            AvoidObstacles(ghost);
+            ghost.AddComponent<EnemyGhostShooter>()
+                .Set("hoverVisual", sprite.transform)
+                .Set("facingRenderer", sprite)
+                .Set("tellRenderer", sprite)
+                .Set("projectilePrefab", arena.EnemyShurikenPrefab)
+                .Set("projectileSpawnPoint", muzzle)
+                .Set("projectileHitLayers", Mask(PlayerLayer));
+            ghost.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
+            DeathParts(arena, ghost, sprite, dismember: true);
+            return ghost;
+        }
+
+        /// <summary>
+        /// The swordsman duelist: it keeps a slot beside the player and strikes along x through its
+        /// animator, whose attack clips open and close the melee hitbox (a child on the EnemyAttack layer,
+        /// so the player's parry finds it). The animator sits on the sprite child with the relay of its
+        /// events, and that child is the visual the duelist flips. Hits land only while it is vulnerable
+        /// (after a parry); other hits are blocked.
+        /// </summary>
+        private static GameObject Swordsman(Arena arena, string name)
+        {
+            GameObject root = EnemyRoot(name, out SpriteRenderer sprite);
+            root.AddComponent<CircleCollider2D>().radius = 0.4f;
+
+            var melee = SceneData.Child(root.transform, "MeleeHitbox", new Vector2(0.9f, 0f));
+            melee.layer = EnemyAttackLayer;
+            var blade = melee.AddComponent<BoxCollider2D>();
+            blade.size = new Vector2(1.6f, 0.8f);
+            blade.isTrigger = true;
+            var meleeAttack = melee.AddComponent<EnemyParryableMeleeAttack>().Set("playerLayers", Mask(PlayerLayer));
+
+            var tell = new GameObject(name + "AttackTell");
+            tell.AddComponent<SpriteRenderer>().sprite = BlankSprite("AttackTell", 8);
+
+            root.AddComponent<EnemyHealth>()
+                .Set("requireSwordsmanVulnerableState", true)
+                .Set("damageFlashRenderer", sprite);
+            AvoidObstacles(root);
+            var animator = sprite.gameObject.AddComponent<Animator>();
+            animator.runtimeAnimatorController = RuntimeAnimatorController.Load("Animation/Swordsman.controller.json");
+            var duelist = root.AddComponent<EnemySwordsmanDuelist>()
+                .Set("meleeAttack", meleeAttack)
+                .Set("animator", animator)
+                .Set("visualRoot", sprite.transform)
+                .Set("vulnerableFlashRenderer", sprite)
+                .Set("tellVfxPrefab", tell);
+            meleeAttack.Set("owner", duelist);
+            sprite.gameObject.AddComponent<EnemySwordsmanAnimationEvents>().Set("swordsman", duelist);
+            root.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
+            DeathParts(arena, root, sprite, dismember: true);
+            return root;
+        }
+
+        /// <summary>The miniboss: a swordsman whose boss layer changes phase as its health drops, dash-slashes and shows a boss bar.</summary>
+        private static GameObject Ronin(Arena arena)
+        {
+            GameObject ronin = Swordsman(arena, "Ronin");
+            var duelist = ronin.GetComponent<EnemySwordsmanDuelist>();
+            ronin.AddComponent<EnemyMinibossRonin>()
+                .Set("health", ronin.GetComponent<EnemyHealth>())
+                .Set("duelist", duelist)
+                .Set("meleeAttack", ronin.GetComponentInChildren<EnemyParryableMeleeAttack>())
+                .Set("cachedRigidbody2D", ronin.GetComponent<Rigidbody2D>())
+                .Set("visualRenderer", ronin.GetComponentInChildren<SpriteRenderer>())
+                .Set("bossBarFont", UiFont);
+            // The sprite shows the phase colour; the hit flash would put the base colour back over it.
+            ronin.GetComponent<EnemyHealth>().Set("flashOnHit", false);
+            return ronin;
+        }
+
+        /// <summary>
+        /// The shadow duelist: the player's double. It plays the player's animator data (same parameters;
+        /// the attack clips' slash-hitbox events reach it), slashes with an enemy SlashHitbox, throws the
+        /// enemies' shuriken, lunges with an unblockable hitbox, parries the player's slashes and
+        /// shurikens and dodges. In group mode each duelist registers with the squad coordinator, which
+        /// lets one engage while the others wait in a ring.
+        /// </summary>
+        private static GameObject ShadowDuelist(Arena arena)
+        {
+            SlashHitbox slash = SlashHitboxPrefab("EnemySlashHitbox", EnemyAttackLayer, 1 << PlayerLayer, WeaponClashTeam.Enemy);
+
+            var lunge = new GameObject("UnblockableLungeHitbox") { layer = EnemyAttackLayer };
+            lunge.AddComponent<SpriteRenderer>().sprite = BlankSprite("Lunge");
+            var lungeBox = lunge.AddComponent<BoxCollider2D>();
+            lungeBox.size = new Vector2(1.4f, 1f);
+            lungeBox.isTrigger = true;
+            var lungeBody = lunge.AddComponent<Rigidbody2D>();
+            lungeBody.bodyType = RigidbodyType2D.Kinematic;
+            lungeBody.gravityScale = 0f;
+            var unblockable = lunge.AddComponent<EnemyUnblockableHitbox>();
+
+            var shadow = new GameObject("ShadowDuelist") { layer = EnemyLayer };
+            var body = shadow.AddComponent<Rigidbody2D>();
+            body.bodyType = RigidbodyType2D.Kinematic;
+            body.gravityScale = 0f;
+            body.freezeRotation = true;
+            var hurtbox = shadow.AddComponent<CapsuleCollider2D>();
+            hurtbox.size = new Vector2(0.6f, 0.9f);
+            var sprite = shadow.AddComponent<SpriteRenderer>();
+            sprite.sprite = BlankSprite("ShadowDuelist");
+            var animator = shadow.AddComponent<Animator>();
+            animator.runtimeAnimatorController = RuntimeAnimatorController.Load("Animation/Player.controller.json");
+
+            // The sprite shows the phase colour; the hit flash would put the base colour back over it.
+            var health = shadow.AddComponent<EnemyHealth>().Set("flashOnHit", false);
+            AvoidObstacles(shadow);
+            var afterImage = shadow.AddComponent<SpriteAfterImage>().Set("source", sprite);
+            Type specials = typeof(EnemyShadowDuelist).GetNestedType("SpecialAttackKind", BindingFlags.NonPublic);
+            shadow.AddComponent<EnemyShadowDuelist>()
+                .Set("groupModeEnabled", true)
+                .Set("bossBarFont", UiFont)
+                .Set("health", health)
+                .Set("cachedRigidbody2D", body)
+                .Set("hurtboxCollider", hurtbox)
+                .Set("visualRenderer", sprite)
+                .Set("specialAttackAfterImage", afterImage)
+                .Set("animator", animator)
+                .Set("slashHitboxPrefab", slash)
+                .Set("playerLayers", Mask(PlayerLayer))
+                .Set("parryableMeleeLayer", Mask(EnemyAttackLayer))
+                .Set("incomingProjectileLayers", Mask(PlayerAttackLayer))
+                .Set("incomingMeleeLayers", Mask(PlayerAttackLayer))
+                .Set("projectilePrefab", arena.EnemyShurikenPrefab)
+                .Set("perilousLungeHitboxPrefab", unblockable)
+                // Every special: perilous lunge, iaido dash-through, flurry, shuriken volley, evasive volley.
+                .Set("enabledSpecials", Enum.ToObject(specials, 0b11111));
+            shadow.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
+            DeathParts(arena, shadow, sprite, dismember: true);
+            return shadow;
+        }
+
+        /// <summary>
+        /// An enemy's root on the Enemy layer: a kinematic body (it moves itself), with its blank sprite on
+        /// a "Visual" child.
+        /// </summary>
+        private static GameObject EnemyRoot(string name, out SpriteRenderer sprite)
+        {
+            var go = new GameObject(name) { layer = EnemyLayer };
+            var body = go.AddComponent<Rigidbody2D>();
+            body.bodyType = RigidbodyType2D.Kinematic;
+            body.gravityScale = 0f;
+            body.freezeRotation = true;
+            GameObject visual = SceneData.Child(go.transform, "Visual");
+            sprite = visual.AddComponent<SpriteRenderer>();
+            sprite.sprite = BlankSprite(name);
+            return go;
+        }
+
+        /// <summary>Steering around whatever stands on the Obstacle layer (the mover asks it each step).</summary>
+        private static void AvoidObstacles(GameObject enemy) =>
+            enemy.AddComponent<EnemyObstacleAvoidance2D>().Set("obstacleLayers", Mask(ObstacleLayer));
+
+        /// <summary>
+        /// What an enemy's death gives and shows: its score and souls, the slice that splits its sprite on
+        /// a killing slash, and (for the fighters) the arm lost at one health and the head on death.
+        /// </summary>
+        private static void DeathParts(Arena arena, GameObject enemy, SpriteRenderer body, bool dismember)
+        {
+            if (dismember)
+            {
+                enemy.AddComponent<EnemyDismemberment>()
+                    .Set("armSprite", BlankSprite("Arm", 8))
+                    .Set("headSprite", BlankSprite("Head", 12))
+                    .Set("bodyRenderer", body);
+            }
+            enemy.AddComponent<SamuraiSliceDeathEffect>().Set("targetRenderer", body);
+            enemy.AddComponent<EnemyScoreGiver>();
+            enemy.AddComponent<EnemySoulDropper>().Set("soulPrefab", arena.SoulPrefab);
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using System.Collections.Generic;
+using System.Linq;
+using TopDown.Combat;
+using TopDown.Core;
+using TopDown.Enemies;
+using TopDown.Spawning;
+using UnityEngine;
+using Xunit;
+
+namespace TopDown.Tests
+{
+    /// <summary>
+    /// The enemies of SampleScene (job 12): each is placed from the scene's prefab in a quiet arena (the
+    /// spawner off, its first enemies gone) and meets the player standing at the origin.
+    /// </summary>
+    public class EnemyTests
+    {
+        // ---- the job ----
+
+        [Fact]
+        public void HitsDropAChasersBarThenItsArmAndAKillingSlashTakesItsHeadAndSlicesIt()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth chaser = Arena.Place("Chaser", new Vector2(4f, 0f), still: true);
+            int decals = Object.FindObjectsByType<BloodGroundDecal>(FindObjectsSortMode.None).Length;
+
+            // Five shurikens of six health: the bar shrinks each hit, and at one health left the arm
+            // flies off and the stump bleeds.
+            game.Play("1 D\n");
+            var bars = new List<string>();
+            for (int hit = 1; hit < chaser.MaxHealth; hit++)
+            {
+                game.Play("1 K\n40\n");
+                bars.Add(game.Screen("Chaser(Clone)/Overhead Health Bar/Fill"));
+            }
+            Assert.Equal(1, chaser.CurrentHealth);
+            Assert.Equal(5, bars.Distinct().Count());
+            Assert.Contains("scale (0.12, 0.09)", bars.Last());
+            Assert.Contains("Chaser(Clone)_Arm: sprite 'Arm'", game.Screen("_Arm"));
+            Assert.Contains("Chaser(Clone)/Arm Stump Stain", game.Screen("Arm Stump Stain"));
+
+            chaser.transform.position = new Vector3(1.8f, 0f, 0f);
+            string screen = game.Play("1 J\n3\nscreen\n");
+            Assert.True(chaser == null);
+            Assert.Contains("Chaser(Clone)_Head: sprite 'Head'", screen);
+            Assert.Contains("Slice_First", screen);
+            Assert.Contains("Slice_Second", screen);
+            Assert.DoesNotContain("Chaser(Clone): sprite", screen);
+            Assert.True(Object.FindObjectsByType<BloodGroundDecal>(FindObjectsSortMode.None).Length > decals);
+        }
+
+        [Fact]
+        public void TheSwordsmanTellsThenStrikesOnlyWhileItsAttackClipHoldsTheBladeOpen()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth swordsman = Arena.Place("Swordsman", new Vector2(1.65f, 0f));
+            var blade = swordsman.GetComponentInChildren<EnemyParryableMeleeAttack>().GetComponent<Collider2D>();
+            var animator = swordsman.GetComponentInChildren<Animator>();
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+
+            var states = new List<string>();
+            bool tellShown = false;
+            for (int frame = 0; frame < 300 && lives.CurrentLives == 3; frame++)
+            {
+                string screen = game.Play("1\nscreen AttackTell\n");
+                string state = StateOf(animator);
+                if (states.Count == 0 || states[^1] != state) states.Add(state);
+                tellShown |= state == "Tell" && screen.Contains("SwordsmanAttackTell(Clone): sprite 'AttackTell'");
+                Assert.True(!blade.enabled || state.StartsWith("Attack"), "the blade is open outside an attack clip: " + state);
+            }
+
+            Assert.Equal(2, lives.CurrentLives);
+            Assert.True(tellShown);
+            int struck = states.FindLastIndex(state => state.StartsWith("Attack"));
+            Assert.Equal("Tell", states[struck - 1]);
+        }
+
+        [Fact]
+        public void AParriedSwordsmanTurnsVulnerableAndTakesTheSlashItBlockedBefore()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth swordsman = Arena.Place("Swordsman", new Vector2(1.65f, 0f));
+            var duelist = swordsman.GetComponent<EnemySwordsmanDuelist>();
+            var animator = swordsman.GetComponentInChildren<Animator>();
+            var player = Arena.Player;
+            int parries = 0;
+            player.GetComponent<PlayerParry>().PerfectParrySucceeded += () => parries++;
+
+            // Not vulnerable: the slash is blocked, no health lost.
+            game.Play("1 D\n1 J\n5\n");
+            Assert.Equal(swordsman.MaxHealth, swordsman.CurrentHealth);
+            Assert.Equal("Block", StateOf(animator));
+            game.Play("30\n");
+
+            // Parry pressed a few frames before the attack clip opens the blade.
+            WaitForBladeToOpenIn(game, animator, 0.07f);
+            game.Play("1 L\n20\n");
+            Assert.Equal(1, parries);
+            Assert.True(duelist.IsVulnerable);
+            Assert.Equal(3, player.GetComponent<OneHitHealth>().CurrentLives);
+
+            swordsman.transform.position = player.transform.position + new Vector3(1.8f, 0f, 0f);
+            game.Play("1 J\n10\n");
+            Assert.Equal(swordsman.MaxHealth - 1, swordsman.CurrentHealth);
+        }
+
+        [Fact]
+        public void ASlashMeetingTheSwordsmansOpenBladeClashesAndPushesBothApartUnhurt()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth swordsman = Arena.Place("Swordsman", new Vector2(1.65f, 0f));
+            var blade = swordsman.GetComponentInChildren<EnemyParryableMeleeAttack>().GetComponent<Collider2D>();
+            var animator = swordsman.GetComponentInChildren<Animator>();
+            var player = Arena.Player;
+
+            game.Play("1 D\n");
+            // The slash's window (from 0.03 s after the press) is open when the blade opens.
+            WaitForBladeToOpenIn(game, animator, 0.05f);
+            float before = swordsman.transform.position.x;
+            game.Play("1 J\n30\n");
+
+            Assert.False(blade.enabled);
+            Assert.Equal(swordsman.MaxHealth, swordsman.CurrentHealth);
+            Assert.Equal(3, player.GetComponent<OneHitHealth>().CurrentLives);
+            Assert.True(swordsman.transform.position.x > before + 0.3f);
+        }
+
+        [Fact]
+        public void TheRoninShowsItsBossBarChangesPhaseAsItsHealthDropsAndDashSlashes()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth ronin = Arena.Place("Ronin", new Vector2(4f, 0f));
+            var sprite = ronin.GetComponentInChildren<SpriteRenderer>();
+            Assert.Contains("text \"Ashen Ronin 6/6\"", game.Play("1\nscreen Boss\n"));
+            Assert.Equal(Color.white, sprite.color);
+
+            ronin.ApplyCounterDamage(3, Vector2.right);
+            Assert.Contains("text \"Ashen Ronin 3/6\"", game.Screen("Boss"));
+            Assert.Equal(new Color(1f, 0.78f, 0.48f, 1f), sprite.color);
+
+            // Phase two unlocks the dash slash: after its cooldown a yellow windup, then a dash of 1.65
+            // toward the player with the blade open.
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+            var path = new List<Vector3>();
+            bool windup = false;
+            for (int frame = 0; frame < 330; frame++)
+            {
+                // The player outlasts the ronin's strikes (a dead player is no target).
+                lives.RestoreLives(3);
+                game.Play("1\n");
+                windup |= sprite.color == new Color(1f, 0.85f, 0.15f, 1f);
+                path.Add(ronin.transform.position);
+            }
+            Assert.True(windup);
+            // The dash covers its 1.65 in 0.18 s (11 frames); its walk (3.45 a second in phase two) covers 0.7.
+            float dash = Enumerable.Range(0, path.Count - 12).Max(i => Vector3.Distance(path[i], path[i + 12]));
+            Assert.InRange(dash, 1.4f, 1.7f);
+        }
+
+        // ---- helpers ----
+
+        private static string StateOf(Animator animator)
+        {
+            foreach (string state in new[] { "Move", "Tell", "Attack", "AttackB", "Feint", "Block", "Vulnerable" })
+            {
+                if (animator.GetCurrentAnimatorStateInfo(0).IsName(state)) return state;
+            }
+            return "?";
+        }
+
+        /// <summary>Plays frames until the swordsman's attack clip is <paramref name="secondsBefore"/> from opening its blade.</summary>
+        private static void WaitForBladeToOpenIn(Game game, Animator animator, float secondsBefore)
+        {
+            for (int frame = 0; frame < 600; frame++)
+            {
+                AnimatorStateInfo info = animator.GetCurrentAnimatorStateInfo(0);
+                float opens = info.IsName("Attack") ? 0.17f : info.IsName("AttackB") ? 0.158f : -1f;
+                if (opens > 0f && info.normalizedTime * info.length >= opens - secondsBefore) return;
+                game.Play("1\n");
+            }
+            Assert.Fail("the swordsman never attacked");
+        }
+    }
+
+    /// <summary>What the arena tests share: SampleScene from the start, the player, enemies from the scene's prefabs.</summary>
+    internal static class Arena
+    {
+        /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
+        public static Game Quiet(int seed = 1)
+        {
+            var game = new Game("SampleScene", null, seed);
+            game.Play("1\n");
+            Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
+            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
+            game.Play("1\n");
+            return game;
+        }
+
+        public static GameObject Player => GameObject.FindGameObjectWithTag("Player");
+
+        /// <summary>A copy of the scene's enemy prefab <paramref name="name"/> at <paramref name="at"/>; a still one does not move by itself.</summary>
+        public static EnemyHealth Place(string name, Vector2 at, bool still = false)
+        {
+            EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == name);
+            EnemyHealth enemy = Object.Instantiate(prefab, at, Quaternion.identity);
+            if (still && enemy.TryGetComponent(out EnemySimpleChase chase)) chase.enabled = false;
+            return enemy;
+        }
+    }
+}

@@ -59,6 +59,8 @@ namespace TopDown.Play
             GameObject root = EnemyRoot(name, out SpriteRenderer sprite);
             root.AddComponent<CircleCollider2D>().radius = 0.4f;
 
+            // The blade reaches from 0.1 to 1.7 beside the body (the duelist keeps it attackReach 0.9 to the
+            // player's side), so a strike started from the attack range (2) reaches the player.
             var melee = SceneData.Child(root.transform, "MeleeHitbox", new Vector2(0.9f, 0f));
             melee.layer = EnemyAttackLayer;
             var blade = melee.AddComponent<BoxCollider2D>();

@@ -1,6 +1,7 @@
 // The game scene's first enemy prefabs: the chaser, which runs at the player and hurts on contact (with the
 // health bar over its head), and the turret, which turns to the player and shoots shurikens after a tell
-// (no bar: it would turn with the turret). Built as assets (inside PlayerLoop.Prefab).
+// (no bar: it would turn with the turret). Both carry the death parts of every enemy (SampleScene.Duelists.cs);
+// the chaser also steers around obstacles. Built as assets (inside PlayerLoop.Prefab).
 using TopDown.Enemies;
 using TopDown.UI;
 using UnityEngine;

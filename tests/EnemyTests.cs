@@ -49,6 +49,32 @@ namespace TopDown.Tests
             Assert.True(Object.FindObjectsByType<BloodGroundDecal>(FindObjectsSortMode.None).Length > decals);
         }
 
+        [Theory]
+        [InlineData("Turret", 1f, 0.4f, 0.4f)]
+        [InlineData("Ghost", 0.35f, 0.9f, 1f)]
+        public void TheTurretAndTheGhostGlowBeforeEachShurikenTheyThrow(string name, float r, float g, float b)
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth enemy = Arena.Place(name, new Vector2(4f, 1f));
+            var sprite = enemy.GetComponentInChildren<SpriteRenderer>();
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+
+            var shots = new HashSet<ShurikenProjectile>();
+            int lastGlow = -100;
+            for (int frame = 0; frame < 180 && lives.CurrentLives == 3; frame++)
+            {
+                game.Play("1\n");
+                if (sprite.color == new Color(r, g, b, 1f)) lastGlow = frame;
+                foreach (ShurikenProjectile shot in Object.FindObjectsByType<ShurikenProjectile>(FindObjectsSortMode.None))
+                {
+                    if (shot.OwnerRoot == enemy.transform && shots.Add(shot)) Assert.InRange(frame - lastGlow, 0, 2);
+                }
+            }
+
+            Assert.NotEmpty(shots);
+            Assert.Equal(2, lives.CurrentLives);
+        }
+
         [Fact]
         public void TheSwordsmanTellsThenStrikesOnlyWhileItsAttackClipHoldsTheBladeOpen()
         {
@@ -157,11 +183,152 @@ namespace TopDown.Tests
             Assert.InRange(dash, 1.4f, 1.7f);
         }
 
+        [Fact]
+        public void TheShadowDuelistSlashesThrowsLungesParriesAndDodges()
+        {
+            using Game game = Arena.Quiet(seed: 7);
+            EnemyHealth shadow = Arena.Place("ShadowDuelist", new Vector2(2f, 0f));
+            var animator = shadow.GetComponent<Animator>();
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+            // Phase two (half health) unlocks its parries and specials; it lives through the player's slashes.
+            shadow.ApplyCounterDamage(3, Vector2.right);
+            shadow.SetImmortal(true);
+
+            var states = new HashSet<string>();
+            var slashes = new HashSet<SlashHitbox>();
+            var shurikens = new HashSet<ShurikenProjectile>();
+            bool lunged = false;
+            for (int frame = 0; frame < 480; frame++)
+            {
+                // The player holds the centre and slashes toward the duelist every 40 frames.
+                lives.RestoreLives(3);
+                Arena.Player.transform.position = Vector3.zero;
+                Vector2 to = shadow.transform.position;
+                string toward = Mathf.Abs(to.x) > Mathf.Abs(to.y) ? (to.x > 0f ? "D" : "A") : (to.y > 0f ? "W" : "S");
+                game.Play(frame % 40 == 0 ? $"1 {toward}\n" : frame % 40 == 1 ? "1 J\n" : "1\n");
+                states.Add(PlayerStateOf(animator));
+                slashes.UnionWith(Object.FindObjectsByType<SlashHitbox>(FindObjectsSortMode.None).Where(s => s.ClashTeam == WeaponClashTeam.Enemy));
+                shurikens.UnionWith(Object.FindObjectsByType<ShurikenProjectile>(FindObjectsSortMode.None).Where(s => s.OwnerRoot == shadow.transform));
+                lunged |= Object.FindAnyObjectByType<EnemyUnblockableHitbox>() != null;
+            }
+
+            Assert.Contains("Player_Attack1", states);
+            Assert.Contains("Player_Attack2", states);
+            Assert.NotEmpty(slashes);
+            Assert.NotEmpty(shurikens);
+            Assert.True(lunged);
+            Assert.Contains("Player_Parry", states);
+            Assert.Contains("Player_Evade", states);
+        }
+
+        [Fact]
+        public void InASquadOfShadowDuelistsOnlyOneEngagesWhileTheOthersWaitInARing()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth[] squad =
+            {
+                Arena.Place("ShadowDuelist", new Vector2(3f, 0f)),
+                Arena.Place("ShadowDuelist", new Vector2(-4f, 1f)),
+                Arena.Place("ShadowDuelist", new Vector2(0f, -4.5f)),
+            };
+            var duelists = squad.Select(s => s.GetComponent<EnemyShadowDuelist>()).ToArray();
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+
+            var attackers = new HashSet<int>();
+            for (int frame = 0; frame < 480; frame++)
+            {
+                lives.RestoreLives(3);
+                game.Play("1\n");
+                Assert.Single(duelists, d => d.IsSquadActiveFighter);
+                for (int i = 0; i < squad.Length; i++)
+                {
+                    if (PlayerStateOf(squad[i].GetComponent<Animator>()).StartsWith("Player_Attack")) attackers.Add(i);
+                }
+            }
+
+            // The closest engages; the others hold their ring slots 1.5 from the player.
+            Assert.Equal(new[] { 0 }, attackers);
+            Assert.True(duelists[0].IsSquadActiveFighter);
+            foreach (EnemyHealth waiting in squad.Skip(1))
+            {
+                Assert.InRange(Vector2.Distance(waiting.transform.position, Arena.Player.transform.position), 1.2f, 2f);
+            }
+        }
+
+        [Fact]
+        public void AChaserSteersAroundTheRockInItsWayAndStopsAtThePlayAreasEdge()
+        {
+            using Game game = Arena.Quiet();
+            // The rock at (5, 3) stands on the straight line from (10, 6) to the player.
+            EnemyHealth chaser = Arena.Place("Chaser", new Vector2(10f, 6f));
+            var rock = new Rect(4.25f, 2.25f, 1.5f, 1.5f);
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+
+            float closest = float.MaxValue;
+            for (int frame = 0; frame < 240; frame++)
+            {
+                game.Play("1\n");
+                Assert.False(rock.Contains(chaser.transform.position), "the chaser walked into the rock at " + chaser.transform.position);
+                closest = Mathf.Min(closest, Vector2.Distance(chaser.transform.position, Vector2.zero));
+            }
+            Assert.True(closest < 0.8f);
+
+            // The play area is 36 by 24 around the origin; the chaser keeps half a unit inside it.
+            lives.RestoreLives(3);
+            Arena.Player.transform.position = new Vector3(30f, -20f, 0f);
+            game.Play("480\n");
+            Assert.Equal(new Vector2(17.5f, -11.5f), (Vector2)chaser.transform.position);
+        }
+
+        // ---- the rules under them ----
+
+        [Theory]
+        [InlineData("Chaser", "", "slash", 5)]
+        [InlineData("Chaser", "immortal", "slash", 1)]
+        [InlineData("Chaser", "clash guard", "slash", 6)]
+        [InlineData("Chaser", "clash guard", "counter", 4)]
+        [InlineData("Swordsman", "", "slash", 6)]
+        [InlineData("Swordsman", "", "counter", 4)]
+        public void SlashesStopAtTheClashGuardAndTheSwordsmansGuardCountersDoNotAndImmortalityLeavesOneHealth(string enemy, string state, string hit, int healthLeft)
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth health = Arena.Place(enemy, new Vector2(6f, 0f), still: true);
+            game.Play("1\n");
+            if (state == "immortal")
+            {
+                health.ApplyCounterDamage(health.MaxHealth - 1);
+                health.SetImmortal(true);
+            }
+            if (state == "clash guard") WeaponClashGuard.Protect(health.transform, Arena.Player.transform);
+
+            if (hit == "slash") health.TakeHit(Vector2.right);
+            else health.ApplyCounterDamage(2, Vector2.right);
+
+            Assert.Equal(healthLeft, health.CurrentHealth);
+            Assert.False(health.IsDead);
+            if (state == "clash guard")
+            {
+                // The guard lasts 0.08 s.
+                game.Play("6\n");
+                health.TakeHit(Vector2.right);
+                Assert.Equal(healthLeft - 1, health.CurrentHealth);
+            }
+        }
+
         // ---- helpers ----
 
         private static string StateOf(Animator animator)
         {
             foreach (string state in new[] { "Move", "Tell", "Attack", "AttackB", "Feint", "Block", "Vulnerable" })
+            {
+                if (animator.GetCurrentAnimatorStateInfo(0).IsName(state)) return state;
+            }
+            return "?";
+        }
+
+        private static string PlayerStateOf(Animator animator)
+        {
+            foreach (string state in new[] { "Idle_BT", "Walk_BT", "Run_BT", "Player_Attack1", "Player_Attack2", "Player_Evade", "Player_Parry", "Player_Death" })
             {
                 if (animator.GetCurrentAnimatorStateInfo(0).IsName(state)) return state;
             }

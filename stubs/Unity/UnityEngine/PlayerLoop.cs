@@ -58,6 +58,12 @@ namespace UnityEngine
         /// <summary>Forgets every object, scene and setting: a fresh start for the host or a test.</summary>
         public static void Reset()
         {
+            // The last run's objects are gone, as in a new process: references kept in statics compare equal to null.
+            foreach (GameObject go in objects)
+            {
+                foreach (Component c in go.components) c.destroyed = true;
+                go.destroyed = true;
+            }
             objects.Clear();
             pendingDestroy.Clear();
             scenes.Clear();

@@ -1,7 +1,9 @@
 // The game scene's first enemy prefabs: the chaser, which runs at the player and hurts on contact (with the
 // health bar over its head), and the turret, which turns to the player and shoots shurikens after a tell
-// (no bar: it would turn with the turret). Built as assets (inside PlayerLoop.Prefab).
+// (no bar: it would turn with the turret). Each scores its kill and drops a soul (the soul prefab is set
+// by the run's part). Built as assets (inside PlayerLoop.Prefab).
 using TopDown.Enemies;
+using TopDown.Progression;
 using TopDown.UI;
 using UnityEngine;
 
@@ -16,6 +18,8 @@ namespace TopDown.Play
             chaser.AddComponent<EnemySimpleChase>().Set("playerLayers", (LayerMask)(1 << PlayerLayer));
             chaser.AddComponent<EnemyHealth>();
             chaser.AddComponent<OverheadHealthBar>();
+            chaser.AddComponent<EnemyScoreGiver>();
+            chaser.AddComponent<EnemySoulDropper>();
             arena.ChaserPrefab = chaser;
 
             GameObject turret = EnemyBody("Turret");
@@ -26,6 +30,8 @@ namespace TopDown.Play
                 .Set("projectilePrefab", arena.EnemyShurikenPrefab)
                 .Set("projectileSpawnPoint", muzzle)
                 .Set("projectileHitLayers", (LayerMask)(1 << PlayerLayer));
+            turret.AddComponent<EnemyScoreGiver>();
+            turret.AddComponent<EnemySoulDropper>();
             arena.TurretPrefab = turret;
         }
 

@@ -160,9 +160,6 @@ namespace UnityEngine
         public static GameObject FindGameObjectWithTag(string tag) =>
             PlayerLoop.SceneObjects<GameObject>(false).FirstOrDefault(g => g.tag == tag);
 
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            PlayerLoop.SceneObjects<GameObject>(false).Where(g => g.tag == tag).ToArray();
-
         internal IEnumerable<GameObject> SelfAndDescendants()
         {
             yield return this;
@@ -220,17 +217,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : 0;
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentTransform == null) return;
-            parentTransform.children.Remove(this);
-            parentTransform.children.Insert(Mathf.Clamp(index, 0, parentTransform.children.Count), this);
-        }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -268,15 +254,6 @@ namespace UnityEngine
             return t;
         }
 
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t.parentTransform)
-            {
-                if (t == p) return true;
-            }
-            return false;
-        }
-
         public Vector3 localPosition
         {
             get => localPos;
@@ -293,12 +270,6 @@ namespace UnityEngine
         {
             get => localScl;
             set => localScl = value;
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRot.eulerAngles;
-            set => localRot = Quaternion.Euler(value);
         }
 
         public Vector3 position
@@ -336,7 +307,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -346,21 +316,11 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
 
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
         {
             position = p;
             rotation = r;
         }
-
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r)
-        {
-            localPos = p;
-            localRot = r;
-        }
-
-        public void Translate(Vector3 d) => position += d;
 
         public void Rotate(Vector3 euler) => localRot = localRot * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));

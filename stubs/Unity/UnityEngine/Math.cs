@@ -42,7 +42,6 @@ namespace UnityEngine
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
         public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDelta)
         {
             Vector2 d = target - current;
@@ -51,14 +50,12 @@ namespace UnityEngine
         }
         public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector2 Perpendicular(Vector2 v) => new Vector2(-v.y, v.x);
-        public static Vector2 Reflect(Vector2 dir, Vector2 normal) => dir - 2f * Dot(dir, normal) * normal;
         public static float Angle(Vector2 from, Vector2 to)
         {
             float den = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
             if (den < 1e-15f) return 0f;
             return MathF.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
         }
-        public static float SignedAngle(Vector2 from, Vector2 to) => Angle(from, to) * Mathf.Sign(from.x * to.y - from.y * to.x);
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y));
         public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
@@ -122,7 +119,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
         {
             Vector3 d = target - current;
@@ -274,9 +270,7 @@ namespace UnityEngine
         public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
 
         public static Color Lerp(Color x, Color y, float t)
         {
@@ -289,7 +283,6 @@ namespace UnityEngine
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static bool operator ==(Color x, Color y) => x.Equals(y);
         public static bool operator !=(Color x, Color y) => !x.Equals(y);
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
 
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
@@ -347,9 +340,6 @@ namespace UnityEngine
         }
 
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-
-        public bool Intersects(Bounds b) =>
-            min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
     }
 
     public struct Matrix4x4
@@ -363,7 +353,6 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Epsilon = float.Epsilon;
         public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public const float NaN = float.NaN;
@@ -382,18 +371,15 @@ namespace UnityEngine
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
-        public static float Tan(float f) => MathF.Tan(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Acos(float f) => MathF.Acos(f);
         public static float Asin(float f) => MathF.Asin(f);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
-        public static float Exp(float p) => MathF.Exp(p);
         public static float Log(float f) => MathF.Log(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => MathF.Floor(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
-        public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);

@@ -202,10 +202,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
         private float waitUntil = -1f;
@@ -231,19 +227,10 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public partial class MonoBehaviour : Behaviour
     {
         internal bool started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

@@ -36,7 +36,6 @@ namespace UnityEngine
         /// <summary>Registers a scene, built in code as its scene file would hold it, at the next build index.</summary>
         public static void RegisterScene(string name, Action build) => scenes.Add((name, build));
 
-        public static int SceneCount => scenes.Count;
         internal static string SceneName(int index) => index >= 0 && index < scenes.Count ? scenes[index].name : null;
         internal static int SceneIndex(string name) => scenes.FindIndex(s => s.name == name || s.name.EndsWith("/" + name));
 
@@ -364,11 +363,9 @@ namespace UnityEngine
             ForEachBehaviour("Update");
             ResumeCoroutines(co => co.waitFrame < Time.frameCount && (co.waitingOn == null
                 || (co.waitingOn is WaitForSeconds && Time.time >= co.resumeAt)
-                || (co.waitingOn is Coroutine other && other.done)
-                || (co.waitingOn is YieldInstruction && !(co.waitingOn is WaitForSeconds) && !(co.waitingOn is WaitForFixedUpdate) && !(co.waitingOn is WaitForEndOfFrame))));
+                || (co.waitingOn is Coroutine other && other.done)));
             UpdateAnimators();
             ForEachBehaviour("LateUpdate");
-            ResumeCoroutines(co => co.waitingOn is WaitForEndOfFrame);
             UpdateAudio();
             for (int i = 0; i < pendingDestroy.Count; i++)
             {

@@ -22,7 +22,6 @@ namespace UnityEngine.SceneManagement
 
         public string name { get; }
         public int buildIndex { get; }
-        public bool IsValid() => handle != 0;
     }
 
     public static class SceneManager
@@ -59,9 +58,6 @@ namespace UnityEngine
             }
             return -1;
         }
-
-        public static int GetMask(params string[] layerNames) =>
-            layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | (1 << l));
     }
 
     public static class Resources
@@ -131,16 +127,11 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void SetInt(string key, int value) => Values[key] = JsonSerializer.SerializeToElement(value);
-        public static void SetFloat(string key, float value) => Values[key] = JsonSerializer.SerializeToElement(value);
         public static void SetString(string key, string value) => Values[key] = JsonSerializer.SerializeToElement(value);
 
         public static int GetInt(string key, int defaultValue = 0) =>
             Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out int v) ? v : defaultValue;
-
-        public static float GetFloat(string key, float defaultValue = 0f) =>
-            Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.Number ? e.GetSingle() : defaultValue;
 
         public static string GetString(string key, string defaultValue = "") =>
             Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.String ? e.GetString() : defaultValue;

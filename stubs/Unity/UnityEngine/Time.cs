@@ -23,9 +23,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => unscaledTime;
         public static float unscaledDeltaTime => unscaledFrameDelta;
         public static float time => inFixedStep ? fixedClock : frameTime;
-        public static float fixedTime => fixedClock;
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeSinceLevelLoad => frameTime - levelLoadTime;
 
         internal static void ResetClock()
@@ -65,8 +63,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit() => PlayerLoop.QuitRequested = true;
     }
@@ -106,7 +102,5 @@ namespace UnityEngine
                 return new Vector2(MathF.Cos(a) * r, MathF.Sin(a) * r);
             }
         }
-
-        public static Vector2 onUnitCircle => insideUnitCircle.normalized;
     }
 }

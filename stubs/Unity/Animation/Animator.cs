@@ -106,9 +106,6 @@ namespace UnityEngine
         }
 
         // Readers for the host and tests.
-        public float GetFloat(int id) => Get(id);
-        public int GetInteger(int id) => (int)Get(id);
-        public bool GetBool(int id) => Get(id) != 0f;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {

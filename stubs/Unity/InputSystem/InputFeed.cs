@@ -54,14 +54,6 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>Lets every control go; the pointer stays where it is.</summary>
-        public static void ReleaseAll()
-        {
-            foreach (AxisControl leaf in fed.Keys.ToArray())
-            {
-                if (leaf.parent != mouse.position) fed.Remove(leaf);
-            }
-        }
-
         /// <summary>A fresh start: nothing held, devices at rest, no rebinding running, the actions asset read again on next use.</summary>
         public static void Reset()
         {

@@ -61,12 +61,6 @@ namespace TMPro
             }
         }
 
-        public void AddOptions(List<string> texts)
-        {
-            foreach (string t in texts) optionList.Add(new OptionData(t));
-            RefreshShownValue();
-        }
-
         public void RefreshShownValue()
         {
             bool chosen = valueIndex >= 0 && valueIndex < optionList.Count;

@@ -15,11 +15,6 @@ namespace UnityEngine.Events
         private List<UnityAction> runtimeCalls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => runtimeCalls.Add(call);
-        public void RemoveListener(UnityAction call) => runtimeCalls.Remove(call);
-
-        /// <summary>Removes the runtime listeners; persistent calls stay, as they would.</summary>
-        public void RemoveAllListeners() => runtimeCalls.Clear();
-
         /// <summary>
         /// Host-facing: adds a call as a scene file would hold it (a method on an object), which is
         /// copied along with an instantiated prefab and then calls the copy of its target.

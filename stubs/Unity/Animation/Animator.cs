@@ -179,12 +179,6 @@ namespace UnityEngine
             values[id] = value;
         }
 
-        private float Get(int id)
-        {
-            if (!Running()) return 0f;
-            return values.TryGetValue(id, out float v) ? v : 0f;
-        }
-
         private void Enter(ControllerState state, float normalizedTime)
         {
             if (values == null && !Running()) return;

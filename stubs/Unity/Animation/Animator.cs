@@ -106,9 +106,6 @@ namespace UnityEngine
         }
 
         // Readers for the host and tests.
-        public float GetFloat(int id) => Get(id);
-        public int GetInteger(int id) => (int)Get(id);
-        public bool GetBool(int id) => Get(id) != 0f;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
@@ -180,12 +177,6 @@ namespace UnityEngine
                 return;
             }
             values[id] = value;
-        }
-
-        private float Get(int id)
-        {
-            if (!Running()) return 0f;
-            return values.TryGetValue(id, out float v) ? v : 0f;
         }
 
         private void Enter(ControllerState state, float normalizedTime)

@@ -1,7 +1,8 @@
 // The game scene's other enemy prefabs, as the wave spawner and the bosses expect them: the ghost shooter,
 // the swordsman duelist, the miniboss ronin (the swordsman with the boss layer on top) and the shadow
-// duelist; and the parts every enemy carries for its death (score, souls, dismemberment, slice) and its
-// steering (obstacle avoidance). Built as assets (inside PlayerLoop.Prefab).
+// duelist; and the parts every enemy carries to show its death (dismemberment, slice) and to steer (obstacle
+// avoidance). Each scores its kill and drops souls (the soul prefab is set by the run's part). Built as
+// assets (inside PlayerLoop.Prefab).
 using System;
 using System.Reflection;
 using TopDown.Combat;
@@ -19,8 +20,8 @@ namespace TopDown.Play
         static partial void DuelistPrefabs(Arena arena)
         {
             arena.GhostPrefab = Ghost(arena);
-            arena.SwordsmanPrefab = Swordsman(arena, "Swordsman");
-            arena.RoninPrefab = Ronin(arena);
+            arena.SwordsmanPrefab = Swordsman("Swordsman");
+            arena.RoninPrefab = Ronin();
             arena.ShadowDuelistPrefab = ShadowDuelist(arena);
         }
 
@@ -43,7 +44,8 @@ namespace TopDown.Play
                 .Set("projectileSpawnPoint", muzzle)
                 .Set("projectileHitLayers", Mask(PlayerLayer));
             ghost.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
-            DeathParts(arena, ghost, sprite, dismember: true);
+            KillRewards(ghost);
+            DeathParts(ghost, sprite, dismember: true);
             return ghost;
         }
 
@@ -54,7 +56,7 @@ namespace TopDown.Play
         /// events, and that child is the visual the duelist flips. Hits land only while it is vulnerable
         /// (after a parry); other hits are blocked.
         /// </summary>
-        private static GameObject Swordsman(Arena arena, string name)
+        private static GameObject Swordsman(string name)
         {
             GameObject root = EnemyRoot(name, out SpriteRenderer sprite);
             root.AddComponent<CircleCollider2D>().radius = 0.4f;
@@ -86,14 +88,15 @@ namespace TopDown.Play
             meleeAttack.Set("owner", duelist);
             sprite.gameObject.AddComponent<EnemySwordsmanAnimationEvents>().Set("swordsman", duelist);
             root.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
-            DeathParts(arena, root, sprite, dismember: true);
+            KillRewards(root);
+            DeathParts(root, sprite, dismember: true);
             return root;
         }
 
         /// <summary>The miniboss: a swordsman whose boss layer changes phase as its health drops, dash-slashes and shows a boss bar.</summary>
-        private static GameObject Ronin(Arena arena)
+        private static GameObject Ronin()
         {
-            GameObject ronin = Swordsman(arena, "Ronin");
+            GameObject ronin = Swordsman("Ronin");
             var duelist = ronin.GetComponent<EnemySwordsmanDuelist>();
             ronin.AddComponent<EnemyMinibossRonin>()
                 .Set("health", ronin.GetComponent<EnemyHealth>())
@@ -164,7 +167,8 @@ namespace TopDown.Play
                 // Every special: perilous lunge, iaido dash-through, flurry, shuriken volley, evasive volley.
                 .Set("enabledSpecials", Enum.ToObject(specials, 0b11111));
             shadow.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
-            DeathParts(arena, shadow, sprite, dismember: true);
+            KillRewards(shadow);
+            DeathParts(shadow, sprite, dismember: true);
             return shadow;
         }
 
@@ -190,10 +194,10 @@ namespace TopDown.Play
             enemy.AddComponent<EnemyObstacleAvoidance2D>().Set("obstacleLayers", Mask(ObstacleLayer));
 
         /// <summary>
-        /// What an enemy's death gives and shows: its score and souls, the slice that splits its sprite on
-        /// a killing slash, and (for the fighters) the arm lost at one health and the head on death.
+        /// How an enemy's death shows: the slice that splits its sprite on a killing slash, and (for the
+        /// fighters) the arm lost at one health and the head on death.
         /// </summary>
-        private static void DeathParts(Arena arena, GameObject enemy, SpriteRenderer body, bool dismember)
+        private static void DeathParts(GameObject enemy, SpriteRenderer body, bool dismember)
         {
             if (dismember)
             {
@@ -203,8 +207,13 @@ namespace TopDown.Play
                     .Set("bodyRenderer", body);
             }
             enemy.AddComponent<SamuraiSliceDeathEffect>().Set("targetRenderer", body);
+        }
+
+        /// <summary>What a kill gives: its score and its souls.</summary>
+        private static void KillRewards(GameObject enemy)
+        {
             enemy.AddComponent<EnemyScoreGiver>();
-            enemy.AddComponent<EnemySoulDropper>().Set("soulPrefab", arena.SoulPrefab);
+            enemy.AddComponent<EnemySoulDropper>();
         }
     }
 }

@@ -1,8 +1,10 @@
 // The game scene's first enemy prefabs: the chaser, which runs at the player and hurts on contact (with the
 // health bar over its head), and the turret, which turns to the player and shoots shurikens after a tell
-// (no bar: it would turn with the turret). Both carry the death parts of every enemy (SampleScene.Duelists.cs);
-// the chaser also steers around obstacles. Built as assets (inside PlayerLoop.Prefab).
+// (no bar: it would turn with the turret). Each scores its kill and drops a soul (the soul prefab is set
+// by the run's part), and shows its death as every enemy does (SampleScene.Duelists.cs); the chaser also
+// steers around obstacles. Built as assets (inside PlayerLoop.Prefab).
 using TopDown.Enemies;
+using TopDown.Progression;
 using TopDown.UI;
 using UnityEngine;
 
@@ -18,7 +20,9 @@ namespace TopDown.Play
             chaser.AddComponent<EnemySimpleChase>().Set("playerLayers", (LayerMask)(1 << PlayerLayer));
             chaser.AddComponent<EnemyHealth>();
             chaser.AddComponent<OverheadHealthBar>();
-            DeathParts(arena, chaser, chaser.GetComponent<SpriteRenderer>(), dismember: true);
+            chaser.AddComponent<EnemyScoreGiver>();
+            chaser.AddComponent<EnemySoulDropper>();
+            DeathParts(chaser, chaser.GetComponent<SpriteRenderer>(), dismember: true);
             arena.ChaserPrefab = chaser;
 
             GameObject turret = EnemyBody("Turret");
@@ -29,7 +33,9 @@ namespace TopDown.Play
                 .Set("projectilePrefab", arena.EnemyShurikenPrefab)
                 .Set("projectileSpawnPoint", muzzle)
                 .Set("projectileHitLayers", (LayerMask)(1 << PlayerLayer));
-            DeathParts(arena, turret, turret.GetComponent<SpriteRenderer>(), dismember: false);
+            turret.AddComponent<EnemyScoreGiver>();
+            turret.AddComponent<EnemySoulDropper>();
+            DeathParts(turret, turret.GetComponent<SpriteRenderer>(), dismember: false);
             arena.TurretPrefab = turret;
         }
 

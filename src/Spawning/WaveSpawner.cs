@@ -180,7 +180,9 @@ namespace TopDown.Spawning
 
         private void OnEnable()
         {
-            if (autoStart)
+            // With a Boss Rush or tutorial request pending, that mode's Start switches the spawner off after
+            // this, so the arena's first burst is not sent.
+            if (autoStart && !Progression.GameModeSelection.BossRushRequested && !Progression.GameModeSelection.TutorialRequested)
             {
                 StartSpawning();
             }

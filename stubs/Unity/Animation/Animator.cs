@@ -260,6 +260,7 @@ namespace UnityEngine
                 return;
             }
             int entered = entries;
+            float from = firedUpTo;
             int firstCycle = state.Loop ? Math.Max(0, (int)Math.Floor(firedUpTo / length)) : 0;
             int lastCycle = state.Loop ? (int)Math.Floor(upTo / length) : 0;
             for (int cycle = firstCycle; cycle <= lastCycle; cycle++)
@@ -267,7 +268,8 @@ namespace UnityEngine
                 foreach (ControllerEvent e in state.Events)
                 {
                     float at = cycle * length + e.Time;
-                    if (at <= firedUpTo || at > upTo) continue;
+                    // Events at one time all fire (a clip may send several at once).
+                    if (at <= from || at > upTo) continue;
                     firedUpTo = at;
                     Send(e.Function);
                     if (entered != entries || destroyed || owner == null) return;

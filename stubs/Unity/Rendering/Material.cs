@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's Shader, Material and MaterialPropertyBlock. Not the engine: no
 // shader runs; a material is a named shader plus a store of property values, kept by property id
-// (Shader.PropertyToID maps each name to one stable id, so materials and property blocks agree).
+// (Shader.PropertyToID maps each name to one stable id, so materials and property blocks agree). What a
+// project shader does to the sprites it draws is given by the host (Shader.DefineSpriteLook).
 using System;
 using System.Collections.Generic;
 
@@ -26,6 +27,15 @@ namespace UnityEngine
             }
             return shader;
         }
+
+        internal Func<SpriteRenderer, string, string> spriteLook;
+
+        /// <summary>
+        /// Says what the project's shader <paramref name="name"/> does to a sprite it draws (the project's shader
+        /// files are not read): <paramref name="look"/> gets the renderer and its plain screen line and returns the
+        /// line as drawn, or null where nothing of the sprite shows. For the host.
+        /// </summary>
+        public static void DefineSpriteLook(string name, Func<SpriteRenderer, string, string> look) => Find(name).spriteLook = look;
 
         public static int PropertyToID(string name)
         {
@@ -96,6 +106,7 @@ namespace UnityEngine
         public void SetFloat(string propertyName, float value) => SetFloat(Shader.PropertyToID(propertyName), value);
         public void SetFloat(int nameID, float value) => properties.Set(nameID, value);
         public void SetColor(string propertyName, Color value) => properties.Set(Shader.PropertyToID(propertyName), value);
+        public float GetFloat(string propertyName) => properties.values.TryGetValue(Shader.PropertyToID(propertyName), out object v) && v is float f ? f : 0f;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
     }
@@ -108,5 +119,7 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) => properties.Set(nameID, value);
         public void SetColor(int nameID, Color value) => properties.Set(nameID, value);
+        public float GetFloat(int nameID) => properties.values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
+        public Color GetColor(int nameID) => properties.values.TryGetValue(nameID, out object v) && v is Color c ? c : default;
     }
 }

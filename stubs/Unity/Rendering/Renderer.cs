@@ -181,8 +181,12 @@ namespace UnityEngine
             if (flipY) sb.Append(" flipY");
             Vector3 scale = transform.lossyScale;
             if (!Mathf.Approximately(scale.x, 1f) || !Mathf.Approximately(scale.y, 1f)) sb.Append(" scale ").Append(ScreenText.F((Vector2)scale));
+            float angle = Mathf.DeltaAngle(0f, transform.eulerAngles.z);
+            if (Mathf.Abs(angle) >= 0.005f) sb.Append(" rotated ").Append(ScreenText.F(angle));
             sb.Append(LayerText);
-            return sb.ToString();
+            // A project shader (its file is not read) draws the sprite as the host says it does.
+            System.Func<SpriteRenderer, string, string> look = sharedMaterial?.shader?.spriteLook;
+            return look == null ? sb.ToString() : look(this, sb.ToString());
         }
     }
 

@@ -1,0 +1,422 @@
+// The game scene's feedback, effects, environment, audio and debug tools, as the scene file and the
+// effect prefabs hold them: hit-stop and camera shake (with its per-action entries), the audio manager and
+// the cues the scripts play, the VFX prefabs they spawn, a patch of cuttable grass, a slashable stone
+// lantern with a flickering light, a shaft of god rays with its zone, y-sorting, sprite shadows, the
+// occlusion outline and the debug overlay and pause. The cues and VFX go into the fields of the player
+// and of the prefabs built before (prefabs are assets: setting their fields before any copy is made is
+// what the prefab files hold). The project's shaders are not read, so what three of them do to the
+// sprites they draw is said here (Shader.DefineSpriteLook).
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using TopDown.Audio;
+using TopDown.Combat;
+using TopDown.Core;
+using TopDown.DebugTools;
+using TopDown.Enemies;
+using TopDown.Environment;
+using TopDown.Rendering;
+using Unity.Cinemachine;
+using UnityEngine;
+using UnityEngine.Rendering.Universal;
+
+namespace TopDown.Play
+{
+    public static partial class Scenes
+    {
+        // The project's shaders that the scripts ask for by name.
+        public const string StencilWriteShader = "TopDown/SpriteStencilWrite";
+        public const string OccludedOutlineShader = "TopDown/SpriteOccludedOutline";
+        public const string PaletteSwapShader = "TopDown/SpritePaletteSwap";
+        public const string GodRayShader = "God Rays 2D/PixelShaderURP";
+
+        /// <summary>Y-sorted sprites, characters and props alike, sort around this order (the outline sits above them all).</summary>
+        private const int YSortBase = 10000;
+
+        // Where the scene's set pieces stand (the player starts at the origin).
+        public static readonly Vector2 GrassPatchCentre = new Vector2(-3f, -2f);
+        public static readonly Vector2 LanternPosition = new Vector2(-3f, 2f);
+        public static readonly Vector2 GodRayZoneCentre = new Vector2(4f, 3f);
+        public static readonly Vector2 GodRayZoneSize = new Vector2(4f, 3f);
+
+        /// <summary>The sounds and effect prefabs of the scene.</summary>
+        private sealed class EffectAssets
+        {
+            public AudioCue Footstep, SwordSwing, SlashImpact, WeaponClash, ShurikenThrow, ShurikenImpact, Dodge,
+                BlockStance, Parry, Counter, CounterStrike, PlayerHit, PlayerDeath, EnemyHit, EnemyDeath, TurretDeath,
+                SoulCollect, LanternImpact;
+
+            public GameObject SlashImpactVfx, AttackDustVfx, BloodBurstVfx, ParryVfx, ShurikenSparkVfx, LanternChipsVfx,
+                DebrisVfx, SoulCollectVfx;
+        }
+
+        static partial void Effects(Arena arena)
+        {
+            DefineShaderLooks();
+            EffectAssets assets = PlayerLoop.Prefab(EffectPrefabs);
+            Cues(assets);
+
+            CombatFeedback(arena);
+            var audio = new GameObject("GameAudio");
+            audio.AddComponent<GameAudio>();
+
+            WirePlayer(arena, assets);
+            WirePrefabs(arena, assets);
+            Sorting(arena);
+
+            Grass();
+            Lantern(assets);
+            GodRays();
+
+            var debug = new GameObject("DebugTools");
+            debug.AddComponent<CombatDebugOverlay>();
+            debug.AddComponent<DebugPauseController>();
+        }
+
+        // ---- hit-stop, camera shake, screen flash, slow motion ----
+
+        /// <summary>
+        /// The feedback listener: an impulse source shakes the camera; the main camera is the target of the
+        /// fallback shake. Its entries hold every action (as "Populate All Actions" fills them), tuned: a slash
+        /// that lands stops time a little longer than the hitbox asks, and a shuriken hit doesn't shake.
+        /// </summary>
+        private static void CombatFeedback(Arena arena)
+        {
+            var go = new GameObject("CombatFeedback");
+            var impulse = go.AddComponent<CinemachineImpulseSource>();
+            var entries = new List<ShakeEntry>();
+            foreach (ShakeAction action in System.Enum.GetValues(typeof(ShakeAction)))
+            {
+                var entry = new ShakeEntry { action = action, enabled = true };
+                if (action == ShakeAction.PlayerSliceHit) entry.hitStopDurationOverride = 0.05f;
+                if (action == ShakeAction.EnemyShurikenHit) entry.enabled = false;
+                entries.Add(entry);
+            }
+            go.AddComponent<HitStopAndCameraShake2D>()
+                .Set("cameraTarget", arena.Camera.transform)
+                .Set("impulseSource", impulse)
+                .Set("shakeEntries", entries);
+        }
+
+        // ---- sounds ----
+
+        private static void Cues(EffectAssets a)
+        {
+            a.Footstep = Cue("Footstep", ("Footstep_L", 0.18f), ("Footstep_R", 0.18f));
+            a.SwordSwing = Cue("SwordSwing", ("SwordSwing", 0.25f));
+            a.SlashImpact = Cue("SlashImpact", ("SlashImpact", 0.3f));
+            a.WeaponClash = Cue("WeaponClash", ("WeaponClash", 0.4f));
+            a.ShurikenThrow = Cue("ShurikenThrow", ("ShurikenThrow", 0.2f));
+            a.ShurikenImpact = Cue("ShurikenImpact", ("ShurikenImpact", 0.2f));
+            a.Dodge = Cue("Dodge", ("DodgeRoll", 0.3f));
+            a.BlockStance = Cue("BlockStance", ("BlockStance", 0.2f));
+            a.Parry = Cue("Parry", ("Parry", 0.5f));
+            a.Counter = Cue("Counter", ("Counter", 0.4f));
+            a.CounterStrike = Cue("CounterStrike", ("CounterStrike", 0.25f));
+            a.PlayerHit = Cue("PlayerHit", ("PlayerHit", 0.4f));
+            a.PlayerDeath = Cue("PlayerDeath", ("PlayerDeath", 1f));
+            a.EnemyHit = Cue("EnemyHit", ("EnemyHit", 0.3f));
+            a.EnemyDeath = Cue("EnemyDeath", ("EnemyDeath", 0.6f));
+            a.TurretDeath = Cue("TurretDeath", ("TurretDeath", 0.8f));
+            a.SoulCollect = Cue("SoulCollect", ("SoulCollect", 0.3f));
+            a.LanternImpact = Cue("StoneImpact", ("StoneImpact", 0.35f));
+        }
+
+        /// <summary>An AudioCue asset with placeholder clips, at the scripts' default volume and pitch.</summary>
+        private static AudioCue Cue(string name, params (string clip, float seconds)[] clips)
+        {
+            var cue = ScriptableObject.CreateInstance<AudioCue>();
+            cue.name = name;
+            return cue.Set("clips", clips.Select(c => AudioClip.Placeholder(c.clip, c.seconds)).ToArray());
+        }
+
+        // ---- effect prefabs ----
+
+        private static EffectAssets EffectPrefabs()
+        {
+            return new EffectAssets
+            {
+                SlashImpactVfx = SheetVfx("SlashImpactVfx", "SlashImpact", 4, 16f),
+                AttackDustVfx = SheetVfx("AttackDustVfx", "Dust", 5, 20f, pooled: true),
+                BloodBurstVfx = ParticleVfx("BloodBurstVfx"),
+                ParryVfx = SheetVfx("ParryVfx", "ParrySpark", 3, 16f),
+                ShurikenSparkVfx = SheetVfx("ShurikenSparkVfx", "Spark", 3, 20f),
+                LanternChipsVfx = SheetVfx("StoneChipsVfx", "StoneChips", 4, 16f),
+                DebrisVfx = ParticleVfx("DebrisVfx"),
+                SoulCollectVfx = SheetVfx("SoulCollectVfx", "SoulSpark", 4, 16f),
+            };
+        }
+
+        /// <summary>A sprite-sheet effect: it steps through its frames and ends itself (back to the pool when pooled).</summary>
+        private static GameObject SheetVfx(string name, string frameName, int frameCount, float fps, bool pooled = false)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<SpriteRenderer>().sortingOrder = YSortBase + 5000;
+            var frames = new Sprite[frameCount];
+            for (int i = 0; i < frameCount; i++) frames[i] = BlankSprite(frameName + "_" + i, 16);
+            go.AddComponent<SpriteSheetVfx>()
+                .Set("frames", frames)
+                .Set("framesPerSecond", fps);
+            if (pooled) go.AddComponent<PooledVfxHandle>();
+            return go;
+        }
+
+        /// <summary>A particle burst that doesn't end itself: whoever spawns it gives it a lifetime.</summary>
+        private static GameObject ParticleVfx(string name)
+        {
+            var go = new GameObject(name);
+            ParticleSystem particles = go.AddComponent<ParticleSystem>();
+            ParticleSystem.MainModule main = particles.main;
+            main.loop = false;
+            go.AddComponent<ParticleSystemRenderer>().sortingOrder = YSortBase + 5000;
+            return go;
+        }
+
+        /// <summary>A one-shot that picks among <paramref name="variants"/>, pooled when they are sprite sheets.</summary>
+        private static RandomOneShotVfx OneShot(float fallbackLifetime, bool align, params GameObject[] variants) =>
+            new RandomOneShotVfx()
+                .Set("variants", variants)
+                .Set("alignToDirection", align)
+                .Set("randomizeRotation", !align)
+                .Set("fallbackLifetime", fallbackLifetime);
+
+        // ---- the cues and effects on the player and the prefabs ----
+
+        private static void WirePlayer(Arena arena, EffectAssets a)
+        {
+            GameObject player = arena.Player;
+            player.GetComponent<FootstepAudio>().Set("footstepCue", a.Footstep);
+            player.GetComponent<PlayerAttackAnimationEvents>()
+                .Set("swordSwingCue", a.SwordSwing)
+                .Set("attackDust", OneShot(0f, true, a.AttackDustVfx));
+            player.GetComponent<PlayerCombat>().Set("shurikenThrowCue", a.ShurikenThrow);
+            player.GetComponent<PlayerDodgeRoll>().Set("dodgeCue", a.Dodge);
+            player.GetComponent<PlayerParry>()
+                .Set("parryVfxPrefab", a.ParryVfx)
+                .Set("blockStanceCue", a.BlockStance)
+                .Set("parryCue", a.Parry);
+            player.GetComponent<PlayerDodgeCounter>()
+                .Set("counterCue", a.Counter)
+                .Set("counterStrikeCue", a.CounterStrike)
+                .Set("counterDust", OneShot(0f, true, a.AttackDustVfx));
+            player.GetComponent<OneHitHealth>()
+                .Set("hitCue", a.PlayerHit)
+                .Set("deathCue", a.PlayerDeath)
+                .Set("bloodOnHit", OneShot(0.5f, false, a.BloodBurstVfx));
+        }
+
+        private static void WirePrefabs(Arena arena, EffectAssets a)
+        {
+            arena.PlayerSlashPrefab
+                .Set("impactVfxPrefab", a.SlashImpactVfx)
+                .Set("impactCue", a.SlashImpact)
+                .Set("weaponClashCue", a.WeaponClash);
+            foreach (ShurikenProjectile shuriken in new[] { arena.PlayerShurikenPrefab, arena.EnemyShurikenPrefab })
+            {
+                shuriken.Set("impactVfxPrefab", a.ShurikenSparkVfx).Set("impactCue", a.ShurikenImpact);
+            }
+
+            // Every enemy that counts hits bleeds and sounds the same, unless its prefab says otherwise.
+            foreach (GameObject enemy in new[] { arena.ChaserPrefab, arena.TurretPrefab, arena.GhostPrefab, arena.SwordsmanPrefab, arena.RoninPrefab, arena.ShadowDuelistPrefab })
+            {
+                if (enemy == null || !enemy.TryGetComponent(out EnemyHealth health)) continue;
+                SetIfEmpty(health, "hitCue", a.EnemyHit);
+                SetIfEmpty(health, "deathCue", a.EnemyDeath);
+                if (!(Get<RandomOneShotVfx>(health, "bloodOnHit")?.HasVariants ?? false)) health.Set("bloodOnHit", OneShot(0.5f, false, a.BloodBurstVfx));
+            }
+            if (arena.TurretPrefab != null && arena.TurretPrefab.TryGetComponent(out EnemyTurretShooter turret))
+            {
+                turret.Set("deathCue", a.TurretDeath).Set("deathVfxPrefab", a.DebrisVfx);
+            }
+            if (arena.SoulPrefab != null)
+            {
+                SetIfEmpty(arena.SoulPrefab, "collectCue", a.SoulCollect);
+                SetIfEmpty(arena.SoulPrefab, "collectVfxPrefab", a.SoulCollectVfx);
+            }
+
+            // The shadow duelist's palette applier feeds the palette-swap shader, so its body draws with it.
+            if (arena.ShadowDuelistPrefab != null && arena.ShadowDuelistPrefab.TryGetComponent(out SpritePaletteSwapApplier _)
+                && arena.ShadowDuelistPrefab.TryGetComponent(out SpriteRenderer duelistBody)
+                && (duelistBody.sharedMaterial == null || duelistBody.sharedMaterial.shader.name != PaletteSwapShader))
+            {
+                duelistBody.sharedMaterial = new Material(Shader.Find(PaletteSwapShader)) { name = "ShadowDuelistPalette" };
+            }
+        }
+
+        private static T Get<T>(object target, string field) where T : class =>
+            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)?.GetValue(target) as T;
+
+        private static void SetIfEmpty(Object target, string field, Object value)
+        {
+            if (Get<Object>(target, field) == null) target.Set(field, value);
+        }
+
+        // ---- sorting, shadow and outline of the characters ----
+
+        private static void Sorting(Arena arena)
+        {
+            GameObject player = arena.Player;
+            player.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
+            player.AddComponent<OccludedOutline>();
+            player.AddComponent<SpriteShadow2D>();
+            foreach (GameObject enemy in new[] { arena.ChaserPrefab, arena.TurretPrefab })
+            {
+                if (enemy != null && enemy.GetComponent<YSortRenderer2D>() == null) enemy.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
+            }
+        }
+
+        // ---- the grass patch ----
+
+        private static void Grass()
+        {
+            var patch = new GameObject("GrassPatch");
+            patch.transform.position = GrassPatchCentre;
+            Sprite blade = BottomPivotSprite("GrassBlade", 12, 20);
+            Vector2[] spots =
+            {
+                new Vector2(-0.6f, 0f), new Vector2(-0.2f, 0f), new Vector2(0.2f, 0f), new Vector2(0.6f, 0f),
+                new Vector2(-0.4f, -0.35f), new Vector2(0f, -0.35f), new Vector2(0.4f, -0.35f),
+            };
+            for (int i = 0; i < spots.Length; i++)
+            {
+                GameObject grass = SceneData.Child(patch.transform, "Grass_" + (i + 1), spots[i]);
+                grass.layer = ObstacleLayer;
+                var box = grass.AddComponent<BoxCollider2D>();
+                box.size = new Vector2(0.3f, 0.3f);
+                box.offset = new Vector2(0f, 0.15f);
+                box.isTrigger = true;
+                GameObject visual = SceneData.Child(grass.transform, "Blade");
+                var sprite = visual.AddComponent<SpriteRenderer>();
+                sprite.sprite = blade;
+                var sort = grass.AddComponent<YSortRenderer2D>()
+                    .Set("targetRenderer", sprite)
+                    .Set("orderOffset", YSortBase);
+                grass.AddComponent<CuttableGrass>()
+                    .Set("grassRenderer", sprite)
+                    .Set("grassCollider", box)
+                    .Set("visualTransform", visual.transform)
+                    .Set("ySortRenderer", sort)
+                    .Set("bendTriggerLayers", (LayerMask)((1 << PlayerLayer) | (1 << EnemyLayer)));
+            }
+        }
+
+        /// <summary>A blank sprite whose pivot is the middle of its bottom edge, as planted art is cut.</summary>
+        private static Sprite BottomPivotSprite(string name, int width, int height)
+        {
+            var sprite = Sprite.Create(new Texture2D(width, height, TextureFormat.RGBA32, false), new Rect(0, 0, width, height), new Vector2(0.5f, 0f), 32);
+            sprite.name = name;
+            return sprite;
+        }
+
+        // ---- the stone lantern: a slashable prop that hides what stands behind it, with its light ----
+
+        private static void Lantern(EffectAssets a)
+        {
+            var lantern = new GameObject("StoneLantern") { layer = ObstacleLayer };
+            lantern.transform.position = LanternPosition;
+            var footprint = lantern.AddComponent<BoxCollider2D>();
+            footprint.size = new Vector2(0.7f, 0.4f);
+            footprint.offset = new Vector2(0f, 0.2f);
+
+            GameObject visual = SceneData.Child(lantern.transform, "Visual");
+            var lower = SceneData.Child(visual.transform, "Lower").AddComponent<SpriteRenderer>();
+            lower.sprite = BottomPivotSprite("LanternBase", 24, 32);
+            var upper = SceneData.Child(visual.transform, "Upper", new Vector2(0f, 1f)).AddComponent<SpriteRenderer>();
+            upper.sprite = BottomPivotSprite("LanternTop", 24, 24);
+            upper.sortingOrder = 1;
+
+            var light = SceneData.Child(visual.transform, "Lantern Light", new Vector2(0f, 1.35f)).AddComponent<Light2D>();
+            light.lightType = Light2D.LightType.Point;
+            light.color = new Color(1f, 0.75f, 0.45f, 1f);
+            light.pointLightOuterRadius = 3f;
+            light.gameObject.AddComponent<Light2DFlicker>();
+
+            lantern.AddComponent<YSortGroup2D>();
+            lantern.AddComponent<OcclusionStencilOccluder>();
+            lantern.AddComponent<SpriteShadow2D>()
+                .Set("source", lower)
+                .Set("additionalSources", new[] { upper });
+            lantern.AddComponent<SlashableProp>()
+                .Set("material", PropImpactMaterial.Stone)
+                .Set("impactCue", a.LanternImpact)
+                .Set("impactVfxPrefab", a.LanternChipsVfx)
+                .Set("visualTransform", visual.transform);
+        }
+
+        // ---- god rays and their zone ----
+
+        private static void GodRays()
+        {
+            var zone = new GameObject("GodRayZone");
+            zone.transform.position = GodRayZoneCentre;
+            var area = zone.AddComponent<BoxCollider2D>();
+            area.size = GodRayZoneSize;
+            area.isTrigger = true;
+
+            GameObject rays = SceneData.Child(zone.transform, "GodRays");
+            var shaft = rays.AddComponent<SpriteRenderer>();
+            shaft.sprite = BlankSprite("GodRays", 32);
+            rays.transform.localScale = new Vector3(GodRayZoneSize.x, GodRayZoneSize.y, 1f);
+            shaft.sharedMaterial = new Material(Shader.Find(GodRayShader)) { name = "GodRays" };
+            shaft.sortingOrder = YSortBase + 4000;
+            var controller = rays.AddComponent<GodRayController>().Set("rayAngle", 35f);
+            rays.AddComponent<GodRayLight2D>();
+            zone.AddComponent<GodRayZoneTrigger>().Set("rayControllers", new[] { controller });
+        }
+
+        // ---- what the project's shaders do to the sprites they draw ----
+
+        private static void DefineShaderLooks()
+        {
+            Shader.DefineSpriteLook(OccludedOutlineShader, OutlineLook);
+            Shader.DefineSpriteLook(PaletteSwapShader, (sprite, line) =>
+            {
+                var block = new MaterialPropertyBlock();
+                sprite.GetPropertyBlock(block);
+                float flash = block.GetFloat(Shader.PropertyToID("_FlashAmount"));
+                return flash <= 0f ? line : line + " flash " + Num(flash) + " " + Colour(block.GetColor(Shader.PropertyToID("_FlashColor")));
+            });
+            Shader.DefineSpriteLook(GodRayShader, (sprite, line) =>
+            {
+                var block = new MaterialPropertyBlock();
+                sprite.GetPropertyBlock(block);
+                float intensity = block.GetFloat(Shader.PropertyToID("_Intensity"));
+                return intensity <= 0f ? null : line + " rays intensity " + Num(intensity);
+            });
+        }
+
+        /// <summary>
+        /// The occluded outline: a copy of the body drawn above everything, where the stencil holds 2 (a prop
+        /// drawn after the body covers it); the body writes 1, so the outline shows only where a prop hides it.
+        /// </summary>
+        private static string OutlineLook(SpriteRenderer outline, string line)
+        {
+            SpriteRenderer body = outline.transform.parent != null ? outline.transform.parent.GetComponent<SpriteRenderer>() : null;
+            if (body == null) return null;
+            Bounds shape = outline.bounds;
+            var hidden = new List<string>();
+            foreach (SpriteRenderer prop in Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None))
+            {
+                Material material = prop.sharedMaterial;
+                if (!prop.enabled || prop.sprite == null || material == null || material.shader == null
+                    || material.shader.name != StencilWriteShader || material.GetFloat("_StencilRef") != 2f) continue;
+                if (!DrawnAfter(prop, body) || DrawnAfter(prop, outline)) continue;
+                Bounds cover = prop.bounds;
+                float xMin = Mathf.Max(shape.min.x, cover.min.x), xMax = Mathf.Min(shape.max.x, cover.max.x);
+                float yMin = Mathf.Max(shape.min.y, cover.min.y), yMax = Mathf.Min(shape.max.y, cover.max.y);
+                if (xMax > xMin && yMax > yMin) hidden.Add($"({Num(xMin)}, {Num(yMin)})-({Num(xMax)}, {Num(yMax)})");
+            }
+            return hidden.Count == 0 ? null : line + " where hidden " + string.Join(" ", hidden);
+        }
+
+        private static bool DrawnAfter(SpriteRenderer a, SpriteRenderer b)
+        {
+            int layerA = SortingLayer.GetLayerValueFromID(a.sortingLayerID), layerB = SortingLayer.GetLayerValueFromID(b.sortingLayerID);
+            return layerA != layerB ? layerA > layerB : a.sortingOrder > b.sortingOrder;
+        }
+
+        private static string Num(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+
+        private static string Colour(Color c) => $"rgba({Num(c.r)}, {Num(c.g)}, {Num(c.b)}, {Num(c.a)})";
+    }
+}

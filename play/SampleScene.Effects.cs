@@ -77,8 +77,8 @@ namespace TopDown.Play
 
         /// <summary>
         /// The feedback listener: an impulse source shakes the camera; the main camera is the target of the
-        /// fallback shake. Its entries hold every action (as "Populate All Actions" fills them), tuned: a slash
-        /// that lands stops time a little longer than the hitbox asks, and a shuriken hit doesn't shake.
+        /// fallback shake. Its entries hold every action (as "Populate All Actions" fills them), tuned: a turret's
+        /// destruction holds time longer than the turret asks, and a shuriken hit neither stops time nor shakes.
         /// </summary>
         private static void CombatFeedback(Arena arena)
         {
@@ -88,7 +88,7 @@ namespace TopDown.Play
             foreach (ShakeAction action in System.Enum.GetValues(typeof(ShakeAction)))
             {
                 var entry = new ShakeEntry { action = action, enabled = true };
-                if (action == ShakeAction.PlayerSliceHit) entry.hitStopDurationOverride = 0.05f;
+                if (action == ShakeAction.TurretDestroyed) entry.hitStopDurationOverride = 0.08f;
                 if (action == ShakeAction.EnemyShurikenHit) entry.enabled = false;
                 entries.Add(entry);
             }
@@ -303,7 +303,8 @@ namespace TopDown.Play
         /// <summary>A blank sprite whose pivot is the middle of its bottom edge, as planted art is cut.</summary>
         private static Sprite BottomPivotSprite(string name, int width, int height)
         {
-            var sprite = Sprite.Create(new Texture2D(width, height, TextureFormat.RGBA32, false), new Rect(0, 0, width, height), new Vector2(0.5f, 0f), 32);
+            var texture = new Texture2D(width, height, TextureFormat.RGBA32, false) { name = name };
+            var sprite = Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(0.5f, 0f), 32);
             sprite.name = name;
             return sprite;
         }

@@ -66,8 +66,7 @@ namespace TopDown.Tests
             {
                 float start = player.transform.position.x;
                 enemy.transform.position = player.transform.position + new Vector3(2.3f, 0f, 0f);
-                // 30 frames between slashes: the hit-stop of a landed slash holds time a little.
-                string screen = game.Play("1 J\n3\nscreen PlayerSlashHitbox\n30\n");
+                string screen = game.Play("1 J\n3\nscreen PlayerSlashHitbox\n20\n");
                 Assert.Contains("PlayerSlashHitbox(Clone): sprite 'Slash'", screen);
                 Assert.Equal(start + 1.25f, player.transform.position.x, 3);
                 if (slash < health.MaxHealth) Assert.Equal(health.MaxHealth - slash, health.CurrentHealth);
@@ -126,7 +125,7 @@ namespace TopDown.Tests
             game.Play("1 D\n2 D Space\n3\n");
             var counter = player.GetComponent<PlayerDodgeCounter>();
             Assert.True(counter.IsCountering);
-            game.Play("40\n"); // the counter's slow motion (SampleScene's combat feedback) stretches it
+            game.Play("40\n"); // the counter's slow motion (the scene's combat feedback) stretches it
             // Teleported to the far side of the attacker, facing it, two strikes of two.
             Assert.Equal(chaser.transform.position.x + 0.7f, player.transform.position.x, 3);
             Assert.Equal(Vector2.left, player.GetComponent<PlayerController>().FacingDirection);

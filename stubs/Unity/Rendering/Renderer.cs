@@ -175,7 +175,16 @@ namespace UnityEngine
             if (!Shown || currentSprite == null || color.a <= 0f) return null;
             var sb = new StringBuilder();
             string spriteName = currentSprite.name.Length > 0 ? currentSprite.name : currentSprite.texture.name;
-            sb.Append("sprite '").Append(spriteName).Append("' at ").Append(ScreenText.F((Vector2)transform.position));
+            sb.Append("sprite '").Append(spriteName).Append('\'');
+            // A sprite made at run time over part of a texture (a cut piece, say) names that part in pixels.
+            Rect part = currentSprite.rect;
+            Texture2D texture = currentSprite.texture;
+            if (currentSprite.name.Length == 0 && (part.x > 0f || part.y > 0f || part.width < texture.width || part.height < texture.height))
+            {
+                sb.Append(" part (").Append(ScreenText.F(part.x)).Append(", ").Append(ScreenText.F(part.y)).Append(", ")
+                    .Append(ScreenText.F(part.width)).Append(", ").Append(ScreenText.F(part.height)).Append(')');
+            }
+            sb.Append(" at ").Append(ScreenText.F((Vector2)transform.position));
             if (color != Color.white) sb.Append(' ').Append(ScreenText.F(color));
             if (flipX) sb.Append(" flipX");
             if (flipY) sb.Append(" flipY");

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using TopDown.Audio;
+using TopDown.Enemies;
 using TopDown.Play;
 using UnityEngine;
 using Xunit;
@@ -30,6 +31,12 @@ namespace TopDown.Tests
             game.Play("40\n");
             Assert.Empty(Arena.Sounds(game.Screen("SFX")));
             Assert.Equal(new[] { "BlockStance" }, Onsets(game, new[] { "1 L", "1" }));
+
+            // A kill beside the player: its death, then the soul it drops is pulled in and picked up.
+            game.Play("40\n");
+            EnemyHealth chaser = Arena.Place("Chaser", (Vector2)Arena.Player().transform.position + new Vector2(1.5f, 0f));
+            chaser.ApplyDamage(chaser.MaxHealth);
+            Assert.Equal(new[] { "EnemyDeath", "SoulCollect" }, Onsets(game, Enumerable.Repeat("1", 60)));
             Assert.Equal(8, Object.FindAnyObjectByType<GameAudio>().GetComponentsInChildren<AudioSource>().Count(s => s.name == "SFX_Source"));
         }
 

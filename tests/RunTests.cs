@@ -116,10 +116,17 @@ namespace TopDown.Tests
             game.Play("30 D\n");
             Assert.Equal(1.12f, (player.transform.position.x - start) / walked, 2);
 
-            // The mouse picks the extra life on the next level-up: hover selects, a click confirms.
-            player.GetComponent<PlayerExperience>().AddExperience(15);
-            game.Play("1\n");
-            int life = System.Array.IndexOf(Run.CardTitles(), Localization.Get("upgrade.ExtraLife.title"));
+            // The mouse picks the extra life on a later level-up (the cards are drawn at random, so Enter takes
+            // another until it is offered): hover selects, a click confirms.
+            int life = -1;
+            for (int draw = 0; draw < 10 && life < 0; draw++)
+            {
+                if (draw > 0) game.Play("1 Enter\n1\n");
+                var experience = player.GetComponent<PlayerExperience>();
+                experience.AddExperience(experience.XpToNext - experience.CurrentXp);
+                game.Play("1\n");
+                life = System.Array.IndexOf(Run.CardTitles(), Localization.Get("upgrade.ExtraLife.title"));
+            }
             Assert.True(life >= 0, string.Join(", ", Run.CardTitles()));
             Vector2 at = Run.Centre("Upgrade Reward UI/Card_" + life);
             game.Play($"1 Mouse={at.x},{at.y}\n");

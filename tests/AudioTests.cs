@@ -17,24 +17,24 @@ namespace TopDown.Tests
         [Fact]
         public void StepsAlternateAndSwingsHitsAndParriesPlayTheirCues()
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             List<string> walking = Onsets(game, Enumerable.Repeat("1 D", 40));
             Assert.Equal(new[] { "Footstep_L", "Footstep_R", "Footstep_L", "Footstep_R", "Footstep_L", "Footstep_R" }, walking.Take(6));
             Assert.All(walking, clip => Assert.StartsWith("Footstep_", clip));
             Assert.Contains("GameAudio/SFX_Source: sound 'Footstep_", game.Screen("SFX"));
 
             game.Play("20\n");
-            Arena.Place("Chaser", (Vector2)Arena.Player().transform.position + new Vector2(2.3f, 0f));
+            EffectsScene.Place("Chaser", (Vector2)EffectsScene.Player().transform.position + new Vector2(2.3f, 0f));
             List<string> slash = Onsets(game, new[] { "1 J" }.Concat(Enumerable.Repeat("1", 5)));
             Assert.Equal(new[] { "SwordSwing", "EnemyHit", "SlashImpact" }, slash.OrderBy(c => c == "SwordSwing" ? 0 : 1).ThenBy(c => c));
 
             game.Play("40\n");
-            Assert.Empty(Arena.Sounds(game.Screen("SFX")));
+            Assert.Empty(EffectsScene.Sounds(game.Screen("SFX")));
             Assert.Equal(new[] { "BlockStance" }, Onsets(game, new[] { "1 L", "1" }));
 
             // A kill beside the player: its death, then the soul it drops is pulled in and picked up.
             game.Play("40\n");
-            EnemyHealth chaser = Arena.Place("Chaser", (Vector2)Arena.Player().transform.position + new Vector2(1.5f, 0f));
+            EnemyHealth chaser = EffectsScene.Place("Chaser", (Vector2)EffectsScene.Player().transform.position + new Vector2(1.5f, 0f));
             chaser.ApplyDamage(chaser.MaxHealth);
             Assert.Equal(new[] { "EnemyDeath", "SoulCollect" }, Onsets(game, Enumerable.Repeat("1", 60)));
             Assert.Equal(8, Object.FindAnyObjectByType<GameAudio>().GetComponentsInChildren<AudioSource>().Count(s => s.name == "SFX_Source"));
@@ -43,7 +43,7 @@ namespace TopDown.Tests
         [Fact]
         public void ThePoolReusesIdleSourcesGrowsToItsCapThenCutsTheOldestSound()
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             var cue = ScriptableObject.CreateInstance<AudioCue>().Set("clips", new[] { AudioClip.Placeholder("Gong", 1f) });
             var audio = Object.FindAnyObjectByType<GameAudio>();
             int Sources() => audio.GetComponentsInChildren<AudioSource>().Count(s => s.name == "SFX_Source");
@@ -60,7 +60,7 @@ namespace TopDown.Tests
             for (int i = 0; i < 6; i++) GameAudio.PlaySfx(bell, Vector3.zero);
             Assert.Equal(24, Sources());
             game.Play("1\n");
-            string[] sounds = Arena.Sounds(game.Screen("SFX"));
+            string[] sounds = EffectsScene.Sounds(game.Screen("SFX"));
             Assert.Equal(new[] { "Bell", "Gong" }, sounds.Distinct().OrderBy(n => n));
             Assert.Equal(6, sounds.Count(n => n == "Bell"));
             Assert.Equal(24, sounds.Length);

@@ -24,10 +24,10 @@ namespace TopDown.Tests
         [Fact]
         public void ALandedSlashHoldsTimeBrieflyAndShakesTheCamera()
         {
-            using Game game = Arena.Quiet();
-            GameObject player = Arena.Player();
+            using Game game = EffectsScene.Quiet();
+            GameObject player = EffectsScene.Player();
             game.Play("1 D\n");
-            Arena.Place("Chaser", new Vector2(2.3f, 0f));
+            EffectsScene.Place("Chaser", new Vector2(2.3f, 0f));
 
             var scales = new List<float>();
             var cameraOffsets = new List<float>();
@@ -35,7 +35,7 @@ namespace TopDown.Tests
             {
                 string screen = game.Play(frame == 0 ? "1 J\nscreen Main Camera\n" : "1\nscreen Main Camera\n");
                 scales.Add(Time.timeScale);
-                cameraOffsets.Add(Mathf.Abs(Arena.At(screen, "Main Camera: camera").x - player.transform.position.x));
+                cameraOffsets.Add(Mathf.Abs(EffectsScene.At(screen, "Main Camera: camera").x - player.transform.position.x));
             }
 
             // The slash hitbox holds time at 0.08 for 0.03 s: two frames.
@@ -48,9 +48,9 @@ namespace TopDown.Tests
         [Fact]
         public void SlashesSpawnSteppingPooledDustAndImpactsThatExpire()
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             game.Play("1 D\n");
-            Arena.Place("Chaser", new Vector2(2.3f, 0f));
+            EffectsScene.Place("Chaser", new Vector2(2.3f, 0f));
 
             string hit = game.Play("1 J\n2\nscreen Vfx\n");
             Assert.Contains("VfxPool/AttackDustVfx(Clone): sprite 'Dust_0'", hit);
@@ -80,7 +80,7 @@ namespace TopDown.Tests
         [InlineData(ShakeAction.EnemyShurikenHit, 0, false)]
         public void TheScenesEntriesOverrideOrSwitchOffAnAction(ShakeAction action, int heldFrames, bool slows)
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             CombatImpactFeedback.Raise(action, new CombatImpactFeedback.Request(0.03f, 0.08f, 0f, 0f));
             var scales = new List<float> { Time.timeScale };
             for (int frame = 0; frame < 6; frame++)
@@ -99,10 +99,10 @@ namespace TopDown.Tests
         [Fact]
         public void APerfectDodgeSlowsTimeToItsScaleAndEasesBack()
         {
-            using Game game = Arena.Quiet();
-            Arena.Place("Chaser", new Vector2(0f, -2.5f));
+            using Game game = EffectsScene.Quiet();
+            EffectsScene.Place("Chaser", new Vector2(0f, -2.5f));
             game.Play("1 Space\n3\n");
-            Arena.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.down);
+            EffectsScene.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.down);
 
             var scales = new List<float>();
             for (int frame = 0; frame < 30; frame++)
@@ -119,8 +119,8 @@ namespace TopDown.Tests
         [Fact]
         public void APerfectParryFlashesTheScreenAndTheFlashFades()
         {
-            using Game game = Arena.Quiet();
-            Arena.Place("Turret", new Vector2(5f, 0f));
+            using Game game = EffectsScene.Quiet();
+            EffectsScene.Place("Turret", new Vector2(5f, 0f));
             ShurikenProjectile shot = null;
             for (int frame = 0; frame < 120 && shot == null; frame++)
             {
@@ -141,7 +141,7 @@ namespace TopDown.Tests
         [Fact]
         public void ThePoolHandsBackFinishedInstancesAndSkipsDestroyedOnes()
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             GameObject prefab = Resources.FindObjectsOfTypeAll<SpriteSheetVfx>().First(v => v.name == "AttackDustVfx").gameObject;
 
             GameObject a = VfxPool.Spawn(prefab, Vector3.zero, Quaternion.identity);
@@ -166,16 +166,16 @@ namespace TopDown.Tests
         [InlineData(0f, 2.6f, false, false)]
         public void TheLanternSortsByYAndTheOutlineShowsOnlyWhereItHidesThePlayer(float x, float y, bool playerInFront, bool outlined)
         {
-            using Game game = Arena.Quiet();
-            Arena.Player().GetComponent<Rigidbody2D>().position = new Vector2(x, y);
+            using Game game = EffectsScene.Quiet();
+            EffectsScene.Player().GetComponent<Rigidbody2D>().position = new Vector2(x, y);
             string screen = game.Play("1\nscreen\n");
 
-            int player = Arena.Order(screen, "Player: sprite 'Player'");
-            int lanternBase = Arena.Order(screen, "StoneLantern/Visual/Lower:");
-            Assert.Equal(lanternBase + 1, Arena.Order(screen, "StoneLantern/Visual/Upper:"));
+            int player = EffectsScene.Order(screen, "Player: sprite 'Player'");
+            int lanternBase = EffectsScene.Order(screen, "StoneLantern/Visual/Lower:");
+            Assert.Equal(lanternBase + 1, EffectsScene.Order(screen, "StoneLantern/Visual/Upper:"));
             Assert.Equal(10000 - Mathf.RoundToInt(y * 100f), player);
             Assert.Equal(playerInFront, player > lanternBase);
-            Assert.Equal(player - 1, Arena.Order(screen, "Player/shadow (auto)/part_0:"));
+            Assert.Equal(player - 1, EffectsScene.Order(screen, "Player/shadow (auto)/part_0:"));
             Assert.Equal(outlined, screen.Contains("Player/Occlusion Outline: sprite 'Player'"));
             if (outlined) Assert.Contains("where hidden (-3.38, 2.1)-(-2.63, 3) (-3.38, 3)-(-2.63, 3.1) order 30000", screen);
         }
@@ -183,12 +183,12 @@ namespace TopDown.Tests
         [Fact]
         public void GodRaysFadeInWhileThePlayerIsInTheirZoneAndShadowsDarkenUnderAStripe()
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             var rays = Object.FindAnyObjectByType<GodRayController>();
             Assert.Equal(0f, rays.AppliedIntensity);
             Assert.Equal(string.Empty, game.Screen("GodRay"));
 
-            var body = Arena.Player().GetComponent<Rigidbody2D>();
+            var body = EffectsScene.Player().GetComponent<Rigidbody2D>();
             body.position = new Vector2(4f, 3f);
             game.Play("100\n");
             Assert.InRange(rays.AppliedIntensity, 0.5f, 0.7f);
@@ -201,19 +201,19 @@ namespace TopDown.Tests
             body.position = lit + new Vector2(0f, 0.5f);
             string shadow = game.Play("1\nscreen Player/shadow\n");
             Assert.Contains("rotated 35", shadow);
-            Assert.True(Arena.Alpha(shadow, "Player/shadow (auto)/part_0:") > 0.4f, shadow);
+            Assert.True(EffectsScene.Alpha(shadow, "Player/shadow (auto)/part_0:") > 0.4f, shadow);
 
             body.position = Vector2.zero;
             game.Play("90\n");
             Assert.Equal(0f, rays.AppliedIntensity);
             Assert.Equal(string.Empty, game.Screen("GodRay"));
-            Assert.Equal(0.22f, Arena.Alpha(game.Screen("Player/shadow"), "Player/shadow (auto)/part_0:"), 3);
+            Assert.Equal(0.22f, EffectsScene.Alpha(game.Screen("Player/shadow"), "Player/shadow (auto)/part_0:"), 3);
         }
 
         [Fact]
         public void TheLanternLightFlickersAroundItsBase()
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             var intensities = new List<float>();
             for (int frame = 0; frame < 30; frame++)
             {
@@ -226,7 +226,7 @@ namespace TopDown.Tests
     }
 
     /// <summary>The game scene made quiet for a test, and readings of its screen.</summary>
-    internal static class Arena
+    internal static class EffectsScene
     {
         /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
         public static Game Quiet()

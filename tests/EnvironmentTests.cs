@@ -19,8 +19,8 @@ namespace TopDown.Tests
         [Fact]
         public void GrassBendsUnderThePlayerAndASlashCutsItLeavingAStump()
         {
-            using Game game = Arena.Quiet();
-            Arena.Player().GetComponent<Rigidbody2D>().position = new Vector2(-1.2f, -1.95f);
+            using Game game = EffectsScene.Quiet();
+            EffectsScene.Player().GetComponent<Rigidbody2D>().position = new Vector2(-1.2f, -1.95f);
 
             // Walking left onto the fourth blade: it leans away (to the left) while the player stands on it.
             string walk = game.Play("12 A\n10\nscreen Grass_4\n");
@@ -29,10 +29,10 @@ namespace TopDown.Tests
             // The slash (its dash carries it on) cuts the blades ahead: the stumps stay, the tops fly and fade.
             string cut = game.Play("1 A\n1 J\n4\nscreen Grass\n");
             Assert.Contains("GrassPatch/Grass_1/Blade: sprite 'GrassBlade' part (0, 0, 12, 10) at (-3.6, -2) order", cut);
-            Assert.True(Arena.At(cut, "Grass_1_CutPiece: sprite 'GrassBlade' part (0, 10, 12, 10)").y > -1.7f, cut);
+            Assert.True(EffectsScene.At(cut, "Grass_1_CutPiece: sprite 'GrassBlade' part (0, 10, 12, 10)").y > -1.7f, cut);
             Assert.Contains("GrassPatch/Grass_4/Blade: sprite 'GrassBlade' at", cut);
 
-            Assert.InRange(Arena.Alpha(game.Play("20\n"), "Grass_1_CutPiece:"), 0.05f, 0.95f);
+            Assert.InRange(EffectsScene.Alpha(game.Play("20\n"), "Grass_1_CutPiece:"), 0.05f, 0.95f);
             game.Play("20\n");
             Assert.DoesNotContain("CutPiece", game.Screen());
             Assert.Contains("GrassPatch/Grass_1/Blade: sprite 'GrassBlade' part (0, 0, 12, 10) at (-3.6, -2) order", game.Screen("Grass_1"));
@@ -45,8 +45,8 @@ namespace TopDown.Tests
         [InlineData(-2.0f, "Grass_4", 1f)]
         public void ABladeLeansAwayFromItsBenderAndTheWindTakesItBackWhenLeft(float playerX, string blade, float side)
         {
-            using Game game = Arena.Quiet();
-            var body = Arena.Player().GetComponent<Rigidbody2D>();
+            using Game game = EffectsScene.Quiet();
+            var body = EffectsScene.Player().GetComponent<Rigidbody2D>();
             body.position = new Vector2(playerX, -1.85f);
             // Up to the bend's 6 degrees (times the sideways share of "away"), held while the player stays.
             float leaning = Rotation(game.Play("20\nscreen " + blade + "/\n"));
@@ -64,14 +64,14 @@ namespace TopDown.Tests
         [Fact]
         public void CutGrassTakesOneCutOnlyAndNeitherBendsNorSwaysAgain()
         {
-            using Game game = Arena.Quiet();
+            using Game game = EffectsScene.Quiet();
             CuttableGrass grass = Object.FindObjectsByType<CuttableGrass>(FindObjectsSortMode.None).First(g => g.name == "Grass_1");
             grass.TakeHit();
             grass.TakeHit();
             Assert.False(grass.WantsWind);
             Assert.False(grass.GetComponent<Collider2D>().enabled);
 
-            Arena.Player().GetComponent<Rigidbody2D>().position = new Vector2(-3.6f, -1.85f);
+            EffectsScene.Player().GetComponent<Rigidbody2D>().position = new Vector2(-3.6f, -1.85f);
             game.Play("10\n");
             string screen = game.Screen("Grass_1");
             Assert.Single(Regex.Matches(screen, "Grass_1_CutPiece:"));
@@ -81,8 +81,8 @@ namespace TopDown.Tests
         [Fact]
         public void ASlashedLanternShakesPushesTheSlasherBackAndSoundsOfStoneWithoutHitStop()
         {
-            using Game game = Arena.Quiet();
-            GameObject player = Arena.Player();
+            using Game game = EffectsScene.Quiet();
+            GameObject player = EffectsScene.Player();
             player.GetComponent<Rigidbody2D>().position = new Vector2(-1.2f, 2.3f);
             game.Play("1 A\n10\n");
             float start = player.transform.position.x;
@@ -93,7 +93,7 @@ namespace TopDown.Tests
             for (int frame = 0; frame < 12; frame++)
             {
                 string screen = game.Play(frame == 0 ? "1 J\nscreen\n" : "1\nscreen\n");
-                lanternX.Add(Arena.At(screen, "StoneLantern/Visual/Lower:").x);
+                lanternX.Add(EffectsScene.At(screen, "StoneLantern/Visual/Lower:").x);
                 scales.Add(Time.timeScale);
                 sounds += screen;
             }
@@ -103,8 +103,8 @@ namespace TopDown.Tests
             Assert.Equal(-3f, lanternX.Last());
             // The dash of 1.25, then the lantern's 0.28 back.
             Assert.Equal(start - 1.25f + 0.28f, player.transform.position.x, 2);
-            Assert.Contains("StoneImpact", Arena.Sounds(sounds));
-            Assert.DoesNotContain("SlashImpact", Arena.Sounds(sounds));
+            Assert.Contains("StoneImpact", EffectsScene.Sounds(sounds));
+            Assert.DoesNotContain("SlashImpact", EffectsScene.Sounds(sounds));
             Assert.Contains("StoneChipsVfx(Clone): sprite 'StoneChips_0'", sounds);
             Assert.All(scales, s => Assert.Equal(1f, s));
         }

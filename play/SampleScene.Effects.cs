@@ -259,9 +259,13 @@ namespace TopDown.Play
             player.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
             player.AddComponent<OccludedOutline>();
             player.AddComponent<SpriteShadow2D>();
-            foreach (GameObject enemy in new[] { arena.ChaserPrefab, arena.TurretPrefab })
+            // Every enemy whose body sprite is on its root sorts with the player.
+            foreach (GameObject enemy in new[] { arena.ChaserPrefab, arena.TurretPrefab, arena.GhostPrefab, arena.SwordsmanPrefab, arena.RoninPrefab, arena.ShadowDuelistPrefab })
             {
-                if (enemy != null && enemy.GetComponent<YSortRenderer2D>() == null) enemy.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
+                if (enemy != null && enemy.GetComponent<SpriteRenderer>() != null && enemy.GetComponent<YSortRenderer2D>() == null)
+                {
+                    enemy.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
+                }
             }
         }
 

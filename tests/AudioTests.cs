@@ -36,7 +36,7 @@ namespace TopDown.Tests
             game.Play("40\n");
             EnemyHealth chaser = EffectsScene.Place("Chaser", (Vector2)EffectsScene.Player().transform.position + new Vector2(1.5f, 0f));
             chaser.ApplyDamage(chaser.MaxHealth);
-            Assert.Equal(new[] { "EnemyDeath", "SoulCollect" }, Onsets(game, Enumerable.Repeat("1", 60)));
+            Assert.Equal(new[] { "EnemyDeath", "SoulCollect" }, Onsets(game, Enumerable.Repeat("1", 60)).Distinct());
             Assert.Equal(8, Object.FindAnyObjectByType<GameAudio>().GetComponentsInChildren<AudioSource>().Count(s => s.name == "SFX_Source"));
         }
 

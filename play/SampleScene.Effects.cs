@@ -47,7 +47,7 @@ namespace TopDown.Play
                 SoulCollect, LanternImpact;
 
             public GameObject SlashImpactVfx, AttackDustVfx, BloodBurstVfx, ParryVfx, ShurikenSparkVfx, LanternChipsVfx,
-                DebrisVfx, SoulCollectVfx;
+                DebrisVfx, SoulCollectVfx, TellGlintVfx, SmokePuffVfx;
         }
 
         static partial void Effects(Arena arena)
@@ -144,11 +144,16 @@ namespace TopDown.Play
                 LanternChipsVfx = SheetVfx("StoneChipsVfx", "StoneChips", 4, 16f),
                 DebrisVfx = ParticleVfx("DebrisVfx"),
                 SoulCollectVfx = SheetVfx("SoulCollectVfx", "SoulSpark", 4, 16f),
+                TellGlintVfx = SheetVfx("TellGlintVfx", "TellGlint", 2, 12f, loop: true),
+                SmokePuffVfx = SheetVfx("SmokePuffVfx", "SmokePuff", 4, 16f),
             };
         }
 
-        /// <summary>A sprite-sheet effect: it steps through its frames and ends itself (back to the pool when pooled).</summary>
-        private static GameObject SheetVfx(string name, string frameName, int frameCount, float fps, bool pooled = false)
+        /// <summary>
+        /// A sprite-sheet effect: it steps through its frames and ends itself (back to the pool when pooled); a
+        /// looping one (a tell's glint) lasts as long as whoever spawns it says.
+        /// </summary>
+        private static GameObject SheetVfx(string name, string frameName, int frameCount, float fps, bool pooled = false, bool loop = false)
         {
             var go = new GameObject(name);
             go.AddComponent<SpriteRenderer>().sortingOrder = YSortBase + 5000;
@@ -156,7 +161,8 @@ namespace TopDown.Play
             for (int i = 0; i < frameCount; i++) frames[i] = BlankSprite(frameName + "_" + i, 16);
             go.AddComponent<SpriteSheetVfx>()
                 .Set("frames", frames)
-                .Set("framesPerSecond", fps);
+                .Set("framesPerSecond", fps)
+                .Set("loop", loop);
             if (pooled) go.AddComponent<PooledVfxHandle>();
             return go;
         }
@@ -224,9 +230,22 @@ namespace TopDown.Play
                 SetIfEmpty(health, "deathCue", a.EnemyDeath);
                 if (!(Get<RandomOneShotVfx>(health, "bloodOnHit")?.HasVariants ?? false)) health.Set("bloodOnHit", OneShot(0.5f, false, a.BloodBurstVfx));
             }
-            if (arena.TurretPrefab != null && arena.TurretPrefab.TryGetComponent(out EnemyTurretShooter turret))
+            Wire<EnemyTurretShooter>(arena.TurretPrefab,
+                ("deathCue", a.TurretDeath), ("deathVfxPrefab", a.DebrisVfx), ("tellVfxPrefab", a.TellGlintVfx));
+            Wire<EnemySwordsmanDuelist>(arena.SwordsmanPrefab,
+                ("deathCue", a.EnemyDeath), ("deathVfxPrefab", a.DebrisVfx), ("tellVfxPrefab", a.TellGlintVfx),
+                ("vulnerableVfxPrefab", a.TellGlintVfx), ("blockVfxPrefab", a.ParryVfx));
+            Wire<EnemyMinibossRonin>(arena.RoninPrefab,
+                ("phaseChangeVfxPrefab", a.TellGlintVfx), ("dashTellVfxPrefab", a.TellGlintVfx));
+            Wire<EnemyShadowDuelist>(arena.ShadowDuelistPrefab,
+                ("swingCue", a.SwordSwing), ("blockStanceCue", a.BlockStance), ("parryCue", a.Parry), ("dodgeCue", a.Dodge),
+                ("shurikenThrowCue", a.ShurikenThrow), ("dodgeVfxPrefab", a.SmokePuffVfx), ("parryVfxPrefab", a.ParryVfx),
+                ("vulnerableVfxPrefab", a.TellGlintVfx), ("phaseChangeVfxPrefab", a.TellGlintVfx), ("slashTellVfxPrefab", a.TellGlintVfx),
+                ("projectileTellVfxPrefab", a.TellGlintVfx), ("perilousTellVfxPrefab", a.TellGlintVfx), ("iaidoTellVfxPrefab", a.TellGlintVfx),
+                ("flurryTellVfxPrefab", a.TellGlintVfx));
+            foreach (GameObject enemy in new[] { arena.SwordsmanPrefab, arena.RoninPrefab })
             {
-                turret.Set("deathCue", a.TurretDeath).Set("deathVfxPrefab", a.DebrisVfx);
+                Wire<EnemyParryableMeleeAttack>(enemy, ("weaponClashCue", a.WeaponClash));
             }
             if (arena.SoulPrefab != null)
             {
@@ -240,6 +259,16 @@ namespace TopDown.Play
                 && (duelistBody.sharedMaterial == null || duelistBody.sharedMaterial.shader.name != PaletteSwapShader))
             {
                 duelistBody.sharedMaterial = new Material(Shader.Find(PaletteSwapShader)) { name = "ShadowDuelistPalette" };
+            }
+        }
+
+        /// <summary>Fills the empty fields of every <typeparamref name="T"/> in <paramref name="prefab"/> (when it is built).</summary>
+        private static void Wire<T>(GameObject prefab, params (string field, Object value)[] values) where T : Component
+        {
+            if (prefab == null) return;
+            foreach (T component in prefab.GetComponentsInChildren<T>(true))
+            {
+                foreach ((string field, Object value) in values) SetIfEmpty(component, field, value);
             }
         }
 

@@ -117,16 +117,19 @@ namespace TopDown.Tests
         }
 
         [Fact]
-        public void APerfectParryFlashesTheScreenAndTheFlashFades()
+        public void ATurretTellsItsShotAndAPerfectParryOfItFlashesTheScreen()
         {
             using Game game = EffectsScene.Quiet();
             EffectsScene.Place("Turret", new Vector2(5f, 0f));
             ShurikenProjectile shot = null;
+            string tell = string.Empty;
             for (int frame = 0; frame < 120 && shot == null; frame++)
             {
-                game.Play("1\n");
+                tell += game.Play("1\nscreen TellGlint\n");
                 shot = Object.FindAnyObjectByType<ShurikenProjectile>();
             }
+            // The turret's tell glints (a looping sheet) at its muzzle, turned to the player, and is gone after its lifetime.
+            Assert.Contains("TellGlintVfx(Clone): sprite 'TellGlint_1' at (4.5, ", tell);
             while (shot.transform.position.x > 1.2f) game.Play("1\n");
 
             string flash = game.Play("1 L\n1\nscreen Flash\n");
@@ -136,6 +139,7 @@ namespace TopDown.Tests
             Assert.Contains("ParryVfx(Clone): sprite 'ParrySpark_", game.Screen("ParryVfx"));
             game.Play("10\n");
             Assert.Equal(string.Empty, game.Screen("Flash"));
+            Assert.Equal(string.Empty, game.Screen("TellGlint"));
         }
 
         [Fact]

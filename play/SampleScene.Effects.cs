@@ -232,9 +232,13 @@ namespace TopDown.Play
             }
             Wire<EnemyTurretShooter>(arena.TurretPrefab,
                 ("deathCue", a.TurretDeath), ("deathVfxPrefab", a.DebrisVfx), ("tellVfxPrefab", a.TellGlintVfx));
-            Wire<EnemySwordsmanDuelist>(arena.SwordsmanPrefab,
-                ("deathCue", a.EnemyDeath), ("deathVfxPrefab", a.DebrisVfx), ("tellVfxPrefab", a.TellGlintVfx),
-                ("vulnerableVfxPrefab", a.TellGlintVfx), ("blockVfxPrefab", a.ParryVfx));
+            foreach (GameObject swordsman in new[] { arena.SwordsmanPrefab, arena.RoninPrefab })
+            {
+                Wire<EnemySwordsmanDuelist>(swordsman,
+                    ("deathCue", a.EnemyDeath), ("deathVfxPrefab", a.DebrisVfx), ("tellVfxPrefab", a.TellGlintVfx),
+                    ("vulnerableVfxPrefab", a.TellGlintVfx), ("blockVfxPrefab", a.ParryVfx));
+                Wire<EnemyParryableMeleeAttack>(swordsman, ("weaponClashCue", a.WeaponClash));
+            }
             Wire<EnemyMinibossRonin>(arena.RoninPrefab,
                 ("phaseChangeVfxPrefab", a.TellGlintVfx), ("dashTellVfxPrefab", a.TellGlintVfx));
             Wire<EnemyShadowDuelist>(arena.ShadowDuelistPrefab,
@@ -243,10 +247,7 @@ namespace TopDown.Play
                 ("vulnerableVfxPrefab", a.TellGlintVfx), ("phaseChangeVfxPrefab", a.TellGlintVfx), ("slashTellVfxPrefab", a.TellGlintVfx),
                 ("projectileTellVfxPrefab", a.TellGlintVfx), ("perilousTellVfxPrefab", a.TellGlintVfx), ("iaidoTellVfxPrefab", a.TellGlintVfx),
                 ("flurryTellVfxPrefab", a.TellGlintVfx));
-            foreach (GameObject enemy in new[] { arena.SwordsmanPrefab, arena.RoninPrefab })
-            {
-                Wire<EnemyParryableMeleeAttack>(enemy, ("weaponClashCue", a.WeaponClash));
-            }
+
             if (arena.SoulPrefab != null)
             {
                 SetIfEmpty(arena.SoulPrefab, "collectCue", a.SoulCollect);

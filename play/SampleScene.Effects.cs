@@ -25,19 +25,19 @@ namespace TopDown.Play
     public static partial class Scenes
     {
         // The project's shaders that the scripts ask for by name.
-        public const string StencilWriteShader = "TopDown/SpriteStencilWrite";
-        public const string OccludedOutlineShader = "TopDown/SpriteOccludedOutline";
-        public const string PaletteSwapShader = "TopDown/SpritePaletteSwap";
-        public const string GodRayShader = "God Rays 2D/PixelShaderURP";
+        private const string StencilWriteShader = "TopDown/SpriteStencilWrite";
+        private const string OccludedOutlineShader = "TopDown/SpriteOccludedOutline";
+        private const string PaletteSwapShader = "TopDown/SpritePaletteSwap";
+        private const string GodRayShader = "God Rays 2D/PixelShaderURP";
 
         /// <summary>Y-sorted sprites, characters and props alike, sort around this order (the outline sits above them all).</summary>
         private const int YSortBase = 10000;
 
         // Where the scene's set pieces stand (the player starts at the origin).
-        public static readonly Vector2 GrassPatchCentre = new Vector2(-3f, -2f);
-        public static readonly Vector2 LanternPosition = new Vector2(-3f, 2f);
-        public static readonly Vector2 GodRayZoneCentre = new Vector2(4f, 3f);
-        public static readonly Vector2 GodRayZoneSize = new Vector2(4f, 3f);
+        private static readonly Vector2 GrassPatchCentre = new Vector2(-3f, -2f);
+        private static readonly Vector2 LanternPosition = new Vector2(-3f, 2f);
+        private static readonly Vector2 GodRayZoneCentre = new Vector2(4f, 3f);
+        private static readonly Vector2 GodRayZoneSize = new Vector2(4f, 3f);
 
         /// <summary>The sounds and effect prefabs of the scene.</summary>
         private sealed class EffectAssets

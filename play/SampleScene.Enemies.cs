@@ -1,7 +1,8 @@
 // The game scene's first enemy prefabs: the chaser, which runs at the player and hurts on contact (with the
 // health bar over its head), and the turret, which turns to the player and shoots shurikens after a tell
 // (no bar: it would turn with the turret). Each scores its kill and drops a soul (the soul prefab is set
-// by the run's part). Built as assets (inside PlayerLoop.Prefab).
+// by the run's part), and shows its death as every enemy does (SampleScene.Duelists.cs); the chaser also
+// steers around obstacles. Built as assets (inside PlayerLoop.Prefab).
 using TopDown.Enemies;
 using TopDown.Progression;
 using TopDown.UI;
@@ -15,11 +16,13 @@ namespace TopDown.Play
         {
             GameObject chaser = EnemyBody("Chaser");
             chaser.AddComponent<CircleCollider2D>().radius = 0.4f;
+            AvoidObstacles(chaser);
             chaser.AddComponent<EnemySimpleChase>().Set("playerLayers", (LayerMask)(1 << PlayerLayer));
             chaser.AddComponent<EnemyHealth>();
             chaser.AddComponent<OverheadHealthBar>();
             chaser.AddComponent<EnemyScoreGiver>();
             chaser.AddComponent<EnemySoulDropper>();
+            DeathParts(chaser, chaser.GetComponent<SpriteRenderer>(), dismember: true);
             arena.ChaserPrefab = chaser;
 
             GameObject turret = EnemyBody("Turret");
@@ -32,6 +35,7 @@ namespace TopDown.Play
                 .Set("projectileHitLayers", (LayerMask)(1 << PlayerLayer));
             turret.AddComponent<EnemyScoreGiver>();
             turret.AddComponent<EnemySoulDropper>();
+            DeathParts(turret, turret.GetComponent<SpriteRenderer>(), dismember: false);
             arena.TurretPrefab = turret;
         }
 

@@ -92,7 +92,8 @@ namespace TopDown.Tests
         [Fact]
         public void ALevelUpPausesOnThreeCardsAndTheChosenUpgradeApplies()
         {
-            using Game game = Run.QuietArena();
+            // A seed whose draws offer the faster feet first, then the extra life.
+            using Game game = Run.QuietArena(seed: 4);
             GameObject player = Run.Player();
             game.Play("30 D\n");
             float walked = player.transform.position.x;
@@ -276,9 +277,9 @@ namespace TopDown.Tests
     internal static class Run
     {
         /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
-        public static Game QuietArena(string prefsJson = null)
+        public static Game QuietArena(string prefsJson = null, int seed = 1)
         {
-            var game = new Game("SampleScene", prefsJson);
+            var game = new Game("SampleScene", prefsJson, seed);
             game.Play("1\n");
             Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
             foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);

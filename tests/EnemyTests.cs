@@ -133,7 +133,8 @@ namespace TopDown.Tests
         [Fact]
         public void ASlashMeetingTheSwordsmansOpenBladeClashesAndPushesBothApartUnhurt()
         {
-            using Game game = Arena.Quiet();
+            // A seed whose draws let the swordsman open its blade into the slash (with or without the scene's effects).
+            using Game game = Arena.Quiet(seed: 2);
             EnemyHealth swordsman = Arena.Place("Swordsman", new Vector2(1.65f, 0f));
             var blade = swordsman.GetComponentInChildren<EnemyParryableMeleeAttack>().GetComponent<Collider2D>();
             var animator = swordsman.GetComponentInChildren<Animator>();

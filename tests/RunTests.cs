@@ -92,7 +92,7 @@ namespace TopDown.Tests
         [Fact]
         public void ALevelUpPausesOnThreeCardsAndTheChosenUpgradeApplies()
         {
-            // A seed whose draws offer the faster feet first, then the extra life.
+            // A seed whose draws offer the faster feet first.
             using Game game = Run.QuietArena(seed: 4);
             GameObject player = Run.Player();
             game.Play("30 D\n");

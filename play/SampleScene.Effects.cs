@@ -254,12 +254,18 @@ namespace TopDown.Play
                 SetIfEmpty(arena.SoulPrefab, "collectVfxPrefab", a.SoulCollectVfx);
             }
 
-            // The shadow duelist's palette applier feeds the palette-swap shader, so its body draws with it.
-            if (arena.ShadowDuelistPrefab != null && arena.ShadowDuelistPrefab.TryGetComponent(out SpritePaletteSwapApplier _)
-                && arena.ShadowDuelistPrefab.TryGetComponent(out SpriteRenderer duelistBody)
-                && (duelistBody.sharedMaterial == null || duelistBody.sharedMaterial.shader.name != PaletteSwapShader))
+            // The shadow duelist's body draws with the palette-swap shader, which its palette applier feeds (its
+            // hit and vulnerable flashes go through the applier).
+            if (arena.ShadowDuelistPrefab != null && arena.ShadowDuelistPrefab.TryGetComponent(out SpriteRenderer duelistBody))
             {
-                duelistBody.sharedMaterial = new Material(Shader.Find(PaletteSwapShader)) { name = "ShadowDuelistPalette" };
+                if (duelistBody.sharedMaterial == null || duelistBody.sharedMaterial.shader.name != PaletteSwapShader)
+                {
+                    duelistBody.sharedMaterial = new Material(Shader.Find(PaletteSwapShader)) { name = "ShadowDuelistPalette" };
+                }
+                if (arena.ShadowDuelistPrefab.GetComponent<SpritePaletteSwapApplier>() == null)
+                {
+                    arena.ShadowDuelistPrefab.AddComponent<SpritePaletteSwapApplier>();
+                }
             }
         }
 

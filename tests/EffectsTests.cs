@@ -7,7 +7,6 @@ using TopDown.Core;
 using TopDown.Enemies;
 using TopDown.Spawning;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace TopDown.Tests
@@ -70,6 +69,47 @@ namespace TopDown.Tests
             PooledVfxHandle[] handles = Object.FindObjectsByType<PooledVfxHandle>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             Assert.Same(dust, Assert.Single(handles));
             Assert.Contains("VfxPool/AttackDustVfx(Clone): sprite 'Dust_0'", game.Screen("Vfx"));
+        }
+
+        [Fact]
+        public void TheShadowDuelistLeavesFadingAfterImagesInItsSpecialsAndFlashesThroughItsPalette()
+        {
+            using Game game = EffectsScene.Quiet();
+            EnemyHealth shadow = EffectsScene.Place("ShadowDuelist", new Vector2(2f, 0f));
+            // Phase two (half health) unlocks its specials; it lives through whatever the test does.
+            shadow.ApplyCounterDamage(3, Vector2.right);
+            shadow.SetImmortal(true);
+            GameObject player = EffectsScene.Player();
+            var lives = player.GetComponent<OneHitHealth>();
+
+            // The player holds the centre and slashes toward it every 40 frames until a special leaves ghosts.
+            string ghost = null;
+            for (int frame = 0; frame < 600 && ghost == null; frame++)
+            {
+                lives.RestoreLives(3);
+                player.transform.position = Vector3.zero;
+                Vector2 to = shadow.transform.position;
+                string toward = Mathf.Abs(to.x) > Mathf.Abs(to.y) ? (to.x > 0f ? "D" : "A") : (to.y > 0f ? "W" : "S");
+                game.Play(frame % 40 == 0 ? $"1 {toward}\n" : frame % 40 == 1 ? "1 J\n" : "1\n");
+                ghost = game.Screen("AfterImage").Split('\n').FirstOrDefault(l => l.StartsWith("ShadowDuelist(Clone)_AfterImage: sprite 'ShadowDuelist'"));
+            }
+            Assert.NotNull(ghost);
+            Assert.Equal(0.65f, EffectsScene.Alpha(ghost, "ShadowDuelist(Clone)_AfterImage:"), 2);
+            Assert.Equal(EffectsScene.Order(game.Screen("ShadowDuelist(Clone)"), "ShadowDuelist(Clone): sprite") - 1, EffectsScene.Order(ghost, "ShadowDuelist(Clone)_AfterImage:"));
+            // The special ends within a fifth of a second; its last ghosts fade in a third.
+            game.Play("45\n");
+            Assert.Equal(string.Empty, game.Screen("AfterImage"));
+
+            // Staggered by a counter, it is open to hits and blinks through its palette applier's flash.
+            shadow.GetComponent<EnemyShadowDuelist>().StaggerFromCounter(Vector2.left);
+            var body = new List<string>();
+            for (int frame = 0; frame < 12; frame++)
+            {
+                game.Play("1\n");
+                body.Add(game.Screen("ShadowDuelist(Clone)").Split('\n').First(l => l.StartsWith("ShadowDuelist(Clone): sprite")));
+            }
+            Assert.Contains(body, line => line.Contains(" flash 1 rgba("));
+            Assert.Contains(body, line => !line.Contains(" flash "));
         }
 
         // ---- the rules under them ----

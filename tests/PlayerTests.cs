@@ -125,7 +125,7 @@ namespace TopDown.Tests
             game.Play("1 D\n2 D Space\n3\n");
             var counter = player.GetComponent<PlayerDodgeCounter>();
             Assert.True(counter.IsCountering);
-            game.Play("30\n");
+            game.Play("40\n"); // the counter's slow motion (the scene's combat feedback) stretches it
             // Teleported to the far side of the attacker, facing it, two strikes of two.
             Assert.Equal(chaser.transform.position.x + 0.7f, player.transform.position.x, 3);
             Assert.Equal(Vector2.left, player.GetComponent<PlayerController>().FacingDirection);

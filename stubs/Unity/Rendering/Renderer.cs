@@ -175,14 +175,27 @@ namespace UnityEngine
             if (!Shown || currentSprite == null || color.a <= 0f) return null;
             var sb = new StringBuilder();
             string spriteName = currentSprite.name.Length > 0 ? currentSprite.name : currentSprite.texture.name;
-            sb.Append("sprite '").Append(spriteName).Append("' at ").Append(ScreenText.F((Vector2)transform.position));
+            sb.Append("sprite '").Append(spriteName).Append('\'');
+            // A sprite made at run time over part of a texture (a cut piece, say) names that part in pixels.
+            Rect part = currentSprite.rect;
+            Texture2D texture = currentSprite.texture;
+            if (currentSprite.name.Length == 0 && (part.x > 0f || part.y > 0f || part.width < texture.width || part.height < texture.height))
+            {
+                sb.Append(" part (").Append(ScreenText.F(part.x)).Append(", ").Append(ScreenText.F(part.y)).Append(", ")
+                    .Append(ScreenText.F(part.width)).Append(", ").Append(ScreenText.F(part.height)).Append(')');
+            }
+            sb.Append(" at ").Append(ScreenText.F((Vector2)transform.position));
             if (color != Color.white) sb.Append(' ').Append(ScreenText.F(color));
             if (flipX) sb.Append(" flipX");
             if (flipY) sb.Append(" flipY");
             Vector3 scale = transform.lossyScale;
             if (!Mathf.Approximately(scale.x, 1f) || !Mathf.Approximately(scale.y, 1f)) sb.Append(" scale ").Append(ScreenText.F((Vector2)scale));
+            float angle = Mathf.DeltaAngle(0f, transform.eulerAngles.z);
+            if (Mathf.Abs(angle) >= 0.005f) sb.Append(" rotated ").Append(ScreenText.F(angle));
             sb.Append(LayerText);
-            return sb.ToString();
+            // A project shader (its file is not read) draws the sprite as the host says it does.
+            System.Func<SpriteRenderer, string, string> look = sharedMaterial?.shader?.spriteLook;
+            return look == null ? sb.ToString() : look(this, sb.ToString());
         }
     }
 

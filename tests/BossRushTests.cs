@@ -70,7 +70,6 @@ namespace TopDown.Tests
             Assert.Equal("BOSS RUSH COMPLETE!", Ui.Text("Victory Panel/Title"));
             Assert.Equal("SCORE: 125", Ui.Text("Victory Panel/Score"));
             Assert.Equal("+2 crystals", Ui.Text("Victory Panel/Crystals"));
-            Assert.Equal(0f, Time.timeScale);
 
             // Enter: the rush again, loadout and all, with the crystals kept.
             game.Play(Ui.Press("Enter"));

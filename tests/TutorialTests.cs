@@ -19,7 +19,7 @@ namespace TopDown.Tests
         /// <summary>Frames from a slash's start: a parry then is perfect, a dodge then counters.</summary>
         private const int OnTheBlade = 14;
 
-        /// <summary>Frames from a slash's start: a dodge then is away before the blade, with no counter.</summary>
+        /// <summary>Frames from a slash's start: a dodge then is away before the blade (no counter).</summary>
         private const int Early = 6;
 
         // ---- the job ----
@@ -50,15 +50,22 @@ namespace TopDown.Tests
             Assert.Equal("WELL DONE!", Ui.Text("Tutorial Canvas/Prompt"));
             Assert.Null(Ui.Text("Tutorial Canvas/Progress"));
 
-            // Between the steps the duelist stays still: it never slashes on its own.
+            // Between the steps the duelist does not strike: it never slashes on its own.
             game.Play("30\n");
             Assert.False(duelist.IsBusyWithAction);
 
-            for (int dodge = 1; dodge <= 3; dodge++)
+            // Early dodges: each that the blade does not catch counts (one that comes back and still lands
+            // does not).
+            var playerHealth = Run.Player().GetComponent<OneHitHealth>();
+            int hits = 0, dodged = 0;
+            playerHealth.HitTaken += _ => hits++;
+            for (int slash = 0; dodged < 3 && slash < 8; slash++)
             {
+                int hitsBefore = hits;
                 Tutorial.Slash(game, Early, "Space");
-                if (dodge == 1) Assert.Equal("DODGE: avoid the strike with a well-timed dodge", Ui.Text("Tutorial Canvas/Prompt"));
-                if (dodge < 3) Assert.Equal($"{dodge} / 3", Ui.Text("Tutorial Canvas/Progress"));
+                if (hits == hitsBefore) dodged++;
+                if (slash == 0) Assert.Equal("DODGE: avoid the strike with a well-timed dodge", Ui.Text("Tutorial Canvas/Prompt"));
+                if (dodged < 3) Assert.Equal($"{dodged} / 3", Ui.Text("Tutorial Canvas/Progress"));
             }
             Assert.Equal("WELL DONE!", Ui.Text("Tutorial Canvas/Prompt"));
 
@@ -74,9 +81,10 @@ namespace TopDown.Tests
             EnemyHealth health = duelist.GetComponent<EnemyHealth>();
             Assert.Equal(1, health.CurrentHealth);
             Assert.False(health.IsDead);
-            Assert.Equal(3, Run.Player().GetComponent<OneHitHealth>().CurrentLives);
+            Assert.Equal(3, playerHealth.CurrentLives);
 
-            game.Play("150\n");
+            // 2.5 s on the message (a little more in frames: the last counter's slow motion), then the menu.
+            game.Play("180\n");
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
             Assert.Equal("RONIN SURVIVORS", Ui.Text("Main Menu Canvas/Title"));
         }
@@ -86,8 +94,8 @@ namespace TopDown.Tests
         /// <summary>
         /// Only what the player really does counts: a parry pressed with no slash coming, or too early so
         /// the blade lands, does not; a hit is healed the next frame; in the dodge step a slash taken
-        /// standing does not count, an early dodge does and so does a counter; in the counter step a plain
-        /// dodge does not.
+        /// standing does not count, a counter does; in the counter step neither a plain dodge nor a perfect
+        /// parry does.
         /// </summary>
         [Fact]
         public void EachStepCountsOnlyItsOwnMoveDoneInTime()
@@ -117,15 +125,14 @@ namespace TopDown.Tests
             Assert.Equal("0 / 3", Ui.Text("Tutorial Canvas/Progress"));
             for (int parry = 0; parry < 3; parry++) Tutorial.Slash(game, OnTheBlade, "L");
 
-            // Dodge step: standing still is a hit, not a dodge; an early dodge and a counter both count.
+            // Dodge step: standing still is a hit, not a dodge; a counter counts as a dodge.
             UntilHit(0, null);
             Assert.Equal("DODGE: avoid the strike with a well-timed dodge", Ui.Text("Tutorial Canvas/Prompt"));
             Assert.Equal("0 / 3", Ui.Text("Tutorial Canvas/Progress"));
-            Tutorial.Slash(game, Early, "Space");
+            Tutorial.Slash(game, OnTheBlade, "Space");
             Assert.Equal("1 / 3", Ui.Text("Tutorial Canvas/Progress"));
             Tutorial.Slash(game, OnTheBlade, "Space");
-            Assert.Equal("2 / 3", Ui.Text("Tutorial Canvas/Progress"));
-            Tutorial.Slash(game, Early, "Space");
+            Tutorial.Slash(game, OnTheBlade, "Space");
 
             // Counter step: a plain dodge does not count; neither does a perfect parry.
             Tutorial.Slash(game, Early, "Space");

@@ -55,6 +55,7 @@ namespace TopDown.Play
             DefineShaderLooks();
             EffectAssets assets = PlayerLoop.Prefab(EffectPrefabs);
             Cues(assets);
+            arena.RewardCue = assets.SoulCollect;
 
             CombatFeedback(arena);
             var audio = new GameObject("GameAudio");

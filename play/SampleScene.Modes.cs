@@ -19,7 +19,8 @@ namespace TopDown.Play
             // combo sits beside the controller, as its fallback lookup expects.
             var bossRush = new GameObject("Boss Rush");
             var hitCombo = bossRush.AddComponent<BossRushHitCombo>()
-                .Set("soulPrefab", arena.SoulPrefab);
+                .Set("soulPrefab", arena.SoulPrefab)
+                .Set("rewardCue", arena.RewardCue);
             bossRush.AddComponent<BossRushController>()
                 .Set("playerHealth", arena.PlayerHealth)
                 .Set("normalModeObjects", arena.NormalModeObjects.ToArray())
@@ -33,7 +34,7 @@ namespace TopDown.Play
                 .Set("hitCombo", hitCombo)
                 .Set("font", UiFont);
 
-            // The sparring partner: the shadow duelist without its boss bar (the controller makes its copy
+            // The sparring partner: the shadow duelist (with the scene's effects) without its boss bar (the controller makes its copy
             // scripted and immortal), facing the player's start from the boss spawn point.
             GameObject tutorialDuelist = PlayerLoop.Prefab(() =>
             {

@@ -31,6 +31,7 @@ namespace TopDown.Play
             public ShurikenProjectile PlayerShurikenPrefab;
             public ShurikenProjectile EnemyShurikenPrefab;
             public SoulPickup SoulPrefab;
+            public TopDown.Audio.AudioCue RewardCue;
             public GameObject ChaserPrefab;
             public GameObject TurretPrefab;
             public GameObject GhostPrefab;
@@ -65,8 +66,8 @@ namespace TopDown.Play
             ArenaObjects(arena);
             Objectives(arena);
             RunHud(arena);
-            Modes(arena);
             Effects(arena);
+            Modes(arena);
         }
 
         /// <summary>A blank sprite (art): a readable blank texture, one unit wide.</summary>

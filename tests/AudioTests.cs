@@ -17,14 +17,14 @@ namespace TopDown.Tests
         [Fact]
         public void StepsAlternateAndSwingsHitsAndParriesPlayTheirCues()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             List<string> walking = Onsets(game, Enumerable.Repeat("1 D", 40));
             Assert.Equal(new[] { "Footstep_L", "Footstep_R", "Footstep_L", "Footstep_R", "Footstep_L", "Footstep_R" }, walking.Take(6));
             Assert.All(walking, clip => Assert.StartsWith("Footstep_", clip));
             Assert.Contains("GameAudio/SFX_Source: sound 'Footstep_", game.Screen("SFX"));
 
             game.Play("20\n");
-            EffectsScene.Place("Chaser", (Vector2)EffectsScene.Player().transform.position + new Vector2(2.3f, 0f));
+            Arena.Place("Chaser", (Vector2)Arena.Player.transform.position + new Vector2(2.3f, 0f), still: true);
             List<string> slash = Onsets(game, new[] { "1 J" }.Concat(Enumerable.Repeat("1", 5)));
             Assert.Equal(new[] { "SwordSwing", "EnemyHit", "SlashImpact" }, slash.OrderBy(c => c == "SwordSwing" ? 0 : 1).ThenBy(c => c));
 
@@ -34,7 +34,7 @@ namespace TopDown.Tests
 
             // A kill beside the player: its death, then the soul it drops is pulled in and picked up.
             game.Play("40\n");
-            EnemyHealth chaser = EffectsScene.Place("Chaser", (Vector2)EffectsScene.Player().transform.position + new Vector2(1.5f, 0f));
+            EnemyHealth chaser = Arena.Place("Chaser", (Vector2)Arena.Player.transform.position + new Vector2(1.5f, 0f), still: true);
             chaser.ApplyDamage(chaser.MaxHealth);
             Assert.Equal(new[] { "EnemyDeath", "SoulCollect" }, Onsets(game, Enumerable.Repeat("1", 60)).Distinct());
             Assert.Equal(8, Object.FindAnyObjectByType<GameAudio>().GetComponentsInChildren<AudioSource>().Count(s => s.name == "SFX_Source"));
@@ -43,7 +43,7 @@ namespace TopDown.Tests
         [Fact]
         public void ThePoolReusesIdleSourcesGrowsToItsCapThenCutsTheOldestSound()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             var cue = ScriptableObject.CreateInstance<AudioCue>().Set("clips", new[] { AudioClip.Placeholder("Gong", 1f) });
             var audio = Object.FindAnyObjectByType<GameAudio>();
             int Sources() => audio.GetComponentsInChildren<AudioSource>().Count(s => s.name == "SFX_Source");

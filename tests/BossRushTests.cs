@@ -41,7 +41,7 @@ namespace TopDown.Tests
             Assert.Equal("Boss 1/2 in 3...", Ui.Text("Announce"));
             Assert.Equal("HP: 5/5", Ui.Text("Lives Text"));
             game.Play("60 D\n");
-            Assert.InRange(Run.Player().transform.position.x, 6.5f, 6.9f);
+            Assert.InRange(Arena.Player.transform.position.x, 6.5f, 6.9f);
             game.Play("5\n");
             Assert.Equal("Boss 1/2 in 2...", Ui.Text("Announce"));
 
@@ -50,7 +50,7 @@ namespace TopDown.Tests
             Assert.Equal("Ronin(Clone)", ronin.name);
             Assert.Null(Ui.Text("Announce"));
             Assert.Equal("Ashen Ronin 6/6", Ui.Text("Boss Bar/Name"));
-            Run.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.left);
+            Arena.Player.GetComponent<OneHitHealth>().TakeHit(Vector2.left);
             game.Play("1\n");
             Assert.Equal("HP: 4/5", Ui.Text("Lives Text"));
             BossRush.Defeat(game, ronin);
@@ -106,7 +106,7 @@ namespace TopDown.Tests
             BossRush.AtStrike(game, ronin, 5, "L");
             Assert.Equal("Hits: x1", Ui.Text("HitsCombo/Hits"));
             Assert.Equal("SCORE: 150", Ui.Text("ScoreLabel"));
-            string toward = ronin.transform.position.x > Run.Player().transform.position.x ? "D" : "A";
+            string toward = ronin.transform.position.x > Arena.Player.transform.position.x ? "D" : "A";
             game.Play($"1 {toward}\n1 J\n20\n");
             Assert.Equal(5, ronin.CurrentHealth);
             Assert.Equal("Hits: x2", Ui.Text("HitsCombo/Hits"));
@@ -148,7 +148,7 @@ namespace TopDown.Tests
             BossRush.Defeat(game, BossRush.NextBoss(game));
             Assert.Contains("\"meta.crystals\":1", game.Prefs.Replace(" ", ""));
 
-            var health = Run.Player().GetComponent<OneHitHealth>();
+            var health = Arena.Player.GetComponent<OneHitHealth>();
             for (int hit = 0; hit < 3; hit++)
             {
                 health.TakeHit(Vector2.left);
@@ -180,7 +180,7 @@ namespace TopDown.Tests
         {
             using var game = new Game(prefsJson: Ui.Prefs(("meta.bossrush.loadout", loadout)));
             BossRush.Start(game);
-            GameObject player = Run.Player();
+            GameObject player = Arena.Player;
             Assert.Equal(6f * 1.45f * speedFactor, player.GetComponent<PlayerController>().CurrentMaxSpeed, 4);
             var health = player.GetComponent<OneHitHealth>();
             Assert.Equal((lives, lives), (health.CurrentLives, health.MaxLives));
@@ -197,7 +197,7 @@ namespace TopDown.Tests
             string riposte = "{\"rushLives\":0,\"purchased\":[9],\"slotLevels\":[3,0,0,0],\"equipped\":[9,-1,-1,-1]}";
             using var game = new Game(prefsJson: Ui.Prefs(("meta.bossrush.loadout", riposte)));
             BossRush.Start(game);
-            var parry = Run.Player().GetComponent<TopDown.Combat.PlayerParry>();
+            var parry = Arena.Player.GetComponent<TopDown.Combat.PlayerParry>();
             Assert.Equal(2, typeof(TopDown.Combat.PlayerParry).GetField("riposteDamage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(parry));
         }
 
@@ -236,7 +236,7 @@ namespace TopDown.Tests
             Assert.Equal(15, Souls().Length);
 
             // A hit: the combo and its progress are gone, so 9 steps pay nothing.
-            Run.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.left);
+            Arena.Player.GetComponent<OneHitHealth>().TakeHit(Vector2.left);
             Assert.Equal(0, combo.CurrentHits);
             BossRush.Damage(9);
             game.Play("30\n");
@@ -317,7 +317,7 @@ namespace TopDown.Tests
         /// </summary>
         public static void ForcedSlash(Game game, EnemyShadowDuelist duelist, int frames, string key)
         {
-            Transform player = Run.Player().transform;
+            Transform player = Arena.Player.transform;
             for (int frame = 0; duelist.IsBusyWithAction || Vector2.Distance(duelist.transform.position, player.position) > 3.2f; frame++)
             {
                 if (frame > 600) throw new Xunit.Sdk.XunitException("the duelist did not come");

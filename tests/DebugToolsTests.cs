@@ -16,7 +16,7 @@ namespace TopDown.Tests
         [Fact]
         public void F1TogglesTheOverlayLinesAndPPausesAndResumesTime()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             Assert.Equal(string.Empty, game.Screen("DebugLine"));
 
             string shown = game.Play("1 F1\n1\nscreen DebugLine\n");
@@ -26,7 +26,7 @@ namespace TopDown.Tests
             game.Play("1 F1\n1\n");
             Assert.Equal(string.Empty, game.Screen("DebugLine"));
 
-            GameObject player = EffectsScene.Player();
+            GameObject player = Arena.Player;
             game.Play("1 P\n20 D\n");
             Assert.Equal(0f, Time.timeScale);
             Assert.True(DebugPauseController.IsPaused);
@@ -43,7 +43,7 @@ namespace TopDown.Tests
         [Fact]
         public void TheGhostCircleLightsUpInThePerfectDodgeWindow()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             game.Play("1 F1\n1\n");
             Assert.Contains(GhostActive, game.Play("1 Space\n1\nscreen DebugLine_0\n"));
             Assert.Contains(GhostIdle, game.Play("30\nscreen DebugLine_0\n"));
@@ -52,7 +52,7 @@ namespace TopDown.Tests
         [Fact]
         public void SwitchingThePauseOffWhilePausedGivesTimeAndSoundBack()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             game.Play("1 P\n1\n");
             Assert.Equal(0f, Time.timeScale);
             Object.FindAnyObjectByType<DebugPauseController>().enabled = false;

@@ -23,10 +23,10 @@ namespace TopDown.Tests
         [Fact]
         public void ALandedSlashHoldsTimeBrieflyAndShakesTheCamera()
         {
-            using Game game = EffectsScene.Quiet();
-            GameObject player = EffectsScene.Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             game.Play("1 D\n");
-            EffectsScene.Place("Chaser", new Vector2(2.3f, 0f));
+            Arena.Place("Chaser", new Vector2(2.3f, 0f), still: true);
 
             var scales = new List<float>();
             var cameraOffsets = new List<float>();
@@ -47,9 +47,9 @@ namespace TopDown.Tests
         [Fact]
         public void SlashesSpawnSteppingPooledDustAndImpactsThatExpire()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             game.Play("1 D\n");
-            EffectsScene.Place("Chaser", new Vector2(2.3f, 0f));
+            Arena.Place("Chaser", new Vector2(2.3f, 0f), still: true);
 
             string hit = game.Play("1 J\n2\nscreen Vfx\n");
             Assert.Contains("VfxPool/AttackDustVfx(Clone): sprite 'Dust_0'", hit);
@@ -74,12 +74,12 @@ namespace TopDown.Tests
         [Fact]
         public void TheShadowDuelistLeavesFadingAfterImagesInItsSpecialsAndFlashesThroughItsPalette()
         {
-            using Game game = EffectsScene.Quiet();
-            EnemyHealth shadow = EffectsScene.Place("ShadowDuelist", new Vector2(2f, 0f));
+            using Game game = Arena.Quiet();
+            EnemyHealth shadow = Arena.Place("ShadowDuelist", new Vector2(2f, 0f), still: true);
             // Phase two (half health) unlocks its specials; it lives through whatever the test does.
             shadow.ApplyCounterDamage(3, Vector2.right);
             shadow.SetImmortal(true);
-            GameObject player = EffectsScene.Player();
+            GameObject player = Arena.Player;
             var lives = player.GetComponent<OneHitHealth>();
 
             // The player holds the centre and slashes toward it every 40 frames until a special leaves ghosts.
@@ -120,7 +120,7 @@ namespace TopDown.Tests
         [InlineData(ShakeAction.EnemyShurikenHit, 0, false)]
         public void TheScenesEntriesOverrideOrSwitchOffAnAction(ShakeAction action, int heldFrames, bool slows)
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             CombatImpactFeedback.Raise(action, new CombatImpactFeedback.Request(0.03f, 0.08f, 0f, 0f));
             var scales = new List<float> { Time.timeScale };
             for (int frame = 0; frame < 6; frame++)
@@ -139,10 +139,10 @@ namespace TopDown.Tests
         [Fact]
         public void APerfectDodgeSlowsTimeToItsScaleAndEasesBack()
         {
-            using Game game = EffectsScene.Quiet();
-            EffectsScene.Place("Chaser", new Vector2(0f, -2.5f));
+            using Game game = Arena.Quiet();
+            Arena.Place("Chaser", new Vector2(0f, -2.5f), still: true);
             game.Play("1 Space\n3\n");
-            EffectsScene.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.down);
+            Arena.Player.GetComponent<OneHitHealth>().TakeHit(Vector2.down);
 
             var scales = new List<float>();
             for (int frame = 0; frame < 30; frame++)
@@ -159,8 +159,8 @@ namespace TopDown.Tests
         [Fact]
         public void ATurretTellsItsShotAndAPerfectParryOfItFlashesTheScreen()
         {
-            using Game game = EffectsScene.Quiet();
-            EffectsScene.Place("Turret", new Vector2(5f, 0f));
+            using Game game = Arena.Quiet();
+            Arena.Place("Turret", new Vector2(5f, 0f), still: true);
             ShurikenProjectile shot = null;
             string tell = string.Empty;
             for (int frame = 0; frame < 120 && shot == null; frame++)
@@ -185,7 +185,7 @@ namespace TopDown.Tests
         [Fact]
         public void ThePoolHandsBackFinishedInstancesAndSkipsDestroyedOnes()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             GameObject prefab = Resources.FindObjectsOfTypeAll<SpriteSheetVfx>().First(v => v.name == "AttackDustVfx").gameObject;
 
             GameObject a = VfxPool.Spawn(prefab, Vector3.zero, Quaternion.identity);
@@ -210,8 +210,8 @@ namespace TopDown.Tests
         [InlineData(0f, 2.6f, false, false)]
         public void TheLanternSortsByYAndTheOutlineShowsOnlyWhereItHidesThePlayer(float x, float y, bool playerInFront, bool outlined)
         {
-            using Game game = EffectsScene.Quiet();
-            EffectsScene.Player().GetComponent<Rigidbody2D>().position = new Vector2(x, y);
+            using Game game = Arena.Quiet();
+            Arena.Player.GetComponent<Rigidbody2D>().position = new Vector2(x, y);
             string screen = game.Play("1\nscreen\n");
 
             int player = EffectsScene.Order(screen, "Player: sprite 'Player'");
@@ -227,12 +227,12 @@ namespace TopDown.Tests
         [Fact]
         public void GodRaysFadeInWhileThePlayerIsInTheirZoneAndShadowsDarkenUnderAStripe()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             var rays = Object.FindAnyObjectByType<GodRayController>();
             Assert.Equal(0f, rays.AppliedIntensity);
             Assert.Equal(string.Empty, game.Screen("GodRay"));
 
-            var body = EffectsScene.Player().GetComponent<Rigidbody2D>();
+            var body = Arena.Player.GetComponent<Rigidbody2D>();
             body.position = new Vector2(4f, 3f);
             game.Play("100\n");
             Assert.InRange(rays.AppliedIntensity, 0.5f, 0.7f);
@@ -257,7 +257,7 @@ namespace TopDown.Tests
         [Fact]
         public void TheLanternLightFlickersAroundItsBase()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             var intensities = new List<float>();
             for (int frame = 0; frame < 30; frame++)
             {
@@ -272,28 +272,6 @@ namespace TopDown.Tests
     /// <summary>The game scene made quiet for a test, and readings of its screen.</summary>
     internal static class EffectsScene
     {
-        /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
-        public static Game Quiet()
-        {
-            var game = new Game("SampleScene");
-            game.Play("1\n");
-            Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
-            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
-            game.Play("1\n");
-            return game;
-        }
-
-        public static GameObject Player() => GameObject.FindGameObjectWithTag("Player");
-
-        /// <summary>A copy of the scene's enemy prefab <paramref name="name"/> at <paramref name="at"/>; a chaser stands still.</summary>
-        public static EnemyHealth Place(string name, Vector2 at)
-        {
-            EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == name);
-            EnemyHealth enemy = Object.Instantiate(prefab, at, Quaternion.identity);
-            if (enemy.TryGetComponent(out EnemySimpleChase chase)) chase.enabled = false;
-            return enemy;
-        }
-
         private static string Line(string screen, string start) =>
             screen.Split('\n').Last(l => l.StartsWith(start));
 

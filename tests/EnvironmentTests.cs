@@ -19,8 +19,8 @@ namespace TopDown.Tests
         [Fact]
         public void GrassBendsUnderThePlayerAndASlashCutsItLeavingAStump()
         {
-            using Game game = EffectsScene.Quiet();
-            EffectsScene.Player().GetComponent<Rigidbody2D>().position = new Vector2(-1.2f, -1.95f);
+            using Game game = Arena.Quiet();
+            Arena.Player.GetComponent<Rigidbody2D>().position = new Vector2(-1.2f, -1.95f);
 
             // Walking left onto the fourth blade: it leans away (to the left) while the player stands on it.
             string walk = game.Play("12 A\n10\nscreen Grass_4\n");
@@ -45,8 +45,8 @@ namespace TopDown.Tests
         [InlineData(-2.0f, "Grass_4", 1f)]
         public void ABladeLeansAwayFromItsBenderAndTheWindTakesItBackWhenLeft(float playerX, string blade, float side)
         {
-            using Game game = EffectsScene.Quiet();
-            var body = EffectsScene.Player().GetComponent<Rigidbody2D>();
+            using Game game = Arena.Quiet();
+            var body = Arena.Player.GetComponent<Rigidbody2D>();
             body.position = new Vector2(playerX, -1.85f);
             // Up to the bend's 6 degrees (times the sideways share of "away"), held while the player stays.
             float leaning = Rotation(game.Play("20\nscreen " + blade + "/\n"));
@@ -64,14 +64,14 @@ namespace TopDown.Tests
         [Fact]
         public void CutGrassTakesOneCutOnlyAndNeitherBendsNorSwaysAgain()
         {
-            using Game game = EffectsScene.Quiet();
+            using Game game = Arena.Quiet();
             CuttableGrass grass = Object.FindObjectsByType<CuttableGrass>(FindObjectsSortMode.None).First(g => g.name == "Grass_1");
             grass.TakeHit();
             grass.TakeHit();
             Assert.False(grass.WantsWind);
             Assert.False(grass.GetComponent<Collider2D>().enabled);
 
-            EffectsScene.Player().GetComponent<Rigidbody2D>().position = new Vector2(-3.6f, -1.85f);
+            Arena.Player.GetComponent<Rigidbody2D>().position = new Vector2(-3.6f, -1.85f);
             game.Play("10\n");
             string screen = game.Screen("Grass_1");
             Assert.Single(Regex.Matches(screen, "Grass_1_CutPiece:"));
@@ -81,8 +81,8 @@ namespace TopDown.Tests
         [Fact]
         public void ASlashedLanternShakesPushesTheSlasherBackAndSoundsOfStoneWithoutHitStop()
         {
-            using Game game = EffectsScene.Quiet();
-            GameObject player = EffectsScene.Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             player.GetComponent<Rigidbody2D>().position = new Vector2(-1.2f, 2.3f);
             game.Play("1 A\n10\n");
             float start = player.transform.position.x;

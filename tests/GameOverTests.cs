@@ -16,7 +16,7 @@ namespace TopDown.Tests
         [Fact]
         public void AQualifyingScoreAsksForInitialsSavesThemAndRestartsOnR()
         {
-            using Game game = Run.QuietArena(Ui.Prefs(("meta.highScores", Ui.Scores(("KEN", 900)))));
+            using Game game = Arena.Quiet(Ui.Prefs(("meta.highScores", Ui.Scores(("KEN", 900)))));
             Run.Kill(game, 2);
             LoseEveryLife(game);
 
@@ -41,14 +41,14 @@ namespace TopDown.Tests
             Assert.Equal("SampleScene", SceneManager.GetActiveScene().name);
             Assert.Null(Ui.Text("Panel/Title"));
             Assert.Equal("SCORE: 0", Ui.Text("ScoreLabel"));
-            Assert.Equal(3, Run.Player().GetComponent<OneHitHealth>().CurrentLives);
+            Assert.Equal(3, Arena.Player.GetComponent<OneHitHealth>().CurrentLives);
             Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]
         public void AScoreOffTheBoardShowsItStraightAwayAndEscapeGoesToTheMenu()
         {
-            using Game game = Run.QuietArena(FullBoard);
+            using Game game = Arena.Quiet(FullBoard);
             Run.Kill(game, 2);
             LoseEveryLife(game);
 
@@ -68,7 +68,7 @@ namespace TopDown.Tests
         /// <summary>Three hits, each after the last one's invulnerability, then the game-over screen's beat.</summary>
         private static void LoseEveryLife(Game game)
         {
-            var health = Run.Player().GetComponent<OneHitHealth>();
+            var health = Arena.Player.GetComponent<OneHitHealth>();
             for (int hit = 0; hit < 3; hit++)
             {
                 health.TakeHit(Vector2.left);

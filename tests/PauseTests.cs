@@ -18,8 +18,8 @@ namespace TopDown.Tests
         [InlineData("Escape", 3)]
         public void PauseStopsTimeAndEachEntryDoesWhatItSays(string toggle, int entry)
         {
-            using Game game = Run.QuietArena();
-            GameObject player = Run.Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             game.Play("10 D\n" + Ui.Press(toggle));
             Assert.Equal("PAUSED", Ui.Text("Pause Panel/Title"));
             Assert.Equal(new[] { "Resume", "Restart", "Main Menu", "Quit Game" },
@@ -49,7 +49,7 @@ namespace TopDown.Tests
                     break;
                 case 1:
                     Assert.True(player == null);
-                    Assert.Equal(Vector3.zero, Run.Player().transform.position);
+                    Assert.Equal(Vector3.zero, Arena.Player.transform.position);
                     Assert.True(Object.FindAnyObjectByType<WaveSpawner>().enabled);
                     break;
                 case 2:
@@ -61,8 +61,8 @@ namespace TopDown.Tests
         [Fact]
         public void PauseDoesNotOpenOverTheUpgradeCardsAndEscapeAgainResumes()
         {
-            using Game game = Run.QuietArena();
-            Run.Player().GetComponent<PlayerExperience>().AddExperience(8);
+            using Game game = Arena.Quiet();
+            Arena.Player.GetComponent<PlayerExperience>().AddExperience(8);
             game.Play(Ui.Press("Escape"));
             Assert.Null(Ui.Text("Pause Panel/Title"));
             Assert.Equal("CHOOSE AN UPGRADE", Ui.Text("Upgrade Reward UI/Title"));

@@ -22,8 +22,8 @@ namespace TopDown.Tests
         [Fact]
         public void HoldingDWalksRightSprintRunsFasterAndFacingFollowsInput()
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             var controller = player.GetComponent<PlayerController>();
 
             game.Play("50 D\n");
@@ -59,7 +59,7 @@ namespace TopDown.Tests
                 ai.enabled = false;
             }
             var health = enemy.GetComponent<EnemyHealth>();
-            GameObject player = Player();
+            GameObject player = Arena.Player;
 
             game.Play("1 D\n");
             for (int slash = 1; slash <= health.MaxHealth; slash++)
@@ -83,8 +83,8 @@ namespace TopDown.Tests
             const string slashKey = "d8f498bc-64af-4270-9940-d1a858b1e346";
             string overrides = "{\"bindings\":[{\"action\":\"Player/Slash\",\"id\":\"" + slashKey
                 + "\",\"path\":\"<Keyboard>/u\",\"interactions\":\"\",\"processors\":\"\"}]}";
-            using Game game = QuietArena(Ui.Prefs(("settings.input.bindings.v1", overrides)));
-            var combat = Player().GetComponent<PlayerCombat>();
+            using Game game = Arena.Quiet(Ui.Prefs(("settings.input.bindings.v1", overrides)));
+            var combat = Arena.Player.GetComponent<PlayerCombat>();
 
             game.Play("1 J\n");
             Assert.False(combat.IsAttackActive);
@@ -95,8 +95,8 @@ namespace TopDown.Tests
         [Fact]
         public void ShurikenFliesHitsTheEnemyInItsPathAndSticks()
         {
-            using Game game = QuietArena();
-            EnemyHealth chaser = Place("Chaser", new Vector2(5f, 0f));
+            using Game game = Arena.Quiet();
+            EnemyHealth chaser = Arena.Place("Chaser", new Vector2(5f, 0f), still: true);
 
             game.Play("1 D\n1 K\n5\n");
             var shuriken = Object.FindAnyObjectByType<ShurikenProjectile>();
@@ -110,8 +110,8 @@ namespace TopDown.Tests
         [Fact]
         public void DodgeRollsAndAHitInThePerfectWindowTurnsIntoTheCounter()
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             var roll = player.GetComponent<PlayerDodgeRoll>();
 
             game.Play("1 Space\n");
@@ -121,7 +121,7 @@ namespace TopDown.Tests
             Assert.False(roll.IsDodging);
 
             // A chaser in the roll's path: the roll runs into it inside the perfect-dodge window.
-            EnemyHealth chaser = Place("Chaser", (Vector2)player.transform.position + new Vector2(1.2f, 0f));
+            EnemyHealth chaser = Arena.Place("Chaser", (Vector2)player.transform.position + new Vector2(1.2f, 0f), still: true);
             game.Play("1 D\n2 D Space\n3\n");
             var counter = player.GetComponent<PlayerDodgeCounter>();
             Assert.True(counter.IsCountering);
@@ -138,9 +138,9 @@ namespace TopDown.Tests
         [InlineData(4.0f, false)]
         public void ParryJustBeforeATurretShurikenArrivesSendsItBack(float parryAtDistance, bool deflected)
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
-            EnemyHealth turret = Place("Turret", new Vector2(5f, 0f));
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
+            EnemyHealth turret = Arena.Place("Turret", new Vector2(5f, 0f), still: true);
 
             ShurikenProjectile shot = null;
             for (int frame = 0; frame < 120 && shot == null; frame++)
@@ -169,10 +169,10 @@ namespace TopDown.Tests
         [Fact]
         public void EachLandedHitCostsALifeOnTheHudAndTheLastStopsThePlayer()
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             var health = player.GetComponent<OneHitHealth>();
-            EnemyHealth chaser = Place("Chaser", new Vector2(20f, 20f));
+            EnemyHealth chaser = Arena.Place("Chaser", new Vector2(20f, 20f), still: true);
 
             string[] huds = new string[3];
             for (int hit = 0; hit < 3; hit++)
@@ -207,8 +207,8 @@ namespace TopDown.Tests
         public void ActionGateLetsOnlyParryCutInAndHitstunRefusesAll(
             PlayerActionGate.PlayerAction running, PlayerActionGate.PlayerAction requested, bool starts)
         {
-            using Game game = QuietArena();
-            var gate = Player().GetComponent<PlayerActionGate>();
+            using Game game = Arena.Quiet();
+            var gate = Arena.Player.GetComponent<PlayerActionGate>();
             if (running == PlayerActionGate.PlayerAction.Hitstun) gate.ApplyDamageLockout(0f);
             else Assert.True(gate.TryStartAction(running));
             var cancelled = new List<PlayerActionGate.PlayerAction>();
@@ -222,8 +222,8 @@ namespace TopDown.Tests
         [Fact]
         public void ParryPressedMidSlashCancelsTheDashAndFreesTheGate()
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             var combat = player.GetComponent<PlayerCombat>();
 
             game.Play("1 J\n");
@@ -240,8 +240,8 @@ namespace TopDown.Tests
         [InlineData(10, 2)]
         public void AHitInThePerfectParryWindowIsIgnoredAndOneAfterItLands(int framesAfterPress, int livesLeft)
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             game.Play($"1 L\n{framesAfterPress - 1}\n");
             Assert.Equal(framesAfterPress * PlayerLoop.FrameTime <= 0.1f, player.GetComponent<PlayerParry>().IsPerfectParryWindowActive);
 
@@ -255,9 +255,9 @@ namespace TopDown.Tests
         [InlineData(4, false, false)]
         public void AHitInThePerfectDodgeWindowCountersOnlyWithAnEnemyInRange(int framesAfterPress, bool enemyNear, bool countered)
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
-            if (enemyNear) Place("Chaser", new Vector2(0f, -2.5f));
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
+            if (enemyNear) Arena.Place("Chaser", new Vector2(0f, -2.5f), still: true);
             game.Play($"1 Space\n{framesAfterPress - 1}\n");
 
             var health = player.GetComponent<OneHitHealth>();
@@ -269,8 +269,8 @@ namespace TopDown.Tests
         [Fact]
         public void LivesWaitOutTheInvulnerabilityAndRefillWithinTheirMaximum()
         {
-            using Game game = QuietArena();
-            var health = Player().GetComponent<OneHitHealth>();
+            using Game game = Arena.Quiet();
+            var health = Arena.Player.GetComponent<OneHitHealth>();
             var changes = new List<int>();
             health.LivesChanged += (_, lives, max) => changes.Add(lives);
 
@@ -291,8 +291,8 @@ namespace TopDown.Tests
         [InlineData(0f, 0f, -0.35f)]
         public void AHitPushesThePlayerAlongItOrBackFromItsFacingAndLocksItsActionsOut(float hitX, float hitY, float pushedX)
         {
-            using Game game = QuietArena();
-            GameObject player = Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             game.Play("1 D\n");
             float start = player.transform.position.x;
 
@@ -305,28 +305,6 @@ namespace TopDown.Tests
         }
 
         // ---- helpers ----
-
-        /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
-        private static Game QuietArena(string prefsJson = null)
-        {
-            var game = new Game("SampleScene", prefsJson);
-            game.Play("1\n");
-            Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
-            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
-            game.Play("1\n");
-            return game;
-        }
-
-        private static GameObject Player() => GameObject.FindGameObjectWithTag("Player");
-
-        /// <summary>A copy of the scene's enemy prefab <paramref name="name"/>, standing still at <paramref name="at"/>.</summary>
-        private static EnemyHealth Place(string name, Vector2 at)
-        {
-            EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == name);
-            EnemyHealth enemy = Object.Instantiate(prefab, at, Quaternion.identity);
-            if (enemy.TryGetComponent(out EnemySimpleChase chase)) chase.enabled = false;
-            return enemy;
-        }
 
         /// <summary>The spawner's list of the enemies it counts as alive (nothing public shows it).</summary>
         private static List<GameObject> AliveEnemies(WaveSpawner spawner) =>

@@ -25,7 +25,7 @@ namespace TopDown.Tests
         [Fact]
         public void KillsScoreTimesTheComboWhichDrainsAndAHitCutsIt()
         {
-            using Game game = Run.QuietArena();
+            using Game game = Arena.Quiet();
             Run.Kill(game, 4);
             Assert.Equal("SCORE: 400", Ui.Text("ScoreLabel"));
             Assert.Equal("Kills: x4", Ui.Text("KillsCombo/Kills"));
@@ -39,8 +39,8 @@ namespace TopDown.Tests
             Assert.Contains("fill 0.5 from Right", game.Screen("DecayFill"));
 
             // With the Determination card a hit keeps half the chain (5 → 2, back to x1); the score stays.
-            Run.Player().GetComponent<PlayerUpgrades>().Apply(UpgradeType.Determination, 0.5f);
-            Run.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.left);
+            Arena.Player.GetComponent<PlayerUpgrades>().Apply(UpgradeType.Determination, 0.5f);
+            Arena.Player.GetComponent<OneHitHealth>().TakeHit(Vector2.left);
             game.Play("1\n");
             Assert.Equal("Kills: x2", Ui.Text("KillsCombo/Kills"));
             Assert.Equal("x1", Ui.Text("MultiplierCombo/Multiplier"));
@@ -56,7 +56,7 @@ namespace TopDown.Tests
         [Fact]
         public void KilledEnemiesDropSoulsThatAPlayerNearbyPullsInForSoulsAndXp()
         {
-            using Game game = Run.QuietArena();
+            using Game game = Arena.Quiet();
             // Near the player: the soul pops out, is pulled in and collected.
             Run.Kill(game, 1, new Vector2(1.5f, 0f));
             SoulPickup soul = Object.FindAnyObjectByType<SoulPickup>();
@@ -65,7 +65,7 @@ namespace TopDown.Tests
             Assert.True(soul == null);
             Assert.Equal("Souls: 1", Ui.Text("Meta Currency HUD Canvas/Souls"));
             Assert.Contains("\"meta.souls\":1", game.Prefs.Replace(" ", ""));
-            Assert.Equal(1, Run.Player().GetComponent<PlayerExperience>().CurrentXp);
+            Assert.Equal(1, Arena.Player.GetComponent<PlayerExperience>().CurrentXp);
             Assert.Contains("XP Fill: image", game.Play("60\nscreen XP\n"));
             Assert.Contains("fill 0.13 from Left", game.Screen("XP Fill"));
 
@@ -83,7 +83,7 @@ namespace TopDown.Tests
             // Eight XP reach level 2.
             Run.Kill(game, 6);
             game.Play("60\n");
-            var experience = Run.Player().GetComponent<PlayerExperience>();
+            var experience = Arena.Player.GetComponent<PlayerExperience>();
             Assert.Equal((2, 0, 15), (experience.Level, experience.CurrentXp, experience.XpToNext));
             Assert.Equal("Lv. 2", Ui.Text("Level Text"));
             Assert.Equal("Souls: 8", Ui.Text("Meta Currency HUD Canvas/Souls"));
@@ -93,8 +93,8 @@ namespace TopDown.Tests
         public void ALevelUpPausesOnThreeCardsAndTheChosenUpgradeApplies()
         {
             // A seed whose draws offer the faster feet first.
-            using Game game = Run.QuietArena(seed: 4);
-            GameObject player = Run.Player();
+            using Game game = Arena.Quiet(seed: 4);
+            GameObject player = Arena.Player;
             game.Play("30 D\n");
             float walked = player.transform.position.x;
             Run.Kill(game, 8);
@@ -147,7 +147,7 @@ namespace TopDown.Tests
         [InlineData(3, 0, true, 5, 600)]
         public void AKillScoresBaseAndBonusTimesTheMultiplierItReaches(int before, int bonus, bool counter, int comboAfter, int points)
         {
-            using Game game = Run.QuietArena();
+            using Game game = Arena.Quiet();
             for (int i = 0; i < before; i++) ScoreTracker.AddKill();
             int score = ScoreTracker.Instance.Score;
 
@@ -164,11 +164,11 @@ namespace TopDown.Tests
         [InlineData(new[] { 1.5f }, 13, 3)]
         public void AHitKeepsTheFlooredShareOfTheHighestFractionGranted(float[] granted, int kept, int multiplier)
         {
-            using Game game = Run.QuietArena();
+            using Game game = Arena.Quiet();
             for (int i = 0; i < 13; i++) ScoreTracker.AddKill();
             foreach (float fraction in granted) ScoreTracker.SetKeepComboFractionOnHit(fraction);
 
-            Run.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.left);
+            Arena.Player.GetComponent<OneHitHealth>().TakeHit(Vector2.left);
             Assert.Equal(kept, ScoreTracker.Instance.ComboKills);
             Assert.Equal(multiplier, ScoreTracker.Instance.ComboMultiplier);
         }
@@ -176,7 +176,7 @@ namespace TopDown.Tests
         [Fact]
         public void TheComboBreaksSixSecondsAfterTheLastKillAndAHitDoesNotRestartItsClock()
         {
-            using Game game = Run.QuietArena();
+            using Game game = Arena.Quiet();
             ScoreTracker.AddKill();
             game.Play("350\n");
             Assert.Equal(1, ScoreTracker.Instance.ComboKills);
@@ -184,7 +184,7 @@ namespace TopDown.Tests
             ScoreTracker.AddKill();
             ScoreTracker.SetKeepComboFractionOnHit(0.5f);
             game.Play("180\n");
-            Run.Player().GetComponent<OneHitHealth>().TakeHit(Vector2.left);
+            Arena.Player.GetComponent<OneHitHealth>().TakeHit(Vector2.left);
             Assert.Equal(1, ScoreTracker.Instance.ComboKills);
 
             game.Play("175\n");
@@ -200,8 +200,8 @@ namespace TopDown.Tests
         [InlineData(30, 3, 7, 23, 2)]
         public void XpCarriesOverLevelsThatCostMoreEachTimeAndEachLevelUpScores(int gained, int level, int xp, int toNext, int levelUps)
         {
-            using Game game = Run.QuietArena();
-            var experience = Run.Player().GetComponent<PlayerExperience>();
+            using Game game = Arena.Quiet();
+            var experience = Arena.Player.GetComponent<PlayerExperience>();
             experience.AddExperience(gained);
             Assert.Equal((level, xp, toNext), (experience.Level, experience.CurrentXp, experience.XpToNext));
             Assert.Equal(100 * levelUps, ScoreTracker.Instance.Score);
@@ -216,8 +216,8 @@ namespace TopDown.Tests
         [Fact]
         public void RolledCardsRespectStackLimitsSynergyGatesAndFullLives()
         {
-            using Game game = Run.QuietArena();
-            GameObject player = Run.Player();
+            using Game game = Arena.Quiet();
+            GameObject player = Arena.Player;
             var health = player.GetComponent<OneHitHealth>();
             var experience = player.GetComponent<PlayerExperience>();
             health.TakeHit(Vector2.left);
@@ -276,26 +276,13 @@ namespace TopDown.Tests
     /// <summary>What the run's tests share: a quiet arena, kills, the player and the reward cards on screen.</summary>
     internal static class Run
     {
-        /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
-        public static Game QuietArena(string prefsJson = null, int seed = 1)
-        {
-            var game = new Game("SampleScene", prefsJson, seed);
-            game.Play("1\n");
-            Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
-            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
-            game.Play("1\n");
-            return game;
-        }
-
-        public static GameObject Player() => GameObject.FindGameObjectWithTag("Player");
-
         /// <summary>Kills <paramref name="count"/> chasers, one a frame, each placed still at <paramref name="at"/> (by default beside the player).</summary>
         public static void Kill(Game game, int count, Vector2? at = null)
         {
             for (int i = 0; i < count; i++)
             {
                 EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == "Chaser");
-                EnemyHealth chaser = Object.Instantiate(prefab, at ?? (Vector2)Player().transform.position + new Vector2(1.5f, 0f), Quaternion.identity);
+                EnemyHealth chaser = Object.Instantiate(prefab, at ?? (Vector2)Arena.Player.transform.position + new Vector2(1.5f, 0f), Quaternion.identity);
                 chaser.GetComponent<EnemySimpleChase>().enabled = false;
                 chaser.ApplyDamage(chaser.MaxHealth);
                 game.Play("1\n");

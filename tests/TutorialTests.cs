@@ -56,7 +56,7 @@ namespace TopDown.Tests
 
             // Early dodges: each that the blade does not catch counts (one that comes back and still lands
             // does not).
-            var playerHealth = Run.Player().GetComponent<OneHitHealth>();
+            var playerHealth = Arena.Player.GetComponent<OneHitHealth>();
             int hits = 0, dodged = 0;
             playerHealth.HitTaken += _ => hits++;
             for (int slash = 0; dodged < 3 && slash < 8; slash++)
@@ -102,7 +102,7 @@ namespace TopDown.Tests
         {
             using var game = new Game();
             Tutorial.Start(game);
-            var health = Run.Player().GetComponent<OneHitHealth>();
+            var health = Arena.Player.GetComponent<OneHitHealth>();
             game.Play("80\n");
 
             var livesWhenHit = new System.Collections.Generic.List<int>();

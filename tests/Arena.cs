@@ -1,0 +1,33 @@
+using System.Linq;
+using TopDown.Enemies;
+using TopDown.Spawning;
+using UnityEngine;
+
+namespace TopDown.Tests
+{
+    /// <summary>What the game-scene tests share: SampleScene from the start, the player, enemies from the scene's prefabs.</summary>
+    internal static class Arena
+    {
+        /// <summary>SampleScene with the spawner off and its first enemies gone.</summary>
+        public static Game Quiet(string prefsJson = null, int seed = 1)
+        {
+            var game = new Game("SampleScene", prefsJson, seed);
+            game.Play("1\n");
+            Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
+            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
+            game.Play("1\n");
+            return game;
+        }
+
+        public static GameObject Player => GameObject.FindGameObjectWithTag("Player");
+
+        /// <summary>A copy of the scene's enemy prefab <paramref name="name"/> at <paramref name="at"/>; a still one does not move by itself.</summary>
+        public static EnemyHealth Place(string name, Vector2 at, bool still = false)
+        {
+            EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == name);
+            EnemyHealth enemy = Object.Instantiate(prefab, at, Quaternion.identity);
+            if (still && enemy.TryGetComponent(out EnemySimpleChase chase)) chase.enabled = false;
+            return enemy;
+        }
+    }
+}

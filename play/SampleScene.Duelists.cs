@@ -84,7 +84,8 @@ namespace TopDown.Play
                 .Set("animator", animator)
                 .Set("visualRoot", sprite.transform)
                 .Set("vulnerableFlashRenderer", sprite)
-                .Set("tellVfxPrefab", tell);
+                .Set("tellVfxPrefab", tell)
+                .Set("spawnTellVfxAutomatically", false);
             meleeAttack.Set("owner", duelist);
             sprite.gameObject.AddComponent<EnemySwordsmanAnimationEvents>().Set("swordsman", duelist);
             root.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);

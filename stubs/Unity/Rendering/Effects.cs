@@ -2,6 +2,7 @@
 // gradient blends its keys; a particle system keeps whether it is playing and for how long, and no
 // particle is simulated.
 using System;
+using System.Linq;
 using System.Globalization;
 
 namespace UnityEngine
@@ -42,37 +43,34 @@ namespace UnityEngine
             Color c = Color.white;
             if (colorKeys != null && colorKeys.Length > 0)
             {
-                GradientColorKey[] keys = colorKeys;
-                c = keys[0].color;
-                if (time >= keys[keys.Length - 1].time) c = keys[keys.Length - 1].color;
-                for (int i = 1; i < keys.Length; i++)
-                {
-                    if (time >= keys[i - 1].time && time <= keys[i].time)
-                    {
-                        float span = keys[i].time - keys[i - 1].time;
-                        c = Color.Lerp(keys[i - 1].color, keys[i].color, span > 0f ? (time - keys[i - 1].time) / span : 1f);
-                        break;
-                    }
-                }
+                (int i, float t) = Segment(colorKeys.Select(k => k.time).ToArray(), time);
+                c = Color.Lerp(colorKeys[i].color, colorKeys[Math.Min(i + 1, colorKeys.Length - 1)].color, t);
             }
-            float a = 1f;
             if (alphaKeys != null && alphaKeys.Length > 0)
             {
-                GradientAlphaKey[] keys = alphaKeys;
-                a = keys[0].alpha;
-                if (time >= keys[keys.Length - 1].time) a = keys[keys.Length - 1].alpha;
-                for (int i = 1; i < keys.Length; i++)
+                (int i, float t) = Segment(alphaKeys.Select(k => k.time).ToArray(), time);
+                c.a = Mathf.Lerp(alphaKeys[i].alpha, alphaKeys[Math.Min(i + 1, alphaKeys.Length - 1)].alpha, t);
+            }
+            else
+            {
+                c.a = 1f;
+            }
+            return c;
+        }
+
+        /// <summary>The key a time starts from and how far it is towards the next: before the first key the first, past the last the last.</summary>
+        private static (int index, float t) Segment(float[] times, float time)
+        {
+            if (time >= times[times.Length - 1]) return (times.Length - 1, 0f);
+            for (int i = 1; i < times.Length; i++)
+            {
+                if (time >= times[i - 1] && time <= times[i])
                 {
-                    if (time >= keys[i - 1].time && time <= keys[i].time)
-                    {
-                        float span = keys[i].time - keys[i - 1].time;
-                        a = Mathf.Lerp(keys[i - 1].alpha, keys[i].alpha, span > 0f ? (time - keys[i - 1].time) / span : 1f);
-                        break;
-                    }
+                    float span = times[i] - times[i - 1];
+                    return (i - 1, span > 0f ? (time - times[i - 1]) / span : 1f);
                 }
             }
-            c.a = a;
-            return c;
+            return (0, 0f);
         }
     }
 

@@ -7,65 +7,39 @@ namespace UnityEngine
 {
     public partial class RectTransform
     {
-        private Vector2 anchorMinValue = new Vector2(0.5f, 0.5f);
-        private Vector2 anchorMaxValue = new Vector2(0.5f, 0.5f);
-        private Vector2 pivotValue = new Vector2(0.5f, 0.5f);
-        private Vector2 sizeDeltaValue = new Vector2(100f, 100f);
-        private Vector2 anchoredPositionValue;
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
 
-        public Vector2 anchorMin
-        {
-            get => anchorMinValue;
-            set => anchorMinValue = value;
-        }
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
 
-        public Vector2 anchorMax
-        {
-            get => anchorMaxValue;
-            set => anchorMaxValue = value;
-        }
-
-        public Vector2 pivot
-        {
-            get => pivotValue;
-            set => pivotValue = value;
-        }
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
         /// <summary>The size beyond the span between the anchors, in the parent's units.</summary>
-        public Vector2 sizeDelta
-        {
-            get => sizeDeltaValue;
-            set => sizeDeltaValue = value;
-        }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
         /// <summary>Where the pivot sits, measured from the anchors' reference point.</summary>
-        public Vector2 anchoredPosition
-        {
-            get => anchoredPositionValue;
-            set => anchoredPositionValue = value;
-        }
+        public Vector2 anchoredPosition { get; set; }
 
         /// <summary>The lower-left corner's offset from the lower-left anchor.</summary>
         public Vector2 offsetMin
         {
-            get => anchoredPositionValue - Vector2.Scale(sizeDeltaValue, pivotValue);
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
             set
             {
                 Vector2 change = value - offsetMin;
-                sizeDeltaValue -= change;
-                anchoredPositionValue += Vector2.Scale(change, Vector2.one - pivotValue);
+                sizeDelta -= change;
+                anchoredPosition += Vector2.Scale(change, Vector2.one - pivot);
             }
         }
 
         /// <summary>The upper-right corner's offset from the upper-right anchor.</summary>
         public Vector2 offsetMax
         {
-            get => anchoredPositionValue + Vector2.Scale(sizeDeltaValue, Vector2.one - pivotValue);
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set
             {
                 Vector2 change = value - offsetMax;
-                sizeDeltaValue += change;
-                anchoredPositionValue += Vector2.Scale(change, pivotValue);
+                sizeDelta += change;
+                anchoredPosition += Vector2.Scale(change, pivot);
             }
         }
     }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using TopDown.Core;
 using TopDown.Enemies;
 using TopDown.Progression;
@@ -187,9 +186,8 @@ namespace TopDown.Tests
         }
 
         /// <summary>
-        /// The riposte card stacks at most twice: in a level-3 slot it is applied twice, for 2 damage back. Read
-        /// from the parry's private field: the bosses' blades resolve a perfect parry themselves, before the
-        /// riposte would land.
+        /// The riposte card stacks at most twice: in a level-3 slot it is applied twice, so a perfect parry of the
+        /// ronin's blade (which the blade resolves itself as it touches the player) deals 2 damage back.
         /// </summary>
         [Fact]
         public void ACardInASlotAboveItsStackLimitStopsAtTheLimit()
@@ -197,8 +195,9 @@ namespace TopDown.Tests
             string riposte = "{\"rushLives\":0,\"purchased\":[9],\"slotLevels\":[3,0,0,0],\"equipped\":[9,-1,-1,-1]}";
             using var game = new Game(prefsJson: Ui.Prefs(("meta.bossrush.loadout", riposte)));
             BossRush.Start(game);
-            var parry = Arena.Player.GetComponent<TopDown.Combat.PlayerParry>();
-            Assert.Equal(2, typeof(TopDown.Combat.PlayerParry).GetField("riposteDamage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(parry));
+            EnemyHealth ronin = BossRush.NextBoss(game);
+            BossRush.AtStrike(game, ronin, 5, "L");
+            Assert.Equal("Ashen Ronin 4/6", Ui.Text("Boss Bar/Name"));
         }
 
         /// <summary>

@@ -309,7 +309,7 @@ namespace TopDown.Combat
             }
         }
 
-        private void TryRiposte(Collider2D parriedAttackCollider, Vector2 origin)
+        internal void TryRiposte(Collider2D parriedAttackCollider, Vector2 origin)
         {
             if (riposteDamage <= 0 || parriedAttackCollider == null)
             {

@@ -167,6 +167,7 @@ namespace TopDown.Enemies
                 Parry(parryDirection);
 
                 parry.ApplySuccessfulParryKnockback(transform.position);
+                parry.TryRiposte(attackCollider, parry.transform.position);
                 return;
             }
 

@@ -602,7 +602,7 @@ namespace TopDown.Progression
                 cardTitleRect.anchoredPosition = new Vector2(0f, -22f);
                 cardTitleRect.sizeDelta = new Vector2(-16f, 50f);
 
-                TMPro.TextMeshProUGUI desc = CreateText("CardDesc", cardRect, LocalizedDescription(definition.Type, definition.Magnitude, definition.Description), 14f, Color.white, TMPro.TextAlignmentOptions.Center);
+                TMPro.TextMeshProUGUI desc = CreateText("CardDesc", cardRect, LocalizedDescription(definition), 14f, Color.white, TMPro.TextAlignmentOptions.Center);
                 RectTransform descRect = desc.rectTransform;
                 descRect.anchorMin = new Vector2(0f, 0f);
                 descRect.anchorMax = new Vector2(1f, 1f);
@@ -690,24 +690,23 @@ namespace TopDown.Progression
         }
 
         // Description resolved from upgrade.<type>.desc. Magnitude-driven cards pass their numeric
-        // magnitude as a format argument so the text always matches the card's value. The Boss Rush
-        // shop formats its cards through here too.
-        internal static string LocalizedDescription(UpgradeType type, float magnitude, string fallback)
+        // magnitude as a format argument so the text always matches the card's value.
+        internal static string LocalizedDescription(UpgradeDefinition definition)
         {
-            string key = "upgrade." + type + ".desc";
+            string key = "upgrade." + definition.Type + ".desc";
             if (!Loc.Localization.Has(key))
             {
-                return fallback;
+                return definition.Description;
             }
 
-            switch (type)
+            switch (definition.Type)
             {
                 // These types show the magnitude as a whole percent; for example, 0.12 is shown as
                 // 12.
                 case UpgradeType.MoveSpeed:
                 case UpgradeType.SoulMagnet:
                 case UpgradeType.Determination:
-                    return Loc.Localization.Format(key, Mathf.RoundToInt(magnitude * 100f));
+                    return Loc.Localization.Format(key, Mathf.RoundToInt(definition.Magnitude * 100f));
                 case UpgradeType.ParryWindow:
                 case UpgradeType.DodgeWindow:
                 case UpgradeType.DodgeCooldown:
@@ -715,11 +714,11 @@ namespace TopDown.Progression
                     // These types show the magnitude as a decimal with up to two places; for
                     // example, 0.03 is shown as "0.03". The invariant culture keeps the dot as the
                     // separator in every locale.
-                    return Loc.Localization.Format(key, magnitude.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+                    return Loc.Localization.Format(key, definition.Magnitude.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
                 case UpgradeType.CounterChain:
                 case UpgradeType.ParryRiposte:
                     // These types show a whole count that is never below 1.
-                    return Loc.Localization.Format(key, Mathf.Max(1, Mathf.RoundToInt(magnitude)));
+                    return Loc.Localization.Format(key, Mathf.Max(1, Mathf.RoundToInt(definition.Magnitude)));
                 default:
                     return Loc.Localization.Get(key);
             }

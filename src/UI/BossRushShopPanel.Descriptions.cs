@@ -8,7 +8,8 @@ namespace TopDown.UI
         // description shows none.
         private static string LocalizedDescription(BossRushLoadoutStore.CardInfo info)
         {
-            return UpgradeRewardController.LocalizedDescription(info.Type, info.Magnitude, string.Empty);
+            var definition = new UpgradeRewardController.UpgradeDefinition(string.Empty, string.Empty, info.Type, info.Magnitude, 0f, 1, default);
+            return UpgradeRewardController.LocalizedDescription(definition);
         }
     }
 }

@@ -1,5 +1,5 @@
 // The game scene's combat prefabs: the player's slash hitbox and shuriken, and the enemies' shuriken.
-// Built as assets (inside PlayerLoop.Prefab); the impact VFX and cues they name are optional and stay empty.
+// Built as assets (inside PlayerLoop.Prefab), with the scene's impact VFX and cues.
 using TopDown.Combat;
 using UnityEngine;
 
@@ -9,9 +9,13 @@ namespace TopDown.Play
     {
         static partial void CombatPrefabs(Arena arena)
         {
-            arena.PlayerSlashPrefab = SlashHitboxPrefab("PlayerSlashHitbox", PlayerAttackLayer, 1 << EnemyLayer, WeaponClashTeam.Player);
-            arena.PlayerShurikenPrefab = ShurikenPrefab("PlayerShuriken", PlayerAttackLayer, 1 << EnemyLayer);
-            arena.EnemyShurikenPrefab = ShurikenPrefab("EnemyShuriken", EnemyProjectileLayer, 1 << PlayerLayer);
+            EffectAssets a = arena.Effects;
+            arena.PlayerSlashPrefab = SlashHitboxPrefab("PlayerSlashHitbox", PlayerAttackLayer, 1 << EnemyLayer, WeaponClashTeam.Player)
+                .Set("impactVfxPrefab", a.SlashImpactVfx)
+                .Set("impactCue", a.SlashImpact)
+                .Set("weaponClashCue", a.WeaponClash);
+            arena.PlayerShurikenPrefab = ShurikenPrefab("PlayerShuriken", PlayerAttackLayer, 1 << EnemyLayer, a);
+            arena.EnemyShurikenPrefab = ShurikenPrefab("EnemyShuriken", EnemyProjectileLayer, 1 << PlayerLayer, a);
         }
 
         /// <summary>
@@ -34,7 +38,7 @@ namespace TopDown.Play
         }
 
         /// <summary>A shuriken: a small trigger circle on a body without gravity; Launch gives it its speed and targets.</summary>
-        private static ShurikenProjectile ShurikenPrefab(string name, int layer, int hitLayers)
+        private static ShurikenProjectile ShurikenPrefab(string name, int layer, int hitLayers, EffectAssets a)
         {
             var go = new GameObject(name) { layer = layer };
             go.AddComponent<SpriteRenderer>().sprite = BlankSprite("Shuriken", 8);
@@ -44,7 +48,10 @@ namespace TopDown.Play
             var body = go.AddComponent<Rigidbody2D>();
             body.gravityScale = 0f;
             body.freezeRotation = true;
-            return go.AddComponent<ShurikenProjectile>().Set("hittableLayers", (LayerMask)hitLayers);
+            return go.AddComponent<ShurikenProjectile>()
+                .Set("hittableLayers", (LayerMask)hitLayers)
+                .Set("impactVfxPrefab", a.ShurikenSparkVfx)
+                .Set("impactCue", a.ShurikenImpact);
         }
     }
 }

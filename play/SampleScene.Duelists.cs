@@ -1,13 +1,15 @@
 // The game scene's other enemy prefabs, as the wave spawner and the bosses expect them: the ghost shooter,
 // the swordsman duelist, the miniboss ronin (the swordsman with the boss layer on top) and the shadow
-// duelist; and the parts every enemy carries to show its death (dismemberment, slice) and to steer (obstacle
-// avoidance). Each scores its kill and drops souls (the soul prefab is set by the run's part). Built as
-// assets (inside PlayerLoop.Prefab).
+// duelist; and the parts every enemy carries: its health with the scene's hit and death cues and blood, what
+// shows its death (dismemberment, slice, shuriken finisher) and its steering (obstacle avoidance). Each
+// scores its kill and drops the scene's soul. Built as assets (inside PlayerLoop.Prefab).
 using System;
 using System.Reflection;
 using TopDown.Combat;
 using TopDown.Enemies;
+using TopDown.Core;
 using TopDown.Progression;
+using TopDown.Rendering;
 using TopDown.UI;
 using UnityEngine;
 
@@ -20,8 +22,8 @@ namespace TopDown.Play
         static partial void DuelistPrefabs(Arena arena)
         {
             arena.GhostPrefab = Ghost(arena);
-            arena.SwordsmanPrefab = Swordsman("Swordsman");
-            arena.RoninPrefab = Ronin();
+            arena.SwordsmanPrefab = Swordsman("Swordsman", arena);
+            arena.RoninPrefab = Ronin(arena);
             arena.ShadowDuelistPrefab = ShadowDuelist(arena);
         }
 
@@ -31,10 +33,11 @@ namespace TopDown.Play
         /// </summary>
         private static GameObject Ghost(Arena arena)
         {
+            EffectAssets a = arena.Effects;
             GameObject ghost = EnemyRoot("Ghost", out SpriteRenderer sprite);
             ghost.AddComponent<CircleCollider2D>().radius = 0.4f;
             Transform muzzle = SceneData.Child(ghost.transform, "Muzzle", new Vector2(0f, 0.3f)).transform;
-            ghost.AddComponent<EnemyHealth>().Set("damageFlashRenderer", sprite);
+            Health(ghost, a).Set("damageFlashRenderer", sprite);
             AvoidObstacles(ghost);
             ghost.AddComponent<EnemyGhostShooter>()
                 .Set("hoverVisual", sprite.transform)
@@ -44,8 +47,8 @@ namespace TopDown.Play
                 .Set("projectileSpawnPoint", muzzle)
                 .Set("projectileHitLayers", Mask(PlayerLayer));
             ghost.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
-            KillRewards(ghost);
-            DeathParts(ghost, sprite, dismember: true);
+            KillRewards(ghost, arena);
+            DeathParts(ghost, sprite, a, dismember: true);
             return ghost;
         }
 
@@ -56,8 +59,9 @@ namespace TopDown.Play
         /// events, and that child is the visual the duelist flips. Hits land only while it is vulnerable
         /// (after a parry); other hits are blocked.
         /// </summary>
-        private static GameObject Swordsman(string name)
+        private static GameObject Swordsman(string name, Arena arena)
         {
+            EffectAssets a = arena.Effects;
             GameObject root = EnemyRoot(name, out SpriteRenderer sprite);
             root.AddComponent<CircleCollider2D>().radius = 0.4f;
 
@@ -68,12 +72,14 @@ namespace TopDown.Play
             var blade = melee.AddComponent<BoxCollider2D>();
             blade.size = new Vector2(1.6f, 0.8f);
             blade.isTrigger = true;
-            var meleeAttack = melee.AddComponent<EnemyParryableMeleeAttack>().Set("playerLayers", Mask(PlayerLayer));
+            var meleeAttack = melee.AddComponent<EnemyParryableMeleeAttack>()
+                .Set("playerLayers", Mask(PlayerLayer))
+                .Set("weaponClashCue", a.WeaponClash);
 
             var tell = new GameObject(name + "AttackTell");
             tell.AddComponent<SpriteRenderer>().sprite = BlankSprite("AttackTell", 8);
 
-            root.AddComponent<EnemyHealth>()
+            Health(root, a)
                 .Set("requireSwordsmanVulnerableState", true)
                 .Set("damageFlashRenderer", sprite);
             AvoidObstacles(root);
@@ -85,19 +91,23 @@ namespace TopDown.Play
                 .Set("visualRoot", sprite.transform)
                 .Set("vulnerableFlashRenderer", sprite)
                 .Set("tellVfxPrefab", tell)
-                .Set("spawnTellVfxAutomatically", false);
+                .Set("spawnTellVfxAutomatically", false)
+                .Set("deathCue", a.EnemyDeath)
+                .Set("deathVfxPrefab", a.DebrisVfx)
+                .Set("vulnerableVfxPrefab", a.TellGlintVfx)
+                .Set("blockVfxPrefab", a.ParryVfx);
             meleeAttack.Set("owner", duelist);
             sprite.gameObject.AddComponent<EnemySwordsmanAnimationEvents>().Set("swordsman", duelist);
             root.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
-            KillRewards(root);
-            DeathParts(root, sprite, dismember: true);
+            KillRewards(root, arena);
+            DeathParts(root, sprite, a, dismember: true);
             return root;
         }
 
         /// <summary>The miniboss: a swordsman whose boss layer changes phase as its health drops, dash-slashes and shows a boss bar.</summary>
-        private static GameObject Ronin()
+        private static GameObject Ronin(Arena arena)
         {
-            GameObject ronin = Swordsman("Ronin");
+            GameObject ronin = Swordsman("Ronin", arena);
             var duelist = ronin.GetComponent<EnemySwordsmanDuelist>();
             ronin.AddComponent<EnemyMinibossRonin>()
                 .Set("health", ronin.GetComponent<EnemyHealth>())
@@ -105,7 +115,9 @@ namespace TopDown.Play
                 .Set("meleeAttack", ronin.GetComponentInChildren<EnemyParryableMeleeAttack>())
                 .Set("cachedRigidbody2D", ronin.GetComponent<Rigidbody2D>())
                 .Set("visualRenderer", ronin.GetComponentInChildren<SpriteRenderer>())
-                .Set("bossBarFont", UiFont);
+                .Set("bossBarFont", UiFont)
+                .Set("phaseChangeVfxPrefab", arena.Effects.TellGlintVfx)
+                .Set("dashTellVfxPrefab", arena.Effects.TellGlintVfx);
             // The sprite shows the phase colour; the hit flash would put the base colour back over it.
             ronin.GetComponent<EnemyHealth>().Set("flashOnHit", false);
             return ronin;
@@ -120,6 +132,7 @@ namespace TopDown.Play
         /// </summary>
         private static GameObject ShadowDuelist(Arena arena)
         {
+            EffectAssets a = arena.Effects;
             SlashHitbox slash = SlashHitboxPrefab("EnemySlashHitbox", EnemyAttackLayer, 1 << PlayerLayer, WeaponClashTeam.Enemy);
 
             var lunge = new GameObject("UnblockableLungeHitbox") { layer = EnemyAttackLayer };
@@ -139,13 +152,16 @@ namespace TopDown.Play
             body.freezeRotation = true;
             var hurtbox = shadow.AddComponent<CapsuleCollider2D>();
             hurtbox.size = new Vector2(0.6f, 0.9f);
+            // The body draws with the palette-swap shader, which its palette applier feeds (its hit and
+            // vulnerable flashes go through the applier).
             var sprite = shadow.AddComponent<SpriteRenderer>();
             sprite.sprite = BlankSprite("ShadowDuelist");
+            sprite.sharedMaterial = new Material(Shader.Find(PaletteSwapShader)) { name = "ShadowDuelistPalette" };
             var animator = shadow.AddComponent<Animator>();
             animator.runtimeAnimatorController = RuntimeAnimatorController.Load("Animation/Player.controller.json");
 
             // The sprite shows the phase colour; the hit flash would put the base colour back over it.
-            var health = shadow.AddComponent<EnemyHealth>().Set("flashOnHit", false);
+            var health = Health(shadow, a).Set("flashOnHit", false);
             AvoidObstacles(shadow);
             var afterImage = shadow.AddComponent<SpriteAfterImage>().Set("source", sprite);
             Type specials = typeof(EnemyShadowDuelist).GetNestedType("SpecialAttackKind", BindingFlags.NonPublic);
@@ -166,10 +182,26 @@ namespace TopDown.Play
                 .Set("projectilePrefab", arena.EnemyShurikenPrefab)
                 .Set("perilousLungeHitboxPrefab", unblockable)
                 // Every special: perilous lunge, iaido dash-through, flurry, shuriken volley, evasive volley.
-                .Set("enabledSpecials", Enum.ToObject(specials, 0b11111));
+                .Set("enabledSpecials", Enum.ToObject(specials, 0b11111))
+                .Set("swingCue", a.SwordSwing)
+                .Set("blockStanceCue", a.BlockStance)
+                .Set("parryCue", a.Parry)
+                .Set("dodgeCue", a.Dodge)
+                .Set("shurikenThrowCue", a.ShurikenThrow)
+                .Set("dodgeVfxPrefab", a.SmokePuffVfx)
+                .Set("parryVfxPrefab", a.ParryVfx)
+                .Set("vulnerableVfxPrefab", a.TellGlintVfx)
+                .Set("phaseChangeVfxPrefab", a.TellGlintVfx)
+                .Set("slashTellVfxPrefab", a.TellGlintVfx)
+                .Set("projectileTellVfxPrefab", a.TellGlintVfx)
+                .Set("perilousTellVfxPrefab", a.TellGlintVfx)
+                .Set("iaidoTellVfxPrefab", a.TellGlintVfx)
+                .Set("flurryTellVfxPrefab", a.TellGlintVfx);
             shadow.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
-            KillRewards(shadow);
-            DeathParts(shadow, sprite, dismember: true);
+            KillRewards(shadow, arena);
+            DeathParts(shadow, sprite, a, dismember: true);
+            shadow.AddComponent<SpritePaletteSwapApplier>();
+            shadow.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
             return shadow;
         }
 
@@ -194,11 +226,19 @@ namespace TopDown.Play
         private static void AvoidObstacles(GameObject enemy) =>
             enemy.AddComponent<EnemyObstacleAvoidance2D>().Set("obstacleLayers", Mask(ObstacleLayer));
 
+        /// <summary>An enemy's health: every enemy that counts hits bleeds and sounds the same.</summary>
+        private static EnemyHealth Health(GameObject enemy, EffectAssets a) =>
+            enemy.AddComponent<EnemyHealth>()
+                .Set("hitCue", a.EnemyHit)
+                .Set("deathCue", a.EnemyDeath)
+                .Set("bloodOnHit", OneShot(0.5f, false, a.BloodBurstVfx));
+
         /// <summary>
-        /// How an enemy's death shows: the slice that splits its sprite on a killing slash, and (for the
-        /// fighters) the arm lost at one health and the head on death.
+        /// How an enemy's death shows: the slice that splits its sprite on a killing slash, the finisher that
+        /// pushes it back along a killing shuriken's throw, and (for the fighters) the arm lost at one health
+        /// and the head on death.
         /// </summary>
-        private static void DeathParts(GameObject enemy, SpriteRenderer body, bool dismember)
+        private static void DeathParts(GameObject enemy, SpriteRenderer body, EffectAssets a, bool dismember)
         {
             if (dismember)
             {
@@ -208,13 +248,16 @@ namespace TopDown.Play
                     .Set("bodyRenderer", body);
             }
             enemy.AddComponent<SamuraiSliceDeathEffect>().Set("targetRenderer", body);
+            enemy.AddComponent<ShurikenFinisherDeathEffect>()
+                .Set("targetRenderer", body)
+                .Set("finisherVfxPrefab", a.SlashImpactVfx);
         }
 
         /// <summary>What a kill gives: its score and its souls.</summary>
-        private static void KillRewards(GameObject enemy)
+        private static void KillRewards(GameObject enemy, Arena arena)
         {
             enemy.AddComponent<EnemyScoreGiver>();
-            enemy.AddComponent<EnemySoulDropper>();
+            enemy.AddComponent<EnemySoulDropper>().Set("soulPrefab", arena.SoulPrefab);
         }
     }
 }

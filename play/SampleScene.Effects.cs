@@ -1,11 +1,9 @@
 // The game scene's feedback, effects, environment, audio and debug tools, as the scene file and the
 // effect prefabs hold them: hit-stop and camera shake (with its per-action entries), the audio manager and
 // the cues the scripts play, the VFX prefabs they spawn, a patch of cuttable grass, a slashable stone
-// lantern with a flickering light, a shaft of god rays with its zone, y-sorting, sprite shadows, the
-// occlusion outline and the debug overlay and pause. The cues and VFX go into the fields of the player
-// and of the prefabs built before (prefabs are assets: setting their fields before any copy is made is
-// what the prefab files hold). The project's shaders are not read, so what three of them do to the
-// sprites they draw is said here (Shader.DefineSpriteLook).
+// lantern with a flickering light, a shaft of god rays with its zone and the debug overlay and pause. The
+// cues and VFX are assets, built before the player and the prefabs that name them. The project's shaders
+// are not read, so what three of them do to the sprites they draw is said here (Shader.DefineSpriteLook).
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -13,9 +11,7 @@ using TopDown.Audio;
 using TopDown.Combat;
 using TopDown.Core;
 using TopDown.DebugTools;
-using TopDown.Enemies;
 using TopDown.Environment;
-using TopDown.Rendering;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
@@ -40,7 +36,7 @@ namespace TopDown.Play
         private static readonly Vector2 GodRayZoneSize = new Vector2(4f, 3f);
 
         /// <summary>The sounds and effect prefabs of the scene.</summary>
-        private sealed class EffectAssets
+        public sealed class EffectAssets
         {
             public AudioCue Footstep, SwordSwing, SlashImpact, WeaponClash, ShurikenThrow, ShurikenImpact, Dodge,
                 BlockStance, Parry, Counter, CounterStrike, PlayerHit, PlayerDeath, EnemyHit, EnemyDeath, TurretDeath,
@@ -53,20 +49,12 @@ namespace TopDown.Play
         static partial void Effects(Arena arena)
         {
             DefineShaderLooks();
-            EffectAssets assets = PlayerLoop.Prefab(EffectPrefabs);
-            Cues(assets);
-            arena.RewardCue = assets.SoulCollect;
-
             CombatFeedback(arena);
             var audio = new GameObject("GameAudio");
             audio.AddComponent<GameAudio>();
 
-            WirePlayer(arena, assets);
-            WirePrefabs(arena, assets);
-            Sorting(arena);
-
             Grass();
-            Lantern(assets);
+            Lantern(arena.Effects);
             GodRays();
 
             var debug = new GameObject("DebugTools");
@@ -135,7 +123,7 @@ namespace TopDown.Play
 
         private static EffectAssets EffectPrefabs()
         {
-            return new EffectAssets
+            var assets = new EffectAssets
             {
                 SlashImpactVfx = SheetVfx("SlashImpactVfx", "SlashImpact", 4, 16f),
                 AttackDustVfx = SheetVfx("AttackDustVfx", "Dust", 5, 20f, pooled: true),
@@ -148,6 +136,8 @@ namespace TopDown.Play
                 TellGlintVfx = SheetVfx("TellGlintVfx", "TellGlint", 2, 12f, loop: true),
                 SmokePuffVfx = SheetVfx("SmokePuffVfx", "SmokePuff", 4, 16f),
             };
+            Cues(assets);
+            return assets;
         }
 
         /// <summary>
@@ -186,125 +176,6 @@ namespace TopDown.Play
                 .Set("alignToDirection", align)
                 .Set("randomizeRotation", !align)
                 .Set("fallbackLifetime", fallbackLifetime);
-
-        // ---- the cues and effects on the player and the prefabs ----
-
-        private static void WirePlayer(Arena arena, EffectAssets a)
-        {
-            GameObject player = arena.Player;
-            player.GetComponent<FootstepAudio>().Set("footstepCue", a.Footstep);
-            player.GetComponent<PlayerAttackAnimationEvents>()
-                .Set("swordSwingCue", a.SwordSwing)
-                .Set("attackDust", OneShot(0f, true, a.AttackDustVfx));
-            player.GetComponent<PlayerCombat>().Set("shurikenThrowCue", a.ShurikenThrow);
-            player.GetComponent<PlayerDodgeRoll>().Set("dodgeCue", a.Dodge);
-            player.GetComponent<PlayerParry>()
-                .Set("parryVfxPrefab", a.ParryVfx)
-                .Set("blockStanceCue", a.BlockStance)
-                .Set("parryCue", a.Parry);
-            player.GetComponent<PlayerDodgeCounter>()
-                .Set("counterCue", a.Counter)
-                .Set("counterStrikeCue", a.CounterStrike)
-                .Set("counterDust", OneShot(0f, true, a.AttackDustVfx));
-            player.GetComponent<OneHitHealth>()
-                .Set("hitCue", a.PlayerHit)
-                .Set("deathCue", a.PlayerDeath)
-                .Set("bloodOnHit", OneShot(0.5f, false, a.BloodBurstVfx));
-        }
-
-        private static void WirePrefabs(Arena arena, EffectAssets a)
-        {
-            arena.PlayerSlashPrefab
-                .Set("impactVfxPrefab", a.SlashImpactVfx)
-                .Set("impactCue", a.SlashImpact)
-                .Set("weaponClashCue", a.WeaponClash);
-            foreach (ShurikenProjectile shuriken in new[] { arena.PlayerShurikenPrefab, arena.EnemyShurikenPrefab })
-            {
-                shuriken.Set("impactVfxPrefab", a.ShurikenSparkVfx).Set("impactCue", a.ShurikenImpact);
-            }
-
-            // Every enemy that counts hits bleeds and sounds the same, unless its prefab says otherwise.
-            foreach (GameObject enemy in new[] { arena.ChaserPrefab, arena.TurretPrefab, arena.GhostPrefab, arena.SwordsmanPrefab, arena.RoninPrefab, arena.ShadowDuelistPrefab })
-            {
-                if (enemy == null || !enemy.TryGetComponent(out EnemyHealth health)) continue;
-                SetIfEmpty(health, "hitCue", a.EnemyHit);
-                SetIfEmpty(health, "deathCue", a.EnemyDeath);
-                if (!(Get<RandomOneShotVfx>(health, "bloodOnHit")?.HasVariants ?? false)) health.Set("bloodOnHit", OneShot(0.5f, false, a.BloodBurstVfx));
-            }
-            Wire<EnemyTurretShooter>(arena.TurretPrefab,
-                ("deathCue", a.TurretDeath), ("deathVfxPrefab", a.DebrisVfx), ("tellVfxPrefab", a.TellGlintVfx));
-            foreach (GameObject swordsman in new[] { arena.SwordsmanPrefab, arena.RoninPrefab })
-            {
-                Wire<EnemySwordsmanDuelist>(swordsman,
-                    ("deathCue", a.EnemyDeath), ("deathVfxPrefab", a.DebrisVfx), ("tellVfxPrefab", a.TellGlintVfx),
-                    ("vulnerableVfxPrefab", a.TellGlintVfx), ("blockVfxPrefab", a.ParryVfx));
-                Wire<EnemyParryableMeleeAttack>(swordsman, ("weaponClashCue", a.WeaponClash));
-            }
-            Wire<EnemyMinibossRonin>(arena.RoninPrefab,
-                ("phaseChangeVfxPrefab", a.TellGlintVfx), ("dashTellVfxPrefab", a.TellGlintVfx));
-            Wire<EnemyShadowDuelist>(arena.ShadowDuelistPrefab,
-                ("swingCue", a.SwordSwing), ("blockStanceCue", a.BlockStance), ("parryCue", a.Parry), ("dodgeCue", a.Dodge),
-                ("shurikenThrowCue", a.ShurikenThrow), ("dodgeVfxPrefab", a.SmokePuffVfx), ("parryVfxPrefab", a.ParryVfx),
-                ("vulnerableVfxPrefab", a.TellGlintVfx), ("phaseChangeVfxPrefab", a.TellGlintVfx), ("slashTellVfxPrefab", a.TellGlintVfx),
-                ("projectileTellVfxPrefab", a.TellGlintVfx), ("perilousTellVfxPrefab", a.TellGlintVfx), ("iaidoTellVfxPrefab", a.TellGlintVfx),
-                ("flurryTellVfxPrefab", a.TellGlintVfx));
-
-            if (arena.SoulPrefab != null)
-            {
-                SetIfEmpty(arena.SoulPrefab, "collectCue", a.SoulCollect);
-                SetIfEmpty(arena.SoulPrefab, "collectVfxPrefab", a.SoulCollectVfx);
-            }
-
-            // The shadow duelist's body draws with the palette-swap shader, which its palette applier feeds (its
-            // hit and vulnerable flashes go through the applier).
-            if (arena.ShadowDuelistPrefab != null && arena.ShadowDuelistPrefab.TryGetComponent(out SpriteRenderer duelistBody))
-            {
-                if (duelistBody.sharedMaterial == null || duelistBody.sharedMaterial.shader.name != PaletteSwapShader)
-                {
-                    duelistBody.sharedMaterial = new Material(Shader.Find(PaletteSwapShader)) { name = "ShadowDuelistPalette" };
-                }
-                if (arena.ShadowDuelistPrefab.GetComponent<SpritePaletteSwapApplier>() == null)
-                {
-                    arena.ShadowDuelistPrefab.AddComponent<SpritePaletteSwapApplier>();
-                }
-            }
-        }
-
-        /// <summary>Fills the empty fields of every <typeparamref name="T"/> in <paramref name="prefab"/> (when it is built).</summary>
-        private static void Wire<T>(GameObject prefab, params (string field, Object value)[] values) where T : Component
-        {
-            if (prefab == null) return;
-            foreach (T component in prefab.GetComponentsInChildren<T>(true))
-            {
-                foreach ((string field, Object value) in values) SetIfEmpty(component, field, value);
-            }
-        }
-
-        private static T Get<T>(object target, string field) where T : class =>
-            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)?.GetValue(target) as T;
-
-        private static void SetIfEmpty(Object target, string field, Object value)
-        {
-            if (Get<Object>(target, field) == null) target.Set(field, value);
-        }
-
-        // ---- sorting, shadow and outline of the characters ----
-
-        private static void Sorting(Arena arena)
-        {
-            GameObject player = arena.Player;
-            player.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
-            player.AddComponent<OccludedOutline>();
-            player.AddComponent<SpriteShadow2D>();
-            // Every enemy whose body sprite is on its root sorts with the player.
-            foreach (GameObject enemy in new[] { arena.ChaserPrefab, arena.TurretPrefab, arena.GhostPrefab, arena.SwordsmanPrefab, arena.RoninPrefab, arena.ShadowDuelistPrefab })
-            {
-                if (enemy != null && enemy.GetComponent<SpriteRenderer>() != null && enemy.GetComponent<YSortRenderer2D>() == null)
-                {
-                    enemy.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
-                }
-            }
-        }
 
         // ---- the grass patch ----
 

@@ -20,7 +20,7 @@ namespace TopDown.Play
             var bossRush = new GameObject("Boss Rush");
             var hitCombo = bossRush.AddComponent<BossRushHitCombo>()
                 .Set("soulPrefab", arena.SoulPrefab)
-                .Set("rewardCue", arena.RewardCue);
+                .Set("rewardCue", arena.Effects.SoulCollect);
             bossRush.AddComponent<BossRushController>()
                 .Set("playerHealth", arena.PlayerHealth)
                 .Set("normalModeObjects", arena.NormalModeObjects.ToArray())

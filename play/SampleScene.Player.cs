@@ -1,6 +1,6 @@
-// The game scene's player: body, hurtbox, sprite, animator and the scripts of its actions, wired as the
-// scene file holds them. Its input references point at the project-wide actions (InputSystem.actions), so
-// rebinds saved by the settings panel reach gameplay.
+// The game scene's player: body, hurtbox, sprite, animator and the scripts of its actions, with their cues
+// and effects, wired as the scene file holds them. Its input references point at the project-wide actions
+// (InputSystem.actions), so rebinds saved by the settings panel reach gameplay.
 using TopDown.Audio;
 using TopDown.Combat;
 using TopDown.Core;
@@ -36,6 +36,7 @@ namespace TopDown.Play
 
             int enemies = 1 << EnemyLayer;
 
+            EffectAssets a = arena.Effects;
             var controller = player.AddComponent<PlayerController>()
                 .Set("moveAction", ActionReference("Player/Move"))
                 .Set("runAction", ActionReference("Player/Sprint"));
@@ -49,7 +50,8 @@ namespace TopDown.Play
                 .Set("shurikenSpawnPoint", hand)
                 .Set("shurikenHitLayers", (LayerMask)enemies)
                 .Set("crosshairTransform", crosshair.transform)
-                .Set("aimGuideLine", aimLine);
+                .Set("aimGuideLine", aimLine)
+                .Set("shurikenThrowCue", a.ShurikenThrow);
             var animation = player.AddComponent<PlayerAnimationController>()
                 .Set("playerCombat", combat)
                 .Set("velocitySource", body);
@@ -59,17 +61,23 @@ namespace TopDown.Play
                 .Set("playerCombat", combat)
                 .Set("slashHitboxPrefab", arena.PlayerSlashPrefab)
                 .Set("enemyLayers", (LayerMask)enemies)
-                .Set("autoSpawnDustOnSlash", false);
+                .Set("autoSpawnDustOnSlash", false)
+                .Set("swordSwingCue", a.SwordSwing)
+                .Set("attackDust", OneShot(0f, true, a.AttackDustVfx));
             var dodge = player.AddComponent<PlayerDodgeRoll>()
                 .Set("dodgeAction", ActionReference("Player/Dodge"))
                 .Set("actionGate", gate)
-                .Set("hurtboxCollider", hurtbox);
+                .Set("hurtboxCollider", hurtbox)
+                .Set("dodgeCue", a.Dodge);
             var parry = player.AddComponent<PlayerParry>()
                 .Set("parryAction", ActionReference("Player/Parry"))
                 .Set("actionGate", gate)
                 .Set("projectileLayers", (LayerMask)(1 << EnemyProjectileLayer))
                 .Set("meleeAttackLayers", (LayerMask)(1 << EnemyAttackLayer))
-                .Set("deflectedProjectileHitLayers", (LayerMask)enemies);
+                .Set("deflectedProjectileHitLayers", (LayerMask)enemies)
+                .Set("parryVfxPrefab", a.ParryVfx)
+                .Set("blockStanceCue", a.BlockStance)
+                .Set("parryCue", a.Parry);
             var health = player.AddComponent<OneHitHealth>();
             var counter = player.AddComponent<PlayerDodgeCounter>()
                 .Set("dodgeRoll", dodge)
@@ -79,12 +87,18 @@ namespace TopDown.Play
                 .Set("playerParry", parry)
                 .Set("body", body)
                 .Set("enemyLayers", (LayerMask)enemies)
-                .Set("incomingAttackLayers", (LayerMask)(1 << EnemyAttackLayer));
+                .Set("incomingAttackLayers", (LayerMask)(1 << EnemyAttackLayer))
+                .Set("counterCue", a.Counter)
+                .Set("counterStrikeCue", a.CounterStrike)
+                .Set("counterDust", OneShot(0f, true, a.AttackDustVfx));
             health
                 .Set("hitMode", OneHitHealth.HitMode.Lives)
                 .Set("damageFlashRenderer", sprite)
                 .Set("actionGate", gate)
-                .Set("dodgeCounter", counter);
+                .Set("dodgeCounter", counter)
+                .Set("hitCue", a.PlayerHit)
+                .Set("deathCue", a.PlayerDeath)
+                .Set("bloodOnHit", OneShot(0.5f, false, a.BloodBurstVfx));
             player.AddComponent<PlayerDeathHandler>()
                 .Set("health", health)
                 .Set("playerController", controller)
@@ -101,10 +115,14 @@ namespace TopDown.Play
                 .Set("dodgeRoll", dodge)
                 .Set("dodgeCounter", counter);
             player.AddComponent<PlayerExperience>();
-            player.AddComponent<FootstepAudio>();
+            player.AddComponent<FootstepAudio>().Set("footstepCue", a.Footstep);
             player.AddComponent<PlayerLivesHud>()
                 .Set("health", health)
                 .Set("font", UiFont);
+            // Sorted with the characters and props, outlined where a prop hides it, with its shadow.
+            player.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
+            player.AddComponent<OccludedOutline>();
+            player.AddComponent<SpriteShadow2D>();
 
             arena.Player = player;
             arena.PlayerHealth = health;

@@ -2,7 +2,6 @@
 // soul pickup that killed enemies drop, the upgrade cards offered on a level-up, the game-over screen with
 // its high-score board, and the pause menu. The HUDs and screens build their own canvases at runtime; the
 // scene holds only the scripts and their references.
-using System.Reflection;
 using TopDown.Progression;
 using TopDown.UI;
 using UnityEngine;
@@ -13,18 +12,6 @@ namespace TopDown.Play
     {
         static partial void RunHud(Arena arena)
         {
-            // The soul is an asset, built after the enemy prefabs: every enemy prefab's soul dropper that
-            // names no soul is pointed at it.
-            arena.SoulPrefab = PlayerLoop.Prefab(SoulPrefab);
-            foreach (GameObject enemy in new[] { arena.ChaserPrefab, arena.TurretPrefab, arena.GhostPrefab, arena.SwordsmanPrefab, arena.RoninPrefab, arena.ShadowDuelistPrefab })
-            {
-                if (enemy == null) continue;
-                foreach (EnemySoulDropper dropper in enemy.GetComponentsInChildren<EnemySoulDropper>(true))
-                {
-                    if (!HasSoul(dropper)) dropper.Set("soulPrefab", arena.SoulPrefab);
-                }
-            }
-
             new GameObject("ScoreTracker").AddComponent<ScoreTracker>();
 
             var hud = new GameObject("Run HUD");
@@ -55,19 +42,18 @@ namespace TopDown.Play
             new GameObject("Pause Menu").AddComponent<PauseMenuController>().Set("font", UiFont);
         }
 
-        /// <summary>Whether a soul dropper already names its soul (its serialized field, as the editor shows it).</summary>
-        private static bool HasSoul(EnemySoulDropper dropper) =>
-            typeof(EnemySoulDropper).GetField("soulPrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dropper) is SoulPickup soul && soul != null;
-
         /// <summary>
         /// The soul pickup: a root that moves (popped out, then pulled to the player) and a child sprite
-        /// that bobs. Collected by distance, so it needs no collider.
+        /// that bobs. Collected by distance, so it needs no collider. An asset, built before the enemies
+        /// that drop it.
         /// </summary>
-        private static SoulPickup SoulPrefab()
+        private static SoulPickup SoulPrefab(EffectAssets a)
         {
             var soul = new GameObject("Soul");
             SceneData.Child(soul.transform, "Visual").AddComponent<SpriteRenderer>().sprite = BlankSprite("Soul", 8);
-            return soul.AddComponent<SoulPickup>();
+            return soul.AddComponent<SoulPickup>()
+                .Set("collectCue", a.SoulCollect)
+                .Set("collectVfxPrefab", a.SoulCollectVfx);
         }
     }
 }

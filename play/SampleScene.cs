@@ -30,8 +30,8 @@ namespace TopDown.Play
             public SlashHitbox PlayerSlashPrefab;
             public ShurikenProjectile PlayerShurikenPrefab;
             public ShurikenProjectile EnemyShurikenPrefab;
+            public EffectAssets Effects;
             public SoulPickup SoulPrefab;
-            public TopDown.Audio.AudioCue RewardCue;
             public GameObject ChaserPrefab;
             public GameObject TurretPrefab;
             public GameObject GhostPrefab;
@@ -57,6 +57,8 @@ namespace TopDown.Play
             var arena = new Arena();
             PlayerLoop.Prefab(() =>
             {
+                arena.Effects = EffectPrefabs();
+                arena.SoulPrefab = SoulPrefab(arena.Effects);
                 CombatPrefabs(arena);
                 EnemyPrefabs(arena);
                 DuelistPrefabs(arena);
@@ -78,7 +80,7 @@ namespace TopDown.Play
             return sprite;
         }
 
-        // Each part is built in its own file; a part not written yet is empty.
+        // Each part is built in its own file.
         static partial void CombatPrefabs(Arena arena);
         static partial void EnemyPrefabs(Arena arena);
         static partial void DuelistPrefabs(Arena arena);

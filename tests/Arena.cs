@@ -1,5 +1,6 @@
 using System.Linq;
 using TopDown.Enemies;
+using TopDown.Progression;
 using TopDown.Spawning;
 using UnityEngine;
 
@@ -14,7 +15,7 @@ namespace TopDown.Tests
             var game = new Game("SampleScene", prefsJson, seed);
             game.Play("1\n");
             Object.FindAnyObjectByType<WaveSpawner>().enabled = false;
-            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
+            foreach (EnemyScoreGiver enemy in Object.FindObjectsByType<EnemyScoreGiver>(FindObjectsSortMode.None)) Object.Destroy(enemy.gameObject);
             game.Play("1\n");
             return game;
         }
@@ -22,10 +23,13 @@ namespace TopDown.Tests
         public static GameObject Player => GameObject.FindGameObjectWithTag("Player");
 
         /// <summary>A copy of the scene's enemy prefab <paramref name="name"/> at <paramref name="at"/>; a still one does not move by itself.</summary>
-        public static EnemyHealth Place(string name, Vector2 at, bool still = false)
+        public static EnemyHealth Place(string name, Vector2 at, bool still = false) => Place<EnemyHealth>(name, at, still);
+
+        /// <summary>The same, for an enemy without an EnemyHealth (the turret): its <typeparamref name="T"/>.</summary>
+        public static T Place<T>(string name, Vector2 at, bool still = false) where T : Component
         {
-            EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == name);
-            EnemyHealth enemy = Object.Instantiate(prefab, at, Quaternion.identity);
+            T prefab = Resources.FindObjectsOfTypeAll<T>().First(h => h.name == name);
+            T enemy = Object.Instantiate(prefab, at, Quaternion.identity);
             if (still && enemy.TryGetComponent(out EnemySimpleChase chase)) chase.enabled = false;
             return enemy;
         }

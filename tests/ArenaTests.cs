@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using TopDown.Core;
 using TopDown.Enemies;
+using TopDown.Progression;
 using TopDown.Spawning;
 using UnityEngine;
 using Xunit;
@@ -108,7 +109,7 @@ namespace TopDown.Tests
                 while (spawner.ArenaElapsedSeconds < stageEnd - 0.1f)
                 {
                     game.Play("1\n");
-                    foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None))
+                    foreach (EnemyScoreGiver enemy in Object.FindObjectsByType<EnemyScoreGiver>(FindObjectsSortMode.None))
                     {
                         names.Add(enemy.name.Replace("(Clone)", ""));
                         points.Add(enemy.transform.position);
@@ -217,15 +218,15 @@ namespace TopDown.Tests
             for (int frame = 0; frame < frames; frame++)
             {
                 game.Play("1\n");
-                foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) enemy.gameObject.SetActive(false);
-                most = Mathf.Max(most, Object.FindObjectsByType<EnemyHealth>(FindObjectsInactive.Include, FindObjectsSortMode.None).Length);
+                foreach (EnemyScoreGiver enemy in Object.FindObjectsByType<EnemyScoreGiver>(FindObjectsSortMode.None)) enemy.gameObject.SetActive(false);
+                most = Mathf.Max(most, Object.FindObjectsByType<EnemyScoreGiver>(FindObjectsInactive.Include, FindObjectsSortMode.None).Length);
             }
             return most;
         }
 
         private static void DestroyEnemies()
         {
-            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None)) Object.DestroyImmediate(enemy.gameObject);
+            foreach (EnemyScoreGiver enemy in Object.FindObjectsByType<EnemyScoreGiver>(FindObjectsSortMode.None)) Object.DestroyImmediate(enemy.gameObject);
         }
     }
 }

@@ -160,7 +160,7 @@ namespace TopDown.Tests
         public void ATurretTellsItsShotAndAPerfectParryOfItFlashesTheScreen()
         {
             using Game game = Arena.Quiet();
-            Arena.Place("Turret", new Vector2(5f, 0f), still: true);
+            Arena.Place<EnemyTurretShooter>("Turret", new Vector2(5f, 0f), still: true);
             ShurikenProjectile shot = null;
             string tell = string.Empty;
             for (int frame = 0; frame < 120 && shot == null; frame++)

@@ -3,6 +3,7 @@ using System.Linq;
 using TopDown.Combat;
 using TopDown.Core;
 using TopDown.Enemies;
+using TopDown.Progression;
 using TopDown.Spawning;
 using UnityEngine;
 using Xunit;
@@ -49,13 +50,51 @@ namespace TopDown.Tests
             Assert.True(Object.FindObjectsByType<BloodGroundDecal>(FindObjectsSortMode.None).Length > decals);
         }
 
+        [Fact]
+        public void ShurikensBreakATurretLifeByLifeAndItsOwnDestructionPlaysOnce()
+        {
+            using Game game = Arena.Quiet();
+            // A slash takes a life and doesn't slice it; then it stands out of its range, so it doesn't shoot back.
+            OneHitHealth turret = Arena.Place<OneHitHealth>("Turret", new Vector2(2.3f, 0f));
+            game.Play("1 D\n1 J\n5\n");
+            Assert.Equal(5, turret.CurrentLives);
+            Assert.True(turret.GetComponent<SpriteRenderer>().enabled);
+            turret.transform.position = Arena.Player.transform.position + new Vector3(8.5f, 0f, 0f);
+            for (int throws = 0; turret.CurrentLives > 1 && throws < 10; throws++) game.Play("1 K\n60\n");
+            Assert.Equal(1, turret.CurrentLives);
+            Assert.Empty(Object.FindObjectsByType<SoulPickup>(FindObjectsSortMode.None));
+
+            // The last life: the finisher pushes it back, then it breaks with its own sound and camera shake,
+            // scores and drops its soul once.
+            float start = turret.transform.position.x, furthest = start;
+            bool shaken = false;
+            IEnumerable<string> Frames()
+            {
+                yield return "1 K";
+                for (int frame = 0; frame < 60; frame++)
+                {
+                    if (turret != null) furthest = Mathf.Max(furthest, turret.transform.position.x);
+                    shaken |= Mathf.Abs(EffectsScene.At(game.Screen("Main Camera"), "Main Camera: camera").x - Arena.Player.transform.position.x) > 0.02f;
+                    yield return "1";
+                }
+            }
+            List<string> sounds = AudioTests.Onsets(game, Frames());
+            Assert.True(turret == null);
+            Assert.Equal(0.45f, furthest - start, 2);
+            Assert.Equal(1, sounds.Count(s => s == "TurretDeath"));
+            Assert.DoesNotContain("EnemyDeath", sounds);
+            Assert.True(shaken);
+            Assert.Equal(100, ScoreTracker.Instance.Score);
+            Assert.Single(Object.FindObjectsByType<SoulPickup>(FindObjectsSortMode.None));
+        }
+
         [Theory]
         [InlineData("Turret", 1f, 0.4f, 0.4f)]
         [InlineData("Ghost", 0.35f, 0.9f, 1f)]
         public void TheTurretAndTheGhostGlowBeforeEachShurikenTheyThrow(string name, float r, float g, float b)
         {
             using Game game = Arena.Quiet();
-            EnemyHealth enemy = Arena.Place(name, new Vector2(4f, 1f));
+            var enemy = Arena.Place<TopDown.Progression.EnemyScoreGiver>(name, new Vector2(4f, 1f));
             var sprite = enemy.GetComponentInChildren<SpriteRenderer>();
             var lives = Arena.Player.GetComponent<OneHitHealth>();
 

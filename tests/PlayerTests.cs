@@ -93,7 +93,7 @@ namespace TopDown.Tests
         }
 
         [Fact]
-        public void ShurikenFliesHitsTheEnemyInItsPathAndSticks()
+        public void ShurikenFliesHitsTheEnemyInItsPathAndSticksAndTheKillingOnePushesItIntoTheFinisher()
         {
             using Game game = Arena.Quiet();
             EnemyHealth chaser = Arena.Place("Chaser", new Vector2(5f, 0f), still: true);
@@ -105,6 +105,22 @@ namespace TopDown.Tests
             game.Play("15\n");
             Assert.Equal(chaser.MaxHealth - 1, chaser.CurrentHealth);
             Assert.Same(chaser.transform, shuriken.transform.parent);
+
+            // At its last point, the killing shuriken pushes the chaser back along the throw and shows the
+            // finisher; then the kill scores and drops its soul.
+            for (int throws = 0; chaser.CurrentHealth > 1 && throws < 10; throws++) game.Play("1 K\n40\n");
+            float start = chaser.transform.position.x, furthest = start;
+            game.Play("1 K\n");
+            for (int frame = 0; chaser != null && frame < 60; frame++)
+            {
+                furthest = Mathf.Max(furthest, chaser.transform.position.x);
+                game.Play("1\n");
+            }
+            Assert.True(chaser == null);
+            Assert.Equal(0.45f, furthest - start, 2);
+            Assert.Contains("SlashImpactVfx(Clone): sprite", game.Screen("SlashImpactVfx"));
+            Assert.Equal(100, TopDown.Progression.ScoreTracker.Instance.Score);
+            Assert.Single(Object.FindObjectsByType<TopDown.Progression.SoulPickup>(FindObjectsSortMode.None));
         }
 
         [Fact]
@@ -140,7 +156,7 @@ namespace TopDown.Tests
         {
             using Game game = Arena.Quiet();
             GameObject player = Arena.Player;
-            EnemyHealth turret = Arena.Place("Turret", new Vector2(5f, 0f), still: true);
+            OneHitHealth turret = Arena.Place<OneHitHealth>("Turret", new Vector2(5f, 0f), still: true);
 
             ShurikenProjectile shot = null;
             for (int frame = 0; frame < 120 && shot == null; frame++)
@@ -157,12 +173,12 @@ namespace TopDown.Tests
             {
                 Assert.Equal(3, health.CurrentLives);
                 Assert.Same(player.transform, shot.OwnerRoot);
-                Assert.Equal(turret.MaxHealth - 1, turret.CurrentHealth);
+                Assert.Equal(turret.MaxLives - 1, turret.CurrentLives);
             }
             else
             {
                 Assert.Equal(2, health.CurrentLives);
-                Assert.Equal(turret.MaxHealth, turret.CurrentHealth);
+                Assert.Equal(turret.MaxLives, turret.CurrentLives);
             }
         }
 

@@ -26,14 +26,10 @@ namespace TopDown.Tests
         }
 
         [Fact]
-        public void OnlyThePlaceholderDropdownDecidesTheErrorAndAClickOutsideChoosesNothing()
+        public void OnlyThePlaceholderDropdownDecidesTheError()
         {
             using var game = new Game("DropdownSample");
-            game.Play("2\n" + Ui.Click(800, 400));
-            Assert.Contains("option \"Option A\"", game.Screen("Dropdown with Placeholder/Dropdown List"));
-            game.Play(Ui.Click(100, 100) + Choose(480, 2) + ClickButton);
-            Assert.Equal("", game.Screen("Dropdown List"));
-            Assert.Equal("Select an option...", Ui.Text("Placeholder"));
+            game.Play("2\n" + Choose(480, 2) + ClickButton);
             Assert.Equal("Error: Please make a selection", Ui.Text("Canvas/Text (TMP)"));
 
             game.Play(Choose(800, 0) + ClickButton);

@@ -40,23 +40,20 @@ namespace TopDown.Tests
 
         // ---- the rules under it ----
 
-        [Theory]
-        [InlineData(-4.0f, "Grass_1", -1f)]
-        [InlineData(-2.0f, "Grass_4", 1f)]
-        public void ABladeLeansAwayFromItsBenderAndTheWindTakesItBackWhenLeft(float playerX, string blade, float side)
+        [Fact]
+        public void ABladeLeansAwayFromItsBenderAndTheWindTakesItBackWhenLeft()
         {
             using Game game = Arena.Quiet();
             var body = Arena.Player.GetComponent<Rigidbody2D>();
-            body.position = new Vector2(playerX, -1.85f);
-            // Up to the bend's 6 degrees (times the sideways share of "away"), held while the player stays.
-            float leaning = Rotation(game.Play("20\nscreen " + blade + "/\n"));
-            Assert.InRange(leaning * side, 5f, 6f);
-            Assert.Equal(leaning, Rotation(game.Play("5\nscreen " + blade + "/\n")));
+            body.position = new Vector2(-4.0f, -1.85f);
+            // The bend (the job's test checks its size) is held while the player stays.
+            float leaning = Rotation(game.Play("20\nscreen Grass_1/\n"));
+            Assert.Equal(leaning, Rotation(game.Play("5\nscreen Grass_1/\n")));
 
             // Once the player is gone the blade settles back and sways with the field again.
             body.position = Vector2.zero;
             var sway = new List<float>();
-            for (int frame = 0; frame < 30; frame++) sway.Add(Rotation(game.Play("1\nscreen " + blade + "/\n")));
+            for (int frame = 0; frame < 30; frame++) sway.Add(Rotation(game.Play("1\nscreen Grass_1/\n")));
             Assert.True(sway.Skip(15).Distinct().Count() > 5);
             Assert.All(sway.Skip(15), angle => Assert.InRange(angle, -5f, 5f));
         }

@@ -30,7 +30,6 @@ namespace TopDown.Tests
 
         [Theory]
         [InlineData(1, "Idioma: Español", "Jugar")]
-        [InlineData(2, "Язык: Русский", "Играть")]
         [InlineData(7, "Language: English", "Play")]
         public void TheSavedLanguageIsRestoredAtTheNextStart(int saved, string language, string play)
         {

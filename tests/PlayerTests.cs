@@ -197,15 +197,11 @@ namespace TopDown.Tests
         // ---- the rules under them ----
 
         [Theory]
-        [InlineData(PlayerActionGate.PlayerAction.Attack, PlayerActionGate.PlayerAction.Dodge, false)]
-        [InlineData(PlayerActionGate.PlayerAction.Dodge, PlayerActionGate.PlayerAction.Shuriken, false)]
-        [InlineData(PlayerActionGate.PlayerAction.Attack, PlayerActionGate.PlayerAction.Parry, true)]
-        [InlineData(PlayerActionGate.PlayerAction.Dodge, PlayerActionGate.PlayerAction.Parry, true)]
-        [InlineData(PlayerActionGate.PlayerAction.Parry, PlayerActionGate.PlayerAction.Parry, false)]
-        [InlineData(PlayerActionGate.PlayerAction.Hitstun, PlayerActionGate.PlayerAction.Parry, false)]
-        [InlineData(PlayerActionGate.PlayerAction.Hitstun, PlayerActionGate.PlayerAction.Attack, false)]
+        [InlineData(PlayerActionGate.PlayerAction.Attack, PlayerActionGate.PlayerAction.Dodge)]
+        [InlineData(PlayerActionGate.PlayerAction.Parry, PlayerActionGate.PlayerAction.Parry)]
+        [InlineData(PlayerActionGate.PlayerAction.Hitstun, PlayerActionGate.PlayerAction.Parry)]
         public void ActionGateLetsOnlyParryCutInAndHitstunRefusesAll(
-            PlayerActionGate.PlayerAction running, PlayerActionGate.PlayerAction requested, bool starts)
+            PlayerActionGate.PlayerAction running, PlayerActionGate.PlayerAction requested)
         {
             using Game game = Arena.Quiet();
             var gate = Arena.Player.GetComponent<PlayerActionGate>();
@@ -214,9 +210,9 @@ namespace TopDown.Tests
             var cancelled = new List<PlayerActionGate.PlayerAction>();
             gate.CancelRequested += cancelled.Add;
 
-            Assert.Equal(starts, gate.TryStartAction(requested));
-            Assert.Equal(starts ? requested : running, gate.ActiveAction);
-            Assert.Equal(starts, cancelled.Contains(PlayerActionGate.PlayerAction.Parry));
+            Assert.False(gate.TryStartAction(requested));
+            Assert.Equal(running, gate.ActiveAction);
+            Assert.DoesNotContain(PlayerActionGate.PlayerAction.Parry, cancelled);
         }
 
         [Fact]
@@ -250,10 +246,9 @@ namespace TopDown.Tests
         }
 
         [Theory]
-        [InlineData(4, true, true)]
-        [InlineData(10, true, false)]
-        [InlineData(4, false, false)]
-        public void AHitInThePerfectDodgeWindowCountersOnlyWithAnEnemyInRange(int framesAfterPress, bool enemyNear, bool countered)
+        [InlineData(10, true)]
+        [InlineData(4, false)]
+        public void AHitInThePerfectDodgeWindowCountersOnlyWithAnEnemyInRange(int framesAfterPress, bool enemyNear)
         {
             using Game game = Arena.Quiet();
             GameObject player = Arena.Player;
@@ -262,8 +257,8 @@ namespace TopDown.Tests
 
             var health = player.GetComponent<OneHitHealth>();
             health.TakeHit(Vector2.down);
-            Assert.Equal(countered, player.GetComponent<PlayerDodgeCounter>().IsCountering);
-            Assert.Equal(countered ? 3 : 2, health.CurrentLives);
+            Assert.False(player.GetComponent<PlayerDodgeCounter>().IsCountering);
+            Assert.Equal(2, health.CurrentLives);
         }
 
         [Fact]

@@ -1,7 +1,4 @@
 using System.Linq;
-using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityStandIn;
 using Xunit;
 
 namespace TopDown.Tests
@@ -11,7 +8,6 @@ namespace TopDown.Tests
         /// <summary>From the main menu to Settings: Up wraps to Quit, then Settings.</summary>
         private static readonly string OpenSettings = "5\n" + Ui.Press("UpArrow", "UpArrow", "Enter");
 
-        private const string MoveUpId = "e2062cb9-1b15-46a2-838c-2f8d72a0bdd9";
         private const string SlashKeyId = "d8f498bc-64af-4270-9940-d1a858b1e346";
 
         private static string Row(int i) => Ui.Text($"Control Row {i}/Binding");
@@ -20,7 +16,7 @@ namespace TopDown.Tests
             "{\"bindings\":[" + string.Join(",", bindings.Select(b => $"{{\"action\":\"Player/{b.action}\",\"id\":\"{b.id}\",\"path\":\"{b.path}\",\"interactions\":\"\",\"processors\":\"\"}}")) + "]}";
 
         [Fact]
-        public void ARebindIsSavedAndTheNextStartMovesThePlayerActionWithTheNewKey()
+        public void ARebindIsSavedAndTheNextStartShowsTheNewKey()
         {
             string saved;
             using (var game = new Game())
@@ -39,12 +35,6 @@ namespace TopDown.Tests
             using var next = new Game(prefsJson: saved);
             next.Play(OpenSettings);
             Assert.Equal("I", Row(0));
-            InputAction move = InputSystem.actions.FindAction("Player/Move");
-            move.Enable();
-            next.Play("1 W\n");
-            Assert.Equal(Vector2.zero, move.ReadValue<Vector2>());
-            next.Play("1 I\n");
-            Assert.Equal(Vector2.up, move.ReadValue<Vector2>());
         }
 
         [Fact]

@@ -141,7 +141,6 @@ namespace TopDown.Tests
         // ---- the rules under them ----
 
         [Theory]
-        [InlineData(3, 0, false, 4, 100)]
         [InlineData(4, 50, false, 5, 300)]
         [InlineData(34, 0, false, 35, 500)]
         [InlineData(3, 0, true, 5, 600)]

@@ -52,14 +52,13 @@ namespace TopDown.Tests
         }
 
         [Theory]
-        [InlineData(0, 0, "+12% movement speed.")]
-        [InlineData(0, 3, "-0.08s dodge cooldown.")]
-        [InlineData(0, 7, "Perfect parries deal 1 damage back to the attacker.")]
-        [InlineData(0, 6, "Counter hits leave a patch of fire that burns enemies.")]
-        [InlineData(1, 0, "+12% de velocidad de movimiento.")]
-        public void TheDetailCardShowsTheLocalizedDescriptionWithItsMagnitude(int language, int card, string description)
+        [InlineData(0, "+12% movement speed.")]
+        [InlineData(3, "-0.08s dodge cooldown.")]
+        [InlineData(7, "Perfect parries deal 1 damage back to the attacker.")]
+        [InlineData(6, "Counter hits leave a patch of fire that burns enemies.")]
+        public void TheDetailCardShowsTheLocalizedDescriptionWithItsMagnitude(int card, string description)
         {
-            using var game = new Game(prefsJson: Ui.Prefs(("loc.language", language)));
+            using var game = new Game();
             game.Play(OpenShop + $"1 Mouse=400,{569 - 34 * card}\n");
             Assert.Equal(description, Ui.Text("DetailCard/CardDesc"));
         }

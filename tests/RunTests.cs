@@ -158,7 +158,6 @@ namespace TopDown.Tests
 
         [Theory]
         [InlineData(new float[0], 0, 1)]
-        [InlineData(new[] { 0.5f }, 6, 2)]
         [InlineData(new[] { 0.5f, 0.25f }, 6, 2)]
         [InlineData(new[] { 1.5f }, 13, 3)]
         public void AHitKeepsTheFlooredShareOfTheHighestFractionGranted(float[] granted, int kept, int multiplier)

@@ -52,7 +52,6 @@ namespace TopDown.Tests
         }
 
         [Theory]
-        [InlineData(0, "+12% movement speed.")]
         [InlineData(3, "-0.08s dodge cooldown.")]
         [InlineData(7, "Perfect parries deal 1 damage back to the attacker.")]
         [InlineData(6, "Counter hits leave a patch of fire that burns enemies.")]

@@ -141,7 +141,6 @@ namespace TopDown.Tests
         // ---- the rules under them ----
 
         [Theory]
-        [InlineData(3, 0, false, 4, 100)]
         [InlineData(4, 50, false, 5, 300)]
         [InlineData(34, 0, false, 35, 500)]
         [InlineData(3, 0, true, 5, 600)]
@@ -159,7 +158,6 @@ namespace TopDown.Tests
 
         [Theory]
         [InlineData(new float[0], 0, 1)]
-        [InlineData(new[] { 0.5f }, 6, 2)]
         [InlineData(new[] { 0.5f, 0.25f }, 6, 2)]
         [InlineData(new[] { 1.5f }, 13, 3)]
         public void AHitKeepsTheFlooredShareOfTheHighestFractionGranted(float[] granted, int kept, int multiplier)

@@ -69,7 +69,7 @@ namespace TopDown.Tests
         }
 
         /// <summary>Plays <paramref name="lines"/> a frame at a time; returns each clip as it starts.</summary>
-        internal static List<string> Onsets(Game game, IEnumerable<string> lines)
+        private static List<string> Onsets(Game game, IEnumerable<string> lines)
         {
             var started = new List<string>();
             var playing = new Dictionary<AudioSource, (AudioClip clip, bool on)>();

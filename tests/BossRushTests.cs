@@ -285,9 +285,7 @@ namespace TopDown.Tests
         /// </summary>
         public static void Damage(int amount)
         {
-            EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == "Chaser");
-            EnemyHealth chaser = Object.Instantiate(prefab, new Vector3(-15f, -10f, 0f), Quaternion.identity);
-            chaser.GetComponent<EnemySimpleChase>().enabled = false;
+            EnemyHealth chaser = Arena.Place("Chaser", new Vector2(-15f, -10f), still: true);
             chaser.SetImmortal(true);
             chaser.ApplyCounterDamage(amount);
         }

@@ -1,4 +1,3 @@
-using System.Linq;
 using TopDown.DebugTools;
 using UnityEngine;
 using Xunit;

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using TopDown.Combat;
 using TopDown.Core;
 using TopDown.Enemies;
-using TopDown.Spawning;
 using UnityEngine;
 using Xunit;
 
@@ -160,7 +159,7 @@ namespace TopDown.Tests
         public void ATurretTellsItsShotAndAPerfectParryOfItFlashesTheScreen()
         {
             using Game game = Arena.Quiet();
-            Arena.Place<EnemyTurretShooter>("Turret", new Vector2(5f, 0f), still: true);
+            Arena.Place<EnemyTurretShooter>("Turret", new Vector2(5f, 0f));
             ShurikenProjectile shot = null;
             string tell = string.Empty;
             for (int frame = 0; frame < 120 && shot == null; frame++)

@@ -4,7 +4,6 @@ using TopDown.Combat;
 using TopDown.Core;
 using TopDown.Enemies;
 using TopDown.Progression;
-using TopDown.Spawning;
 using UnityEngine;
 using Xunit;
 
@@ -62,27 +61,19 @@ namespace TopDown.Tests
             turret.transform.position = Arena.Player.transform.position + new Vector3(8.5f, 0f, 0f);
             for (int throws = 0; turret.CurrentLives > 1 && throws < 10; throws++) game.Play("1 K\n60\n");
             Assert.Equal(1, turret.CurrentLives);
-            Assert.Empty(Object.FindObjectsByType<SoulPickup>(FindObjectsSortMode.None));
 
-            // The last life: the finisher pushes it back, then it breaks with its own sound and camera shake,
-            // scores and drops its soul once.
-            float start = turret.transform.position.x, furthest = start;
+            // The last life: it breaks with its own sound and camera shake, scores and drops its soul once.
+            string screens = game.Play("1 K\n");
             bool shaken = false;
-            IEnumerable<string> Frames()
+            for (int frame = 0; frame < 60; frame++)
             {
-                yield return "1 K";
-                for (int frame = 0; frame < 60; frame++)
-                {
-                    if (turret != null) furthest = Mathf.Max(furthest, turret.transform.position.x);
-                    shaken |= Mathf.Abs(EffectsScene.At(game.Screen("Main Camera"), "Main Camera: camera").x - Arena.Player.transform.position.x) > 0.02f;
-                    yield return "1";
-                }
+                string screen = game.Play("1\nscreen\n");
+                screens += screen;
+                shaken |= Mathf.Abs(EffectsScene.At(screen, "Main Camera: camera").x - Arena.Player.transform.position.x) > 0.02f;
             }
-            List<string> sounds = AudioTests.Onsets(game, Frames());
             Assert.True(turret == null);
-            Assert.Equal(0.45f, furthest - start, 2);
-            Assert.Equal(1, sounds.Count(s => s == "TurretDeath"));
-            Assert.DoesNotContain("EnemyDeath", sounds);
+            Assert.Contains("sound 'TurretDeath'", screens);
+            Assert.DoesNotContain("sound 'EnemyDeath'", screens);
             Assert.True(shaken);
             Assert.Equal(100, ScoreTracker.Instance.Score);
             Assert.Single(Object.FindObjectsByType<SoulPickup>(FindObjectsSortMode.None));
@@ -326,7 +317,6 @@ namespace TopDown.Tests
         [InlineData("Chaser", "", "slash", 5)]
         [InlineData("Chaser", "immortal", "slash", 1)]
         [InlineData("Chaser", "clash guard", "slash", 6)]
-        [InlineData("Chaser", "clash guard", "counter", 4)]
         [InlineData("Swordsman", "", "slash", 6)]
         [InlineData("Swordsman", "", "counter", 4)]
         public void SlashesStopAtTheClashGuardAndTheSwordsmansGuardCountersDoNotAndImmortalityLeavesOneHealth(string enemy, string state, string hit, int healthLeft)

@@ -4,7 +4,6 @@ using System.Text.Json;
 using TopDown.Progression;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityStandIn;
 using Xunit;
 
 namespace TopDown.Tests

@@ -1,5 +1,4 @@
 using System.Linq;
-using TopDown.Core;
 using TopDown.Progression;
 using TopDown.Spawning;
 using UnityEngine;

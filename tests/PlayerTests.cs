@@ -54,10 +54,7 @@ namespace TopDown.Tests
             spawner.enabled = false;
             // The arena's first enemy (a chaser with this seed), held still in front of the player each slash.
             GameObject enemy = AliveEnemies(spawner).Single();
-            foreach (MonoBehaviour ai in enemy.GetComponents<MonoBehaviour>().Where(b => b is EnemySimpleChase || b is EnemyTurretShooter))
-            {
-                ai.enabled = false;
-            }
+            enemy.GetComponent<EnemySimpleChase>().enabled = false;
             var health = enemy.GetComponent<EnemyHealth>();
             GameObject player = Arena.Player;
 
@@ -106,9 +103,9 @@ namespace TopDown.Tests
             Assert.Equal(chaser.MaxHealth - 1, chaser.CurrentHealth);
             Assert.Same(chaser.transform, shuriken.transform.parent);
 
-            // At its last point, the killing shuriken pushes the chaser back along the throw and shows the
+            // At its last point (a counter's damage takes it there), the killing shuriken pushes the chaser back along the throw and shows the
             // finisher; then the kill scores and drops its soul.
-            for (int throws = 0; chaser.CurrentHealth > 1 && throws < 10; throws++) game.Play("1 K\n40\n");
+            chaser.ApplyCounterDamage(chaser.CurrentHealth - 1);
             float start = chaser.transform.position.x, furthest = start;
             game.Play("1 K\n");
             for (int frame = 0; chaser != null && frame < 60; frame++)
@@ -156,7 +153,7 @@ namespace TopDown.Tests
         {
             using Game game = Arena.Quiet();
             GameObject player = Arena.Player;
-            OneHitHealth turret = Arena.Place<OneHitHealth>("Turret", new Vector2(5f, 0f), still: true);
+            OneHitHealth turret = Arena.Place<OneHitHealth>("Turret", new Vector2(5f, 0f));
 
             ShurikenProjectile shot = null;
             for (int frame = 0; frame < 120 && shot == null; frame++)
@@ -298,16 +295,16 @@ namespace TopDown.Tests
         }
 
         [Theory]
-        [InlineData(1f, 0f, 0.35f)]
-        [InlineData(0f, 0f, -0.35f)]
-        public void AHitPushesThePlayerAlongItOrBackFromItsFacingAndLocksItsActionsOut(float hitX, float hitY, float pushedX)
+        [InlineData(1f, 0.35f)]
+        [InlineData(0f, -0.35f)]
+        public void AHitPushesThePlayerAlongItOrBackFromItsFacingAndLocksItsActionsOut(float hitX, float pushedX)
         {
             using Game game = Arena.Quiet();
             GameObject player = Arena.Player;
             game.Play("1 D\n");
             float start = player.transform.position.x;
 
-            player.GetComponent<OneHitHealth>().TakeHit(new Vector2(hitX, hitY));
+            player.GetComponent<OneHitHealth>().TakeHit(new Vector2(hitX, 0f));
             Assert.Equal(PlayerActionGate.PlayerAction.Hitstun, player.GetComponent<PlayerActionGate>().ActiveAction);
             // The knockback moves the body, and J is refused during the hit's lockout.
             game.Play("10 J\n");

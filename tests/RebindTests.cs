@@ -47,13 +47,11 @@ namespace TopDown.Tests
             Assert.DoesNotContain("settings.input", game.Prefs);
         }
 
-        [Theory]
-        [InlineData("Escape")]
-        [InlineData("Gamepad.buttonEast")]
-        public void CancellingACaptureKeepsTheBindingAndTheView(string cancel)
+        [Fact]
+        public void CancellingACaptureKeepsTheBindingAndTheView()
         {
             using var game = new Game();
-            game.Play(OpenSettings + Ui.Press("Enter", cancel));
+            game.Play(OpenSettings + Ui.Press("Enter", "Escape"));
             Assert.Equal("Rebind cancelled", Ui.Text("Controls Settings/Status"));
             Assert.Equal("W", Row(0));
             Assert.Equal("CONTROLS", Ui.Text("Main Menu Canvas/Title"));

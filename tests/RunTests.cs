@@ -5,9 +5,7 @@ using TopDown.Core;
 using TopDown.Enemies;
 using TopDown.Loc;
 using TopDown.Progression;
-using TopDown.Spawning;
 using UnityEngine;
-using UnityStandIn;
 using Xunit;
 
 namespace TopDown.Tests
@@ -279,9 +277,7 @@ namespace TopDown.Tests
         {
             for (int i = 0; i < count; i++)
             {
-                EnemyHealth prefab = Resources.FindObjectsOfTypeAll<EnemyHealth>().First(h => h.name == "Chaser");
-                EnemyHealth chaser = Object.Instantiate(prefab, at ?? (Vector2)Arena.Player.transform.position + new Vector2(1.5f, 0f), Quaternion.identity);
-                chaser.GetComponent<EnemySimpleChase>().enabled = false;
+                EnemyHealth chaser = Arena.Place("Chaser", at ?? (Vector2)Arena.Player.transform.position + new Vector2(1.5f, 0f), still: true);
                 chaser.ApplyDamage(chaser.MaxHealth);
                 game.Play("1\n");
             }

@@ -180,7 +180,7 @@ namespace TopDown.Tests
             }
             Assert.True(windup);
             // The dash covers its 1.65 in 0.18 s (11 frames); its walk (3.45 a second in phase two) covers 0.7.
-            float dash = Enumerable.Range(0, path.Count - 12).Max(i => Vector3.Distance(path[i], path[i + 12]));
+            float dash = Enumerable.Range(0, path.Count - 12).Max(i => (path[i] - path[i + 12]).magnitude);
             Assert.InRange(dash, 1.4f, 1.7f);
         }
 

@@ -15,8 +15,6 @@ namespace UnityEngine
         internal SceneManagement.Scene owningScene;
         private Transform cachedTransform;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -34,11 +32,9 @@ namespace UnityEngine
         }
 
         public Transform transform => cachedTransform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeFlag;
-        public SceneManagement.Scene scene => owningScene;
 
         public bool activeInHierarchy
         {
@@ -108,12 +104,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = cachedTransform; t != null; t = t.parent)
@@ -170,7 +160,7 @@ namespace UnityEngine
         }
     }
 
-    public enum Space { World, Self }
+    public enum Space { Self }
 
     public partial class Transform : Component, IEnumerable<Transform>
     {
@@ -199,11 +189,7 @@ namespace UnityEngine
             }
         }
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public Transform root
         {
@@ -217,8 +203,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -284,11 +268,7 @@ namespace UnityEngine
             set => localRot = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
 
@@ -297,14 +277,6 @@ namespace UnityEngine
             get => rotation * Vector3.right;
             set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(value.y, value.x) * Mathf.Rad2Deg);
         }
-
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(-value.x, value.y) * Mathf.Rad2Deg);
-        }
-
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
@@ -324,11 +296,7 @@ namespace UnityEngine
 
         public void Rotate(Vector3 euler) => localRot = localRot * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(float x, float y, float z, Space space)
-        {
-            if (space == Space.Self) Rotate(new Vector3(x, y, z));
-            else rotation = Quaternion.Euler(x, y, z) * rotation;
-        }
+        public void Rotate(float x, float y, float z, Space space) => Rotate(new Vector3(x, y, z));
 
         public IEnumerator<Transform> GetEnumerator() => children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

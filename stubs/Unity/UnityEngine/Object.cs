@@ -8,8 +8,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
 
     public readonly struct EntityId : IEquatable<EntityId>
@@ -20,8 +20,6 @@ namespace UnityEngine
         public bool Equals(EntityId o) => value == o.value;
         public override bool Equals(object o) => o is EntityId e && Equals(e);
         public override int GetHashCode() => value;
-        public static bool operator ==(EntityId a, EntityId b) => a.value == b.value;
-        public static bool operator !=(EntityId a, EntityId b) => a.value != b.value;
         public override string ToString() => value.ToString();
     }
 
@@ -60,14 +58,12 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object o) => o is Object other ? this == other : o is null && IsNull(this);
         public override int GetHashCode() => instanceId;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, position, rotation);
 
@@ -116,24 +112,14 @@ namespace UnityEngine
             set { if (owner != null) owner.name = value; }
         }
 
-        public string tag
-        {
-            get => owner.tag;
-            set => owner.tag = value;
-        }
-
         public bool CompareTag(string t) => owner.CompareTag(t);
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => owner.GetComponentsInChildren(false, results);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
 
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
         {
@@ -165,7 +151,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal readonly IEnumerator root;
         internal object waitingOn;
         internal int waitFrame;
         internal int waitStep = int.MaxValue;
@@ -175,7 +160,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            root = routine;
             stack.Push(routine);
         }
     }
@@ -253,14 +237,6 @@ namespace UnityEngine
             coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in coroutines.ToArray())
-            {
-                if (co.root == routine) StopCoroutine(co);
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in coroutines.ToArray()) StopCoroutine(co);
@@ -284,8 +260,6 @@ namespace UnityEngine
             cache[(type, name)] = m;
             return m;
         }
-
-        public static bool Has(Component c, string name) => Find(c.GetType(), name) != null;
 
         /// <summary>Calls the message; an exception is logged as the engine does, and the loop goes on.</summary>
         public static void Send(Component c, string name, object arg = null)

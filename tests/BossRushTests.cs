@@ -29,7 +29,7 @@ namespace TopDown.Tests
             BossRush.Start(game);
 
             // The arena's objects are off: no spawner, no enemy, no XP bar, no objectives.
-            Assert.Equal("SampleScene", SceneManager.GetActiveScene().name);
+            Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
             Assert.False(BossRush.Active<WaveSpawner>());
             Assert.False(BossRush.Active<ArenaObjectiveController>());
             Assert.False(BossRush.Active<TopDown.UI.ExperienceBarHud>());
@@ -72,7 +72,7 @@ namespace TopDown.Tests
 
             // Enter: the rush again, loadout and all, with the crystals kept.
             game.Play(Ui.Press("Enter"));
-            Assert.Equal("SampleScene", SceneManager.GetActiveScene().name);
+            Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
             Assert.Equal(1f, Time.timeScale);
             Assert.Null(Ui.Text("Victory Panel/Title"));
             Assert.Equal("Boss 1/2 in 3...", Ui.Text("Announce"));
@@ -84,7 +84,7 @@ namespace TopDown.Tests
             BossRush.Defeat(game, BossRush.NextBoss(game));
             Assert.Equal("BOSS RUSH COMPLETE!", Ui.Text("Victory Panel/Title"));
             game.Play(Ui.Press("Escape"));
-            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal(0, SceneManager.GetActiveScene().buildIndex);
             Assert.Equal(1f, Time.timeScale);
             Assert.Equal("Crystals: 4", Ui.Text("Main Menu Canvas/Crystals"));
         }
@@ -157,7 +157,7 @@ namespace TopDown.Tests
             Assert.Equal("Y / Enter to restart  ·  Esc / B for menu", Ui.Text("Panel/Hint"));
 
             game.Play(Ui.Press("Enter"));
-            Assert.Equal("SampleScene", SceneManager.GetActiveScene().name);
+            Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
             Assert.Null(Ui.Text("Panel/Title"));
             Assert.True(BossRushController.IsActive);
             Assert.Equal("Boss 1/2 in 3...", Ui.Text("Announce"));

@@ -38,7 +38,7 @@ namespace TopDown.Tests
             Assert.DoesNotContain("Row 1/", Highlighted(game));
 
             game.Play(Ui.Press("R"));
-            Assert.Equal("SampleScene", SceneManager.GetActiveScene().name);
+            Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
             Assert.Null(Ui.Text("Panel/Title"));
             Assert.Equal("SCORE: 0", Ui.Text("ScoreLabel"));
             Assert.Equal(3, Arena.Player.GetComponent<OneHitHealth>().CurrentLives);
@@ -60,7 +60,7 @@ namespace TopDown.Tests
             Assert.Empty(Highlighted(game));
 
             game.Play(Ui.Press("Escape") + "2\n");
-            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal(0, SceneManager.GetActiveScene().buildIndex);
             Assert.Equal("RONIN SURVIVORS", Ui.Text("Title"));
             Assert.False(AudioListener.pause);
         }

@@ -87,7 +87,7 @@ namespace TopDown.Tests
             Assert.Equal(bossRush, GameModeSelection.BossRushRequested);
             Assert.Equal(tutorial, GameModeSelection.TutorialRequested);
             game.Play("1\n");
-            Assert.Equal("SampleScene", SceneManager.GetActiveScene().name);
+            Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace TopDown.Tests
 
             // Quit ends the run there and then, with the menu still on its last frame.
             Assert.Equal(entry == 3, Ui.Text("Pause Panel/Title") != null);
-            Assert.Equal(entry != 2, SceneManager.GetActiveScene().name == "SampleScene");
+            Assert.Equal(entry != 2, SceneManager.GetActiveScene().buildIndex == 1);
             Assert.Equal(entry == 3, PlayerLoop.QuitRequested);
             Assert.False(AudioListener.pause);
             Assert.Equal(1f, Time.timeScale);

@@ -31,7 +31,7 @@ namespace TopDown.Tests
             Tutorial.Start(game);
 
             // The arena is off; the sparring partner comes without a boss bar and waits for its cue.
-            Assert.Equal("SampleScene", SceneManager.GetActiveScene().name);
+            Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
             Assert.False(BossRush.Active<WaveSpawner>());
             Assert.Null(Ui.Text("Level Text"));
             Assert.Null(Ui.Text("Announce"));
@@ -85,7 +85,7 @@ namespace TopDown.Tests
 
             // 2.5 s on the message (a little more in frames: the last counter's slow motion), then the menu.
             game.Play("180\n");
-            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal(0, SceneManager.GetActiveScene().buildIndex);
             Assert.Equal("RONIN SURVIVORS", Ui.Text("Main Menu Canvas/Title"));
         }
 

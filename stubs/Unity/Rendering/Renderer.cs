@@ -22,16 +22,6 @@ namespace UnityEngine
 
         public static SortingLayer[] layers => defined.Select(l => new SortingLayer { id = l.id }).ToArray();
 
-        /// <summary>Adds a sorting layer after the others (the project's tag manager settings), set by the host.</summary>
-        public static int DefineLayer(string name)
-        {
-            int existing = NameToID(name);
-            if (existing != 0 || name == "Default") return existing;
-            int newId = defined.Max(l => l.id) + 1;
-            defined.Add((name, newId));
-            return newId;
-        }
-
         public static int NameToID(string name)
         {
             foreach ((string n, int i) in defined)

@@ -73,7 +73,7 @@ namespace UnityEngine
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (Type needed in new[] { req.m_Type0, req.m_Type1 })
                 {
                     if (needed != null && GetComponent(needed) == null) AddComponent(needed);
                 }

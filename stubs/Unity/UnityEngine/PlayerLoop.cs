@@ -36,7 +36,6 @@ namespace UnityEngine
         /// <summary>Registers a scene, built in code as its scene file would hold it, at the next build index.</summary>
         public static void RegisterScene(string name, Action build) => scenes.Add((name, build));
 
-        internal static string SceneName(int index) => index >= 0 && index < scenes.Count ? scenes[index].name : null;
         internal static int SceneIndex(string name) => scenes.FindIndex(s => s.name == name || s.name.EndsWith("/" + name));
 
         /// <summary>Builds prefabs: objects made inside <paramref name="build"/> are assets, outside every scene.</summary>
@@ -90,7 +89,7 @@ namespace UnityEngine
             {
                 if (!go.isAsset && !go.dontDestroy && go.transform.parent == null) DestroyNow(go);
             }
-            ActiveScene = new Scene(++nextSceneHandle, scenes[index].name, index);
+            ActiveScene = new Scene(++nextSceneHandle, index);
             Time.OnLevelLoaded();
             Build(scenes[index].build);
         }

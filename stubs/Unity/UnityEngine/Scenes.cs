@@ -13,14 +13,12 @@ namespace UnityEngine.SceneManagement
     {
         internal readonly int handle;
 
-        internal Scene(int handle, string name, int buildIndex)
+        internal Scene(int handle, int buildIndex)
         {
             this.handle = handle;
-            this.name = name;
             this.buildIndex = buildIndex;
         }
 
-        public string name { get; }
         public int buildIndex { get; }
     }
 
@@ -145,7 +143,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
         public RuntimeInitializeLoadType loadType { get; }
 
@@ -162,7 +159,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 
     public abstract class PropertyAttribute : Attribute { }
 
@@ -194,7 +190,6 @@ namespace UnityEngine
     public sealed class TextAreaAttribute : PropertyAttribute
     {
         public TextAreaAttribute() { }
-        public TextAreaAttribute(int minLines, int maxLines) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -202,15 +197,8 @@ namespace UnityEngine
     {
         public Type m_Type0;
         public Type m_Type1;
-        public Type m_Type2;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-            m_Type2 = requiredComponent3;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
@@ -227,7 +215,6 @@ namespace UnityEngine
     {
         public string fileName { get; set; }
         public string menuName { get; set; }
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -239,9 +226,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Serialization
 {
+    // Kept so that the namespace the game's scripts name is there.
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public sealed class FormerlySerializedAsAttribute : Attribute
     {
-        public FormerlySerializedAsAttribute(string oldName) { }
     }
 }

@@ -19,10 +19,6 @@ namespace TMPro
         {
             public string text;
 
-            public OptionData()
-            {
-            }
-
             public OptionData(string text)
             {
                 this.text = text;

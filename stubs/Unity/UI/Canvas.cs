@@ -17,7 +17,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
     }
 
-    /// <summary>Fades and locks a UI subtree: its alpha multiplies every colour below it.</summary>
+    /// <summary>Fades a UI subtree: its alpha multiplies every colour below it.</summary>
     public sealed class CanvasGroup : Behaviour
     {
         private float alphaValue = 1f;
@@ -27,12 +27,6 @@ namespace UnityEngine
             get => alphaValue;
             set => alphaValue = Mathf.Clamp01(value);
         }
-
-        /// <summary>Host-facing: false makes the buttons below it ignore clicks.</summary>
-        public bool interactable { get; set; } = true;
-
-        /// <summary>Host-facing: false lets the pointer pass through everything below it.</summary>
-        public bool blocksRaycasts { get; set; } = true;
     }
 }
 

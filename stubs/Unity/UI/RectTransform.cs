@@ -191,20 +191,6 @@ namespace UnityEngine
             return underCanvas;
         }
 
-        /// <summary>Whether the CanvasGroups above a UI object let the pointer reach it and let it be used.</summary>
-        internal static bool Reachable(Transform t, out bool interactable)
-        {
-            interactable = true;
-            for (; t != null; t = t.parent)
-            {
-                CanvasGroup group = t.GetComponent<CanvasGroup>();
-                if (group == null || !group.enabled) continue;
-                if (!group.blocksRaycasts) return false;
-                if (!group.interactable) interactable = false;
-            }
-            return true;
-        }
-
         internal static string Describe(Rect r) =>
             $"rect ({ScreenText.F(r.x)}, {ScreenText.F(r.y)}, {ScreenText.F(r.width)}, {ScreenText.F(r.height)})";
 

@@ -4,12 +4,10 @@ using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
-    /// <summary>A UI control the pointer can use while it is interactable.</summary>
+    /// <summary>A UI control the pointer can use.</summary>
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : Behaviour
     {
-        public bool interactable { get; set; } = true;
-
         /// <summary>Called by the pointer handling on a click over this control.</summary>
         internal virtual void OnClick()
         {
@@ -20,11 +18,7 @@ namespace UnityEngine.UI
     {
         private UnityEvent onClickEvent = new UnityEvent();
 
-        public UnityEvent onClick
-        {
-            get => onClickEvent;
-            set => onClickEvent = value;
-        }
+        public UnityEvent onClick => onClickEvent;
 
         internal override void OnClick() => onClickEvent.Invoke();
     }

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's UI pointer handling (uGUI's EventSystem and raycasters). Not the engine:
 // each frame, right after input, the mouse's left button pressed and released over the same control (the
 // topmost thing under the pointer: raycast-target graphics, buttons, dropdowns and option items, by canvas
-// order then hierarchy order) clicks it, if it is interactable and no CanvasGroup blocks it.
+// order then hierarchy order) clicks it.
 using System;
 using System.Linq;
 using TMPro;
@@ -60,7 +60,7 @@ namespace UnityEngine
                 bool candidate = c is Graphic g ? g.raycastTarget : c is Selectable || c is TMP_Dropdown.OptionItem;
                 if (!candidate) continue;
                 var b = (Behaviour)c;
-                if (!UILayout.Shown(b, out _) || !UILayout.Reachable(b.transform, out _)) continue;
+                if (!UILayout.Shown(b, out _)) continue;
                 if (!UILayout.TryGetScreenRect((RectTransform)b.transform, out Rect rect) || !rect.Contains(point)) continue;
                 int order = c is TMP_Dropdown.OptionItem item ? item.Order : UILayout.DrawOrder(c.transform);
                 if (order >= bestOrder)
@@ -88,14 +88,13 @@ namespace UnityEngine
         private static void Click(Component handler)
         {
             if (handler == null || !((Behaviour)handler).isActiveAndEnabled) return;
-            if (!UILayout.Reachable(handler.transform, out bool groupsInteractable) || !groupsInteractable) return;
             try
             {
                 if (handler is TMP_Dropdown.OptionItem item)
                 {
-                    if (item.dropdown != null && item.dropdown.interactable) item.dropdown.Choose(item.index);
+                    if (item.dropdown != null) item.dropdown.Choose(item.index);
                 }
-                else if (handler is Selectable selectable && selectable.interactable)
+                else if (handler is Selectable selectable)
                 {
                     selectable.OnClick();
                 }

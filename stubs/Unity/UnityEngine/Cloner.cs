@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    /// <summary>A value that copies itself when its owner is instantiated (UnityEvent's listeners, say).</summary>
+    /// <summary>A value that copies itself when its owner is instantiated (a renderer's property values, say).</summary>
     internal interface ICopiedOnInstantiate
     {
         object CopyWith(Func<object, object> remap);

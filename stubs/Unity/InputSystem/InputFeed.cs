@@ -2,7 +2,6 @@
 // state at the start of each frame, then rebinding operations and actions see it. Not the Input System.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace UnityEngine.InputSystem
@@ -22,25 +21,16 @@ namespace UnityEngine.InputSystem
 
         private static readonly Dictionary<AxisControl, float> fed = new Dictionary<AxisControl, float>();
 
-        /// <summary>Holds a control until it is released; "Mouse=X,Y" and "Gamepad.leftStick=X,Y" set a vector.</summary>
+        /// <summary>Holds a control until it is released.</summary>
         public static void Hold(string control)
         {
-            int eq = control.IndexOf('=');
-            if (eq >= 0)
-            {
-                string[] xy = control.Substring(eq + 1).Split(',');
-                if (xy.Length != 2) throw new ArgumentException($"'{control}' needs a value X,Y.");
-                SetVector(control.Substring(0, eq), new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture)));
-                return;
-            }
             foreach (AxisControl leaf in Resolve(control).Leaves) fed[leaf] = 1f;
         }
 
         /// <summary>Lets a control go (a stick returns to rest; the pointer stays where it is).</summary>
         public static void Release(string control)
         {
-            int eq = control.IndexOf('=');
-            InputControl c = Resolve(eq >= 0 ? control.Substring(0, eq) : control);
+            InputControl c = Resolve(control);
             if (c == mouse.position) return;
             foreach (AxisControl leaf in c.Leaves) fed.Remove(leaf);
         }
@@ -53,7 +43,6 @@ namespace UnityEngine.InputSystem
             fed[v.y] = value.y;
         }
 
-        /// <summary>Lets every control go; the pointer stays where it is.</summary>
         /// <summary>A fresh start: nothing held, devices at rest, no rebinding running, the actions asset read again on next use.</summary>
         public static void Reset()
         {

@@ -322,7 +322,7 @@ namespace TopDown.Tests
         {
             foreach (string state in new[] { "Move", "Tell", "Attack", "AttackB", "Feint", "Block", "Vulnerable" })
             {
-                if (animator.GetCurrentAnimatorStateInfo(0).IsName(state)) return state;
+                if (animator.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer." + state)) return state;
             }
             return "?";
         }
@@ -331,7 +331,7 @@ namespace TopDown.Tests
         {
             foreach (string state in new[] { "Idle_BT", "Walk_BT", "Run_BT", "Player_Attack1", "Player_Attack2", "Player_Evade", "Player_Parry", "Player_Death" })
             {
-                if (animator.GetCurrentAnimatorStateInfo(0).IsName(state)) return state;
+                if (animator.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer." + state)) return state;
             }
             return "?";
         }
@@ -342,7 +342,7 @@ namespace TopDown.Tests
             for (int frame = 0; frame < 600; frame++)
             {
                 AnimatorStateInfo info = animator.GetCurrentAnimatorStateInfo(0);
-                float opens = info.IsName("Attack") ? 0.17f : info.IsName("AttackB") ? 0.158f : -1f;
+                float opens = info.fullPathHash == Animator.StringToHash("Base Layer.Attack") ? 0.17f : info.fullPathHash == Animator.StringToHash("Base Layer.AttackB") ? 0.158f : -1f;
                 if (opens > 0f && info.normalizedTime * info.length >= opens - secondsBefore) return;
                 game.Play("1\n");
             }

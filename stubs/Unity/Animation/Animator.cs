@@ -9,28 +9,18 @@ namespace UnityEngine
 {
     public struct AnimatorStateInfo
     {
-        private readonly string stateName;
-
-        internal AnimatorStateInfo(string stateName, int shortNameHash, int fullPathHash, float normalizedTime, float length, bool loop)
+        internal AnimatorStateInfo(int fullPathHash, float normalizedTime, float length)
         {
-            this.stateName = stateName;
-            this.shortNameHash = shortNameHash;
             this.fullPathHash = fullPathHash;
             this.normalizedTime = normalizedTime;
             this.length = length;
-            this.loop = loop;
         }
 
-        public int shortNameHash { get; }
         public int fullPathHash { get; }
 
         /// <summary>Time in the state over the clip's length; its whole part counts the loops played.</summary>
         public float normalizedTime { get; }
         public float length { get; }
-        public bool loop { get; }
-
-        public bool IsName(string name) =>
-            stateName != null && (name == stateName || name == RuntimeAnimatorController.LayerName + "." + stateName);
     }
 
     public partial class Animator : Behaviour
@@ -70,7 +60,7 @@ namespace UnityEngine
                 var list = new AnimatorControllerParameter[controller.Parameters.Length];
                 for (int i = 0; i < list.Length; i++)
                 {
-                    list[i] = new AnimatorControllerParameter { name = controller.Parameters[i].Name, type = controller.Parameters[i].Type };
+                    list[i] = new AnimatorControllerParameter { name = controller.Parameters[i].Name };
                 }
                 return list;
             }
@@ -111,8 +101,7 @@ namespace UnityEngine
         {
             if (!Running()) return default;
             float length = current.Length;
-            return new AnimatorStateInfo(current.Name, current.ShortNameHash, current.FullPathHash,
-                length > 0f ? stateTime / length : 1f, length, current.Loop);
+            return new AnimatorStateInfo(current.FullPathHash, length > 0f ? stateTime / length : 1f, length);
         }
 
         public bool IsInTransition(int layerIndex) => false;
@@ -229,10 +218,7 @@ namespace UnityEngine
                 {
                     ConditionMode.If => v != 0f,
                     ConditionMode.IfNot => v == 0f,
-                    ConditionMode.Greater => v > c.Threshold,
-                    ConditionMode.Less => v < c.Threshold,
                     ConditionMode.Equals => Mathf.Approximately(v, c.Threshold),
-                    ConditionMode.NotEqual => !Mathf.Approximately(v, c.Threshold),
                     _ => false,
                 };
                 if (!holds) return false;

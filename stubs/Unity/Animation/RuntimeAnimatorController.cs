@@ -21,7 +21,6 @@ namespace UnityEngine
     public class AnimatorControllerParameter
     {
         public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
         public int nameHash => Animator.StringToHash(name);
     }
 
@@ -159,10 +158,7 @@ namespace UnityEngine
     {
         If,
         IfNot,
-        Greater,
-        Less,
         Equals,
-        NotEqual,
     }
 
     internal sealed class ControllerCondition

@@ -64,7 +64,7 @@ namespace UnityEngine
         {
             if (collider == null) return default;
             Geometry2D.Separation sep = Geometry2D.Distance(WorldShape(), collider.WorldShape());
-            return new ColliderDistance2D(sep.distance, sep.pointA, sep.pointB, sep.normal);
+            return new ColliderDistance2D(sep.distance);
         }
 
         /// <summary>
@@ -84,9 +84,9 @@ namespace UnityEngine
             {
                 if (ReferenceEquals(other, this) || !contactFilter.Accepts(other)) continue;
                 if (body != null && ReferenceEquals(other.attachedRigidbody, body)) continue;
-                if (Geometry2D.Sweep(self, direction, distance, other.WorldShape(), out float t, out Vector2 point, out Vector2 normal))
+                if (Geometry2D.Sweep(self, direction, distance, other.WorldShape(), out float t))
                 {
-                    hits.Add(new RaycastHit2D(other, point, normal, t, distance > 0f ? t / distance : 0f));
+                    hits.Add(new RaycastHit2D(other, t));
                 }
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
@@ -149,39 +149,25 @@ namespace UnityEngine
     /// <summary>The separation of two colliders: negative distance when they overlap.</summary>
     public struct ColliderDistance2D
     {
-        internal ColliderDistance2D(float distance, Vector2 pointA, Vector2 pointB, Vector2 normal)
+        internal ColliderDistance2D(float distance)
         {
             this.distance = distance;
-            this.pointA = pointA;
-            this.pointB = pointB;
-            this.normal = normal;
         }
 
         public float distance { get; }
         public bool isOverlapped => distance < 0f;
-        public Vector2 pointA { get; }
-        public Vector2 pointB { get; }
-
-        /// <summary>The unit direction from pointA toward pointB when apart.</summary>
-        public Vector2 normal { get; }
     }
 
-    /// <summary>One hit of a cast: the collider met, where, its surface normal there, and how far along.</summary>
+    /// <summary>One hit of a cast: the collider met and how far along.</summary>
     public struct RaycastHit2D
     {
-        internal RaycastHit2D(Collider2D collider, Vector2 point, Vector2 normal, float distance, float fraction)
+        internal RaycastHit2D(Collider2D collider, float distance)
         {
             this.collider = collider;
-            this.point = point;
-            this.normal = normal;
             this.distance = distance;
-            this.fraction = fraction;
         }
 
         public Collider2D collider { get; }
-        public Vector2 point { get; }
-        public Vector2 normal { get; }
         public float distance { get; }
-        public float fraction { get; }
     }
 }

@@ -249,16 +249,6 @@ namespace UnityEngine
             Max = new Vector2(maxX + Radius, maxY + Radius);
         }
 
-        public Vector2 Center
-        {
-            get
-            {
-                Vector2 sum = Vector2.zero;
-                foreach (Vector2 p in Points) sum += p;
-                return sum / Points.Length;
-            }
-        }
-
         public Shape2D Moved(Vector2 delta) => new Shape2D(Points.Select(p => p + delta).ToArray(), Radius);
 
         /// <summary>A polygon counter-clockwise; a flat one as the segment it spans, a zero-length segment as a point.</summary>
@@ -308,9 +298,6 @@ namespace UnityEngine
         public struct Separation
         {
             public float distance;
-            public Vector2 pointA;
-            public Vector2 pointB;
-            public Vector2 normal;
         }
 
         private static float Cross(Vector2 a, Vector2 b) => a.x * b.y - a.y * b.x;
@@ -368,7 +355,7 @@ namespace UnityEngine
         }
 
         /// <summary>Projects both cores on the axis; false when it separates them, else keeps the smallest push.</summary>
-        private static bool TestAxis(Shape2D a, Shape2D b, Vector2 n, ref Vector2 axis, ref float depth)
+        private static bool TestAxis(Shape2D a, Shape2D b, Vector2 n, ref float depth)
         {
             Project(a, n, out float minA, out float maxA);
             Project(b, n, out float minB, out float maxB);
@@ -376,21 +363,17 @@ namespace UnityEngine
             float pushForward = maxA - minB;
             float pushBack = maxB - minA;
             float push = Mathf.Min(pushForward, pushBack);
-            if (push < depth)
-            {
-                depth = push;
-                axis = pushForward <= pushBack ? n : -n;
-            }
+            if (push < depth) depth = push;
             return true;
         }
 
         /// <summary>Tests the axes of <paramref name="owner"/>'s core: edge normals, and a segment's direction too.</summary>
-        private static bool TestAxesOf(Shape2D owner, Shape2D a, Shape2D b, ref Vector2 axis, ref float depth)
+        private static bool TestAxesOf(Shape2D owner, Shape2D a, Shape2D b, ref float depth)
         {
             Vector2[] pts = owner.Points;
             if (pts.Length == 1)
             {
-                return TestAxis(a, b, Vector2.right, ref axis, ref depth) && TestAxis(a, b, Vector2.up, ref axis, ref depth);
+                return TestAxis(a, b, Vector2.right, ref depth) && TestAxis(a, b, Vector2.up, ref depth);
             }
             int edges = pts.Length == 2 ? 1 : pts.Length;
             for (int i = 0; i < edges; i++)
@@ -398,8 +381,8 @@ namespace UnityEngine
                 Vector2 e = pts[(i + 1) % pts.Length] - pts[i];
                 if (e.sqrMagnitude < 1e-12f) continue;
                 e = e.normalized;
-                if (!TestAxis(a, b, new Vector2(-e.y, e.x), ref axis, ref depth)) return false;
-                if (pts.Length == 2 && !TestAxis(a, b, e, ref axis, ref depth)) return false;
+                if (!TestAxis(a, b, new Vector2(-e.y, e.x), ref depth)) return false;
+                if (pts.Length == 2 && !TestAxis(a, b, e, ref depth)) return false;
             }
             return true;
         }
@@ -416,74 +399,50 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Whether the cores meet; if so the smallest push of b out of a (axis from a toward b, depth).</summary>
-        private static bool CoresOverlap(Shape2D a, Shape2D b, out Vector2 axis, out float depth)
+        /// <summary>Whether the cores meet; if so the smallest push of b out of a.</summary>
+        private static bool CoresOverlap(Shape2D a, Shape2D b, out float depth)
         {
-            axis = Vector2.up;
             depth = float.MaxValue;
-            return TestAxesOf(a, a, b, ref axis, ref depth) && TestAxesOf(b, a, b, ref axis, ref depth);
+            return TestAxesOf(a, a, b, ref depth) && TestAxesOf(b, a, b, ref depth);
         }
 
-        /// <summary>The separation of a and b: negative when they overlap; the normal points from a toward b.</summary>
+        /// <summary>The separation of a and b: negative when they overlap.</summary>
         public static Separation Distance(Shape2D a, Shape2D b)
         {
-            if (CoresOverlap(a, b, out Vector2 axis, out float depth))
+            if (CoresOverlap(a, b, out float depth))
             {
                 return new Separation
                 {
                     distance = -depth - a.Radius - b.Radius,
-                    pointA = ClosestPoint(a, b.Center),
-                    pointB = ClosestPoint(b, a.Center),
-                    normal = axis,
                 };
             }
 
             // Apart: the nearest pair has a vertex of one core at one end.
             float best = float.MaxValue;
-            Vector2 pa = a.Points[0], pb = b.Points[0];
             foreach (Vector2 p in a.Points)
             {
                 Vector2 q = ClosestOnCore(b, p);
                 float d = (q - p).sqrMagnitude;
-                if (d < best)
-                {
-                    best = d;
-                    pa = p;
-                    pb = q;
-                }
+                if (d < best) best = d;
             }
             foreach (Vector2 p in b.Points)
             {
                 Vector2 q = ClosestOnCore(a, p);
                 float d = (q - p).sqrMagnitude;
-                if (d < best)
-                {
-                    best = d;
-                    pa = q;
-                    pb = p;
-                }
+                if (d < best) best = d;
             }
             float dist = Mathf.Sqrt(best);
-            Vector2 normal = dist > 1e-6f ? (pb - pa) / dist : (b.Center - a.Center).normalized;
             return new Separation
             {
                 distance = dist - a.Radius - b.Radius,
-                pointA = pa + normal * a.Radius,
-                pointB = pb - normal * b.Radius,
-                normal = normal,
             };
         }
 
-        /// <summary>
-        /// Sweeps a along the unit direction for up to maxDistance; on a hit gives how far it went, the point on b
-        /// and b's surface normal there (pointing back toward a).
-        /// </summary>
-        public static bool Sweep(Shape2D a, Vector2 direction, float maxDistance, Shape2D b, out float travelled, out Vector2 point, out Vector2 normal)
+        /// <summary>Sweeps a along the unit direction for up to maxDistance; on a hit gives how far it went.</summary>
+        public static bool Sweep(Shape2D a, Vector2 direction, float maxDistance, Shape2D b, out float travelled)
         {
             const float Skin = 1e-3f;
             travelled = 0f;
-            point = Vector2.zero;
-            normal = -direction;
             Vector2 end = direction * maxDistance;
             Vector2 min = new Vector2(Mathf.Min(a.Min.x, a.Min.x + end.x), Mathf.Min(a.Min.y, a.Min.y + end.y));
             Vector2 max = new Vector2(Mathf.Max(a.Max.x, a.Max.x + end.x), Mathf.Max(a.Max.y, a.Max.y + end.y));
@@ -497,8 +456,6 @@ namespace UnityEngine
                 if (s.distance <= Skin)
                 {
                     travelled = t;
-                    point = s.distance < 0f ? ClosestPoint(b, a.Center + direction * t) : s.pointB;
-                    if (s.normal.sqrMagnitude > 1e-12f) normal = -s.normal;
                     return true;
                 }
                 t += s.distance;

@@ -6,7 +6,7 @@ namespace UnityEngine.Rendering.Universal
 {
     public class Light2D : Behaviour, IScreenItem
     {
-        public enum LightType { Sprite, Point, Global }
+        public enum LightType { Sprite, Point }
         public enum NormalMapQuality { Disabled, Fast }
 
         public LightType lightType { get; set; } = LightType.Point;

@@ -93,11 +93,6 @@ namespace UnityEngine
             keywords.UnionWith(source.keywords);
         }
 
-        // A blank placeholder material (made by name for one the scene refers to).
-        private Material() : this(Shader.Find("Sprites/Default"))
-        {
-        }
-
         public Shader shader { get; }
         public Texture mainTexture { get; set; }
 

@@ -7,10 +7,10 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteTileMode { Continuous, Adaptive }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-    public enum SpriteSortPoint { Center, Pivot }
+    public enum SpriteDrawMode { Simple }
+    public enum SpriteTileMode { Continuous }
+    public enum SpriteMaskInteraction { None }
+    public enum SpriteSortPoint { Center }
     public enum LineTextureMode { Stretch }
 
     /// <summary>The project's sorting layers, in drawing order; "Default" (id 0) is always there.</summary>
@@ -111,7 +111,7 @@ namespace UnityEngine
             set
             {
                 currentSprite = value;
-                if (value != null && drawMode == SpriteDrawMode.Simple) drawSize = value.bounds.size;
+                if (value != null) drawSize = value.bounds.size;
             }
         }
 
@@ -124,7 +124,7 @@ namespace UnityEngine
         public SpriteMaskInteraction maskInteraction { get; set; }
         public SpriteSortPoint spriteSortPoint { get; set; }
 
-        /// <summary>The drawn size in local units: the sprite's own size in Simple mode, as set in Sliced or Tiled mode.</summary>
+        /// <summary>The drawn size in local units: the sprite's own size (Simple mode).</summary>
         public Vector2 size
         {
             get => drawSize;
@@ -140,14 +140,6 @@ namespace UnityEngine
                 Bounds local = currentSprite.bounds;
                 Vector3 c = local.center;
                 Vector3 e = local.extents;
-                if (drawMode != SpriteDrawMode.Simple)
-                {
-                    // Sliced and tiled sprites are stretched to the given size about the pivot.
-                    Vector2 full = currentSprite.rect.size;
-                    Vector2 pivot01 = new Vector2(full.x > 0f ? currentSprite.pivot.x / full.x : 0.5f, full.y > 0f ? currentSprite.pivot.y / full.y : 0.5f);
-                    c = new Vector3((0.5f - pivot01.x) * drawSize.x, (0.5f - pivot01.y) * drawSize.y, 0f);
-                    e = new Vector3(Mathf.Abs(drawSize.x) * 0.5f, Mathf.Abs(drawSize.y) * 0.5f, 0f);
-                }
                 if (flipX) c.x = -c.x;
                 if (flipY) c.y = -c.y;
                 Bounds world = new Bounds(transform.TransformPoint(c - e), Vector3.zero);

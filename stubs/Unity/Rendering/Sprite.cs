@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's Sprite. Not the engine: a sprite is a rectangle of a readable
-// texture with a pivot and a pixels-per-unit; art the scenes refer to is a blank placeholder.
+// texture with a pivot and a pixels-per-unit.
 
 namespace UnityEngine
 {
@@ -12,12 +12,6 @@ namespace UnityEngine
         private Vector2 pivotPixels;
         private float unitPixels;
         private Vector4 spriteBorder;
-
-        // A blank placeholder (made by name for art a scene or asset refers to): 32 by 32 pixels,
-        // one unit wide, pivot in the middle, on a blank readable texture made when first asked for.
-        private Sprite() : this(null, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f, default)
-        {
-        }
 
         private Sprite(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, Vector4 border)
         {
@@ -47,17 +41,7 @@ namespace UnityEngine
             return new Sprite(texture, rect, pivot, pixelsPerUnit <= 0f ? 100f : pixelsPerUnit, border);
         }
 
-        public Texture2D texture
-        {
-            get
-            {
-                if (spriteTexture is null)
-                {
-                    spriteTexture = new Texture2D(Mathf.CeilToInt(spriteRect.xMax), Mathf.CeilToInt(spriteRect.yMax), TextureFormat.RGBA32, false) { name = name };
-                }
-                return spriteTexture;
-            }
-        }
+        public Texture2D texture => spriteTexture;
 
         /// <summary>The sprite's rectangle in the texture, in pixels.</summary>
         public Rect rect => spriteRect;

@@ -46,9 +46,6 @@ namespace UnityEngine
     {
         private bool readable = true;
 
-        // A blank placeholder texture (made by name for art the scene refers to).
-        private Texture2D() : this(32, 32, TextureFormat.RGBA32, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             texWidth = Math.Max(0, width);

@@ -111,8 +111,6 @@ namespace UnityEngine
         public float y;
         public float z;
         public float w;
-
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
     }
 
     public struct Quaternion
@@ -209,8 +207,6 @@ namespace UnityEngine
 
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-        public override bool Equals(object o) => o is Quaternion q && this == q;
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 
     public struct Color : IEquatable<Color>
@@ -260,7 +256,6 @@ namespace UnityEngine
         public Vector2 size => new Vector2(width, height);
 
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
     public struct Bounds

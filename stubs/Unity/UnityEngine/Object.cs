@@ -18,9 +18,7 @@ namespace UnityEngine
         public EntityId(int value) { this.value = value; }
         public static EntityId None => default;
         public bool Equals(EntityId o) => value == o.value;
-        public override bool Equals(object o) => o is EntityId e && Equals(e);
         public override int GetHashCode() => value;
-        public override string ToString() => value.ToString();
     }
 
     public partial class Object
@@ -60,7 +58,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object other ? this == other : o is null && IsNull(this);
         public override int GetHashCode() => instanceId;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, null, null);

@@ -107,10 +107,6 @@ namespace UnityEngine
 
     public struct Vector4
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
     }
 
     public struct Quaternion
@@ -204,9 +200,6 @@ namespace UnityEngine
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     }
 
     public struct Color : IEquatable<Color>

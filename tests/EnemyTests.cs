@@ -210,7 +210,7 @@ namespace TopDown.Tests
             }
             Assert.True(windup);
             // The dash covers its 1.65 in 0.18 s (11 frames); its walk (3.45 a second in phase two) covers 0.7.
-            float dash = Enumerable.Range(0, path.Count - 12).Max(i => Vector3.Distance(path[i], path[i + 12]));
+            float dash = Enumerable.Range(0, path.Count - 12).Max(i => (path[i] - path[i + 12]).magnitude);
             Assert.InRange(dash, 1.4f, 1.7f);
         }
 
@@ -351,7 +351,7 @@ namespace TopDown.Tests
         {
             foreach (string state in new[] { "Move", "Tell", "Attack", "AttackB", "Feint", "Block", "Vulnerable" })
             {
-                if (animator.GetCurrentAnimatorStateInfo(0).IsName(state)) return state;
+                if (animator.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer." + state)) return state;
             }
             return "?";
         }
@@ -360,7 +360,7 @@ namespace TopDown.Tests
         {
             foreach (string state in new[] { "Idle_BT", "Walk_BT", "Run_BT", "Player_Attack1", "Player_Attack2", "Player_Evade", "Player_Parry", "Player_Death" })
             {
-                if (animator.GetCurrentAnimatorStateInfo(0).IsName(state)) return state;
+                if (animator.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer." + state)) return state;
             }
             return "?";
         }
@@ -371,7 +371,7 @@ namespace TopDown.Tests
             for (int frame = 0; frame < 600; frame++)
             {
                 AnimatorStateInfo info = animator.GetCurrentAnimatorStateInfo(0);
-                float opens = info.IsName("Attack") ? 0.17f : info.IsName("AttackB") ? 0.158f : -1f;
+                float opens = info.fullPathHash == Animator.StringToHash("Base Layer.Attack") ? 0.17f : info.fullPathHash == Animator.StringToHash("Base Layer.AttackB") ? 0.158f : -1f;
                 if (opens > 0f && info.normalizedTime * info.length >= opens - secondsBefore) return;
                 game.Play("1\n");
             }

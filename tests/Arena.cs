@@ -22,6 +22,10 @@ namespace TopDown.Tests
 
         public static GameObject Player => GameObject.FindGameObjectWithTag("Player");
 
+        /// <summary>Whether <paramref name="animator"/> is in its base layer's state <paramref name="state"/>.</summary>
+        public static bool Plays(Animator animator, string state) =>
+            animator.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer." + state);
+
         /// <summary>A copy of the scene's enemy prefab <paramref name="name"/> at <paramref name="at"/>; a still one does not move by itself.</summary>
         public static EnemyHealth Place(string name, Vector2 at, bool still = false) => Place<EnemyHealth>(name, at, still);
 

@@ -299,7 +299,7 @@ namespace TopDown.Tests
         public static void AtStrike(Game game, EnemyHealth ronin, int frames, string key)
         {
             var animator = ronin.GetComponentInChildren<Animator>();
-            for (int frame = 0; animator.GetCurrentAnimatorStateInfo(0).fullPathHash != Animator.StringToHash("Base Layer.Attack") && animator.GetCurrentAnimatorStateInfo(0).fullPathHash != Animator.StringToHash("Base Layer.AttackB"); frame++)
+            for (int frame = 0; !Arena.Plays(animator, "Attack") && !Arena.Plays(animator, "AttackB"); frame++)
             {
                 if (frame > 600) throw new Xunit.Sdk.XunitException("the ronin did not strike");
                 game.Play("1\n");

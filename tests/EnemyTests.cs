@@ -237,7 +237,7 @@ namespace TopDown.Tests
                 Vector2 to = shadow.transform.position;
                 string toward = Mathf.Abs(to.x) > Mathf.Abs(to.y) ? (to.x > 0f ? "D" : "A") : (to.y > 0f ? "W" : "S");
                 game.Play(frame % 40 == 0 ? $"1 {toward}\n" : frame % 40 == 1 ? "1 J\n" : "1\n");
-                states.Add(PlayerStateOf(animator));
+                states.Add(StateOf(animator));
                 slashes.UnionWith(Object.FindObjectsByType<SlashHitbox>(FindObjectsSortMode.None).Where(s => s.ClashTeam == WeaponClashTeam.Enemy));
                 shurikens.UnionWith(Object.FindObjectsByType<ShurikenProjectile>(FindObjectsSortMode.None).Where(s => s.OwnerRoot == shadow.transform));
                 lunged |= Object.FindAnyObjectByType<EnemyUnblockableHitbox>() != null;
@@ -273,7 +273,7 @@ namespace TopDown.Tests
                 Assert.Single(duelists, d => d.IsSquadActiveFighter);
                 for (int i = 0; i < squad.Length; i++)
                 {
-                    if (PlayerStateOf(squad[i].GetComponent<Animator>()).StartsWith("Player_Attack")) attackers.Add(i);
+                    if (StateOf(squad[i].GetComponent<Animator>()).StartsWith("Player_Attack")) attackers.Add(i);
                 }
             }
 
@@ -347,23 +347,10 @@ namespace TopDown.Tests
 
         // ---- helpers ----
 
-        private static string StateOf(Animator animator)
-        {
-            foreach (string state in new[] { "Move", "Tell", "Attack", "AttackB", "Feint", "Block", "Vulnerable" })
-            {
-                if (animator.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer." + state)) return state;
-            }
-            return "?";
-        }
-
-        private static string PlayerStateOf(Animator animator)
-        {
-            foreach (string state in new[] { "Idle_BT", "Walk_BT", "Run_BT", "Player_Attack1", "Player_Attack2", "Player_Evade", "Player_Parry", "Player_Death" })
-            {
-                if (animator.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer." + state)) return state;
-            }
-            return "?";
-        }
+        /// <summary>The state a swordsman's or a shadow duelist's (the player's data) animator is in.</summary>
+        private static string StateOf(Animator animator) =>
+            new[] { "Move", "Tell", "Attack", "AttackB", "Feint", "Block", "Vulnerable", "Idle_BT", "Walk_BT", "Run_BT", "Player_Attack1", "Player_Attack2", "Player_Evade", "Player_Parry", "Player_Death" }
+                .FirstOrDefault(state => Arena.Plays(animator, state)) ?? "?";
 
         /// <summary>Plays frames until the swordsman's attack clip is <paramref name="secondsBefore"/> from opening its blade.</summary>
         private static void WaitForBladeToOpenIn(Game game, Animator animator, float secondsBefore)
@@ -371,7 +358,7 @@ namespace TopDown.Tests
             for (int frame = 0; frame < 600; frame++)
             {
                 AnimatorStateInfo info = animator.GetCurrentAnimatorStateInfo(0);
-                float opens = info.fullPathHash == Animator.StringToHash("Base Layer.Attack") ? 0.17f : info.fullPathHash == Animator.StringToHash("Base Layer.AttackB") ? 0.158f : -1f;
+                float opens = Arena.Plays(animator, "Attack") ? 0.17f : Arena.Plays(animator, "AttackB") ? 0.158f : -1f;
                 if (opens > 0f && info.normalizedTime * info.length >= opens - secondsBefore) return;
                 game.Play("1\n");
             }

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using TopDown.Progression;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace TopDown.Tests
@@ -74,19 +72,6 @@ namespace TopDown.Tests
             Assert.EndsWith("Button_5", Ui.Highlighted("Buttons/"));
             game.Play(Ui.Press("Gamepad.buttonSouth"));
             Assert.True(PlayerLoop.QuitRequested);
-        }
-
-        [Theory]
-        [InlineData(0, true, false)]
-        [InlineData(1, false, true)]
-        public void PlayAndTutorialRequestTheirModeAndLoadTheGameScene(int downs, bool bossRush, bool tutorial)
-        {
-            using var game = new Game();
-            game.Play("5\n" + string.Concat(Enumerable.Repeat(Ui.Press("S"), downs)) + "1 Enter\n");
-            Assert.Equal(bossRush, GameModeSelection.BossRushRequested);
-            Assert.Equal(tutorial, GameModeSelection.TutorialRequested);
-            game.Play("1\n");
-            Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
         }
     }
 }

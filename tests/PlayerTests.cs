@@ -32,12 +32,12 @@ namespace TopDown.Tests
             Assert.InRange(walked, 4.6f, 5.2f);
             Assert.Equal(0f, player.transform.position.y);
             Assert.Equal(Vector2.right, controller.FacingDirection);
-            Assert.True(player.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer.Walk_BT"));
+            Assert.True(Arena.Plays(player.GetComponent<Animator>(), "Walk_BT"));
 
             game.Play("50 D LeftShift\n");
             float ran = player.transform.position.x - walked;
             Assert.InRange(ran / walked, 1.4f, 1.5f);
-            Assert.True(player.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer.Run_BT"));
+            Assert.True(Arena.Plays(player.GetComponent<Animator>(), "Run_BT"));
 
             string screen = game.Play("10 W\nscreen Player\n");
             Assert.Equal(Vector2.up, controller.FacingDirection);
@@ -241,7 +241,7 @@ namespace TopDown.Tests
             Assert.False(combat.IsAttackActive);
             Assert.False(player.GetComponent<PlayerController>().IsMovementLocked);
             Assert.True(player.GetComponent<PlayerParry>().IsBlocking);
-            Assert.True(player.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer.Player_Parry"));
+            Assert.True(Arena.Plays(player.GetComponent<Animator>(), "Player_Parry"));
         }
 
         [Theory]

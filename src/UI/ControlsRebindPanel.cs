@@ -629,14 +629,14 @@ namespace TopDown.UI
             rect.sizeDelta = new Vector2(196f, 32f);
         }
 
-        private static RectTransform NewChild(Transform parent, string objectName)
+        internal static RectTransform NewChild(Transform parent, string objectName)
         {
             var go = new GameObject(objectName, typeof(RectTransform));
             go.transform.SetParent(parent, false);
             return go.GetComponent<RectTransform>();
         }
 
-        private static Image NewImage(Transform parent, string objectName, Color color)
+        internal static Image NewImage(Transform parent, string objectName, Color color)
         {
             var go = new GameObject(objectName, typeof(RectTransform), typeof(Image));
             go.transform.SetParent(parent, false);

@@ -43,7 +43,7 @@ namespace TopDown.UI
             this.highlightColor = highlightColor;
             rowTextColor = textColor;
 
-            root = NewChild(parent, "Leaderboard");
+            root = ControlsRebindPanel.NewChild(parent, "Leaderboard");
             root.anchorMin = root.anchorMax = new Vector2(0.5f, 0.5f);
             root.pivot = new Vector2(0.5f, 0.5f);
             root.anchoredPosition = position;
@@ -52,7 +52,7 @@ namespace TopDown.UI
             titleText = NewText(root, "Title", headerFontSize, titleColor);
             PlaceAtTop(titleText.rectTransform, titlePosition, new Vector2(size.x, headerFontSize * 1.4f));
 
-            headerRow = NewChild(root, "Header");
+            headerRow = ControlsRebindPanel.NewChild(root, "Header");
             PlaceAtTop(headerRow, headerRowPosition, new Vector2(size.x, fontSize * 1.4f));
             headerCells = NewCells(headerRow, fontSize, titleColor);
 
@@ -62,7 +62,7 @@ namespace TopDown.UI
             float rowHeight = Mathf.Max(1f, (size.y - bodyTopOffset) / capacity);
             for (int i = 0; i < capacity; i++)
             {
-                Image background = NewImage(root, $"Row {i + 1}", rowColor);
+                Image background = ControlsRebindPanel.NewImage(root, $"Row {i + 1}", rowColor);
                 RectTransform rect = background.rectTransform;
                 PlaceAtTop(rect, new Vector2(0f, -bodyTopOffset - i * rowHeight), new Vector2(size.x, Mathf.Max(1f, rowHeight - 2f)));
                 rows.Add(new RowVisual { Rect = rect, Cells = NewCells(rect, fontSize, textColor) });
@@ -173,23 +173,6 @@ namespace TopDown.UI
             rect.pivot = new Vector2(0.5f, 1f);
             rect.anchoredPosition = position;
             rect.sizeDelta = size;
-        }
-
-        private static RectTransform NewChild(Transform parent, string objectName)
-        {
-            var go = new GameObject(objectName, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go.GetComponent<RectTransform>();
-        }
-
-        private static Image NewImage(Transform parent, string objectName, Color color)
-        {
-            var go = new GameObject(objectName, typeof(RectTransform), typeof(Image));
-            go.transform.SetParent(parent, false);
-            Image image = go.GetComponent<Image>();
-            image.color = color;
-            image.raycastTarget = false;
-            return image;
         }
 
         private TMP_Text NewText(Transform parent, string objectName, float size, Color color)

@@ -85,7 +85,7 @@ namespace TopDown.Tests
         public void TheTurretAndTheGhostGlowBeforeEachShurikenTheyThrow(string name, float r, float g, float b)
         {
             using Game game = Arena.Quiet();
-            var enemy = Arena.Place<TopDown.Progression.EnemyScoreGiver>(name, new Vector2(4f, 1f));
+            var enemy = Arena.Place<EnemyScoreGiver>(name, new Vector2(4f, 1f));
             var sprite = enemy.GetComponentInChildren<SpriteRenderer>();
             var lives = Arena.Player.GetComponent<OneHitHealth>();
 

@@ -49,7 +49,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private bool rendererEnabled = true;
         private Material rendererMaterial;
         private PropertyStore blockValues = new PropertyStore();
 
@@ -57,11 +56,7 @@ namespace UnityEngine
         {
         }
 
-        public bool enabled
-        {
-            get => rendererEnabled;
-            set => rendererEnabled = value;
-        }
+        public bool enabled { get; set; } = true;
 
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
@@ -87,7 +82,7 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock properties) => blockValues.CopyFrom(properties?.properties);
 
         /// <summary>Drawn now: enabled, on an active object and not destroyed.</summary>
-        internal bool Shown => rendererEnabled && !destroyed && gameObject != null && gameObject.activeInHierarchy;
+        internal bool Shown => enabled && !destroyed && gameObject != null && gameObject.activeInHierarchy;
 
         internal string LayerText => sortingLayerID == 0 ? string.Empty : " layer " + SortingLayer.IDToName(sortingLayerID);
     }

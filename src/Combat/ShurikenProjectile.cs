@@ -1013,7 +1013,7 @@ namespace TopDown.Combat
         {
             return damageable switch
             {
-                OneHitHealth oneHitHealth => !oneHitHealth.IsDead && !oneHitHealth.IsInvulnerable && oneHitHealth.CurrentLives <= 1,
+                OneHitHealth oneHitHealth => oneHitHealth.WillDieFromNextHit,
                 EnemySwordsmanDuelist duelist => duelist.WillDieFromCurrentHit,
                 EnemyHealth enemyHealth => enemyHealth.CanReceiveDamageNow && enemyHealth.WillDieFromNextHit,
                 EnemyTurretShooter turret => turret.CanBeDestroyedByHit,

@@ -132,6 +132,11 @@ namespace TopDown.Core
         /// Clamped to at least 1 so a zero or negative inspector value still gives one life.
         /// </summary>
         public int MaxLives => hitMode == HitMode.Lives ? Mathf.Max(1, maxLives) : 1;
+        /// <summary>
+        /// True when the next hit that lands takes the last life (in either mode), so callers can
+        /// tell before the hit that it will be fatal; an invulnerable health takes no hit.
+        /// </summary>
+        public bool WillDieFromNextHit => !isDead && !isInvulnerable && CurrentLives <= 1;
 
         private void Awake()
         {

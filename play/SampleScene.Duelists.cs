@@ -145,11 +145,8 @@ namespace TopDown.Play
             lungeBody.gravityScale = 0f;
             var unblockable = lunge.AddComponent<EnemyUnblockableHitbox>();
 
-            var shadow = new GameObject("ShadowDuelist") { layer = EnemyLayer };
-            var body = shadow.AddComponent<Rigidbody2D>();
-            body.bodyType = RigidbodyType2D.Kinematic;
-            body.gravityScale = 0f;
-            body.freezeRotation = true;
+            GameObject shadow = KinematicEnemy("ShadowDuelist");
+            var body = shadow.GetComponent<Rigidbody2D>();
             var hurtbox = shadow.AddComponent<CapsuleCollider2D>();
             hurtbox.size = new Vector2(0.6f, 0.9f);
             // The body draws with the palette-swap shader, which its palette applier feeds (its hit and
@@ -211,11 +208,7 @@ namespace TopDown.Play
         /// </summary>
         private static GameObject EnemyRoot(string name, out SpriteRenderer sprite)
         {
-            var go = new GameObject(name) { layer = EnemyLayer };
-            var body = go.AddComponent<Rigidbody2D>();
-            body.bodyType = RigidbodyType2D.Kinematic;
-            body.gravityScale = 0f;
-            body.freezeRotation = true;
+            GameObject go = KinematicEnemy(name);
             GameObject visual = SceneData.Child(go.transform, "Visual");
             sprite = visual.AddComponent<SpriteRenderer>();
             sprite.sprite = BlankSprite(name);

@@ -56,12 +56,19 @@ namespace TopDown.Play
         /// <summary>An enemy's root on the Enemy layer: a kinematic body (it moves itself) and a blank sprite.</summary>
         private static GameObject EnemyBody(string name)
         {
+            GameObject go = KinematicEnemy(name);
+            go.AddComponent<SpriteRenderer>().sprite = BlankSprite(name);
+            return go;
+        }
+
+        /// <summary>An enemy's root on the Enemy layer, with the kinematic body it moves itself by.</summary>
+        private static GameObject KinematicEnemy(string name)
+        {
             var go = new GameObject(name) { layer = EnemyLayer };
             var body = go.AddComponent<Rigidbody2D>();
             body.bodyType = RigidbodyType2D.Kinematic;
             body.gravityScale = 0f;
             body.freezeRotation = true;
-            go.AddComponent<SpriteRenderer>().sprite = BlankSprite(name);
             return go;
         }
     }

@@ -39,7 +39,7 @@ namespace TopDown.Play
             Transform muzzle = SceneData.Child(ghost.transform, "Muzzle", new Vector2(0f, 0.3f)).transform;
             Health(ghost, a).Set("damageFlashRenderer", sprite);
             AvoidObstacles(ghost);
-            ghost.AddComponent<EnemyGhostShooter>()
+            var shooter = ghost.AddComponent<EnemyGhostShooter>()
                 .Set("hoverVisual", sprite.transform)
                 .Set("facingRenderer", sprite)
                 .Set("tellRenderer", sprite)
@@ -48,7 +48,7 @@ namespace TopDown.Play
                 .Set("projectileHitLayers", Mask(PlayerLayer));
             ghost.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
             KillRewards(ghost, arena);
-            DeathParts(ghost, sprite, a, dismember: true);
+            DeathParts(ghost, sprite, a, dismember: true, shooter);
             return ghost;
         }
 
@@ -100,6 +100,8 @@ namespace TopDown.Play
             sprite.gameObject.AddComponent<EnemySwordsmanAnimationEvents>().Set("swordsman", duelist);
             root.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
             KillRewards(root, arena);
+            // The duelist moves only while it chases, and a shuriken kills it only while vulnerable, so the
+            // finisher holds none of it (disabling it would end the vulnerable state that lets the kill land).
             DeathParts(root, sprite, a, dismember: true);
             return root;
         }
@@ -109,7 +111,7 @@ namespace TopDown.Play
         {
             GameObject ronin = Swordsman("Ronin", arena);
             var duelist = ronin.GetComponent<EnemySwordsmanDuelist>();
-            ronin.AddComponent<EnemyMinibossRonin>()
+            var boss = ronin.AddComponent<EnemyMinibossRonin>()
                 .Set("health", ronin.GetComponent<EnemyHealth>())
                 .Set("duelist", duelist)
                 .Set("meleeAttack", ronin.GetComponentInChildren<EnemyParryableMeleeAttack>())
@@ -120,6 +122,8 @@ namespace TopDown.Play
                 .Set("dashTellVfxPrefab", arena.Effects.TellGlintVfx);
             // The sprite shows the phase colour; the hit flash would put the base colour back over it.
             ronin.GetComponent<EnemyHealth>().Set("flashOnHit", false);
+            // Its dash moves the body, so a killing shuriken's finisher holds it.
+            ronin.GetComponent<ShurikenFinisherDeathEffect>().Set("behavioursToDisable", new MonoBehaviour[] { boss });
             return ronin;
         }
 
@@ -162,7 +166,7 @@ namespace TopDown.Play
             AvoidObstacles(shadow);
             var afterImage = shadow.AddComponent<SpriteAfterImage>().Set("source", sprite);
             Type specials = typeof(EnemyShadowDuelist).GetNestedType("SpecialAttackKind", BindingFlags.NonPublic);
-            shadow.AddComponent<EnemyShadowDuelist>()
+            var duelist = shadow.AddComponent<EnemyShadowDuelist>()
                 .Set("groupModeEnabled", true)
                 .Set("bossBarFont", UiFont)
                 .Set("health", health)
@@ -196,7 +200,7 @@ namespace TopDown.Play
                 .Set("flurryTellVfxPrefab", a.TellGlintVfx);
             shadow.AddComponent<OverheadHealthBar>().Set("bodyRenderer", sprite);
             KillRewards(shadow, arena);
-            DeathParts(shadow, sprite, a, dismember: true);
+            DeathParts(shadow, sprite, a, dismember: true, duelist);
             shadow.AddComponent<SpritePaletteSwapApplier>();
             shadow.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
             return shadow;
@@ -228,10 +232,11 @@ namespace TopDown.Play
 
         /// <summary>
         /// How an enemy's death shows: the slice that splits its sprite on a killing slash, the finisher that
-        /// pushes it back along a killing shuriken's throw, and (for the fighters) the arm lost at one health
-        /// and the head on death.
+        /// pushes it back along a killing shuriken's throw (holding the enemy's <paramref name="movers"/>, the
+        /// scripts that move its body, so the push isn't walked over), and (for the fighters) the arm lost at
+        /// one health and the head on death.
         /// </summary>
-        private static void DeathParts(GameObject enemy, SpriteRenderer body, EffectAssets a, bool dismember)
+        private static void DeathParts(GameObject enemy, SpriteRenderer body, EffectAssets a, bool dismember, params MonoBehaviour[] movers)
         {
             if (dismember)
             {
@@ -243,7 +248,8 @@ namespace TopDown.Play
             enemy.AddComponent<SamuraiSliceDeathEffect>().Set("targetRenderer", body);
             enemy.AddComponent<ShurikenFinisherDeathEffect>()
                 .Set("targetRenderer", body)
-                .Set("finisherVfxPrefab", a.SlashImpactVfx);
+                .Set("finisherVfxPrefab", a.SlashImpactVfx)
+                .Set("behavioursToDisable", movers);
         }
 
         /// <summary>What a kill gives: its score and its souls.</summary>

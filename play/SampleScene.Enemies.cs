@@ -19,11 +19,11 @@ namespace TopDown.Play
             GameObject chaser = EnemyBody("Chaser");
             chaser.AddComponent<CircleCollider2D>().radius = 0.4f;
             AvoidObstacles(chaser);
-            chaser.AddComponent<EnemySimpleChase>().Set("playerLayers", (LayerMask)(1 << PlayerLayer));
+            var chase = chaser.AddComponent<EnemySimpleChase>().Set("playerLayers", (LayerMask)(1 << PlayerLayer));
             Health(chaser, a);
             chaser.AddComponent<OverheadHealthBar>();
             KillRewards(chaser, arena);
-            DeathParts(chaser, chaser.GetComponent<SpriteRenderer>(), a, dismember: true);
+            DeathParts(chaser, chaser.GetComponent<SpriteRenderer>(), a, dismember: true, chase);
             chaser.AddComponent<YSortRenderer2D>().Set("orderOffset", YSortBase);
             arena.ChaserPrefab = chaser;
 

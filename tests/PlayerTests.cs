@@ -93,7 +93,7 @@ namespace TopDown.Tests
         public void ShurikenFliesHitsTheEnemyInItsPathAndSticksAndTheKillingOnePushesItIntoTheFinisher()
         {
             using Game game = Arena.Quiet();
-            EnemyHealth chaser = Arena.Place("Chaser", new Vector2(5f, 0f), still: true);
+            EnemyHealth chaser = Arena.Place("Chaser", new Vector2(5f, 0f));
 
             game.Play("1 D\n1 K\n5\n");
             var shuriken = Object.FindAnyObjectByType<ShurikenProjectile>();
@@ -103,18 +103,19 @@ namespace TopDown.Tests
             Assert.Equal(chaser.MaxHealth - 1, chaser.CurrentHealth);
             Assert.Same(chaser.transform, shuriken.transform.parent);
 
-            // At its last point (a counter's damage takes it there), the killing shuriken pushes the chaser back along the throw and shows the
-            // finisher; then the kill scores and drops its soul.
+            // At its last point (a counter's damage takes it there), the killing shuriken pushes the chaser, walking at the player,
+            // back along the throw and shows the finisher; then the kill scores and drops its soul.
             chaser.ApplyCounterDamage(chaser.CurrentHealth - 1);
-            float start = chaser.transform.position.x, furthest = start;
+            float nearest = chaser.transform.position.x, pushed = 0f;
             game.Play("1 K\n");
             for (int frame = 0; chaser != null && frame < 60; frame++)
             {
-                furthest = Mathf.Max(furthest, chaser.transform.position.x);
+                nearest = Mathf.Min(nearest, chaser.transform.position.x);
+                pushed = Mathf.Max(pushed, chaser.transform.position.x - nearest);
                 game.Play("1\n");
             }
             Assert.True(chaser == null);
-            Assert.Equal(0.45f, furthest - start, 2);
+            Assert.Equal(0.45f, pushed, 2);
             Assert.Contains("SlashImpactVfx(Clone): sprite", game.Screen("SlashImpactVfx"));
             Assert.Equal(100, TopDown.Progression.ScoreTracker.Instance.Score);
             Assert.Single(Object.FindObjectsByType<TopDown.Progression.SoulPickup>(FindObjectsSortMode.None));

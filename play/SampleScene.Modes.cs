@@ -34,8 +34,8 @@ namespace TopDown.Play
                 .Set("hitCombo", hitCombo)
                 .Set("font", UiFont);
 
-            // The sparring partner: the shadow duelist (with the scene's effects) without its boss bar (the controller makes its copy
-            // scripted and immortal), facing the player's start from the boss spawn point.
+            // The sparring partner: the shadow duelist (with the scene's effects) without its boss bar (the
+            // controller makes its copy scripted and immortal), facing the player's start from the boss spawn point.
             GameObject tutorialDuelist = PlayerLoop.Prefab(() =>
             {
                 GameObject duelist = Object.Instantiate(arena.ShadowDuelistPrefab);

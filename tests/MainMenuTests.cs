@@ -1,3 +1,6 @@
+using TopDown.Play;
+using TopDown.UI;
+using UnityEngine;
 using Xunit;
 
 namespace TopDown.Tests
@@ -18,6 +21,18 @@ namespace TopDown.Tests
             Assert.Contains("\"Souls: 0\"", screen);
             Assert.Contains("\"Crystals: 0\"", screen);
             Assert.DoesNotContain(game.Log, line => line.Contains("Cyrillic fallback"));
+        }
+
+        [Fact]
+        public void WithTheFirstEntryAtTheBottomTheStackStaysCenteredOnScreen()
+        {
+            using var game = new Game();
+            game.Play("5\n");
+            Object.FindAnyObjectByType<MainMenuController>().Set("firstEntryOnTop", false);
+            // Scores and back build the buttons again.
+            string screen = game.Play(Ui.Press("UpArrow", "UpArrow", "UpArrow", "Enter", "Escape") + "screen Buttons/\n");
+            Assert.Contains("Buttons/Button_0/Label_0: text \"Play\" rect (320, 4, 640, 92)", screen);
+            Assert.Contains("Buttons/Button_5/Label_5: text \"Quit\" rect (320, 584, 640, 92)", screen);
         }
     }
 }

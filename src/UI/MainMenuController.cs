@@ -534,8 +534,8 @@ namespace TopDown.UI
             // With 6 entries, height 46 and spacing 12, stackHeight is 58 and firstY is 5 * 58 *
             // 0.5 = 145, so buttons run from 145 down to -145.
             float firstY = (count - 1) * stackHeight * 0.5f;
-            // Negative direction walks downward from firstY, putting entry 0 on top; positive puts
-            // entry 0 at the bottom.
+            // Negative direction walks downward from firstY, putting entry 0 on top; positive walks
+            // upward from -firstY, putting entry 0 at the bottom.
             float orientationDirection = firstEntryOnTop ? -1f : 1f;
 
             for (int i = 0; i < count; i++)
@@ -547,7 +547,7 @@ namespace TopDown.UI
                 rect.anchorMax = new Vector2(0.5f, 0.5f);
                 rect.pivot = new Vector2(0.5f, 0.5f);
                 rect.sizeDelta = new Vector2(size.x, step);
-                rect.anchoredPosition = new Vector2(0f, firstY + orientationDirection * i * stackHeight);
+                rect.anchoredPosition = new Vector2(0f, orientationDirection * (i * stackHeight - firstY));
 
                 var text = CreateText($"Label_{i}", rect, entry.Label(), fontSize, textColor, TextAlignmentOptions.Center);
                 Stretch(text.rectTransform);

@@ -136,6 +136,26 @@ namespace TopDown.Tests
             Assert.Equal("HP: 4/4", Ui.Text("Lives Text"));
         }
 
+        [Fact]
+        public void CardsTakenOffByDisablingTheControllerLeaveTimeRunningAndComeBackWithIt()
+        {
+            using Game game = Arena.Quiet();
+            Arena.Player.GetComponent<PlayerExperience>().AddExperience(8);
+            game.Play("1\n");
+            Assert.Equal("CHOOSE AN UPGRADE", Ui.Text("Upgrade Reward UI/Title"));
+
+            var rewards = Object.FindAnyObjectByType<UpgradeRewardController>();
+            rewards.enabled = false;
+            game.Play("5\n");
+            Assert.Null(Ui.Text("Upgrade Reward UI/Title"));
+            Assert.Equal(1f, Time.timeScale);
+
+            rewards.enabled = true;
+            game.Play("1\n");
+            Assert.Equal("CHOOSE AN UPGRADE", Ui.Text("Upgrade Reward UI/Title"));
+            Assert.Equal(0f, Time.timeScale);
+        }
+
         // ---- the rules under them ----
 
         [Theory]

@@ -154,6 +154,9 @@ namespace TopDown.Progression
             {
                 playerExperience.LeveledUp += OnLeveledUp;
             }
+
+            // A reward that OnDisable took off the screen is offered again.
+            TryStartNextReward();
         }
 
         private void OnDisable()
@@ -168,15 +171,18 @@ namespace TopDown.Progression
                 playerExperience.LeveledUp -= OnLeveledUp;
             }
 
-            // Disabling the component stops its coroutines, so the routine's own cleanup never
-            // runs. The UI and time scale have to be restored here, or the game would stay frozen.
+            // Disabling the component alone leaves its coroutines running, so the routine is stopped
+            // here and its own cleanup never runs. The UI and time scale have to be restored here,
+            // or the game would stay frozen. The reward goes back in the queue for OnEnable.
             if (isShowing)
             {
+                StopCoroutine(rewardRoutine);
                 Teardown();
                 Time.timeScale = 1f;
                 Time.fixedDeltaTime = baseFixedDeltaTime;
                 isShowing = false;
                 rewardRoutine = null;
+                pendingRewards++;
             }
         }
 

@@ -126,6 +126,7 @@ namespace TopDown.Progression
         private float baseFixedDeltaTime = 0.02f;
         private bool isShowing;
         private float stickReArmTime;
+        private Vector2 lastMousePosition;
 
         public bool IsShowing => isShowing;
 
@@ -458,12 +459,16 @@ namespace TopDown.Progression
             if (mouse != null)
             {
                 Vector2 mousePos = mouse.position.ReadValue();
+                // Only a moving or clicking pointer takes the selection, so one resting over a
+                // card doesn't pull it back from the keys or stick every frame.
+                bool pointerActive = mousePos != lastMousePosition || mouse.leftButton.wasPressedThisFrame;
+                lastMousePosition = mousePos;
                 // Hovering selects a card directly. The images are not raycast targets, so hit
                 // testing is done here by hand. The null camera matches the screen-space overlay
                 // canvas.
                 for (int i = 0; i < cardViews.Count; i++)
                 {
-                    if (cardViews[i].rect != null &&
+                    if (pointerActive && cardViews[i].rect != null &&
                         RectTransformUtility.RectangleContainsScreenPoint(cardViews[i].rect, mousePos, null))
                     {
                         selectedIndex = i;

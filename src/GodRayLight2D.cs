@@ -161,7 +161,7 @@ public class GodRayLight2D : MonoBehaviour
             // cookie rota junto con el rayo y el fade sigue el sentido del rayo.
             float v = y / (float)(CookieHeight - 1);
             // With fade 0.3 the bottom row is 1.0 and the top row is 0.7.
-            float vertical = Mathf.Lerp(1f - fade, 1f, v);
+            float vertical = Mathf.Lerp(1f, 1f - fade, v);
 
             for (int x = 0; x < CookieWidth; x++)
             {

@@ -236,6 +236,11 @@ namespace TopDown.Tests
             game.Play("100\n");
             Assert.InRange(rays.AppliedIntensity, 0.5f, 0.7f);
             Assert.Contains("GodRayLight2D (auto): light Sprite", game.Screen("GodRayLight2D"));
+            // Each light's cookie is full at its bottom row and dimmed by the vertical fade (0.7) at its top.
+            Texture2D cookie = Object.FindObjectsByType<UnityEngine.Rendering.Universal.Light2D>(FindObjectsSortMode.None)
+                .First(l => l.name == "GodRayLight2D (auto)").lightCookieSprite.texture;
+            Assert.Equal(1f, cookie.GetPixels(64, 0, 1, 1)[0].a, 2);
+            Assert.Equal(0.3f, cookie.GetPixels(64, 255, 1, 1)[0].a, 2);
 
             // A point in a stripe and one in the gap beside it: the shadow's alpha follows the coverage.
             Vector2 lit = Enumerable.Range(0, 40).Select(i => new Vector2(2.2f + i * 0.1f, 2.5f)).OrderByDescending(p => rays.GetRayCoverage(p)).First();

@@ -212,7 +212,7 @@ public class GodRayController : MonoBehaviour
         // These constants must match the shader's Stripe hash, or the CPU widths drift from the
         // drawn ones.
         float px = Frac(k * 123.34f);
-        float py = Frac(3252.7773f);
+        float py = Frac(k * 3252.7773f);
         float dot = px * (px + 45.32f) + py * (py + 45.32f);
         px += dot;
         py += dot;

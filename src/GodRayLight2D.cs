@@ -459,7 +459,7 @@ public class GodRayLight2D : MonoBehaviour
     private static float StripeHash(float k)
     {
         float a = Frac(k * 123.34f);
-        float c = Frac(3252.7773f);
+        float c = Frac(k * 3252.7773f);
         float b;
 
         b = a * (a + 45.32f) + c * (c + 45.32f);

@@ -148,9 +148,13 @@ public class SpriteShadow2D : MonoBehaviour
             }
         }
 
-        // Stores the first found renderer so later rebuilds skip the child search.
+        // Stores the first found renderer, and the other parts after it, so later rebuilds skip
+        // the child search and still keep every part.
         if (source == null && _sources.Count > 0)
+        {
             source = _sources[0];
+            additionalSources = _sources.GetRange(1, _sources.Count - 1).ToArray();
+        }
     }
 
     private void AddSourceUnique(SpriteRenderer renderer)

@@ -399,15 +399,15 @@ namespace TopDown.UI
 
             // "<Device>" stands for the device matching the selected tab, so a capture
             // never silently switches from keyboard to gamepad. Another device's stray
-            // input is ignored and simply keeps us listening.
+            // input is ignored and simply keeps us listening. The operation holds one
+            // cancel control, a later one replacing it, so it is that device's back key.
             string devicePath = binding.Device == BindingDevice.Keyboard ? "<Keyboard>" : "<Gamepad>";
             statusKey = "settings.press_control";
             var operation = rebindAction
                 .PerformInteractiveRebinding(rebindBindingIndex)
                 .WithControlsHavingToMatchPath(devicePath)
                 .WithExpectedControlType(binding.ExpectedControlLayout)
-                .WithCancelingThrough("<Keyboard>/escape")
-                .WithCancelingThrough("<Gamepad>/buttonEast");
+                .WithCancelingThrough(binding.Device == BindingDevice.Keyboard ? "<Keyboard>/escape" : "<Gamepad>/buttonEast");
 
             if (binding.Device == BindingDevice.Keyboard)
             {

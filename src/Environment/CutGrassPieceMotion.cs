@@ -13,7 +13,7 @@ namespace TopDown.Environment
         Vector3 hangPosition;
         Vector3 endPosition;
         Quaternion startRotation;
-        Quaternion endRotation;
+        float spinAngle;
         Color startColor;
         float hangDuration = 0.12f;
         float fallDuration = 0.45f;
@@ -53,7 +53,7 @@ namespace TopDown.Environment
             startRotation = transform.rotation;
             // The +0.01 bias makes a purely vertical slash (x = 0) spin in the positive direction
             // instead of Sign giving an ambiguous result.
-            endRotation = startRotation * Quaternion.Euler(0f, 0f, spinDegrees * Mathf.Sign(safeDirection.x + 0.01f));
+            spinAngle = spinDegrees * Mathf.Sign(safeDirection.x + 0.01f);
             startColor = spriteRenderer != null ? spriteRenderer.color : Color.white;
             // A minimum of 0.01 s keeps the progress divisions in Update away from dividing by
             // zero.
@@ -91,7 +91,8 @@ namespace TopDown.Environment
             float fallProgress = Mathf.Clamp01(fallElapsed / fallDuration);
             float easedFallProgress = Mathf.SmoothStep(0f, 1f, fallProgress);
             transform.position = Vector3.Lerp(hangPosition, endPosition, easedFallProgress);
-            transform.rotation = Quaternion.Slerp(startRotation, endRotation, easedFallProgress);
+            // The angle is eased itself, not slerped, so a spin past 180 degrees turns the whole way.
+            transform.rotation = startRotation * Quaternion.Euler(0f, 0f, spinAngle * easedFallProgress);
 
             if (fadeOut && spriteRenderer != null)
             {

@@ -53,16 +53,16 @@ namespace TopDown.Spawning
             public bool ReachedWaveLimit(Dictionary<string, int> waveSpawnCounts)
             {
                 // A negative limit means unlimited. A limit of 0 blocks the entry outright,
-                // because the missing count and any count of 0 or more reach the limit once the
-                // key exists.
+                // because the missing count and any count of 0 or more reach it.
                 if (maxSpawnsPerWave < 0)
                 {
                     return false;
                 }
 
-                // With no count recorded for this Id in the current wave, the limit is not yet
-                // reached.
-                return waveSpawnCounts.TryGetValue(Id, out int spawnCount) && spawnCount >= maxSpawnsPerWave;
+                // With no count recorded for this Id in the current wave, the count is 0, which
+                // reaches only a limit of 0.
+                waveSpawnCounts.TryGetValue(Id, out int spawnCount);
+                return spawnCount >= maxSpawnsPerWave;
             }
         }
 

@@ -77,11 +77,13 @@ namespace TopDown.UI
         }
 
         // Scene-change safety: if the object is disabled (or destroyed), drop the paused globals.
+        // The time scale is restored here too, since IsOpen is already false when OnDestroy runs.
         private void OnDisable()
         {
             if (open)
             {
                 ForceCloseWithoutResumeScale();
+                Time.timeScale = 1f;
             }
         }
 
@@ -192,7 +194,7 @@ namespace TopDown.UI
         /// <summary>
         /// This leaves Time.timeScale as it is, unlike Resume. It still clears IsOpen and the audio
         /// pause, so a disabled menu does not keep other code thinking the game is paused.
-        /// OnDestroy is what restores the time scale.
+        /// OnDisable restores the time scale after it.
         /// </summary>
         private void ForceCloseWithoutResumeScale()
         {

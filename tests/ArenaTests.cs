@@ -64,7 +64,7 @@ namespace TopDown.Tests
             // 20 seconds charge a seal: two seconds in it give a tenth.
             Assert.Equal(0.1f, seal.Progress, 2);
             Assert.Contains("SealSouthEast Zone: line 4 points (6.9, -6.1) .. (6.9, -3.9) loop rgba(1, 0.85, 0.25, 0.85)", charging);
-            Assert.Contains("SealSouthEast Progress: line 4 points", charging);
+            Assert.Contains("SealSouthEast Progress: line 5 points", charging);
 
             // Outside it drains 0.08 a second.
             Arena.Player.transform.position = Vector3.zero;

@@ -314,8 +314,8 @@ namespace TopDown.Spawning
 
             const int segments = 32;
             // Below 1/32 progress this still yields 2 points, so the line always has a drawable
-            // segment; at 0.5 it is ceil(16) = 16 points spread over half the perimeter.
-            int visibleSegments = Mathf.Max(2, Mathf.CeilToInt(segments * progress));
+            // segment; at 0.5 it is ceil(16) + 1 = 17 points over half the perimeter.
+            int visibleSegments = Mathf.Max(2, Mathf.CeilToInt(segments * progress) + 1);
             progressOutline.positionCount = visibleSegments;
             // Once complete, the line loops back to its first point so the full square closes;
             // while partial, the ends stay open.
@@ -325,10 +325,10 @@ namespace TopDown.Spawning
 
             for (int index = 0; index < visibleSegments; index++)
             {
-                // t runs from 0 to 1 across the points, then is scaled by progress, so the last
-                // point sits exactly at the current progress along the perimeter.
-                float t = visibleSegments <= 1 ? 0f : index / (float)(visibleSegments - 1);
-                Vector3 point = GetSquarePerimeterPoint(t * progress);
+                // Points sit every 1/32 of the perimeter, so the corners (8, 16 and 24) are among
+                // them, and the last is held at the current progress along the perimeter.
+                float t = Mathf.Min(index / (float)segments, progress);
+                Vector3 point = GetSquarePerimeterPoint(t);
                 progressOutline.SetPosition(index, point);
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace TopDown.Spawning
@@ -31,6 +32,7 @@ namespace TopDown.Spawning
 
         private LineRenderer outline;
         private LineRenderer progressOutline;
+        private readonly List<Material> lineMaterials = new List<Material>();
         private float progress;
         private bool complete;
         private GameObject activeChargingLoopVfx;
@@ -68,6 +70,9 @@ namespace TopDown.Spawning
         private void OnDestroy()
         {
             StopChargingLoopVfx(true);
+            // The line materials were created at runtime for this seal, so they go with it.
+            foreach (Material material in lineMaterials)
+                Destroy(material);
         }
 
         public bool Contains(Vector3 worldPosition)
@@ -294,6 +299,7 @@ namespace TopDown.Spawning
             line.sortingOrder = 9990;
             // Each line gets its own material instance, created once per line in Awake.
             line.material = new Material(Shader.Find("Sprites/Default"));
+            lineMaterials.Add(line.sharedMaterial);
 
             if (loop)
             {

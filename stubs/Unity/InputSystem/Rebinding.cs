@@ -66,7 +66,7 @@ namespace UnityEngine.InputSystem
 
         /// <summary>
         /// Waits for the next control pressed that fits (device path, expected type, not excluded), sets it as
-        /// the binding's override and calls OnComplete; a press of a cancel path calls OnCancel instead. The
+        /// the binding's override and calls OnComplete; a press of its cancel path calls OnCancel instead. The
         /// press it takes is used up: it doesn't also count as pressed this frame for the game.
         /// </summary>
         public sealed class RebindingOperation : IDisposable
@@ -77,7 +77,7 @@ namespace UnityEngine.InputSystem
             private readonly int bindingIndex;
             private readonly List<string> matchPaths = new List<string>();
             private readonly List<string> excludedPaths = new List<string>();
-            private readonly List<string> cancelPaths = new List<string>();
+            private string cancelPath;
             private string expectedType;
             private Action<RebindingOperation> onComplete;
             private Action<RebindingOperation> onCancel;
@@ -102,7 +102,8 @@ namespace UnityEngine.InputSystem
 
             public RebindingOperation WithCancelingThrough(string binding)
             {
-                cancelPaths.Add(binding);
+                // One cancel binding, as the engine holds it: a later call replaces it.
+                cancelPath = binding;
                 return this;
             }
 
@@ -153,7 +154,7 @@ namespace UnityEngine.InputSystem
                     .Where(c => (c is ButtonControl || c is StickControl || c is DpadControl)
                         && c.Actuation(false) >= ButtonControl.PressPoint && c.Actuation(true) < ButtonControl.PressPoint)
                     .ToList();
-                InputControl cancel = pressed.FirstOrDefault(c => cancelPaths.Any(p => Matches(c, p)));
+                InputControl cancel = pressed.FirstOrDefault(c => cancelPath != null && Matches(c, cancelPath));
                 if (cancel != null)
                 {
                     UseUp(cancel);

@@ -485,8 +485,7 @@ namespace TopDown.Combat
             projectileId = EntityId.None;
 
             // Lookup order: the collider itself, then its rigidbody, then any parent. The id comes
-            // from whichever object matched, except the parent case, which uses the hierarchy
-            // root.
+            // from whichever object matched.
             if (hitCollider.TryGetComponent(out projectile))
             {
                 projectileId = hitCollider.gameObject.GetEntityId();
@@ -506,7 +505,7 @@ namespace TopDown.Combat
                 return false;
             }
 
-            projectileId = hitCollider.transform.root.gameObject.GetEntityId();
+            projectileId = ((Component)projectile).gameObject.GetEntityId();
             return true;
         }
 
@@ -537,7 +536,7 @@ namespace TopDown.Combat
                 return false;
             }
 
-            attackId = hitCollider.transform.root.gameObject.GetEntityId();
+            attackId = ((Component)parryableAttack).gameObject.GetEntityId();
             return true;
         }
 

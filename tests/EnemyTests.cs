@@ -345,6 +345,26 @@ namespace TopDown.Tests
             }
         }
 
+        [Fact]
+        public void TheHalvesOfASlicedGhostFacingLeftMoveApart()
+        {
+            using Game game = Arena.Quiet();
+            // Right of the player the ghost faces it (flipX); held still, a slash down cuts it in two halves side by side.
+            EnemyHealth ghost = Arena.Place("Ghost", new Vector2(0.3f, -1.9f));
+            game.Play("1\n");
+            ghost.GetComponent<EnemyGhostShooter>().enabled = false;
+            Assert.True(ghost.GetComponentInChildren<SpriteRenderer>().flipX);
+            ghost.ApplyCounterDamage(ghost.MaxHealth - 1);
+
+            game.Play("1 J\n3\n");
+            Assert.True(ghost == null);
+            SpriteRenderer[] halves = Object.FindObjectsByType<SamuraiSlicePieceMotion>(FindObjectsSortMode.None)
+                .Select(piece => piece.GetComponent<SpriteRenderer>()).OrderBy(piece => piece.name).ToArray();
+            float gap = halves[1].bounds.center.x - halves[0].bounds.center.x;
+            game.Play("40\n");
+            Assert.True(Mathf.Abs(halves[1].bounds.center.x - halves[0].bounds.center.x) > Mathf.Abs(gap) + 0.5f);
+        }
+
         // ---- helpers ----
 
         /// <summary>The state a swordsman's or a shadow duelist's (the player's data) animator is in.</summary>

@@ -114,6 +114,11 @@ namespace TopDown.Combat
             // A burn request without a template falls back to the normal fade path.
             bool useBurn = burnAway && burnMaterialTemplate != null;
             GetPieceOffsets(selectedSplitAxis, out Vector2 firstOffset, out Vector2 secondOffset);
+            // The offsets are set for the unflipped texture, so a flip mirrors them with the
+            // drawn halves.
+            Vector2 flipScale = new Vector2(targetRenderer.flipX ? -1f : 1f, targetRenderer.flipY ? -1f : 1f);
+            firstOffset = Vector2.Scale(firstOffset, flipScale);
+            secondOffset = Vector2.Scale(secondOffset, flipScale);
             SpawnPiece("Slice_First", firstSprite, firstTexture, firstOffset, firstPieceRotationDegrees, useBurn);
             SpawnPiece("Slice_Second", secondSprite, secondTexture, secondOffset, secondPieceRotationDegrees, useBurn);
             // The source is hidden, not destroyed, so its owner still controls the enemy object's

@@ -146,11 +146,14 @@ namespace TopDown.Tests
             var scales = new List<float>();
             for (int frame = 0; frame < 30; frame++)
             {
+                // A slash landing in the hold, while the counter's own shake runs, leaves the slow-mo as it is.
+                if (frame == 4) CombatImpactFeedback.Raise(ShakeAction.PlayerSliceHit, new CombatImpactFeedback.Request(0.03f, 0.08f, 0.1f, 0.05f));
                 game.Play("1\n");
                 scales.Add(Time.timeScale);
             }
             // The counter asks for 0.3 over 0.04 s in, 0.16 s held and 0.28 s out: about 29 frames in all.
             Assert.Equal(0.3f, scales.Min(), 3);
+            Assert.All(scales.Skip(1).Take(11), scale => Assert.Equal(0.3f, scale, 3));
             Assert.InRange(scales.Count(s => s < 1f), 26, 30);
             Assert.Equal(1f, scales.Last());
         }

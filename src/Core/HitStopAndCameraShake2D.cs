@@ -227,12 +227,17 @@ namespace TopDown.Core
                 return;
             }
 
-            // A new hit replaces the running one. Time and camera are reset first so the new
-            // routine caches a clean origin and does not stack on the old offset.
+            // A new hit replaces the running one. Time (unless a slow-mo holds it) and camera are
+            // reset first so the new routine caches a clean origin and does not stack on the old
+            // offset.
             if (feedbackRoutine != null)
             {
                 StopCoroutine(feedbackRoutine);
-                RestoreTimeScale();
+                if (!slowMoActive)
+                {
+                    RestoreTimeScale();
+                }
+
                 RestoreCameraPosition();
             }
 

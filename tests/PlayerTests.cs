@@ -4,6 +4,7 @@ using System.Reflection;
 using TopDown.Combat;
 using TopDown.Core;
 using TopDown.Enemies;
+using TopDown.Play;
 using TopDown.Spawning;
 using UnityEngine;
 using Xunit;
@@ -293,6 +294,10 @@ namespace TopDown.Tests
             Assert.Equal(new[] { 2, 1, 3, 4 }, changes);
             Assert.Equal(4, health.MaxLives);
             Assert.Contains("text \"HP: 4/4\"", game.Play("1\nscreen Lives\n"));
+
+            // In one-hit mode (a scene's other setting) an added life counts from the one life it has.
+            health.Set("hitMode", OneHitHealth.HitMode.OneHit).AddMaxLives(1);
+            Assert.Contains("text \"HP: 2/2\"", game.Play("1\nscreen Lives\n"));
         }
 
         [Theory]

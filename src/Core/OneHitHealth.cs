@@ -189,6 +189,7 @@ namespace TopDown.Core
             {
                 hitMode = HitMode.Lives;
                 currentLives = Mathf.Max(currentLives, 1);
+                maxLives = 1;
             }
 
             maxLives = Mathf.Max(1, maxLives + amount);

@@ -134,7 +134,7 @@ namespace TopDown.Core
 
         public void TriggerEvadeAnimation()
         {
-            if (cachedAnimator == null || evadeTriggerHash < 0)
+            if (cachedAnimator == null || evadeTriggerHash == -1)
             {
                 return;
             }
@@ -182,7 +182,7 @@ namespace TopDown.Core
             if (HasAnimatorParameter(counterTriggerHash))
             {
                 usedCounterPlayFallback = false;
-                if (attackVariantHash >= 0)
+                if (attackVariantHash != -1)
                 {
                     cachedAnimator.SetInteger(attackVariantHash, variant); // 0 = Attack1, 1 = Attack2
                 }
@@ -235,7 +235,7 @@ namespace TopDown.Core
 
         public void TriggerParryAnimation()
         {
-            if (cachedAnimator == null || parryTriggerHash < 0)
+            if (cachedAnimator == null || parryTriggerHash == -1)
             {
                 return;
             }
@@ -273,12 +273,12 @@ namespace TopDown.Core
                 directionLockUntilTime = Time.time + Mathf.Max(0f, attackDirectionLockDuration);
             }
 
-            if (cachedAnimator != null && attackVariantHash >= 0)
+            if (cachedAnimator != null && attackVariantHash != -1)
             {
                 cachedAnimator.SetInteger(attackVariantHash, attackVariant);
             }
 
-            if (cachedAnimator != null && attackTriggerHash >= 0)
+            if (cachedAnimator != null && attackTriggerHash != -1)
             {
                 cachedAnimator.SetTrigger(attackTriggerHash);
             }
@@ -307,12 +307,12 @@ namespace TopDown.Core
 
         private void PushDirectionToAnimator()
         {
-            if (moveXHash >= 0)
+            if (moveXHash != -1)
             {
                 cachedAnimator.SetFloat(moveXHash, lastDirection.x);
             }
 
-            if (moveYHash >= 0)
+            if (moveYHash != -1)
             {
                 cachedAnimator.SetFloat(moveYHash, lastDirection.y);
             }
@@ -358,19 +358,19 @@ namespace TopDown.Core
                 isMoving = !Mathf.Approximately(velocityMagnitude, 0f);
             }
 
-            if (speedHash >= 0)
+            if (speedHash != -1)
             {
                 // The damped SetFloat smooths Speed over speedDampTime, so walk and run blends
                 // don't snap.
                 cachedAnimator.SetFloat(speedHash, speedValue, speedDampTime, Time.deltaTime);
             }
 
-            if (movingHash >= 0)
+            if (movingHash != -1)
             {
                 cachedAnimator.SetBool(movingHash, isMoving);
             }
 
-            if (runningHash >= 0)
+            if (runningHash != -1)
             {
                 cachedAnimator.SetBool(runningHash, isMoving && playerController.IsRunning);
             }
@@ -396,7 +396,7 @@ namespace TopDown.Core
 
         private bool HasAnimatorParameter(int parameterHash)
         {
-            return parameterHash >= 0 && animatorParameterHashes.Contains(parameterHash);
+            return parameterHash != -1 && animatorParameterHashes.Contains(parameterHash);
         }
 
         private void CacheAnimatorParameters()

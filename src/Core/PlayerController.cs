@@ -154,6 +154,10 @@ namespace TopDown.Core
                 lockedFacingDirection = direction.normalized;
                 facingDirection = lockedFacingDirection;
             }
+            else
+            {
+                lockedFacingDirection = facingDirection;
+            }
         }
 
         public void PopFacingLock()

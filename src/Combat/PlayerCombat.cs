@@ -363,6 +363,7 @@ namespace TopDown.Combat
 
             if (crosshairTransform == null)
             {
+                UpdateAimGuide(hasAimInput ? currentAimDirection : GetFallbackDirection(), hasAimInput || !hideAimGuideWithoutAim);
                 return;
             }
 

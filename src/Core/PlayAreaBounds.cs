@@ -12,6 +12,8 @@ namespace TopDown.Core
         [Tooltip("Collider whose world bounds define the play area. Defaults to the collider on this object.")]
         [SerializeField] private Collider2D boundsCollider;
 
+        private Rect publishedBounds;
+
         /// <summary>
         /// The fallback lookup runs in Awake, before OnEnable first publishes the bounds.
         /// </summary>
@@ -41,6 +43,18 @@ namespace TopDown.Core
             Publish();
         }
 
+        /// <summary>
+        /// Cleared on disable (and so on destroy), so a room that is gone no longer clamps
+        /// positions; left as it is when another room has published its bounds since.
+        /// </summary>
+        private void OnDisable()
+        {
+            if (PlayArea.Bounds.Equals(publishedBounds))
+            {
+                PlayArea.Clear();
+            }
+        }
+
         private void Publish()
         {
             if (boundsCollider == null)
@@ -49,6 +63,7 @@ namespace TopDown.Core
             }
 
             PlayArea.SetBounds(boundsCollider.bounds);
+            publishedBounds = PlayArea.Bounds;
         }
     }
 }

@@ -65,6 +65,12 @@ namespace TopDown.Core
                 Destroy(outlineMaterial);
                 outlineMaterial = null;
             }
+
+            // The outline sits under the body, which can outlive this component.
+            if (outlineRenderer != null)
+            {
+                Destroy(outlineRenderer.gameObject);
+            }
         }
 
         private void ApplyBodyStencilMaterial()

@@ -3,6 +3,7 @@ using System.Linq;
 using TopDown.Combat;
 using TopDown.Core;
 using TopDown.Enemies;
+using TopDown.Play;
 using TopDown.Progression;
 using UnityEngine;
 using Xunit;
@@ -103,6 +104,27 @@ namespace TopDown.Tests
 
             Assert.NotEmpty(shots);
             Assert.Equal(2, lives.CurrentLives);
+        }
+
+        [Theory]
+        [InlineData("Turret")]
+        [InlineData("Ghost")]
+        public void WithoutATellTheTurretAndTheGhostStillShootAgainAndAgain(string name)
+        {
+            using Game game = Arena.Quiet();
+            var enemy = Arena.Place<EnemyScoreGiver>(name, new Vector2(4f, 1f));
+            (name == "Turret" ? (Component)enemy.GetComponent<EnemyTurretShooter>() : enemy.GetComponent<EnemyGhostShooter>()).Set("tellDuration", 0f);
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+
+            // Four seconds hold three cooldowns or more.
+            var shots = new HashSet<ShurikenProjectile>();
+            for (int frame = 0; frame < 240; frame++)
+            {
+                lives.RestoreLives(3);
+                game.Play("1\n");
+                shots.UnionWith(Object.FindObjectsByType<ShurikenProjectile>(FindObjectsSortMode.None).Where(s => s.OwnerRoot == enemy.transform));
+            }
+            Assert.InRange(shots.Count, 3, 5);
         }
 
         [Fact]

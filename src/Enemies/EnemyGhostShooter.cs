@@ -263,7 +263,10 @@ namespace TopDown.Enemies
             float cooldown = Mathf.Max(0.05f, shotCooldown + Random.Range(-randomShotJitter, randomShotJitter));
             nextShotTime = Time.time + cooldown;
 
-            fireRoutine = StartCoroutine(FireRoutine());
+            // Without a tell the routine fires and ends inside StartCoroutine, so no handle is
+            // kept for it.
+            Coroutine routine = StartCoroutine(FireRoutine());
+            fireRoutine = tellDuration > 0f ? routine : null;
         }
 
         private IEnumerator FireRoutine()

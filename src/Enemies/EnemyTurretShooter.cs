@@ -111,7 +111,10 @@ namespace TopDown.Enemies
             // conversion.
             if (Vector2.Distance(transform.position, targetTransform.position) <= shootRange)
             {
-                fireRoutine = StartCoroutine(FireRoutine());
+                // Without a tell the routine fires and ends inside StartCoroutine, so no handle is
+                // kept for it.
+                Coroutine routine = StartCoroutine(FireRoutine());
+                fireRoutine = tellDuration > 0f ? routine : null;
             }
         }
 

@@ -240,12 +240,8 @@ namespace TopDown.Tests
         public void TheShadowDuelistSlashesThrowsLungesParriesAndDodges()
         {
             using Game game = Arena.Quiet(seed: 7);
-            EnemyHealth shadow = Arena.Place("ShadowDuelist", new Vector2(2f, 0f));
+            EnemyHealth shadow = PlaceShadowDuelistInPhaseTwo();
             var animator = shadow.GetComponent<Animator>();
-            var lives = Arena.Player.GetComponent<OneHitHealth>();
-            // Phase two (half health) unlocks its parries and specials; it lives through the player's slashes.
-            shadow.ApplyCounterDamage(3, Vector2.right);
-            shadow.SetImmortal(true);
 
             var states = new HashSet<string>();
             var slashes = new HashSet<SlashHitbox>();
@@ -253,12 +249,7 @@ namespace TopDown.Tests
             bool lunged = false;
             for (int frame = 0; frame < 480; frame++)
             {
-                // The player holds the centre and slashes toward the duelist every 40 frames.
-                lives.RestoreLives(3);
-                Arena.Player.transform.position = Vector3.zero;
-                Vector2 to = shadow.transform.position;
-                string toward = Mathf.Abs(to.x) > Mathf.Abs(to.y) ? (to.x > 0f ? "D" : "A") : (to.y > 0f ? "W" : "S");
-                game.Play(frame % 40 == 0 ? $"1 {toward}\n" : frame % 40 == 1 ? "1 J\n" : "1\n");
+                HoldTheCentreAndSlashToward(game, shadow, frame);
                 states.Add(StateOf(animator));
                 slashes.UnionWith(Object.FindObjectsByType<SlashHitbox>(FindObjectsSortMode.None).Where(s => s.ClashTeam == WeaponClashTeam.Enemy));
                 shurikens.UnionWith(Object.FindObjectsByType<ShurikenProjectile>(FindObjectsSortMode.None).Where(s => s.OwnerRoot == shadow.transform));
@@ -272,6 +263,56 @@ namespace TopDown.Tests
             Assert.True(lunged);
             Assert.Contains("Player_Parry", states);
             Assert.Contains("Player_Evade", states);
+        }
+
+        [Theory]
+        [InlineData("parry")]
+        [InlineData("slash")]
+        [InlineData("lunge")]
+        [InlineData("dodge")]
+        public void ACounterStaggerEndsTheShadowDuelistsParrySlashLungeOrDodgeForGood(string action)
+        {
+            using Game game = Arena.Quiet(seed: 7);
+            EnemyHealth shadow = PlaceShadowDuelistInPhaseTwo();
+            var duelist = shadow.GetComponent<EnemyShadowDuelist>();
+            var animator = shadow.GetComponent<Animator>();
+            var hurtbox = shadow.GetComponent<CapsuleCollider2D>();
+            Vector2 hurtboxSize = hurtbox.size;
+            bool EnemySlash() => Object.FindObjectsByType<SlashHitbox>(FindObjectsSortMode.None).Any(s => s.ClashTeam == WeaponClashTeam.Enemy);
+            bool Lunge() => Object.FindAnyObjectByType<EnemyUnblockableHitbox>() != null;
+
+            // The player slashes at it until it is caught in the action (a slash just as its clip
+            // starts, before the blade comes out); then a counter strike staggers it.
+            string state = StateOf(animator);
+            for (int frame = 0; frame < 900; frame++)
+            {
+                string before = state;
+                HoldTheCentreAndSlashToward(game, shadow, frame);
+                state = StateOf(animator);
+                bool caught = action switch
+                {
+                    "parry" => state == "Player_Parry" && duelist.IsBusyWithAction,
+                    "slash" => state.StartsWith("Player_Attack") && !before.StartsWith("Player_Attack") && !EnemySlash() && !Lunge(),
+                    "lunge" => Lunge(),
+                    _ => hurtbox.size != hurtboxSize,
+                };
+                if (caught) break;
+            }
+            Assert.True(duelist.IsBusyWithAction);
+            duelist.StaggerFromCounter(Vector2.right, pinInPlace: false);
+
+            // Its parry window shuts, no blade comes out, the lunge's hitbox goes and the hurtbox grows back.
+            bool slashed = false;
+            for (int frame = 0; frame < 40; frame++)
+            {
+                Arena.Player.GetComponent<OneHitHealth>().RestoreLives(3);
+                game.Play("1\n");
+                slashed |= EnemySlash();
+            }
+            Assert.False(duelist.IsBlockingIncomingDamage);
+            Assert.False(slashed);
+            Assert.False(Lunge());
+            Assert.Equal(hurtboxSize, hurtbox.size);
         }
 
         [Fact]
@@ -368,6 +409,25 @@ namespace TopDown.Tests
         }
 
         // ---- helpers ----
+
+        /// <summary>A shadow duelist in phase two (half health), which unlocks its parries and specials; it lives through the player's slashes.</summary>
+        private static EnemyHealth PlaceShadowDuelistInPhaseTwo()
+        {
+            EnemyHealth shadow = Arena.Place("ShadowDuelist", new Vector2(2f, 0f));
+            shadow.ApplyCounterDamage(3, Vector2.right);
+            shadow.SetImmortal(true);
+            return shadow;
+        }
+
+        /// <summary>One frame of the player holding the centre, unhurt, and slashing toward the duelist every 40 frames.</summary>
+        private static void HoldTheCentreAndSlashToward(Game game, EnemyHealth shadow, int frame)
+        {
+            Arena.Player.GetComponent<OneHitHealth>().RestoreLives(3);
+            Arena.Player.transform.position = Vector3.zero;
+            Vector2 to = shadow.transform.position;
+            string toward = Mathf.Abs(to.x) > Mathf.Abs(to.y) ? (to.x > 0f ? "D" : "A") : (to.y > 0f ? "W" : "S");
+            game.Play(frame % 40 == 0 ? $"1 {toward}\n" : frame % 40 == 1 ? "1 J\n" : "1\n");
+        }
 
         /// <summary>The state a swordsman's or a shadow duelist's (the player's data) animator is in.</summary>
         private static string StateOf(Animator animator) =>

@@ -340,6 +340,7 @@ namespace TopDown.Enemies
         private MaterialPropertyBlock spriteFlashPropertyBlock;
         private bool supportsSpriteHitFlash;
         private SlashHitbox currentHitbox;
+        private EnemyUnblockableHitbox perilousHitbox;
         private Vector2 lastFacingDirection = Vector2.down;
         private Vector2 lastAttackDirection = Vector2.down;
         private Vector2 originalHurtboxSize;
@@ -1484,6 +1485,10 @@ namespace TopDown.Enemies
             // on their own checks.
             actionGeneration++;
             StopAndCleanupHitbox();
+            // An interrupted slash spawns no hitbox later, from its fallback routine or a late clip
+            // event, and an interrupted lunge leaves no unblockable hitbox behind.
+            hitboxSpawnedThisAttack = true;
+            CleanupUnblockableHitbox(perilousHitbox);
             // Player collision must be restored here, or an interrupted iaido would leave the body
             // passing through the player.
             EndIaidoPassThrough();
@@ -1493,6 +1498,8 @@ namespace TopDown.Enemies
             // otherwise leave the sprite stuck at speed 0.
             ReleaseIaidoAnimationFrame();
             RestoreVisualColor();
+            // A dodge cut short would otherwise leave the hurtbox shrunk.
+            RestoreHurtbox();
 
             if (actionRoutine != null)
             {
@@ -1500,9 +1507,11 @@ namespace TopDown.Enemies
                 actionRoutine = null;
             }
 
-            // isBusy is cleared directly, because the stopped routine never reaches its own
-            // cleanup lines.
+            // isBusy and the parry flags are cleared directly, because the stopped routine never
+            // reaches its own cleanup lines.
             isBusy = false;
+            isParryWindowActive = false;
+            didReactiveParryThisFrame = false;
 
             if (cachedRigidbody2D != null)
             {
@@ -1804,6 +1813,7 @@ namespace TopDown.Enemies
             TriggerAnimator(attackTriggerHash);
 
             EnemyUnblockableHitbox hitbox = SpawnUnblockableHitbox(direction);
+            perilousHitbox = hitbox;
             Transform hitboxTransform = hitbox != null ? hitbox.transform : null;
 
             specialAttackAfterImage?.SetEmitting(true);
@@ -3144,6 +3154,7 @@ namespace TopDown.Enemies
             RestoreVisualColor();
 
             StopAndCleanupHitbox();
+            CleanupUnblockableHitbox(perilousHitbox);
             EndIaidoPassThrough();
             StopTellPulse();
             isBusy = false;

@@ -237,6 +237,31 @@ namespace TopDown.Tests
         }
 
         [Fact]
+        public void AHitIntoPhaseThreeDuringTheRoninsDashWindupLeavesItInPhaseThreesColour()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth ronin = Arena.Place("Ronin", new Vector2(4f, 0f));
+            var sprite = ronin.GetComponentInChildren<SpriteRenderer>();
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+            game.Play("1\n");
+            ronin.ApplyCounterDamage(3, Vector2.right);
+
+            // The windup blinks yellow; a hit then takes it from 3/6 to 1/6, phase three.
+            var windup = new Color(1f, 0.85f, 0.15f, 1f);
+            for (int frame = 0; frame < 330 && sprite.color != windup; frame++)
+            {
+                lives.RestoreLives(3);
+                game.Play("1\n");
+            }
+            Assert.Equal(windup, sprite.color);
+            ronin.ApplyCounterDamage(2, Vector2.right);
+
+            lives.RestoreLives(3);
+            game.Play("40\n");
+            Assert.Equal(new Color(1f, 0.38f, 0.32f, 1f), sprite.color);
+        }
+
+        [Fact]
         public void TheShadowDuelistSlashesThrowsLungesParriesAndDodges()
         {
             using Game game = Arena.Quiet(seed: 7);

@@ -203,6 +203,8 @@ namespace TopDown.Enemies
                     3 => phaseThreeColor,
                     _ => phaseOneColor
                 };
+                // A dash windup running now blinks back to, and restores, the new phase color.
+                dashWindupBaseColor = visualRenderer.color;
             }
 
             if (duelist != null)

@@ -154,6 +154,36 @@ namespace TopDown.Tests
         }
 
         [Fact]
+        public void AShurikenBlockedAfterTheSwordsmansCooldownHoldsTheBlockBeforeItsNextTellAndStrike()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth swordsman = Arena.Place("Swordsman", new Vector2(1.65f, 0f));
+            var blade = swordsman.GetComponentInChildren<EnemyParryableMeleeAttack>().GetComponent<Collider2D>();
+            var animator = swordsman.GetComponentInChildren<Animator>();
+
+            // The player, unhurt by its first strike, throws as it walks again (its cooldown is over by then).
+            game.Play("1 D\n");
+            Arena.Player.GetComponent<OneHitHealth>().BeginTemporaryInvulnerability(10f);
+            bool struck = false;
+            for (int frame = 0; frame < 200 && !(struck && StateOf(animator) == "Move"); frame++)
+            {
+                game.Play("1\n");
+                struck |= blade.enabled;
+            }
+            game.Play("1 K\n");
+
+            var states = new List<string>();
+            for (int frame = 0; frame < 60; frame++)
+            {
+                game.Play("1\n");
+                string state = StateOf(animator);
+                if (states.Count == 0 || states[^1] != state) states.Add(state);
+            }
+            Assert.Equal(new[] { "Move", "Block", "Move", "Tell" }, states.Take(4));
+            Assert.StartsWith("Attack", states[4]);
+        }
+
+        [Fact]
         public void AParriedSwordsmanTurnsVulnerableAndTakesTheSlashItBlockedBefore()
         {
             using Game game = Arena.Quiet();

@@ -446,6 +446,7 @@ namespace TopDown.Enemies
         private void TryStartAttack()
         {
             if (attackRoutine != null ||
+                blockRoutine != null ||
                 duelState == DuelState.Vulnerable ||
                 targetTransform == null)
             {

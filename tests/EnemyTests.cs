@@ -224,7 +224,7 @@ namespace TopDown.Tests
 
             game.Play("1 D\n");
             // The slash's window (from 0.03 s after the press) is open when the blade opens.
-            WaitForBladeToOpenIn(game, animator, 0.05f);
+            WaitForBladeToOpenIn(game, animator, 0.04f);
             float before = swordsman.transform.position.x;
             game.Play("1 J\n30\n");
 

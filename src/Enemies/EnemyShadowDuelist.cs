@@ -3202,7 +3202,7 @@ namespace TopDown.Enemies
         /// </summary>
         private bool HasAnimatorParameter(int parameterHash)
         {
-            return parameterHash >= 0 && animatorParameterHashes.Contains(parameterHash);
+            return parameterHash != -1 && animatorParameterHashes.Contains(parameterHash);
         }
 
         private void CacheAnimatorParameters()
@@ -3236,8 +3236,8 @@ namespace TopDown.Enemies
 
         private static int StringToHashOrNegative(string parameterName)
         {
-            // A blank name becomes -1, and HasAnimatorParameter rejects negative hashes. This
-            // relies on a real StringToHash value never being negative.
+            // A blank name becomes -1, which HasAnimatorParameter rejects. A real StringToHash value
+            // may be negative too, so only -1 marks a missing name.
             return string.IsNullOrWhiteSpace(parameterName) ? -1 : Animator.StringToHash(parameterName);
         }
 

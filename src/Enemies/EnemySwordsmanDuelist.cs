@@ -1011,7 +1011,7 @@ namespace TopDown.Enemies
 
         private bool HasAnimatorParameter(int parameterHash)
         {
-            return parameterHash >= 0 && animatorParameterHashes.Contains(parameterHash);
+            return parameterHash != -1 && animatorParameterHashes.Contains(parameterHash);
         }
 
         private void CacheAnimatorParameters()

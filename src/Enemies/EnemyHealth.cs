@@ -99,9 +99,9 @@ namespace TopDown.Enemies
         public float NormalizedHealth => Mathf.Clamp01(currentHealth / (float)MaxHealth);
         /// <summary>
         /// True at 1 health or less, so callers can tell before the hit lands that it will be
-        /// fatal. While immortal the hit still leaves 1 health.
+        /// fatal. False while immortal, since the hit then leaves 1 health.
         /// </summary>
-        public bool WillDieFromNextHit => !isDead && currentHealth <= 1;
+        public bool WillDieFromNextHit => !isDead && !immortal && currentHealth <= 1;
 
         private enum DeathBehaviour
         {

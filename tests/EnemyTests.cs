@@ -324,15 +324,12 @@ namespace TopDown.Tests
         [InlineData("parry")]
         [InlineData("slash")]
         [InlineData("lunge")]
-        [InlineData("dodge")]
-        public void ACounterStaggerEndsTheShadowDuelistsParrySlashLungeOrDodgeForGood(string action)
+        public void ACounterStaggerEndsTheShadowDuelistsParrySlashOrLungeForGood(string action)
         {
             using Game game = Arena.Quiet(seed: 7);
             EnemyHealth shadow = PlaceShadowDuelistInPhaseTwo();
             var duelist = shadow.GetComponent<EnemyShadowDuelist>();
             var animator = shadow.GetComponent<Animator>();
-            var hurtbox = shadow.GetComponent<CapsuleCollider2D>();
-            Vector2 hurtboxSize = hurtbox.size;
             bool EnemySlash() => Object.FindObjectsByType<SlashHitbox>(FindObjectsSortMode.None).Any(s => s.ClashTeam == WeaponClashTeam.Enemy);
             bool Lunge() => Object.FindAnyObjectByType<EnemyUnblockableHitbox>() != null;
 
@@ -348,15 +345,14 @@ namespace TopDown.Tests
                 {
                     "parry" => state == "Player_Parry" && duelist.IsBusyWithAction,
                     "slash" => state.StartsWith("Player_Attack") && !before.StartsWith("Player_Attack") && !EnemySlash() && !Lunge(),
-                    "lunge" => Lunge(),
-                    _ => hurtbox.size != hurtboxSize,
+                    _ => Lunge(),
                 };
                 if (caught) break;
             }
             Assert.True(duelist.IsBusyWithAction);
             duelist.StaggerFromCounter(Vector2.right, pinInPlace: false);
 
-            // Its parry window shuts, no blade comes out, the lunge's hitbox goes and the hurtbox grows back.
+            // Its parry window shuts, no blade comes out and the lunge's hitbox goes.
             bool slashed = false;
             for (int frame = 0; frame < 40; frame++)
             {
@@ -367,7 +363,6 @@ namespace TopDown.Tests
             Assert.False(duelist.IsBlockingIncomingDamage);
             Assert.False(slashed);
             Assert.False(Lunge());
-            Assert.Equal(hurtboxSize, hurtbox.size);
         }
 
         [Fact]

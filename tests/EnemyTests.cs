@@ -3,6 +3,7 @@ using System.Linq;
 using TopDown.Combat;
 using TopDown.Core;
 using TopDown.Enemies;
+using TopDown.Play;
 using TopDown.Progression;
 using UnityEngine;
 using Xunit;
@@ -105,6 +106,27 @@ namespace TopDown.Tests
             Assert.Equal(2, lives.CurrentLives);
         }
 
+        [Theory]
+        [InlineData("Turret")]
+        [InlineData("Ghost")]
+        public void WithoutATellTheTurretAndTheGhostStillShootAgainAndAgain(string name)
+        {
+            using Game game = Arena.Quiet();
+            var enemy = Arena.Place<EnemyScoreGiver>(name, new Vector2(4f, 1f));
+            (name == "Turret" ? (Component)enemy.GetComponent<EnemyTurretShooter>() : enemy.GetComponent<EnemyGhostShooter>()).Set("tellDuration", 0f);
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+
+            // Four seconds hold three cooldowns or more.
+            var shots = new HashSet<ShurikenProjectile>();
+            for (int frame = 0; frame < 240; frame++)
+            {
+                lives.RestoreLives(3);
+                game.Play("1\n");
+                shots.UnionWith(Object.FindObjectsByType<ShurikenProjectile>(FindObjectsSortMode.None).Where(s => s.OwnerRoot == enemy.transform));
+            }
+            Assert.InRange(shots.Count, 3, 5);
+        }
+
         [Fact]
         public void TheSwordsmanTellsThenStrikesOnlyWhileItsAttackClipHoldsTheBladeOpen()
         {
@@ -129,6 +151,36 @@ namespace TopDown.Tests
             Assert.True(tellShown);
             int struck = states.FindLastIndex(state => state.StartsWith("Attack"));
             Assert.Equal("Tell", states[struck - 1]);
+        }
+
+        [Fact]
+        public void AShurikenBlockedAfterTheSwordsmansCooldownHoldsTheBlockBeforeItsNextTellAndStrike()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth swordsman = Arena.Place("Swordsman", new Vector2(1.65f, 0f));
+            var blade = swordsman.GetComponentInChildren<EnemyParryableMeleeAttack>().GetComponent<Collider2D>();
+            var animator = swordsman.GetComponentInChildren<Animator>();
+
+            // The player, unhurt by its first strike, throws as it walks again (its cooldown is over by then).
+            game.Play("1 D\n");
+            Arena.Player.GetComponent<OneHitHealth>().BeginTemporaryInvulnerability(10f);
+            bool struck = false;
+            for (int frame = 0; frame < 200 && !(struck && StateOf(animator) == "Move"); frame++)
+            {
+                game.Play("1\n");
+                struck |= blade.enabled;
+            }
+            game.Play("1 K\n");
+
+            var states = new List<string>();
+            for (int frame = 0; frame < 60; frame++)
+            {
+                game.Play("1\n");
+                string state = StateOf(animator);
+                if (states.Count == 0 || states[^1] != state) states.Add(state);
+            }
+            Assert.Equal(new[] { "Move", "Block", "Move", "Tell" }, states.Take(4));
+            Assert.StartsWith("Attack", states[4]);
         }
 
         [Fact]
@@ -172,7 +224,7 @@ namespace TopDown.Tests
 
             game.Play("1 D\n");
             // The slash's window (from 0.03 s after the press) is open when the blade opens.
-            WaitForBladeToOpenIn(game, animator, 0.05f);
+            WaitForBladeToOpenIn(game, animator, 0.04f);
             float before = swordsman.transform.position.x;
             game.Play("1 J\n30\n");
 
@@ -215,15 +267,36 @@ namespace TopDown.Tests
         }
 
         [Fact]
+        public void AHitIntoPhaseThreeDuringTheRoninsDashWindupLeavesItInPhaseThreesColour()
+        {
+            using Game game = Arena.Quiet();
+            EnemyHealth ronin = Arena.Place("Ronin", new Vector2(4f, 0f));
+            var sprite = ronin.GetComponentInChildren<SpriteRenderer>();
+            var lives = Arena.Player.GetComponent<OneHitHealth>();
+            game.Play("1\n");
+            ronin.ApplyCounterDamage(3, Vector2.right);
+
+            // The windup blinks yellow; a hit then takes it from 3/6 to 1/6, phase three.
+            var windup = new Color(1f, 0.85f, 0.15f, 1f);
+            for (int frame = 0; frame < 330 && sprite.color != windup; frame++)
+            {
+                lives.RestoreLives(3);
+                game.Play("1\n");
+            }
+            Assert.Equal(windup, sprite.color);
+            ronin.ApplyCounterDamage(2, Vector2.right);
+
+            lives.RestoreLives(3);
+            game.Play("40\n");
+            Assert.Equal(new Color(1f, 0.38f, 0.32f, 1f), sprite.color);
+        }
+
+        [Fact]
         public void TheShadowDuelistSlashesThrowsLungesParriesAndDodges()
         {
             using Game game = Arena.Quiet(seed: 7);
-            EnemyHealth shadow = Arena.Place("ShadowDuelist", new Vector2(2f, 0f));
+            EnemyHealth shadow = PlaceShadowDuelistInPhaseTwo();
             var animator = shadow.GetComponent<Animator>();
-            var lives = Arena.Player.GetComponent<OneHitHealth>();
-            // Phase two (half health) unlocks its parries and specials; it lives through the player's slashes.
-            shadow.ApplyCounterDamage(3, Vector2.right);
-            shadow.SetImmortal(true);
 
             var states = new HashSet<string>();
             var slashes = new HashSet<SlashHitbox>();
@@ -231,12 +304,7 @@ namespace TopDown.Tests
             bool lunged = false;
             for (int frame = 0; frame < 480; frame++)
             {
-                // The player holds the centre and slashes toward the duelist every 40 frames.
-                lives.RestoreLives(3);
-                Arena.Player.transform.position = Vector3.zero;
-                Vector2 to = shadow.transform.position;
-                string toward = Mathf.Abs(to.x) > Mathf.Abs(to.y) ? (to.x > 0f ? "D" : "A") : (to.y > 0f ? "W" : "S");
-                game.Play(frame % 40 == 0 ? $"1 {toward}\n" : frame % 40 == 1 ? "1 J\n" : "1\n");
+                HoldTheCentreAndSlashToward(game, shadow, frame);
                 states.Add(StateOf(animator));
                 slashes.UnionWith(Object.FindObjectsByType<SlashHitbox>(FindObjectsSortMode.None).Where(s => s.ClashTeam == WeaponClashTeam.Enemy));
                 shurikens.UnionWith(Object.FindObjectsByType<ShurikenProjectile>(FindObjectsSortMode.None).Where(s => s.OwnerRoot == shadow.transform));
@@ -250,6 +318,51 @@ namespace TopDown.Tests
             Assert.True(lunged);
             Assert.Contains("Player_Parry", states);
             Assert.Contains("Player_Evade", states);
+        }
+
+        [Theory]
+        [InlineData("parry")]
+        [InlineData("slash")]
+        [InlineData("lunge")]
+        public void ACounterStaggerEndsTheShadowDuelistsParrySlashOrLungeForGood(string action)
+        {
+            using Game game = Arena.Quiet(seed: 7);
+            EnemyHealth shadow = PlaceShadowDuelistInPhaseTwo();
+            var duelist = shadow.GetComponent<EnemyShadowDuelist>();
+            var animator = shadow.GetComponent<Animator>();
+            bool EnemySlash() => Object.FindObjectsByType<SlashHitbox>(FindObjectsSortMode.None).Any(s => s.ClashTeam == WeaponClashTeam.Enemy);
+            bool Lunge() => Object.FindAnyObjectByType<EnemyUnblockableHitbox>() != null;
+
+            // The player slashes at it until it is caught in the action (a slash just as its clip
+            // starts, before the blade comes out); then a counter strike staggers it.
+            string state = StateOf(animator);
+            for (int frame = 0; frame < 900; frame++)
+            {
+                string before = state;
+                HoldTheCentreAndSlashToward(game, shadow, frame);
+                state = StateOf(animator);
+                bool caught = action switch
+                {
+                    "parry" => state == "Player_Parry" && duelist.IsBusyWithAction,
+                    "slash" => state.StartsWith("Player_Attack") && !before.StartsWith("Player_Attack") && !EnemySlash() && !Lunge(),
+                    _ => Lunge(),
+                };
+                if (caught) break;
+            }
+            Assert.True(duelist.IsBusyWithAction);
+            duelist.StaggerFromCounter(Vector2.right, pinInPlace: false);
+
+            // Its parry window shuts, no blade comes out and the lunge's hitbox goes.
+            bool slashed = false;
+            for (int frame = 0; frame < 40; frame++)
+            {
+                Arena.Player.GetComponent<OneHitHealth>().RestoreLives(3);
+                game.Play("1\n");
+                slashed |= EnemySlash();
+            }
+            Assert.False(duelist.IsBlockingIncomingDamage);
+            Assert.False(slashed);
+            Assert.False(Lunge());
         }
 
         [Fact]
@@ -366,6 +479,25 @@ namespace TopDown.Tests
         }
 
         // ---- helpers ----
+
+        /// <summary>A shadow duelist in phase two (half health), which unlocks its parries and specials; it lives through the player's slashes.</summary>
+        private static EnemyHealth PlaceShadowDuelistInPhaseTwo()
+        {
+            EnemyHealth shadow = Arena.Place("ShadowDuelist", new Vector2(2f, 0f));
+            shadow.ApplyCounterDamage(3, Vector2.right);
+            shadow.SetImmortal(true);
+            return shadow;
+        }
+
+        /// <summary>One frame of the player holding the centre, unhurt, and slashing toward the duelist every 40 frames.</summary>
+        private static void HoldTheCentreAndSlashToward(Game game, EnemyHealth shadow, int frame)
+        {
+            Arena.Player.GetComponent<OneHitHealth>().RestoreLives(3);
+            Arena.Player.transform.position = Vector3.zero;
+            Vector2 to = shadow.transform.position;
+            string toward = Mathf.Abs(to.x) > Mathf.Abs(to.y) ? (to.x > 0f ? "D" : "A") : (to.y > 0f ? "W" : "S");
+            game.Play(frame % 40 == 0 ? $"1 {toward}\n" : frame % 40 == 1 ? "1 J\n" : "1\n");
+        }
 
         /// <summary>The state a swordsman's or a shadow duelist's (the player's data) animator is in.</summary>
         private static string StateOf(Animator animator) =>

@@ -66,7 +66,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A fixed hash of a name, never negative (the scripts use -1 for "none") and never 0.</summary>
+        /// <summary>A fixed hash of a name; like the engine's, about half of all names hash negative.</summary>
         public static int StringToHash(string name)
         {
             uint h = 2166136261;
@@ -74,8 +74,7 @@ namespace UnityEngine
             {
                 h = (h ^ ch) * 16777619;
             }
-            int hash = (int)(h & 0x7FFFFFFF);
-            return hash == 0 ? 1 : hash;
+            return (int)h;
         }
 
         public void SetTrigger(int id) => Set(id, 1f);

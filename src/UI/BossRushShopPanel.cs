@@ -56,6 +56,7 @@ namespace TopDown.UI
         private readonly List<Row> rows = new List<Row>();
 
         private int selectedIndex;
+        private Vector2 lastMousePosition;
         private float navReArmTime;
         private bool assignMode;
         private UpgradeType assignCard;
@@ -182,6 +183,10 @@ namespace TopDown.UI
             // The null camera argument suits a Screen Space Overlay canvas; under a
             // camera-rendered canvas the hit test would need that camera.
             Vector2 screenPos = mouse.position.ReadValue();
+            // Only a moving or clicking pointer takes the selection, so one resting over a row
+            // doesn't pull it back from the keys or stick every frame.
+            bool pointerActive = screenPos != lastMousePosition || mouse.leftButton.wasPressedThisFrame;
+            lastMousePosition = screenPos;
             for (int i = 0; i < rows.Count; i++)
             {
                 RectTransform rowRect = rows[i].Rect;
@@ -190,7 +195,7 @@ namespace TopDown.UI
                     continue;
                 }
 
-                if (RectTransformUtility.RectangleContainsScreenPoint(rowRect, screenPos, null))
+                if (pointerActive && RectTransformUtility.RectangleContainsScreenPoint(rowRect, screenPos, null))
                 {
                     // In assign mode a non-slot row still absorbs the click and the loop stops,
                     // but the selection is kept, so clicking a card row re-activates the current

@@ -41,6 +41,7 @@ namespace TopDown.UI
         private string previousOverridePath;
         private string statusKey;
         private int selectedIndex;
+        private Vector2 lastMousePosition;
         private float navReArmTime;
         private readonly List<RowVisual> rows = new List<RowVisual>();
         private int rebindBindingIndex = -1;
@@ -195,10 +196,13 @@ namespace TopDown.UI
             }
 
             // Hovering moves the selection without calling Refresh, so the highlight updates on
-            // the next Refresh.
+            // the next Refresh. Only a moving or clicking pointer takes the selection, so one
+            // resting over a row doesn't pull it back from the keys or stick every frame.
+            bool pointerActive = point != lastMousePosition || mouse.leftButton.wasPressedThisFrame;
+            lastMousePosition = point;
             for (int i = 0; i < rows.Count; i++)
             {
-                if (!RectTransformUtility.RectangleContainsScreenPoint(rows[i].Rect, point, null))
+                if (!pointerActive || !RectTransformUtility.RectangleContainsScreenPoint(rows[i].Rect, point, null))
                 {
                     continue;
                 }

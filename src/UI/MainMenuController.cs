@@ -107,6 +107,7 @@ namespace TopDown.UI
         TMP_Text headerText;
         View view = View.Main;
         int selectedIndex;
+        Vector2 lastMousePosition;
         /// <summary>
         /// Countdown until held vertical input may move the selection again. It is dropped to zero
         /// when input returns to neutral, so a fresh press moves at once while a held one repeats
@@ -623,6 +624,10 @@ namespace TopDown.UI
             }
 
             Vector2 pointer = mouse.position.ReadValue();
+            // Only a moving or clicking pointer takes the selection, so one resting over an
+            // entry doesn't pull it back from the keys or stick every frame.
+            bool pointerActive = pointer != lastMousePosition || mouse.leftButton.wasPressedThisFrame;
+            lastMousePosition = pointer;
 
             // Hovering selects an entry; only the first rect under the pointer counts.
             for (int i = 0; i < entries.Count; i++)
@@ -630,7 +635,7 @@ namespace TopDown.UI
                 RectTransform rect = entries[i].Rect;
                 // A null camera is what the screen-point test uses for screen-space overlay
                 // canvases.
-                if (rect != null && RectTransformUtility.RectangleContainsScreenPoint(rect, pointer, null))
+                if (pointerActive && rect != null && RectTransformUtility.RectangleContainsScreenPoint(rect, pointer, null))
                 {
                     selectedIndex = i;
                     if (mouse.leftButton.wasPressedThisFrame)

@@ -70,8 +70,7 @@ namespace TopDown.Enemies
                 ? obstacleAvoidance.GetAdjustedDirection(toTarget, currentPosition)
                 : toTarget.normalized;
 
-            Vector2 blockedMove = direction * (moveSpeed * Time.fixedDeltaTime);
-            Vector2 nextPosition = currentPosition + blockedMove;
+            Vector2 nextPosition = currentPosition + direction * (moveSpeed * Time.fixedDeltaTime);
 
             // Kinematic bodies ignore the walls' static colliders, so contain movement explicitly.
             if (clampToPlayArea)

@@ -374,7 +374,7 @@ namespace TopDown.Enemies
         private bool hasSquadFormationSlot;
         private bool hasClaimedSquadEngagement;
         private bool isParryWindowActive;
-        private bool didReactiveParryThisFrame;
+        private bool reactiveParryInProgress;
         private bool phase3AggressionApplied;
         private int squadFormationRingIndex;
         private ShadowState shadowState = ShadowState.Measure;
@@ -990,7 +990,7 @@ namespace TopDown.Enemies
 
             // This flag stops a second reactive parry or dodge until ReactiveParryRoutine finishes
             // its recovery and clears it.
-            didReactiveParryThisFrame = true;
+            reactiveParryInProgress = true;
             // The incoming slash is parried before the current action is stopped, so the player's
             // hitbox reacts in the same call.
             incomingHitbox.Parry(slashDirection);
@@ -1022,7 +1022,7 @@ namespace TopDown.Enemies
                 return false;
             }
 
-            didReactiveParryThisFrame = true;
+            reactiveParryInProgress = true;
             // The deflected shuriken is sent toward the player and re-targeted at playerLayers,
             // with this enemy as owner.
             projectile.Deflect(GetDirectionToTarget(), playerLayers, transform);
@@ -1049,7 +1049,7 @@ namespace TopDown.Enemies
             }
 
             if (!CanUseDodgeAction() || currentPhase < reactiveDodgePhase || Time.time < nextDodgeTime
-                || vulnerableRoutine != null || counterPinned || didReactiveParryThisFrame)
+                || vulnerableRoutine != null || counterPinned || reactiveParryInProgress)
             {
                 return false;
             }
@@ -1125,7 +1125,7 @@ namespace TopDown.Enemies
                 return false;
             }
 
-            if (didReactiveParryThisFrame)
+            if (reactiveParryInProgress)
             {
                 return false;
             }
@@ -1165,7 +1165,7 @@ namespace TopDown.Enemies
                 return false;
             }
 
-            if (didReactiveParryThisFrame)
+            if (reactiveParryInProgress)
             {
                 return false;
             }
@@ -1194,7 +1194,7 @@ namespace TopDown.Enemies
             isParryWindowActive = false;
             // One more grace period after recovery covers hits landing just as the parry ends.
             ExtendParryDamageBlock(parryDamageBlockGrace);
-            didReactiveParryThisFrame = false;
+            reactiveParryInProgress = false;
 
             actionRoutine = null;
             isBusy = false;
@@ -1511,7 +1511,7 @@ namespace TopDown.Enemies
             // reaches its own cleanup lines.
             isBusy = false;
             isParryWindowActive = false;
-            didReactiveParryThisFrame = false;
+            reactiveParryInProgress = false;
 
             if (cachedRigidbody2D != null)
             {
@@ -3161,7 +3161,7 @@ namespace TopDown.Enemies
             isParryWindowActive = false;
             // Clearing the block time ends any remaining damage immunity after a full stop.
             parryDamageBlockUntil = 0f;
-            didReactiveParryThisFrame = false;
+            reactiveParryInProgress = false;
         }
 
         private void TriggerAnimator(int triggerHash)

@@ -16,16 +16,16 @@ namespace TopDown.Progression
         /// </summary>
         public static bool ConsumeBossRushRequest()
         {
-            var v = BossRushRequested;
+            var requested = BossRushRequested;
             BossRushRequested = false;
-            return v;
+            return requested;
         }
 
         public static bool ConsumeTutorialRequest()
         {
-            var v = TutorialRequested;
+            var requested = TutorialRequested;
             TutorialRequested = false;
-            return v;
+            return requested;
         }
     }
 }

@@ -77,10 +77,10 @@ namespace TopDown.Core
                     return 0f;
                 }
 
-                // This is the time elapsed since the last style action, despite the name; for
+                // This is the time elapsed since the last style action; for
                 // example, 3 s elapsed out of 6 s returns 0.5.
-                float remaining = Time.time - lastStyleActionTime;
-                return Mathf.Clamp01(1f - remaining / Mathf.Max(0.5f, comboTimeoutSeconds));
+                float elapsed = Time.time - lastStyleActionTime;
+                return Mathf.Clamp01(1f - elapsed / Mathf.Max(0.5f, comboTimeoutSeconds));
             }
         }
 

@@ -114,10 +114,10 @@ namespace TopDown.Core
                 return;
             }
 
-            float speed = IsRunning ? runSpeedMultiplier : 1f;
+            float speedMultiplier = IsRunning ? runSpeedMultiplier : 1f;
             // For example, 6 times 1.45 times 0.02 gives 0.174 units per physics step while
             // running.
-            Vector2 displacement = moveInput * (moveSpeed * speed * Time.fixedDeltaTime);
+            Vector2 displacement = moveInput * (moveSpeed * speedMultiplier * Time.fixedDeltaTime);
             cachedRigidbody2D.MovePosition(cachedRigidbody2D.position + displacement);
         }
 

@@ -142,7 +142,7 @@ namespace TopDown.Core
                 // Four loadout slots are read. Each equipped card is applied once per level,
                 // capped at the card's MaxStacks; for example, slot level 3 with MaxStacks 2
                 // applies it twice.
-                for (int slot = 0; slot < 4; slot++)
+                for (int slot = 0; slot < BossRushLoadoutStore.SlotCount; slot++)
                 {
                     UpgradeType? equipped = BossRushLoadoutStore.GetEquipped(slot);
                     if (equipped.HasValue && BossRushLoadoutStore.TryGetCardInfo(equipped.Value, out BossRushLoadoutStore.CardInfo card))

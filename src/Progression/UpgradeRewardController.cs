@@ -396,13 +396,13 @@ namespace TopDown.Progression
             for (int i = 0; i < target; i++)
             {
                 float roll = Random.Range(0f, totalWeight);
-                float acc = 0f;
+                float runningWeight = 0f;
                 for (int c = 0; c < candidates.Count; c++)
                 {
-                    acc += candidates[c].Weight;
+                    runningWeight += candidates[c].Weight;
                     // The last-index check catches a roll that exceeds the running sum through
                     // float rounding after repeated subtractions.
-                    if (roll <= acc || c == candidates.Count - 1)
+                    if (roll <= runningWeight || c == candidates.Count - 1)
                     {
                         UpgradeDefinition picked = candidates[c];
                         rolledOptions.Add(picked);

@@ -620,7 +620,7 @@ namespace TopDown.Combat
 
         private void ApplyCounterDamageTo(IDamageable damageable, Transform damageableTransform)
         {
-            int dmg = Mathf.Max(1, counterDamagePerStrike);
+            int damage = Mathf.Max(1, counterDamagePerStrike);
             // Knockback always points away from the player. It falls back to down when the two
             // positions coincide.
             Vector2 knockDir = (Vector2)damageableTransform.position - body.position;
@@ -638,13 +638,13 @@ namespace TopDown.Combat
 
                 // Whether this strike will kill is decided before the damage is applied, because
                 // IsDead can only be read afterwards. Suppressing the next dismemberment death
-                // lets the burn slice below play instead. For example, with 2 health and dmg 2 the
-                // strike counts as killing.
-                bool killing = burnSliceOnKill && !enemyHealth.IsDead && enemyHealth.CurrentHealth <= dmg;
+                // lets the burn slice below play instead. For example, with 2 health and damage 2
+                // the strike counts as killing.
+                bool killing = burnSliceOnKill && !enemyHealth.IsDead && enemyHealth.CurrentHealth <= damage;
                 if (killing && enemyHealth.TryGetComponent(out EnemyDismemberment dismemberment))
                     dismemberment.SuppressNextDeath();
 
-                enemyHealth.ApplyCounterDamage(dmg, knockDir);
+                enemyHealth.ApplyCounterDamage(damage, knockDir);
 
                 // At most one burning patch is spawned per enemy root per counter. The set is
                 // cleared when each counter starts.
@@ -667,9 +667,9 @@ namespace TopDown.Combat
             }
             else
             {
-                // Damageables other than EnemyHealth only expose single hits, so dmg is delivered
-                // as that many separate TakeHit calls.
-                for (int hitIndex = 0; hitIndex < dmg; hitIndex++)
+                // Damageables other than EnemyHealth only expose single hits, so damage is
+                // delivered as that many separate TakeHit calls.
+                for (int hitIndex = 0; hitIndex < damage; hitIndex++)
                 {
                     damageable.TakeHit();
                 }

@@ -129,7 +129,7 @@ namespace TopDown.Combat
         /// are only valid until the next query.
         /// </summary>
         private readonly Collider2D[] overlapResults = new Collider2D[16];
-        private readonly HashSet<EntityId> strikeHitRoots = new HashSet<EntityId>();
+        private readonly HashSet<EntityId> strikeHitTargetIds = new HashSet<EntityId>();
         private readonly HashSet<EntityId> chainedTargetRoots = new HashSet<EntityId>();
         private readonly HashSet<EntityId> burningPatchRoots = new HashSet<EntityId>();
         private readonly List<EnemyShadowDuelist> pinnedCounterTargets = new List<EnemyShadowDuelist>(4);
@@ -598,7 +598,7 @@ namespace TopDown.Combat
             if (body == null)
                 return;
 
-            strikeHitRoots.Clear();
+            strikeHitTargetIds.Clear();
             // The radius is kept at 0.05 or more, so a zero or negative strikeRadius still hits
             // something.
             int count = Physics2D.OverlapCircleNonAlloc(center, Mathf.Max(0.05f, strikeRadius), overlapResults, enemyLayers);
@@ -611,7 +611,7 @@ namespace TopDown.Combat
                     continue;
                 // Several colliders can belong to one damageable. Keying by its transform means
                 // each enemy takes damage at most once per slash.
-                if (!strikeHitRoots.Add(damageableTransform.GetEntityId()))
+                if (!strikeHitTargetIds.Add(damageableTransform.GetEntityId()))
                     continue;
 
                 ApplyCounterDamageTo(damageable, damageableTransform);

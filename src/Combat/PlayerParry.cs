@@ -121,7 +121,7 @@ namespace TopDown.Combat
 
             // Filters are built from the serialized layer masks; OnValidate rebuilds them so
             // inspector edits apply during play.
-            ConfigureProjectileFilter();
+            ConfigureContactFilters();
         }
 
         private void OnEnable()
@@ -155,7 +155,7 @@ namespace TopDown.Combat
 
         private void OnValidate()
         {
-            ConfigureProjectileFilter();
+            ConfigureContactFilters();
         }
 
         private void OnParryStarted(InputAction.CallbackContext _)
@@ -376,7 +376,7 @@ namespace TopDown.Combat
                 screenFlashColor));
         }
 
-        private void ConfigureProjectileFilter()
+        private void ConfigureContactFilters()
         {
             projectileContactFilter = new ContactFilter2D
             {

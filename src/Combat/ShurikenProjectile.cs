@@ -250,7 +250,7 @@ namespace TopDown.Combat
                 return;
             }
 
-            if (owner.TryGetComponent(out EnemyHealth ownerRootHealth))
+            if (owner.TryGetComponent(out EnemyHealth _))
             {
                 sourceEnemy = owner;
                 return;

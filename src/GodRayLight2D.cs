@@ -458,14 +458,12 @@ public class GodRayLight2D : MonoBehaviour
     /// </summary>
     private static float StripeHash(float k)
     {
-        float a = Frac(k * 123.34f);
-        float c = Frac(k * 3252.7773f);
-        float b;
+        float px = Frac(k * 123.34f);
+        float py = Frac(k * 3252.7773f);
+        float dot = px * (px + 45.32f) + py * (py + 45.32f);
+        px += dot;
 
-        b = a * (a + 45.32f) + c * (c + 45.32f);
-        a += b;
-
-        return Frac(a * (c + b));
+        return Frac(px * (py + dot));
     }
 
     private static float Frac(float value)

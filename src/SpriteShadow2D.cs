@@ -361,9 +361,7 @@ public class SpriteShadow2D : MonoBehaviour
             // in EveryFrame mode. _lastSprites is indexed in step with _shadowParts.
             if (force || _lastSprites[i] != sr.sprite || updateMode == UpdateMode.EveryFrame)
             {
-                bool useVerticalMirror;
-                Sprite shadowSprite = ResolveShadowSprite(sr.sprite, out useVerticalMirror);
-                shadow.sprite = shadowSprite;
+                shadow.sprite = ResolveShadowSprite(sr.sprite, out bool useVerticalMirror);
                 shadow.flipX = sr.flipX;
                 shadow.flipY = useVerticalMirror;
                 _lastSprites[i] = sr.sprite;
@@ -405,7 +403,7 @@ public class SpriteShadow2D : MonoBehaviour
         if (_shadowRoot == null || _sources.Count == 0) return;
 
         Vector2 feetLocal = ResolveFeetOffset();
-        float coverage = GodRayController.GetMaxCoverage(transform.TransformPoint((Vector3)feetLocal), out GodRayController dominant);
+        float coverage = GodRayController.GetMaxCoverage(transform.TransformPoint(feetLocal), out GodRayController dominant);
         float alpha = ResolveAlpha(coverage);
         Color baseColor = shadowColor;
         baseColor.a = alpha;

@@ -110,7 +110,7 @@ namespace TopDown.Environment
                 elapsed += Time.deltaTime;
                 float t = Mathf.Clamp01(elapsed / duration);
                 float remainingForce = 1f - t;
-                Vector3 offset = (Vector3)(direction * (shakeDistance * remainingForce));
+                Vector3 offset = direction * (shakeDistance * remainingForce);
 
                 // Sign flips every 1/40 s, giving a 20 Hz back-and-forth while the amplitude
                 // decays linearly to zero.

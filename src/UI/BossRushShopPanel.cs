@@ -549,7 +549,7 @@ namespace TopDown.UI
         {
             // Checks the same four slots Build creates rows for, and returns the lowest slot if a
             // card is equipped in more than one.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < BossRushLoadoutStore.SlotCount; i++)
             {
                 UpgradeType? equipped = BossRushLoadoutStore.GetEquipped(i);
                 if (equipped.HasValue && equipped.Value == type)
@@ -615,7 +615,7 @@ namespace TopDown.UI
             // unaffected.
             rowY -= 4f; // small gap before the slot rows, reads as its own group.
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < BossRushLoadoutStore.SlotCount; i++)
             {
                 AddRow(RowKind.Slot, i);
             }

@@ -288,7 +288,7 @@ namespace TopDown.UI
             decayFill.type = Image.Type.Filled;
             decayFill.fillMethod = Image.FillMethod.Horizontal;
             // Origin 0 is the left edge, so the fill shrinks toward the left as the time runs out.
-            decayFill.fillOrigin = 0;
+            decayFill.fillOrigin = (int)Image.OriginHorizontal.Left;
             // Starts empty until Update reads the combo's remaining time.
             decayFill.fillAmount = 0f;
             var fillRect = decayFill.rectTransform;

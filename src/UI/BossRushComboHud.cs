@@ -225,24 +225,24 @@ namespace TopDown.UI
             scaler.referenceResolution = new Vector2(640f, 360f);
             scaler.matchWidthOrHeight = 0.5f;
 
-            var assetRootObject = new GameObject("HitsCombo",
+            var hitsRootObject = new GameObject("HitsCombo",
                 typeof(RectTransform),
                 typeof(CanvasGroup));
-            assetRootObject.transform.SetParent(canvas.transform, false);
-            var assetRootRect = (RectTransform)assetRootObject.transform;
-            rootRect = assetRootRect;
-            group = assetRootObject.GetComponent<CanvasGroup>();
-            assetRootRect.anchorMin = new Vector2(0f, 1f);
-            assetRootRect.anchorMax = new Vector2(0f, 1f);
+            hitsRootObject.transform.SetParent(canvas.transform, false);
+            var hitsRootRect = (RectTransform)hitsRootObject.transform;
+            rootRect = hitsRootRect;
+            group = hitsRootObject.GetComponent<CanvasGroup>();
+            hitsRootRect.anchorMin = new Vector2(0f, 1f);
+            hitsRootRect.anchorMax = new Vector2(0f, 1f);
             // The top-left pivot makes position an offset from that corner and makes the punch
             // scale grow away from it.
-            assetRootRect.pivot = new Vector2(0f, 1f);
-            assetRootRect.anchoredPosition = position;
-            assetRootRect.sizeDelta = size;
+            hitsRootRect.pivot = new Vector2(0f, 1f);
+            hitsRootRect.anchoredPosition = position;
+            hitsRootRect.sizeDelta = size;
 
             // Hits count: arriba de la barra, outline grueso para contraste.
             var hitsObject = new GameObject("Hits", typeof(RectTransform), typeof(TextMeshProUGUI));
-            hitsObject.transform.SetParent(assetRootRect, false);
+            hitsObject.transform.SetParent(hitsRootRect, false);
             hitsText = hitsObject.GetComponent<TextMeshProUGUI>();
             if (font != null) hitsText.font = font;
             hitsText.fontSize = fontSize;
@@ -265,7 +265,7 @@ namespace TopDown.UI
             // Decay bar: fondo oscuro + fill horizontal desde la izquierda que
             // encoge con el tiempo restante.
             var backObject = new GameObject("DecayBack", typeof(RectTransform), typeof(Image));
-            backObject.transform.SetParent(assetRootRect, false);
+            backObject.transform.SetParent(hitsRootRect, false);
             var backImage = backObject.GetComponent<Image>();
             backImage.color = decayBarBackColor;
             backImage.raycastTarget = false;

@@ -141,8 +141,8 @@ namespace TopDown.UI
         /// Size and position the leaderboard was built with; OnValidate compares against these to
         /// tell when the panel must be rebuilt, since it cannot be resized in place.
         /// </summary>
-        Vector2 _lastLeaderboardSize;
-        Vector2 _lastLeaderboardPosition;
+        Vector2 lastLeaderboardSize;
+        Vector2 lastLeaderboardPosition;
         ControlsRebindPanel controlsPanel;
         Vector2 lastSettingsPanelSize;
         Vector2 lastSettingsPanelPosition;
@@ -195,7 +195,7 @@ namespace TopDown.UI
                 leaderboardPanel.SetTitlePosition(leaderboardTitlePosition);
                 leaderboardPanel.SetHeaderRowPosition(leaderboardHeaderRowPosition);
                 leaderboardPanel.SetColumnWidths(leaderboardColumnWidths);
-                if (_lastLeaderboardSize != leaderboardSize || _lastLeaderboardPosition != leaderboardPosition)
+                if (lastLeaderboardSize != leaderboardSize || lastLeaderboardPosition != leaderboardPosition)
                 {
                     leaderboardPanel.Destroy();
                     leaderboardPanel = null;
@@ -491,8 +491,8 @@ namespace TopDown.UI
                     leaderboardHeaderRowPosition,
                     leaderboardBodyTopOffset,
                     leaderboardColumnWidths);
-                _lastLeaderboardSize = leaderboardSize;
-                _lastLeaderboardPosition = leaderboardPosition;
+                lastLeaderboardSize = leaderboardSize;
+                lastLeaderboardPosition = leaderboardPosition;
             }
 
             leaderboardPanel.SetActive(true);

@@ -519,17 +519,12 @@ namespace TopDown.UI
                 Destroy(buttonContainer.GetChild(i).gameObject);
             }
 
-            Vector2 center = buttonsCenter;
-            Vector2 size = buttonSize;
-            float spacing = buttonSpacing;
-            float fontSize = buttonFontSize;
-
-            buttonContainer.anchoredPosition = center;
+            buttonContainer.anchoredPosition = buttonsCenter;
 
             // Button height is floored at 1 so a zero or negative size cannot collapse or invert
             // the stack.
-            float step = Mathf.Max(1f, size.y);
-            float stackHeight = step + spacing;
+            float step = Mathf.Max(1f, buttonSize.y);
+            float stackHeight = step + buttonSpacing;
             int count = entries.Count;
             // Offset of the first button from the container center so the stack stays centered.
             // With 6 entries, height 46 and spacing 12, stackHeight is 58 and firstY is 5 * 58 *
@@ -547,10 +542,10 @@ namespace TopDown.UI
                 rect.anchorMin = new Vector2(0.5f, 0.5f);
                 rect.anchorMax = new Vector2(0.5f, 0.5f);
                 rect.pivot = new Vector2(0.5f, 0.5f);
-                rect.sizeDelta = new Vector2(size.x, step);
+                rect.sizeDelta = new Vector2(buttonSize.x, step);
                 rect.anchoredPosition = new Vector2(0f, orientationDirection * (i * stackHeight - firstY));
 
-                var text = CreateText($"Label_{i}", rect, entry.Label(), fontSize, textColor, TextAlignmentOptions.Center);
+                var text = CreateText($"Label_{i}", rect, entry.Label(), buttonFontSize, textColor, TextAlignmentOptions.Center);
                 Stretch(text.rectTransform);
 
                 entry.Rect = rect;

@@ -317,19 +317,19 @@ namespace TopDown.UI
             GameObject initialsGroup = new GameObject("Initials", typeof(RectTransform));
             initialsGroup.transform.SetParent(panelRect, false);
             _initialsGroup = initialsGroup;
-            RectTransform ig = initialsGroup.GetComponent<RectTransform>();
-            ig.anchorMin = new Vector2(0.5f, 0.5f);
-            ig.anchorMax = new Vector2(0.5f, 0.5f);
-            ig.pivot = new Vector2(0.5f, 0.5f);
+            RectTransform initialsRect = initialsGroup.GetComponent<RectTransform>();
+            initialsRect.anchorMin = new Vector2(0.5f, 0.5f);
+            initialsRect.anchorMax = new Vector2(0.5f, 0.5f);
+            initialsRect.pivot = new Vector2(0.5f, 0.5f);
             // Measured from the panel centre, so the slots move with the panel size instead of
             // with the top-anchored texts.
-            ig.anchoredPosition = new Vector2(0f, 20f);
-            ig.sizeDelta = new Vector2(
+            initialsRect.anchoredPosition = new Vector2(0f, 20f);
+            initialsRect.sizeDelta = new Vector2(
                 slotSize * 3f + slotSpacing * 2f, slotSize + 20f);
 
             for (int i = 0; i < 3; i++)
             {
-                Image bgImg = NewImage(ig, $"Slot_{i}", slotColor);
+                Image bgImg = NewImage(initialsRect, $"Slot_{i}", slotColor);
                 RectTransform bgRect = bgImg.rectTransform;
                 bgRect.anchorMin = new Vector2(0.5f, 0.5f);
                 bgRect.anchorMax = new Vector2(0.5f, 0.5f);

@@ -378,7 +378,7 @@ namespace TopDown.UI
                 // Letter keys take priority over every other key. One keypress writes into the
                 // selected slot and advances, and on the last slot it also confirms, so typing
                 // three letters submits the entry.
-                for (int i = 0; i < 26; i++)
+                for (int i = 0; i < Alphabet.Length; i++)
                 {
                     Key key = GetAlphaKey(i);
                     if (key != Key.None &&

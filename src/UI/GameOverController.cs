@@ -595,9 +595,8 @@ namespace TopDown.UI
             // Time scale is restored before loading; it is a global value, so the next scene would
             // otherwise stay paused.
             Time.timeScale = 1f;
-            var scene = SceneManager.GetActiveScene();
             // Reloads the active scene by build index, so the scene must be in the build list.
-            SceneManager.LoadScene(scene.buildIndex);
+            SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex);
         }
 
         private void GoToMenu()

@@ -77,8 +77,8 @@ namespace TopDown.Core
                     return 0f;
                 }
 
-                // This is the time elapsed since the last style action; for
-                // example, 3 s elapsed out of 6 s returns 0.5.
+                // This is the time elapsed since the last style action; for example, 3 s elapsed
+                // out of 6 s returns 0.5.
                 float elapsed = Time.time - lastStyleActionTime;
                 return Mathf.Clamp01(1f - elapsed / Mathf.Max(0.5f, comboTimeoutSeconds));
             }
